@@ -1,0 +1,56 @@
+using System.IO;
+
+namespace PaviseApp;
+
+sealed class AppGpuPreferenceChange
+{
+    internal readonly AppGpuPreferenceManager Owner;
+    internal readonly string CurrentRaw;        // raw GpuPreference value
+
+    public readonly string ExePath;
+    public readonly string Name;
+    public readonly string CurrentPreference;
+    public readonly bool NeedsConfirmation;
+    public readonly bool AlreadyLowPower;
+
+    internal AppGpuPreferenceChange(AppGpuPreferenceManager owner, string path,
+                                    string current)
+    {
+        Owner = owner;
+        ExePath = path;
+        Name = Path.GetFileNameWithoutExtension(path);
+        CurrentRaw = current;
+        // Only the GpuPreference field is read from the raw value; CurrentRaw keeps the whole
+        // string.
+        CurrentPreference = PrefFieldText.ReadField(current, "GpuPreference");
+        AlreadyLowPower = CurrentPreference == "1";
+        // An empty or null raw value has nothing to overwrite, so only a different existing
+        // preference needs confirmation.
+        NeedsConfirmation = !AlreadyLowPower && !string.IsNullOrEmpty(current);
+    }
+}
+
+sealed class AppGpuPreferenceEntry
+{
+    public readonly string ExePath;
+    public readonly string Name;
+    public readonly string CurrentPreference;
+    public readonly AppGpuPreferenceState State;
+    public readonly bool ReadFailed;
+    public readonly bool CanForget;
+
+    internal AppGpuPreferenceEntry(string path, string name,
+        AppGpuPreferenceState state, string current, bool readFailed)
+    {
+        ExePath = path;
+        Name = name;
+        State = state;
+        CurrentPreference = PrefFieldText.ReadField(current, "GpuPreference");
+        ReadFailed = readFailed;
+        // Only pending or externally changed entries can be forgotten; every other state keeps its
+        // record.
+        CanForget = state == AppGpuPreferenceState.PendingApply
+                    || state == AppGpuPreferenceState.PendingRestore
+                    || state == AppGpuPreferenceState.ExternalChange;
+    }
+}
