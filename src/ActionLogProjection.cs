@@ -149,7 +149,7 @@ namespace PaviseApp
                 Add(output, source, "recovery", restored.Length == 0 ? Text("会话结束记录；恢复状态见后续确认。", "Session end recorded; restoration requires subsequent confirmation.", "セッション終了を記録。復元状態は後続の確認記録を参照してください。") : Text("已归还后台设置的进程：", "Processes with background settings returned: ", "バックグラウンド設定を復元したプロセス：") + restored + Text(" 个；不代表所有功能已完成恢复。", "; this does not confirm restoration of every feature.", " 件。全機能の復元完了を意味しません。"), LogEventSeverity.Info);
                 return;
             }
-            if (Starts(body, "手动游戏核心：", "Manual game cores:", "ゲーム手動コア"))
+            if (Starts(body, "手动游戏核心：", "Manual game CPUs:", "手動ゲームCPU："))
             {
                 Add(output, source, "affinity", Text("游戏核心配置：", "Configured game CPUs: ", "ゲーム CPU 設定：") + Clean(body) + Text("（配置记录，尚非落核确认）", " (configuration only; placement is not confirmed)", "（設定記録であり、適用確認ではありません）"), LogEventSeverity.Info);
                 return;
@@ -169,7 +169,8 @@ namespace PaviseApp
                 Add(output, source, "recovery", Text("核心隔离恢复尚未确认，仍需继续恢复。", "Core isolation restoration is not confirmed; recovery is still required.", "コア隔離の復元は未確認です。復元処理が必要です。"), LogEventSeverity.Warning);
                 return;
             }
-            if (Starts(body, "后台压制 ", "Background suppression "))
+            // Body is canonical, so a stored "后台压制 " line arrives here as "Suppression ".
+            if (Starts(body, "后台压制 ", "Background suppression ") || (body.StartsWith("Suppression ", StringComparison.Ordinal) && !body.StartsWith("Suppression background journal", StringComparison.Ordinal)))
             {
                 Match termination = Regex.Match(body, "(?<name>[^\\r\\n]+?)\\(pid[= ](?<pid>\\d+)\\)\\s*(?<level>.*)$");
                 if (termination.Success) { Add(output, source, "background", Text("后台治理已生效：", "Background control applied: ", "バックグラウンド制御を適用：") + Process(AfterFirstSpace(termination.Groups["name"].Value), termination.Groups["pid"].Value) + " · " + Clean(termination.Groups["level"].Value), source.Severity); return; }

@@ -54,3 +54,19 @@ sealed class AppGpuPreferenceEntry
                     || state == AppGpuPreferenceState.ExternalChange;
     }
 }
+
+/// <summary>
+/// Per-application GPU preference ("GpuPreference=1;" power saving) for executables, over the
+/// registry control and its ownership ledger. Changes and entries it produces name it as Owner.
+/// </summary>
+sealed class AppGpuPreferenceManager
+{
+    internal readonly IAppGpuPreferenceControl Control;
+    internal readonly IAppGpuPreferenceLedger Ledger;
+
+    internal AppGpuPreferenceManager(IAppGpuPreferenceControl control, IAppGpuPreferenceLedger ledger)
+    {
+        Control = control;
+        Ledger = ledger;
+    }
+}

@@ -10,7 +10,6 @@ using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
-using PaviseApp.Properties;
 
 namespace PaviseApp
 {
@@ -167,7 +166,7 @@ namespace PaviseApp
 			return endpoint != null &&
 				!string.IsNullOrEmpty(endpoint.Id) && endpoint.Id.Length <= 2048 && endpoint.Id.IndexOf('\0') < 0 &&
 				!string.IsNullOrEmpty(endpoint.EffectIdentity) && endpoint.EffectIdentity.Length <= 4096 &&
-				(endpoint.Property == AudioEffectsProperty.Unknown || endpoint.Property == AudioEffectsProperty.Enabled || endpoint.Property == AudioEffectsProperty.Disabled);
+				(endpoint.Property == AudioEffectsProperty.Empty || endpoint.Property == AudioEffectsProperty.Enabled || endpoint.Property == AudioEffectsProperty.Disabled);
 		}
 		/// <summary>
 		/// Format is "1;phase;endpoint;original;effects;name". Base64 keeps ';' out of the text
@@ -271,5 +270,9 @@ namespace PaviseApp
 			}
 			catch { return false; }
 		}
+	}
+	static class Core
+	{
+		internal const string VERSION = App.Version;
 	}
 }

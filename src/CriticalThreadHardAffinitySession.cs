@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using GameMode;
 
 namespace PaviseApp {
 	/// <summary>
@@ -2228,6 +2227,7 @@ namespace PaviseApp {
 						// If stop recovery fails, the session is kept open with its records.
 						if (!gameThreadControl.StopRecovery()) throw;
 						gameThreadControl.Dispose();
+						gameThreadControl = null;
 						throw;
 					}
 					if (controlStore != null) {

@@ -600,8 +600,10 @@ namespace PaviseApp
             var log = new Native.EventTraceLogfile
             {
                 LoggerName = loggerName,
+                // Raw timestamps (0x1000) keep the session's QPC clock, which the sampler
+                // compares with Stopwatch ticks.
                 ProcessTraceMode = 0x00000100u
-                    | 0x10000000u,
+                    | 0x10000000u | 0x00001000u,
                 EventRecordCallback = Marshal.GetFunctionPointerForDelegate(callback)
             };
             consumer = OpenConsumer(ref log);

@@ -256,16 +256,16 @@ internal sealed class GameNvPrelaunchPlan {
         Dictionary<GameNvMember,GameNvPending> members = new Dictionary<GameNvMember,GameNvPending>();
         Dictionary<uint,uint> targets = new Dictionary<uint,uint>();
         foreach (GameNvMember member in Enum.GetValues(typeof(GameNvMember))) {
-            // The first failing check wins: Approval, Target, RunningTarget, then AcRequired
-            // (PState only) or ApiAbsent (OpenGL only). For example, with the target closed, on
-            // battery and without API evidence, PState becomes AcRequired and OpenGL becomes
-            // ApiAbsent.
+            // The first failing check wins: Approval, Target, NextLaunch, then AcPower
+            // (PState only) or ApiEvidence (OpenGL only). For example, with the target closed, on
+            // battery and without API evidence, PState becomes AcPower and OpenGL becomes
+            // ApiEvidence.
             GameNvPending pending = (member == GameNvMember.PState ? approval.PStateSelected : approval.OpenGlSelected)
                 ? (!optimalScope ? GameNvPending.Approval : !executableValid ? GameNvPending.Target :
-                    phase != GameNvTargetPhase.Closed ? GameNvPending.RunningTarget :
-                    member == GameNvMember.PState && !approval.OnAc ? GameNvPending.AcRequired :
-                    member == GameNvMember.OpenGl && !openGlApi ? GameNvPending.ApiAbsent : GameNvPending.Ready)
-                : GameNvPending.NotSelected;
+                    phase != GameNvTargetPhase.Closed ? GameNvPending.NextLaunch :
+                    member == GameNvMember.PState && !approval.OnAc ? GameNvPending.AcPower :
+                    member == GameNvMember.OpenGl && !openGlApi ? GameNvPending.ApiEvidence : GameNvPending.Ready)
+                : GameNvPending.Off;
             // Only Ready members get a target, always with the value 1, keyed by their setting id.
             members.Add(member, pending); if (pending == GameNvPending.Ready) targets.Add(Id(member), 1);
         }

@@ -147,12 +147,12 @@ namespace PaviseApp
                     if (plan.Targets.TryGetValue(id, out profileValue))
                         decision = mechanismOnly ?
                             new GameNvProfileDecision(!original.Resolved || original.Value != profileValue ?
-                                GameNvPending.Ready : GameNvPending.Satisfied,
+                                GameNvPending.Ready : GameNvPending.AlreadyMatches,
                                 GameNvProfilePolicy.Source(original)) :
                             GameNvProfilePolicy.Evaluate(id, profileValue, original);
                     else
                         decision = new GameNvProfileDecision(plan.Members[
-                            id == 0x1057EB71 ? GameNvMember.Vsync : GameNvMember.Surface],
+                            id == 0x1057EB71 ? GameNvMember.PState : GameNvMember.OpenGl],
                             GameNvProfilePolicy.Source(original));
                     decisions.Add(id, decision);
                     if (decision.State == GameNvPending.Ready)
@@ -174,7 +174,7 @@ namespace PaviseApp
                 }
                 // Any eligible target wins. Otherwise the first pending kind found is reported, in
                 // the order ProfileRule, UserPreference, Observation. ApiEvidence is reported as
-                // Scope; if none of these occur, the result is Satisfied.
+                // Scope; if none of these occur, the result is AlreadyMatches.
                 GameNvPending state = targets.Count > 0 ? GameNvPending.Integration :
                     decisions.Values.Any(delegate(GameNvProfileDecision value)
                     { return value.State == GameNvPending.ProfileRule; }) ?
@@ -187,7 +187,7 @@ namespace PaviseApp
                         GameNvPending.Observation :
                     decisions.Values.Any(delegate(GameNvProfileDecision value)
                     { return value.State == GameNvPending.ApiEvidence; }) ?
-                        GameNvPending.Scope : GameNvPending.Satisfied;
+                        GameNvPending.Scope : GameNvPending.AlreadyMatches;
                 return Result(state, target, name, own, targets, originals,
                     decisions, !mechanismOnly, plan.Hash);
             }

@@ -31,10 +31,10 @@ namespace PaviseApp {
             if (source == GameNvValueSource.Unavailable) return new GameNvProfileDecision(GameNvPending.Observation, source);
             if (value.Value == requested) return new GameNvProfileDecision(GameNvPending.AlreadyMatches, source);
             if (source == GameNvValueSource.ProfileUser) return new GameNvProfileDecision(GameNvPending.UserPreference, source);
-            // Only for this setting id, a predefined profile value of 0 or 2 is reported apart
-            // from any other predefined value.
+            // Only for this setting id, any other predefined profile value is a profile rule that
+            // is kept; the inspection roll-up reports it as ProfileRule.
             if (id == 0x20C1221E && source == GameNvValueSource.ProfilePredefined)
-                return new GameNvProfileDecision(value.Value == 0 || value.Value == 2 ? GameNvPending.PredefinedPenalty : GameNvPending.UnknownPredefined, source);
+                return new GameNvProfileDecision(GameNvPending.ProfileRule, source);
             return new GameNvProfileDecision(GameNvPending.Ready, source);
         }
     }

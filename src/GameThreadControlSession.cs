@@ -211,8 +211,8 @@ namespace PaviseApp
                         GameThreadControlField[] fields = new GameThreadControlField[] {
                             row.Priority, row.Ideal
                         };
-                        foreach (GameThreadControlField field in fields) {
-                            if (field.Managed && !field.Terminal) {
+                        foreach (GameThreadControlField item in fields) {
+                            if (item.Managed && !item.Terminal) {
                                 count++;
                             }
                         }
@@ -305,18 +305,18 @@ namespace PaviseApp
                         GameThreadControlField[] fields = new GameThreadControlField[] {
                             row.Priority, row.Ideal
                         };
-                        foreach (GameThreadControlField field in fields) {
+                        foreach (GameThreadControlField item in fields) {
                             // Same test as CompleteVerification, but the process reading's age is
                             // not checked.
-                            if (field.Managed && !field.Terminal
-                                && field.AppliedKnown && field.PolicyVerified
-                                && field.ObservedKnown && field.Observed == field.Desired
-                                && field.InitialAdmitted
-                                && (!ReferenceEquals(field, row.Priority)
+                            if (item.Managed && !item.Terminal
+                                && item.AppliedKnown && item.PolicyVerified
+                                && item.ObservedKnown && item.Observed == item.Desired
+                                && item.InitialAdmitted
+                                && (!ReferenceEquals(item, row.Priority)
                                     || journal.ProcessObservedKnown
-                                    && field.DesiredProcessClass == journal.ObservedProcessClass)
-                                && clock() - field.LastObservedMilliseconds >= 0
-                                && clock() - field.LastObservedMilliseconds <= 4000) {
+                                    && item.DesiredProcessClass == journal.ObservedProcessClass)
+                                && clock() - item.LastObservedMilliseconds >= 0
+                                && clock() - item.LastObservedMilliseconds <= 4000) {
                                 count++;
                             }
                         }

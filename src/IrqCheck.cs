@@ -303,7 +303,7 @@ namespace PaviseApp
                 GpuIrqState st = LoadState();
                 // Inspect never writes state or touches hardware. While a write is pending it does
                 // not capture at all and defers to Run, which does the verification.
-                if (st.Phase == GpuIrqPhase.Pending) { r.Outcome = AwaitingReboot(st) ? GpuIrqOutcome.AwaitingReboot : GpuIrqOutcome.Verifying; return r; }
+                if (st.Phase == GpuIrqPhase.Pending) { r.Outcome = AwaitingReboot(st) ? GpuIrqOutcome.AwaitingReboot : GpuIrqOutcome.NeedsVerification; return r; }
                 string trouble;
                 InterruptAttributionResult res = Capture(cancelled, progress, out trouble,
                     Math.Max(1000, Math.Min(120 * 1000, windowMs)));
@@ -346,7 +346,7 @@ namespace PaviseApp
             GpuIrqState st = LoadState();
             // A write still waiting for confirmation is reported as such,
             // not as a completed placement.
-            if (st.Phase == GpuIrqPhase.Pending) return new GpuIrqResult { Outcome = AwaitingReboot(st) ? GpuIrqOutcome.AwaitingReboot : GpuIrqOutcome.Verifying };
+            if (st.Phase == GpuIrqPhase.Pending) return new GpuIrqResult { Outcome = AwaitingReboot(st) ? GpuIrqOutcome.AwaitingReboot : GpuIrqOutcome.NeedsVerification };
             GpuIrqResult outcome = new GpuIrqResult { Outcome = fix.Outcome, Detail = fix.Detail ?? "", Gpu = fix.Gpu, Region = fix.Region,
                 Target = fix.Target, Slow = fix.Slow ?? new List<SlowDriver>() };
             switch (fix.Outcome)

@@ -5,7 +5,7 @@ namespace PaviseApp {
     /// <summary>
     /// This is a static class, so the message table is built without any instance state.
     /// </summary>
-    internal static class Lang {
+    internal static partial class Lang {
 
         /// <summary>
         /// Each key maps to one array of the same message in different languages: index 0 is

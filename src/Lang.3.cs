@@ -6,7 +6,6 @@ namespace PaviseApp
 {
     internal static partial class Lang
     {
-        public static int Cur;
 
         private static Dictionary<string, string[]> CreateMessages()
         {

@@ -41,7 +41,7 @@ namespace PaviseApp
             Streams = sample.PresentStreamCount;
             StreamsKnown = sample.PresentStreamsKnown;
             StablePartners = sample.StablePartnerCount;
-            Valid = sample.PresentValid && sample.Issue == FrameCoordinationIssue.None &&
+            Valid = sample.PresentValid && sample.Issue == FrameCaptureIssue.None &&
                     sample.LostEvents == 0;
             Relation = sample.Relation;
             // An identity is built only when the thread id appears in the sample's thread table
@@ -74,7 +74,7 @@ namespace PaviseApp
 
         private static string CaptureFailure(FrameCoordinationSample sample) {
             if (sample == null) return "采样未返回";
-            string reason = sample.Issue == FrameCoordinationIssue.None
+            string reason = sample.Issue == FrameCaptureIssue.None
                 ? ""
                 : FrameCoordinationSample.IssueText(sample.Issue) +
                   "；采集错误=" + sample.Issue + "；返回码=" + sample.TraceCode + TraceOrigin(sample);

@@ -131,7 +131,7 @@ namespace PaviseApp
         Owned = 3,
     }
 
-    internal enum BtnKind { Normal = 0, Primary = 1, Danger = 2 }
+    internal enum BtnKind { Normal = 0, Primary = 1, Danger = 2, Ghost = 3, Secondary = 4, CTA = Primary }
 
     internal enum ConfigurationPresetItemStatus
     {
@@ -636,6 +636,8 @@ namespace PaviseApp
         Executable = 3,
         Registration = 4,
         Directory = 5,
+        /// <summary>The first part the guardian child may still hold open; earlier parts are never deferred.</summary>
+        Expected = Configuration,
     }
 
     internal enum HardThreadCoverage
@@ -701,12 +703,18 @@ namespace PaviseApp
         Conflict = 5,
         Unsupported = 6,
         AppliedCandidates = 7,
+        NotApplied = 8,
+        Failed = 9,
+        Restored = 10,
     }
 
     internal enum HardThreadWorkerMode
     {
         CandidatesOnly = 0,
         AvoidWorkers = 1,
+        /// <summary>Aliases of CandidatesOnly: only candidates are touched.</summary>
+        KeepWorkers = CandidatesOnly,
+        None = CandidatesOnly,
     }
 
     internal enum HardwareSchedulingProbeReason

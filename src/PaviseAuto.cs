@@ -365,11 +365,7 @@ namespace PaviseApp
 
         static void CheckPath(string path)
         {
-            // Walks from the path up to the root. Any existing element that is a reparse point
-            // rejects the whole path.
-            for (string cur = path; !String.IsNullOrEmpty(cur); cur = Path.GetDirectoryName(cur))
-                if ((File.Exists(cur) || Directory.Exists(cur)) && (File.GetAttributes(cur) & FileAttributes.ReparsePoint) != 0)
-                    throw new IOException("SPI ownership path crosses a reparse point");
+            NoReparse.CheckPath(path, "SPI ownership path crosses a reparse point");
         }
 
         internal byte[] Read() { return ReadFile(PathName); }

@@ -125,7 +125,9 @@ namespace PaviseApp
                 publishedDetails[id] = detail;
             }
             PerformanceAction definition = PerformanceActionCatalog.Find(id);
-            string text = "AUTO " + (definition == null ? id : definition.Title) + " | " + PerformanceTuning.Label(value);
+            // "AUTO [token] action | state" is the form the log readers parse; these actions span
+            // sessions, so the token is empty.
+            string text = "AUTO [] " + (definition == null ? id : definition.Title) + " | " + PerformanceTuning.Label(value);
             if (!string.IsNullOrEmpty(detail)) text += " | " + PsRunner.NormalizeError(detail);
             switch (value)
             {

@@ -128,7 +128,7 @@ namespace PaviseApp {
             if (string.IsNullOrEmpty(phaseValue) && string.IsNullOrEmpty(boot)) return state;
             if (phaseValue != "apply" && phaseValue != "restore") return "unverified";
             IrqRebootState phase = BootSessionIdentity.Compare(boot, CurrentBoot());
-            if (phase == IrqRebootState.Unverified) return "unverified";
+            if (phase == IrqRebootState.Unknown) return "unverified";
             // After a restore, the state stays "restore-pending-reboot" until the boot identity
             // differs from the recorded one.
             if (phaseValue == "restore" && (state == "ready" || state == "restored"))

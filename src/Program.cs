@@ -493,4 +493,83 @@ namespace PaviseApp
             if (closeFault) throw new IOException("统一线程控制句柄关闭未确认；保留故障与恢复归属");
         }
     }
+
+    static partial class Program
+    {
+        [STAThread]
+        static int Main(string[] args)
+        {
+            // Helper modes of the same executable run before the lease: they are not the main instance.
+            if (GameAffinityJobGuard.TryHandleArgs(args)) return Environment.ExitCode;
+            if (CriticalThreadGuardian.TryHandleArgs(args)) return Environment.ExitCode;
+            if (args.Length == 2 && args[0] == "--finish-uninstall") return UninstallFinalizer.Run(args[1]) ? 0 : 1;
+            GameExtension.Current = new CompositeGameExtension(new WeGameGameExtension());
+            if (GameExtension.Current.TryHandleArgs(args)) return Environment.ExitCode;
+            Directory.CreateDirectory(Paths.Data);
+            Lang.Init();
+            Dpi.Load();
+            Theme.Load();
+            Backdrop.Load();
+            using (MainInstanceBootstrapLease lease = MainInstanceBootstrapLease.TryAcquire(Path.Combine(Paths.Data, "Pavise.instance.lock")))
+            {
+                // Another instance holds the lease: this start opens no second window.
+                if (lease == null) return 0;
+                SharedSpiBootstrap.Prepare(lease);
+                RetiredBackgroundCpuCap.Retire();
+                LegacyMonitoringCleanup.Start();
+                ThreadPool.QueueUserWorkItem(state =>
+                {
+                    try { SecurityProductCatalog.StartupScanOnce(); }
+                    catch (Exception e) { Logger.Warn("SecurityProductCatalog startup scan: " + e.GetType().Name); }
+                });
+                GameExtension.Current.Start();
+                using (GameMode gameMode = new GameMode())
+                {
+                    if (GameMode.SwitchedOn) gameMode.Start();
+                    Application.EnableVisualStyles();
+                    Application.SetCompatibleTextRenderingDefault(false);
+                    Application.Run(new PanelForm());
+                }
+                GameExtension.Current.Shutdown(3000);
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// The original main instance's single-instance lease: an exclusive lock on a file in the
+        /// data folder, held until the process ends or the lease is disposed.
+        /// </summary>
+        internal sealed class MainInstanceBootstrapLease : IDisposable
+        {
+            private FileStream lockFile;
+            private int claimed;
+
+            private MainInstanceBootstrapLease(FileStream file) { lockFile = file; }
+
+            /// <summary>Null when another process holds the lease.</summary>
+            internal static MainInstanceBootstrapLease TryAcquire(string path)
+            {
+                FileStream file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                try { file.Lock(0, 1); return new MainInstanceBootstrapLease(file); }
+                catch (IOException) { file.Dispose(); return null; }
+            }
+
+            internal void ClaimBootstrap()
+            {
+                if (Interlocked.Exchange(ref claimed, 1) != 0) throw new InvalidOperationException("Main instance bootstrap was already claimed");
+                RequireCurrent();
+            }
+
+            internal void RequireCurrent()
+            {
+                if (Volatile.Read(ref lockFile) == null) throw new InvalidOperationException("This process no longer holds the single-instance lease");
+            }
+
+            public void Dispose()
+            {
+                FileStream file = Interlocked.Exchange(ref lockFile, null);
+                if (file != null) file.Dispose();
+            }
+        }
+    }
 }

@@ -31,4 +31,32 @@ namespace PaviseApp
             UsedSystemTask = usedSystemTask;
         }
     }
+    /// <summary>
+    /// Applies a Win32PrioritySeparation value to the running kernel (SystemPrioritySeparation)
+    /// so it takes effect without a reboot. The registry value stays the source of truth.
+    /// </summary>
+    internal static class QuantumRuntime
+    {
+        const int SystemPrioritySeparation = 39;
+
+        internal static QuantumRuntimeResult TryApply(uint value)
+        {
+            if (System.Environment.OSVersion.Platform != System.PlatformID.Win32NT)
+                return new QuantumRuntimeResult(QuantumRuntimeState.NotWindows, 0, "Not running on Windows");
+            System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
+            try
+            {
+                System.Runtime.InteropServices.Marshal.WriteInt32(buffer, unchecked((int)value));
+                int status = Native.NtSetSystemInformation(SystemPrioritySeparation, buffer, 4);
+                return status >= 0
+                    ? new QuantumRuntimeResult(QuantumRuntimeState.Applied, status, "")
+                    : new QuantumRuntimeResult(QuantumRuntimeState.Failed, status, "NtSetSystemInformation 0x" + status.ToString("X8"));
+            }
+            catch (System.Exception ex)
+            {
+                return new QuantumRuntimeResult(QuantumRuntimeState.Failed, 0, ex.GetType().Name);
+            }
+            finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer); }
+        }
+    }
 }

@@ -26,7 +26,7 @@ namespace PaviseApp
             string[] feedUrls = { "https://primary.example/updates/stable.json", "https://backup.example/updates/stable.json" };
             Exception failure = null;
             SelfUpdatePackage newest = null;
-            Version current = new Version("3.3.1.2");
+            Version current = new Version(App.Version);
             int timeout = FeedTimeoutMilliseconds;
             foreach (string url in feedUrls)
             {
@@ -68,7 +68,7 @@ namespace PaviseApp
             cancel.ThrowIfCancellationRequested();
             // From here on only the values re-read from the signed manifest text are used.
             SelfUpdatePackage verified = Revalidate(package);
-            if (new Version(verified.Version).CompareTo(new Version("3.3.1.2")) <= 0) throw new InvalidDataException("更新版本必须高于当前版本。");
+            if (new Version(verified.Version).CompareTo(new Version(App.Version)) <= 0) throw new InvalidDataException("更新版本必须高于当前版本。");
             string directory = PrepareStagingDirectory(stagingDirectory);
             Stopwatch elapsed = Stopwatch.StartNew();
             Exception failure = null;
@@ -196,14 +196,8 @@ namespace PaviseApp
 
         internal static void RejectReparseChain(string path)
         {
-            // Walks from the full path up to its root, where GetDirectoryName returns null.
-            // Components that do not exist yet are skipped; any existing component that is a
-            // reparse point stops the update.
-            for (string cursor = Path.GetFullPath(path); !string.IsNullOrEmpty(cursor); cursor = Path.GetDirectoryName(cursor))
-            {
-                if ((File.Exists(cursor) || Directory.Exists(cursor)) && (File.GetAttributes(cursor) & FileAttributes.ReparsePoint) != 0)
-                    throw new IOException("更新路径被重定向，已停止自动更新。");
-            }
+            // Any existing component of the full path that is a reparse point stops the update.
+            NoReparse.CheckPath(Path.GetFullPath(path), "更新路径被重定向，已停止自动更新。");
         }
 
         private static void Report(Action<SelfUpdateProgress> progress, string stage, long received, long total)

@@ -1,4 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -210,6 +215,239 @@ internal static class SettingsWorkspaceIcons{
         } finally {
             graphics.Restore(state);
         }
+    }
+}
+
+/// <summary>
+/// The program's persistent key/value store: one value per name under HKCU\Software\PaviseAuto.
+/// Text is stored as REG_SZ and Save(bool) stores a typed REG_DWORD 0/1. A missing value and an
+/// empty text both read as absent. Durable writes are flushed before they return.
+/// </summary>
+internal static class Settings {
+    private const string KeyPath = @"Software\PaviseAuto";
+    private static readonly object gate = new object();
+    private static readonly object cacheGate = new object();
+    private static readonly Dictionary<string, bool> cache = new Dictionary<string, bool>(StringComparer.Ordinal);
+    private static RegistryKey root;
+    private static int generation, cacheGeneration = -1;
+    private static volatile bool suspended;
+
+    /// <summary>
+    /// Advances on every write or removal made by this process, so callers can drop cached
+    /// values.
+    /// </summary>
+    internal static int MutationGeneration { get { return Volatile.Read(ref generation); } }
+
+    /// <summary>
+    /// Caller holds gate. The key is opened once and kept for the life of the process.
+    /// </summary>
+    private static RegistryKey Root() {
+        if (root == null) {
+            root = Registry.CurrentUser.CreateSubKey(KeyPath);
+            if (root == null) throw new IOException(Lang.T("t.settings.1"));
+        }
+        return root;
+    }
+
+    /// <summary>
+    /// False only when the store cannot be read; a missing value gives true with null.
+    /// </summary>
+    private static bool TryRead(string key, out object value) {
+        value = null;
+        try { lock (gate) value = Root().GetValue(key); return true; }
+        catch (Exception) { return false; }
+    }
+
+    private static string Text(object value) {
+        if (value == null) return "";
+        string text = value as string;
+        return text ?? Convert.ToString(value, CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// A typed DWORD, or text "1"/"0"/"true"/"false" in any case. Anything else is not a bool.
+    /// </summary>
+    private static bool TryBool(object value, out bool result) {
+        result = false;
+        if (value is int) { result = (int)value != 0; return true; }
+        string text = value as string;
+        if (text == "1" || "true".Equals(text, StringComparison.OrdinalIgnoreCase)) { result = true; return true; }
+        return text == "0" || "false".Equals(text, StringComparison.OrdinalIgnoreCase);
+    }
+
+    internal static bool TryLoadStr(string key, out string value) {
+        object raw;
+        bool read = TryRead(key, out raw);
+        value = read ? Text(raw) : "";
+        return read;
+    }
+
+    internal static string LoadStr(string key, string fallback) {
+        string value;
+        return TryLoadStr(key, out value) && value.Length > 0 ? value : fallback;
+    }
+
+    internal static bool Load(string key, bool fallback) {
+        bool value;
+        TryLoadBool(key, fallback, out value);
+        return value;
+    }
+
+    /// <summary>
+    /// Returns false when the store cannot be read. Otherwise value is the stored bool, or
+    /// fallback when none is stored.
+    /// </summary>
+    internal static bool TryLoadBool(string key, bool fallback, out bool value) {
+        object raw;
+        value = fallback;
+        if (!TryRead(key, out raw)) return false;
+        bool stored;
+        if (TryBool(raw, out stored)) value = stored;
+        return true;
+    }
+
+    /// <summary>
+    /// True only when a bool is stored under the key.
+    /// </summary>
+    internal static bool TryLoadStoredBool(string key, out bool value) {
+        object raw;
+        value = false;
+        return TryRead(key, out raw) && TryBool(raw, out value);
+    }
+
+    /// <summary>
+    /// Load, answered from memory until this process next writes the store.
+    /// </summary>
+    internal static bool LoadCached(string key, bool fallback) {
+        string slot = (fallback ? "1" : "0") + key;
+        int now = MutationGeneration;
+        bool value;
+        lock (cacheGate) {
+            if (cacheGeneration != now) { cache.Clear(); cacheGeneration = now; }
+            if (cache.TryGetValue(slot, out value)) return value;
+        }
+        value = Load(key, fallback);
+        lock (cacheGate) if (cacheGeneration == now && MutationGeneration == now) cache[slot] = value;
+        return value;
+    }
+
+    internal static bool TryLoadStoredNames(string prefix, out string[] names) {
+        names = new string[0];
+        try {
+            string[] all;
+            lock (gate) all = Root().GetValueNames();
+            var matched = new List<string>();
+            foreach (string name in all)
+                if (name.StartsWith(prefix ?? "", StringComparison.Ordinal)) matched.Add(name);
+            matched.Sort(StringComparer.Ordinal);
+            names = matched.ToArray();
+            return true;
+        } catch (Exception) { return false; }
+    }
+
+    private static bool Write(string key, object value, RegistryValueKind kind, bool durable) {
+        if (suspended || key == null) return false;
+        try {
+            lock (gate) {
+                RegistryKey store = Root();
+                store.SetValue(key, value, kind);
+                if (durable) store.Flush();
+                Interlocked.Increment(ref generation);
+            }
+            return true;
+        } catch (Exception ex) {
+            Logger.Warn(Lang.T("log.settings.2") + key + " " + ex.GetType().Name);
+            return false;
+        }
+    }
+
+    internal static bool SaveStr(string key, string value) {
+        return Write(key, value ?? "", RegistryValueKind.String, false);
+    }
+
+    /// <summary>
+    /// Flushed to disk and read back; true only when the stored text equals value.
+    /// </summary>
+    internal static bool SaveStrDurable(string key, string value) {
+        string stored;
+        return Write(key, value ?? "", RegistryValueKind.String, true) && TryLoadStr(key, out stored) && stored == (value ?? "");
+    }
+
+    internal static bool Save(string key, bool value) {
+        return Write(key, value ? 1 : 0, RegistryValueKind.DWord, false);
+    }
+
+    internal static bool SaveDurable(string key, bool value) {
+        bool stored;
+        return Write(key, value ? 1 : 0, RegistryValueKind.DWord, true) && TryLoadStoredBool(key, out stored) && stored == value;
+    }
+
+    /// <summary>
+    /// FrameCoordinationTrace.IdentityTraceKey, where the trace reads the receipt back.
+    /// </summary>
+    internal static bool SaveGpuIdentityReceipt(string value) {
+        return SaveStrDurable("MonitoringGpuIdentityTraceV1", value);
+    }
+
+    /// <summary>
+    /// FrameCoordinationTrace.PresentProbeReceiptKey, where the trace reads the receipt back.
+    /// </summary>
+    internal static bool SavePresentProbeReceipt(string value) {
+        return SaveStrDurable("PresentProbeTraceV1", value);
+    }
+
+    internal static void Remove(string key) {
+        TryRemove(key, false);
+    }
+
+    /// <summary>
+    /// A value that is already missing counts as removed.
+    /// </summary>
+    internal static bool TryRemove(string key, bool durable) {
+        if (suspended || key == null) return false;
+        try {
+            lock (gate) {
+                RegistryKey store = Root();
+                store.DeleteValue(key, false);
+                if (durable) store.Flush();
+                Interlocked.Increment(ref generation);
+            }
+            return true;
+        } catch (Exception ex) {
+            Logger.Warn(Lang.T("log.settings.2") + key + " " + ex.GetType().Name);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// From here on every write and removal is refused, so stopping work cannot write back the
+    /// preferences a data reset is clearing. Reads still work.
+    /// </summary>
+    internal static void SuspendWritesForReset() {
+        suspended = true;
+    }
+
+    /// <summary>
+    /// Deletes every value whose name isUserPreference accepts and flushes. Returns false with
+    /// the first failure in error when any value could not be removed.
+    /// </summary>
+    internal static bool ClearUserPreferencesForReset(Func<string, bool> isUserPreference, out int removed, out string error) {
+        removed = 0; error = null;
+        int failed = 0;
+        try {
+            string[] names;
+            lock (gate) names = Root().GetValueNames();
+            foreach (string name in names) {
+                if (!isUserPreference(name)) continue;
+                try { lock (gate) Root().DeleteValue(name, false); removed++; }
+                catch (Exception ex) { if (failed++ == 0) error = name + " (" + ex.GetType().Name + ")"; }
+            }
+            lock (gate) Root().Flush();
+        } catch (Exception ex) {
+            if (failed++ == 0) error = ex.GetType().Name;
+        }
+        Interlocked.Increment(ref generation);
+        return failed == 0;
     }
 }
 }

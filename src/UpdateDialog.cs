@@ -368,7 +368,7 @@ namespace PaviseApp {
         }
 
         private void OpenManual(bool useQuark) {
-            string url = useQuark ? "https://updates.example/changelog/#latest" : "https://github.com/example-owner/example-app/releases/latest";
+            string url = useQuark ? App.ManualUpdateQuarkUrl : App.ManualUpdateGithubUrl;
             // If no browser opens, the address is shown in the failure box so it can be copied.
             try { Process.Start(new ProcessStartInfo(url) { UseShellExecute=true }); if (useQuark) summary.Text=T("已打开官方下载页，请选择“夸克网盘”下载。", "Official download page opened. Select the Quark download there."); else summary.Text=T("已打开 GitHub 正式版本下载页。", "GitHub releases opened in your browser."); }
             catch { ShowManual(T("无法打开浏览器，请复制以下地址：", "Could not open a browser. Copy this address:") + "\r\n" + url); }

@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using Microsoft.Win32;
+
+namespace PaviseApp
+{
+    /// <summary>
+    /// The match power-plan choice ("PowerPlanChoice": "off", "managed" or an existing plan's
+    /// GUID) and the power-plan backend of the laboratory controller.
+    /// </summary>
+    internal static class PowerPlan
+    {
+        internal const string ChoiceKey = "PowerPlanChoice";
+
+        /// <summary>
+        /// Handhelds leave power to the system and the vendor software, whatever is saved.
+        /// </summary>
+        internal static bool HandheldBypass { get { return GamingHandheldDetection.Detected; } }
+
+        internal static string EffectivePlanId
+        {
+            get
+            {
+                if (HandheldBypass) return "off";
+                string choice = Settings.LoadStr(ChoiceKey, "managed");
+                Guid plan;
+                if (choice == "off" || choice == "managed") return choice;
+                return Guid.TryParse(choice, out plan) && plan != Guid.Empty ? plan.ToString("D") : "managed";
+            }
+        }
+
+        internal static bool NoSwitchSelected { get { return EffectivePlanId == "off"; } }
+
+        /// <summary>
+        /// Power plans through powrprof (AC values of the processor sub-group), the journal in
+        /// Settings, and renderer samples from the "GPU Engine", "Processor Information" and
+        /// "Energy Meter" performance counters. OwnerStatus 1 means the plan exists and carries
+        /// the managed plan's name.
+        /// </summary>
+        internal sealed class NativeLaboratoryPower : ILaboratoryCurrentPowerPlatform
+        {
+            static readonly Guid Autonomous = new Guid("8baa4a8a-14c6-4451-8e8b-14bdbd197537");
+            PerformanceCounter cpu, watts;
+            readonly Dictionary<string, PerformanceCounter> engines = new Dictionary<string, PerformanceCounter>(StringComparer.OrdinalIgnoreCase);
+            int sampledPid;
+
+            public long Now { get { return DateTime.UtcNow.Ticks; } }
+            public bool OnAc { get { return Native.ConfirmedAcPower(); } }
+            public bool HasBattery { get { return Native.HasSystemBattery(); } }
+
+            public string DeviceIdentity
+            {
+                get
+                {
+                    try
+                    {
+                        using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                        using (RegistryKey key = root.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
+                            return key == null ? null : key.GetValue("MachineGuid") as string;
+                    }
+                    catch (Exception) { return null; }
+                }
+            }
+
+            public Guid ActivePlan() { return Native.ActivePowerScheme(); }
+
+            public Guid ActiveManagedPlan()
+            {
+                Guid plan = ActivePlan();
+                return plan != Guid.Empty && OwnerStatus(plan) == 1 ? plan : Guid.Empty;
+            }
+
+            public int PlanStatus(Guid plan)
+            {
+                bool gone; string name = Native.PowerSchemeName(plan, out gone);
+                return name != null ? 1 : gone ? 0 : -1;
+            }
+
+            public int OwnerStatus(Guid plan)
+            {
+                bool gone; string name = Native.PowerSchemeName(plan, out gone);
+                if (name == null) return gone ? 0 : -1;
+                // The managed plan is named "<t.powerplan.2 in either language><signature>".
+                foreach (string prefix in new[] { "由软件调度 ", "Scheduled by Pavise " })
+                    if (name.Length > prefix.Length && name.StartsWith(prefix, StringComparison.Ordinal)) return 1;
+                return -1;
+            }
+
+            public bool EppSupported(Guid plan)
+            {
+                // EPP only steers the processor under autonomous (hardware-controlled) performance.
+                return Read(plan, LaboratoryPower.Epp).HasValue && Native.ReadPowerAcValue(plan, LaboratoryPower.Processor, Autonomous) == 1;
+            }
+
+            public uint? Read(Guid plan, Guid setting) { return Native.ReadPowerAcValue(plan, LaboratoryPower.Processor, setting); }
+            public bool Write(Guid plan, Guid setting, uint value) { return Native.WritePowerAcValue(plan, LaboratoryPower.Processor, setting, value); }
+
+            /// <summary>
+            /// Values written to the active plan take effect when it is applied again; an inactive
+            /// plan keeps them until it is activated.
+            /// </summary>
+            public bool Flush(Guid plan) { return ActivePlan() != plan || Native.SetActivePowerScheme(plan); }
+
+            public bool Load(out string journal) { return Settings.TryLoadStr(LaboratoryPower.JournalKey, out journal); }
+            public bool Save(string journal) { return Settings.SaveStrDurable(LaboratoryPower.JournalKey, journal ?? ""); }
+
+            public void ResetSampling()
+            {
+                foreach (PerformanceCounter counter in engines.Values) counter.Dispose();
+                engines.Clear();
+                if (cpu != null) { cpu.Dispose(); cpu = null; }
+                if (watts != null) { watts.Dispose(); watts = null; }
+                sampledPid = 0;
+            }
+
+            public LaboratoryPowerSample Sample(int pid, long creation)
+            {
+                var sample = new LaboratoryPowerSample();
+                IntPtr process = Native.OpenProcess(Native.QueryLimitedInformation, false, pid);
+                if (process == IntPtr.Zero) return sample;
+                try { sample.IdentityValid = Native.QueryProcessIdentityState(process, creation) == Native.IdentityMatch; }
+                finally { Native.CloseHandle(process); }
+                if (!sample.IdentityValid) return sample;
+                if (sampledPid != pid) ResetSampling();
+                sampledPid = pid;
+                try
+                {
+                    if (cpu == null) cpu = new PerformanceCounter("Processor Information", "% Processor Utility", "_Total", true);
+                    sample.CpuPercent = Math.Min(100, cpu.NextValue());
+                    if (watts == null) watts = new PerformanceCounter("Energy Meter", "Power", "_rapl_package0_pkg", true);
+                    // The counter reports milliwatts.
+                    sample.CpuWatts = watts.NextValue() / 1000.0;
+                }
+                catch (Exception) { sample.CpuPercent = sample.CpuWatts = double.NaN; }
+                try { SampleGpu(pid, sample); }
+                catch (Exception ex) { sample.GpuSamplingFailed = true; sample.GpuSamplingFailure = ex.GetType().Name; }
+                return sample;
+            }
+
+            /// <summary>
+            /// Sums the 3D engines of the renderer per adapter ("pid_P_luid_0xH_0xL_phys_N_..."). A
+            /// renderer busy on more than one adapter is ambiguous.
+            /// </summary>
+            void SampleGpu(int pid, LaboratoryPowerSample sample)
+            {
+                string prefix = "pid_" + pid.ToString(CultureInfo.InvariantCulture) + "_";
+                var totals = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+                foreach (string instance in new PerformanceCounterCategory("GPU Engine").GetInstanceNames())
+                {
+                    if (!instance.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || !instance.EndsWith("_engtype_3D", StringComparison.OrdinalIgnoreCase)) continue;
+                    int at = instance.IndexOf("_eng_", StringComparison.OrdinalIgnoreCase);
+                    if (at < 0) continue;
+                    PerformanceCounter counter;
+                    if (!engines.TryGetValue(instance, out counter))
+                        engines[instance] = counter = new PerformanceCounter("GPU Engine", "Utilization Percentage", instance, true);
+                    string adapter = instance.Substring(prefix.Length, at - prefix.Length);
+                    double value; totals.TryGetValue(adapter, out value);
+                    totals[adapter] = value + counter.NextValue();
+                }
+                string busiest = null; int busy = 0;
+                foreach (KeyValuePair<string, double> item in totals)
+                {
+                    if (item.Value > 0) busy++;
+                    if (busiest == null || item.Value > totals[busiest]) busiest = item.Key;
+                }
+                if (busiest == null) return;
+                sample.Ambiguous = busy > 1;
+                sample.GpuPercent = Math.Min(100, totals[busiest]);
+                // "luid_0x00000000_0x0000C3F1_phys_0"
+                string[] parts = busiest.Split('_');
+                int high = 0; uint low = 0, physical = 0;
+                sample.AdapterKnown = parts.Length == 5 && parts[0] == "luid" && parts[3] == "phys" &&
+                    int.TryParse(Hex(parts[1]), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out high) &&
+                    uint.TryParse(Hex(parts[2]), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out low) &&
+                    uint.TryParse(parts[4], NumberStyles.None, CultureInfo.InvariantCulture, out physical);
+                if (!sample.AdapterKnown) return;
+                sample.AdapterHigh = high; sample.AdapterLow = low; sample.AdapterPhysical = physical;
+            }
+
+            static string Hex(string value)
+            {
+                return value.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? value.Substring(2) : value;
+            }
+        }
+    }
+}

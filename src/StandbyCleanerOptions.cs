@@ -1,0 +1,6 @@
+namespace PaviseApp {
+    /// <summary>Saved standby-cleaner thresholds (GmStandbyCleanerOptionsV1).</summary>
+    internal sealed class StandbyCleanerOptions {
+        internal int ListMegabytes, FreeMegabytes, PollingMilliseconds;
+    }
+}
