@@ -11,7 +11,7 @@ namespace PaviseApp {
     /// exit) runs between Start and Stop; Current holds the match it is serving. Members are
     /// thread-safe: pages call them from the UI thread and the thread pool.
     /// </summary>
-    internal sealed class GameMode : IDisposable {
+    internal sealed partial class GameMode : IDisposable {
         internal const string SwitchKey = "GameModeOn";
         internal const string ExitGraceKey = "GameExitGraceSeconds";
         internal const string StandbyOptionsKey = "GmStandbyCleanerOptionsV1";

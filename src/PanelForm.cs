@@ -5,17 +5,36 @@ using System.Windows.Forms;
 
 namespace PaviseApp {
 /// <summary>
-/// The borderless main window: a 60 px header with the wordmark, name and version and the caption
-/// buttons over the workspace scene, and a tray icon whose menu ends the program.
+/// The borderless main window: a 60 px header with the wordmark, name and version, the admin /
+/// guarding caption and the caption buttons over the workspace scene, the navigation strip over the
+/// pages, and a tray icon whose menu ends the program. Each page is built by its Build*Page method
+/// (PanelForm.*.cs) the first time it is shown.
 /// </summary>
-internal sealed class PanelForm : Form {
+internal sealed partial class PanelForm : Form {
+  internal enum PageId { Overview, Library, Whitelist, Logs, Checkup, Settings, About, Count }
+
+  private static readonly string[] NavKeys = {
+    "nav.overview", "nav.library", "nav.white", "nav.log", "nav.audit", "nav.set", "nav.about"
+  };
+
+  private readonly GameMode gameMode;
   private readonly CaptionButton minimize = new CaptionButton(false);
   private readonly CaptionButton close = new CaptionButton(true);
+  private readonly SettingsButton settings;
+  private readonly TechTabs nav = new TechTabs();
+  private readonly WorkspacePanel host = new WorkspacePanel();
+  private readonly Control[] pages = new Control[(int)PageId.Count];
   private readonly NotifyIcon tray = new NotifyIcon();
+  private readonly bool elevated = Native.IsElevated();
+  private float builtScale;
   private Point dragFrom;
   private bool dragging;
 
-  internal PanelForm() {
+  internal PanelForm(GameMode gameMode) {
+    if (NavKeys.Length != (int)PageId.Count)
+      throw new InvalidOperationException(Lang.T("t.panelform.1") + NavKeys.Length + Lang.T("t.panelform.2") + (int)PageId.Count + Lang.T("t.panelform.3"));
+    this.gameMode = gameMode;
+    settings = new SettingsButton(Lang.T("nav.set"), Lang.T("nav.set"));
     Text = App.DisplayName;
     Icon = SystemIcons.Application;
     FormBorderStyle = FormBorderStyle.None;
@@ -23,17 +42,24 @@ internal sealed class PanelForm : Form {
     SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
     BackColor = Theme.Bg;
     ClientSize = new Size(Theme.S(WorkspaceLayout.DefaultWidth), Theme.S(WorkspaceLayout.DefaultHeight));
+    builtScale = Dpi.Scale;
     minimize.Click += (s, e) => WindowState = FormWindowState.Minimized;
     close.Click += (s, e) => Close();
-    Controls.Add(minimize);
-    Controls.Add(close);
+    settings.Click += (s, e) => Navigate(PageId.Settings);
+    host.AutoScroll = true;
+    nav.IndexChanged += ShowPage;
+    nav.SetTabs(Array.ConvertAll(NavKeys, Lang.T), null);
+    Controls.AddRange(new Control[] { minimize, close, settings, nav, host });
+    BuildHeaderParts();
 
     tray.Icon = Icon;
-    tray.Text = App.DisplayName;
     tray.ContextMenuStrip = new ContextMenuStrip();
     tray.ContextMenuStrip.Items.Add(Lang.T("tray.exit"), null, (s, e) => Close());
     tray.DoubleClick += (s, e) => { Show(); WindowState = FormWindowState.Normal; Activate(); };
     tray.Visible = true;
+    gameMode.StateChanged += () => { if (IsHandleCreated) BeginInvoke((Action)UpdateGuardState); };
+    UpdateGuardState();
+    ShowPage(0);
   }
 
   /// <summary>
@@ -44,13 +70,84 @@ internal sealed class PanelForm : Form {
     return visible && state != FormWindowState.Minimized;
   }
 
+  internal void Navigate(PageId id) {
+    nav.Index = (int)id;
+  }
+
+  private void ShowPage(int index) {
+    if (pages[index] == null) {
+      pages[index] = CreatePage((PageId)index);
+      pages[index].Dock = DockStyle.Top;
+    }
+    host.SuspendLayout();
+    host.Controls.Clear();
+    host.Controls.Add(pages[index]);
+    host.ResumeLayout(true);
+    host.AutoScrollPosition = Point.Empty;
+  }
+
+  private Control CreatePage(PageId id) {
+    switch (id) {
+      case PageId.Overview: return BuildOverviewPage();
+      case PageId.Library: return BuildLibraryPage();
+      case PageId.Whitelist: return BuildWhitelistPage();
+      case PageId.Logs: return BuildLogsPage();
+      case PageId.Checkup: return BuildCheckupPage();
+      case PageId.Settings: return BuildSettingsPage();
+      default: return BuildAboutPage();
+    }
+  }
+
+  /// <summary>
+  /// Rebuilds every page after a language, theme or scale change, keeping the chosen tabs and the
+  /// scroll place.
+  /// </summary>
+  internal void RebuildPages() {
+    PageViewPosition position = PageViewPosition.Capture(this, builtScale);
+    int current = nav.Index;
+    host.Controls.Clear();
+    for (int i = 0; i < pages.Length; i++) {
+      if (pages[i] != null) pages[i].Dispose();
+      pages[i] = null;
+    }
+    BackColor = Theme.Bg;
+    nav.SetTabs(Array.ConvertAll(NavKeys, Lang.T), null);
+    settings.AccessibleName = Lang.T("nav.set");
+    tray.ContextMenuStrip.Items[0].Text = Lang.T("tray.exit");
+    ShowPage(current);
+    builtScale = Dpi.Scale;
+    PerformLayout();
+    position.Restore(this, builtScale);
+    UpdateGuardState();
+    Invalidate(true);
+  }
+
+  private string caption = "";
+
+  /// <summary>The header caption and the tray text follow the guard: admin, not elevated, guarding.</summary>
+  private void UpdateGuardState() {
+    GameDetection current = gameMode.Current;
+    string game = current == null || current.Profile == null ? "" : current.Profile.Name;
+    caption = current != null ? Lang.F("title.guard", game) : Lang.T(elevated ? "title.admin" : "title.noelev");
+    string tip = !elevated ? Lang.T("tray.noelev")
+        : current != null ? Lang.F("tray.active", game)
+        : gameMode.IsRunning ? Lang.F("tray.armed", "") : Lang.T("tray.idle");
+    // NotifyIcon text is limited to 63 characters.
+    tray.Text = tip.Length > 63 ? tip.Substring(0, 63) : tip;
+    Invalidate(new Rectangle(0, 0, ClientSize.Width, HeaderHeight));
+  }
+
   private int HeaderHeight { get { return Theme.S(new WorkspaceLayout(ClientSize, Dpi.Scale).HeaderHeight); } }
 
   protected override void OnLayout(LayoutEventArgs e) {
     base.OnLayout(e);
-    int size = Theme.S(36), top = (HeaderHeight - size) / 2;
+    int header = HeaderHeight, size = Theme.S(36), top = (header - size) / 2;
     close.SetBounds(ClientSize.Width - size - Theme.S(12), top, size, size);
     minimize.SetBounds(close.Left - size, top, size, size);
+    settings.SetBounds(minimize.Left - Theme.S(40), (header - Theme.S(32)) / 2, Theme.S(32), Theme.S(32));
+    LayoutHeaderParts(settings.Left - Theme.S(8));
+    nav.SetBounds(Theme.S(20), header, ClientSize.Width - Theme.S(40), Theme.S(40));
+    host.SetBounds(0, nav.Bottom, ClientSize.Width, ClientSize.Height - nav.Bottom);
   }
 
   protected override void OnResize(EventArgs e) {
@@ -68,8 +165,11 @@ internal sealed class PanelForm : Form {
     using (GraphicsPath path = PaviseWordmark.Create(mark))
     using (SolidBrush ink = new SolidBrush(Theme.Fg)) g.FillPath(ink, path);
     TextRenderer.DrawText(g, App.DisplayName + "  v" + App.Version, Theme.UI(9f, false),
-        new Rectangle(mark.Right + Theme.S(16), 0, Theme.S(260), header), Theme.Dim,
+        new Rectangle(mark.Right + Theme.S(16), 0, Theme.S(150), header), Theme.Dim,
         TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix);
+    TextRenderer.DrawText(g, caption, Theme.UI(9f, true),
+        new Rectangle(mark.Right + Theme.S(170), 0, Theme.S(260), header), elevated ? Theme.Accent : Theme.Warning,
+        TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
     using (Pen line = new Pen(Theme.Stroke)) g.DrawLine(line, 0, header - 1, ClientSize.Width, header - 1);
   }
 

@@ -133,6 +133,13 @@ namespace PaviseApp
 
     internal enum BtnKind { Normal = 0, Primary = 1, Danger = 2, Ghost = 3, Secondary = 4, CTA = Primary }
 
+    /// <summary>
+    /// Only selects the clear-core constructor of CriticalThreadRule.
+    /// </summary>
+    internal struct ClearCoreTag
+    {
+    }
+
     internal enum ConfigurationPresetItemStatus
     {
         Applied = 0,
@@ -488,6 +495,13 @@ namespace PaviseApp
         SystemEventBudget = 14,
     }
 
+    /// <summary>A game process as the English-input switch tracks it: id plus creation time.</summary>
+    internal struct GameInputProcess
+    {
+        public int Pid;
+        public long Creation;
+    }
+
     internal enum GameInputProcessState
     {
         Alive = 0,
@@ -500,6 +514,14 @@ namespace PaviseApp
         NotIssued = 0,
         Processed = 1,
         Failed = 2,
+    }
+
+    /// <summary>The foreground window the input-language request is sent to.</summary>
+    internal struct GameInputWindow
+    {
+        public IntPtr Handle;
+        public int ProcessId;
+        public uint ThreadId;
     }
 
     /// <summary>
@@ -973,5 +995,520 @@ namespace PaviseApp
         GameNvSetting Read(string profileName, uint id);
         GameNvSetting Reference(uint id);
         void Reload();
+    }
+
+    internal interface IGameNvProfileRecoveryContext
+    {
+        void BeginRecovery(GameNvRecoveryIdentity identity);
+    }
+
+    /// <summary>
+    /// Every change is staged by name and persists only after Save. A null override value deletes
+    /// the user override.
+    /// </summary>
+    internal interface IGameNvProfileWriter : IGameNvProfileReader
+    {
+        void CreateProfile(string name);
+        void Bind(string name, string exactPath);
+        void SetUserOverride(string name, uint id, uint? value);
+        void Unbind(string name, string exactPath);
+        void DeleteEmptyProfile(string name);
+        void Save();
+    }
+
+    internal interface IGameNvRuntimeAdmission
+    {
+        GameNvTargetPhase Recheck(GameNvPrelaunchPlan plan);
+        void RequireRecovery(GameNvRecoveryIdentity receipt);
+    }
+
+    /// <summary>
+    /// EnterUse serialises one control operation; RequireForward and RequireRecovery throw when
+    /// that kind of write is no longer authorised.
+    /// </summary>
+    internal interface IGameThreadControlAuthority
+    {
+        IDisposable EnterUse();
+        void RequireForward();
+        void RequireRecovery();
+    }
+
+    internal interface IGameThreadControlNative : IDisposable
+    {
+        bool TargetExited { get; }
+        GameThreadControlObserved Read(HardThreadIdentity identity);
+        GameThreadControlProcess ReadProcess();
+        bool SetPriority(HardThreadIdentity identity, int value);
+        bool SetIdeal(HardThreadIdentity identity, GameThreadControlProcessor value, out GameThreadControlProcessor previous);
+    }
+
+    internal interface IGameThreadControlStore : IDisposable
+    {
+        GameThreadControlJournal Load();
+        void Save(long expectedRevision, GameThreadControlJournal journal);
+    }
+
+    internal interface IGameThreadPriorityReader
+    {
+        GameThreadControlObserved ReadPriority(HardThreadIdentity identity);
+    }
+
+    internal interface IGameThreadTimeCriticalAuthority
+    {
+        bool IsPlacementVerified(HardThreadIdentity thread);
+    }
+
+    /// <summary>
+    /// Restore writes back the original value of one graphics preference. ReadValue returns null
+    /// when the value is absent and WriteValue(null) deletes it. LoadReceipt never returns null.
+    /// </summary>
+    internal interface IGraphicsPreferenceStore
+    {
+        string ReadValue();
+        bool WriteValue(string value);
+        string LoadReceipt();
+        bool SaveReceipt(string value);
+    }
+
+    internal interface IHardThreadCandidateReads
+    {
+        HardThreadMachine ReadProcessScope();
+    }
+
+    /// <summary>
+    /// The guardian-side files of one session, removed in HardThreadCleanupPart order.
+    /// </summary>
+    internal interface IHardThreadCleanupFiles
+    {
+        bool OriginalSourceReady { get; }
+        bool ClosureCertain { get; }
+        bool DeleteExact(HardThreadCleanupPart part);
+        bool HeldElsewhere(HardThreadCleanupPart part);
+    }
+
+    /// <summary>
+    /// EnterUse must be a re-entrant exclusive lock: forward operations nest it.
+    /// </summary>
+    internal interface IHardThreadGate
+    {
+        HardThreadTarget Target { get; }
+        bool AllowWorkers { get; }
+        IDisposable EnterUse();
+        void RequireActive();
+        void RequireRecovery();
+    }
+
+    internal interface IHardThreadGuardian : IDisposable
+    {
+        HardThreadGuardianActor Actor { get; }
+        bool ResourcesClosed { get; }
+        void OnLost(Action onLost);
+        void RequireForward();
+        void NoteSettled(HardThreadSettledSource settled);
+    }
+
+    internal interface IHardThreadNative : IDisposable
+    {
+        HardThreadMachine ReadMachine();
+        HardThreadObserved ReadThread(HardThreadIdentity thread);
+        bool Set(HardThreadIdentity thread, ushort group, ulong mask, out ushort previousGroup, out ulong previousMask);
+    }
+
+    internal interface IHardThreadPlacementBatch : IHardThreadPlacementReads, IDisposable
+    {
+        void Complete();
+    }
+
+    internal interface IHardThreadPlacementBatchReads
+    {
+        IHardThreadPlacementBatch BeginPlacementBatch();
+    }
+
+    internal interface IHardThreadPlacementReads
+    {
+        HardThreadObserved ReadPlacement(HardThreadIdentity thread);
+    }
+
+    internal interface IHardThreadSettledStore
+    {
+        HardThreadSettledSource CaptureSettled(HardThreadTarget target, long revision);
+    }
+
+    internal interface IHardThreadStore : IDisposable
+    {
+        HardThreadJournal Load(HardThreadTarget target);
+        void Save(long expectedRevision, HardThreadJournal journal);
+    }
+
+    internal interface IHardThreadTransientReads
+    {
+        bool ReleaseUnowned(string[] retainedIdentities);
+    }
+
+    internal interface ILaboratoryAudioDriver : IDisposable
+    {
+        System.Threading.WaitHandle RenderReady { get; }
+        long Revision { get; }
+        LaboratoryAudioEndpoint DefaultEndpoint();
+        LaboratoryAudioPeriod Open(string endpointId);
+        LaboratoryAudioPeriod Start(uint periodFrames);
+        LaboratoryAudioPeriod ReadPeriod();
+        void RenderSilence();
+        void Close();
+    }
+
+    /// <summary>
+    /// PlanStatus: 1 the plan exists, 0 it is gone, anything else unknown. DeviceIdentity is a
+    /// GUID text naming this machine.
+    /// </summary>
+    internal interface ILaboratoryCurrentPowerPlatform : ILaboratoryPowerPlatform
+    {
+        string DeviceIdentity { get; }
+        Guid ActivePlan();
+        int PlanStatus(Guid plan);
+    }
+
+    internal interface ILaboratoryManualStore
+    {
+        bool Read(out string value);
+        bool Write(string value);
+    }
+
+    /// <summary>
+    /// Now is in UTC ticks. OwnerStatus: 1 the plan is the owned managed plan, 0 it is gone,
+    /// anything else unknown. Flush re-applies the plan so written values take effect.
+    /// </summary>
+    internal interface ILaboratoryPowerPlatform
+    {
+        long Now { get; }
+        bool OnAc { get; }
+        bool HasBattery { get; }
+        Guid ActiveManagedPlan();
+        bool EppSupported(Guid plan);
+        int OwnerStatus(Guid plan);
+        uint? Read(Guid plan, Guid setting);
+        bool Write(Guid plan, Guid setting, uint value);
+        bool Flush(Guid plan);
+        bool Load(out string journal);
+        bool Save(string journal);
+        void ResetSampling();
+        LaboratoryPowerSample Sample(int pid, long creation);
+    }
+
+    internal interface IMaintenanceControl
+    {
+        bool TryRead(out MaintenanceValue value);
+        bool TryWrite(int value, MaintenanceValue expected);
+        bool TryDelete(MaintenanceValue expected);
+        MaintenanceRuntimeSnapshot QueryRuntime();
+    }
+
+    internal interface IManagedPowerPlans
+    {
+        bool Exists(Guid scheme);
+        bool IsOwned(Guid scheme);
+        uint? Read(Guid scheme, Guid sub, Guid setting, bool ac);
+        bool Write(Guid scheme, Guid sub, Guid setting, bool ac, uint value);
+    }
+
+    /// <summary>Execute returns an NTSTATUS; 0xC0000120 asks for the game-protected fallback.</summary>
+    internal interface IManualMemoryNative
+    {
+        int Execute(ManualMemoryStep step);
+        bool TryQuery(out ManualMemorySnapshot snapshot);
+    }
+
+    /// <summary>
+    /// NVIDIA driver-settings (DRS) DWORD access for one application profile keyed by the file
+    /// name. TryGetDword returns 1 when found, 0 when the setting is absent and a negative status
+    /// on error.
+    /// </summary>
+    internal interface INvDrsDriver
+    {
+        bool Available { get; }
+        bool TryOpenSession(out IntPtr session);
+        void CloseSession(IntPtr session);
+        bool SaveSession(IntPtr session);
+        bool FindOrCreateAppProfile(IntPtr session, string exe, out IntPtr profile);
+        int TryGetDword(IntPtr session, IntPtr profile, uint id, out uint value);
+        bool SetDword(IntPtr session, IntPtr profile, uint id, uint value, out int status);
+        bool DeleteSetting(IntPtr session, IntPtr profile, uint id);
+    }
+
+    /// <summary>TryRead yields "" for an empty ledger and never null on success.</summary>
+    internal interface IOptionalServiceLedger
+    {
+        bool TryRead(out string raw);
+        bool TryWrite(string raw);
+    }
+
+    internal interface IPrivacyBackend
+    {
+        PrivacyPlan Inspect(string action, string selectedTarget);
+        /// <summary>A null result is treated as unreadable.</summary>
+        string Read(string action, string target);
+        bool Write(string action, string target, string value);
+    }
+
+    internal interface IPrivacyRecoveryBackend
+    {
+        bool Satisfied(string action, string target, string current, string wanted);
+        bool Restore(PerformanceActionStore.Receipt receipt);
+    }
+
+    internal enum IrqRebootState
+    {
+        Unknown,
+        AwaitingReboot,
+        Rebooted,
+    }
+
+    internal interface IYieldChild : IDisposable
+    {
+        bool Owned { get; }
+        int Read(out uint[] ids);
+        bool Write(uint[] expected, uint[] desired);
+    }
+
+    /// <summary>
+    /// Periods are in frames at SampleRate; FormatIdentity names the mix format.
+    /// </summary>
+    internal struct LaboratoryAudioPeriod
+    {
+        internal int SampleRate;
+        internal string FormatIdentity;
+        internal uint Default, Fundamental, Minimum, Maximum, Current;
+    }
+
+    /// <summary>
+    /// Pending must stay 0: Evaluate reports default(LaboratoryEppDeviceKind) as "checking".
+    /// </summary>
+    internal enum LaboratoryEppDeviceKind
+    {
+        Pending = 0,
+        Unknown = 1,
+        Desktop = 2,
+        Laptop = 3,
+    }
+
+    /// <summary>
+    /// Level of one parsed log line: INFO/信息, PASS/成功, WARN/警告, FAIL/失败.
+    /// </summary>
+    internal enum LogEventSeverity
+    {
+        Info = 0,
+        Success = 1,
+        Warning = 2,
+        Error = 3,
+    }
+
+    internal enum MaintenanceRuntimeState
+    {
+        Unknown,
+        Unsupported,
+        Idle,
+        Running,
+    }
+
+    internal enum ManualMemoryStep
+    {
+        CombinePages,
+        WorkingSets,
+        FileCache,
+        RegistryCache,
+        ModifiedPages,
+        StandbyLists,
+        PaviseMemory,
+    }
+
+    internal enum ManualMemoryStepState
+    {
+        Succeeded,
+        Unsupported,
+        PermissionDenied,
+        Failed,
+    }
+
+    /// <summary>
+    /// One eased value. Step moves Value a Speed fraction of the remaining distance toward Target
+    /// and reports true while it moved; To snaps at once while UiClock.Frozen.
+    /// </summary>
+    internal struct Motion
+    {
+        public float Speed;
+        private float value;
+        private float target;
+
+        public float Value { get { return value; } }
+        public float Target { get { return target; } }
+
+        public void To(float next)
+        {
+            target = next;
+            if (UiClock.Frozen) value = next;
+        }
+
+        public void Set(float next) { value = target = next; }
+
+        public bool Step()
+        {
+            if (value == target) return false;
+            float speed = Speed <= 0f || Speed > 1f ? 1f : Speed;
+            value += (target - value) * speed;
+            if (Math.Abs(target - value) < 0.004f) value = target;
+            return true;
+        }
+    }
+
+    internal enum PerformanceLifetime
+    {
+        Persistent = 0,
+        Preparation = 1,
+        Entry = 2,
+        Session = 3,
+        Protection = 4,
+    }
+
+    /// <summary>
+    /// Values are the saved scene numbers: 0 and 1 are current (PresetValue.IsValid); Handheld and
+    /// Extreme keep their legacy raw numbers so they stay retired.
+    /// </summary>
+    internal enum PerformancePreset
+    {
+        Standard = 0,
+        Competitive = 1,
+        Handheld = 4,
+        Extreme = 6,
+    }
+
+    internal enum PerformanceRestartScope
+    {
+        None = 0,
+        ProcessRestart = 1,
+        SystemRestart = 2,
+    }
+
+    /// <summary>The default value is the restart-required group.</summary>
+    internal enum PerformanceSectionKind
+    {
+        RestartRequired = 0,
+        General = 1,
+    }
+
+    internal enum PolicyValueKind
+    {
+        Toggle,
+        Choice,
+    }
+
+    /// <summary>
+    /// None must stay 0: a rule that is not a comparison leaves the arm at its default.
+    /// </summary>
+    internal enum SchedulingComparisonArm
+    {
+        None = 0,
+        Original = 1,
+        PlusOne = 2,
+        PlusTwo = 3,
+    }
+
+    /// <summary>
+    /// Orchestration must stay 0: an automatic rule leaves Strategy at its default and encodes it
+    /// as "auto".
+    /// </summary>
+    internal enum SchedulingStrategy
+    {
+        Orchestration = 0,
+        RenderBoost = 1,
+        RenderCore = 2,
+        DependencyBoost = 3,
+        RenderCoreTimeCritical = 4,
+        GamePriority = 5,
+        RetiredGentle = 6,
+    }
+
+    /// <summary>Unknown is the default: a product whose state was not confirmed.</summary>
+    internal enum SecurityProductState
+    {
+        Unknown,
+        Active,
+        Inactive,
+    }
+
+    /// <summary>
+    /// Foreground state of a running game session, kept by SessionForegroundTracker.
+    /// </summary>
+    internal enum SessionForegroundState
+    {
+        Unknown = 0,
+        Game = 1,
+        SwitchedOut = 2,
+    }
+
+    /// <summary>
+    /// Kind of the per-user visual-effects owner. Manual is the current name of the quiesced
+    /// manual owner: both spellings are one value, so records and stamps of either agree.
+    /// </summary>
+    internal enum SpiOwnerKind
+    {
+        Quiesced = 0,
+        LegacyManual = 1,
+        Manual = Quiesced,
+    }
+
+    /// <summary>
+    /// What a held owner capability may do. Apply is the initial forward operation of a held
+    /// owner, so it is the same value as Initial.
+    /// </summary>
+    internal enum SpiOwnerOperation
+    {
+        Initial = 0,
+        Apply = Initial,
+        Restore = 1,
+        Metadata = 2,
+    }
+
+    /// <summary>
+    /// Phase of the owner record, written as text.
+    /// </summary>
+    internal enum SpiOwnerPhase
+    {
+        Held = 0,
+        RestoreOnly = 1,
+        Closed = 2,
+    }
+
+    /// <summary>
+    /// Why a process is governed in the current sweep; one process may carry several reasons.
+    /// </summary>
+    [Flags]
+    internal enum SuppressReason
+    {
+        None = 0,
+        Background = 1,
+    }
+
+    /// <summary>
+    /// The names are written to logs through ToString.
+    /// </summary>
+    internal enum UnifiedWorkloadKind
+    {
+        Observe = 0,
+        PresenterContributor = 1,
+        ParallelWorker = 2,
+        SerialHot = 3,
+        DependentHot = 4,
+    }
+
+    /// <summary>
+    /// The whitelist file stores the member name, so members must not be renamed.
+    /// </summary>
+    internal enum WhitelistRuleKind
+    {
+        Name,
+        Path,
+        Family,
+        Service,
+        Preset,
     }
 }

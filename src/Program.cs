@@ -528,7 +528,7 @@ namespace PaviseApp
                     if (GameMode.SwitchedOn) gameMode.Start();
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
-                    Application.Run(new PanelForm());
+                    Application.Run(new PanelForm(gameMode));
                 }
                 GameExtension.Current.Shutdown(3000);
             }
