@@ -73,8 +73,13 @@ namespace PaviseApp
             search.BackColor = Theme.Card; search.ForeColor = Theme.Fg;
             search.BorderStyle = BorderStyle.FixedSingle;
             // The cue banner needs a window handle, so it is set when the handle is created. A
-            // wParam of 1 keeps the hint visible while the box has focus.
-            search.HandleCreated += delegate { SendMessage(search.Handle, EM_SETCUEBANNER, new IntPtr(1), Lang.T("white.service.search")); };
+            // wParam of 1 keeps the hint visible while the box has focus. Without user32 there is
+            // no hint.
+            search.HandleCreated += delegate
+            {
+                try { SendMessage(search.Handle, EM_SETCUEBANNER, new IntPtr(1), Lang.T("white.service.search")); }
+                catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { }
+            };
             search.TextChanged += delegate { ApplyFilter(); };
 
             var listFrame = new RoundPanel { BackColor = Theme.Bg, Fill = Theme.Card, Border = Theme.Stroke, Radius = Theme.S(12), Padding = new Padding(Theme.S(8)) };

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
 namespace PaviseApp {
 // Pure arrival-snapshot policy for one resident lifecycle.
 internal static class BackgroundSessionPolicy {
@@ -12,6 +16,147 @@ internal static class BackgroundSessionPolicy {
 		return sessionRunning && detection != null && policy != null
 			&& policy.SuppressBackground && (detection.RendererForeground
 				|| PresetValue.IsCompetitive(policy.Preset));
+	}
+}
+
+// One match's background governance. It lowers the CPU priority class of this session's ordinary
+// background processes (below normal; idle in aggressive mode) and of the Windows background
+// targets (idle), keeps a receipt per pid and creation, counts every outcome in a
+// BackgroundRecoveryLedger and, at restore, puts back each class that still reads as written here.
+internal sealed class BackgroundSweep {
+	internal const int Normal = 0x20, BelowNormal = 0x4000, Idle = 0x40;
+	const int Attempts = 3;
+	static readonly string[] WindowsServices = { "WSearch", "DiagTrack", "DPS", "WdiServiceHost", "WdiSystemHost", "diagsvc" };
+
+	/// <summary>The class of pid/birth: positive the class, 0 gone (or the pid is reused), -1 unreadable.</summary>
+	internal Func<int, long, int> ReadPriority = NativeRead;
+	internal Func<int, long, int, bool> WritePriority = NativeWrite;
+	internal Func<IList<string>, Func<bool>, Dictionary<string, ServiceHostBinding>> ReadServices = ServiceCatalog.ReadHosts;
+	internal readonly BackgroundRecoveryLedger Ledger;
+
+	sealed class Receipt { internal ProcEntry Process; internal int Original, Applied; internal BackgroundRecoveryLedger.Ticket Ticket; }
+	readonly Dictionary<int, Receipt> receipts = new Dictionary<int, Receipt>();
+	readonly HashSet<string> settled = new HashSet<string>(StringComparer.Ordinal);
+	readonly Dictionary<string, int> failures = new Dictionary<string, int>(StringComparer.Ordinal);
+	readonly ServiceWhitelistObserver serviceRules = new ServiceWhitelistObserver();
+	List<KeyValuePair<string, int>> windowsServices;
+	bool logged;
+
+	internal BackgroundSweep(long session) { Ledger = new BackgroundRecoveryLedger(session); }
+
+	/// <summary>Pids and creation times governed now (GuardActivitySnapshot receipts).</summary>
+	internal KeyValuePair<int, long>[] Governed {
+		get {
+			List<KeyValuePair<int, long>> list = new List<KeyValuePair<int, long>>();
+			foreach (Receipt r in receipts.Values) list.Add(new KeyValuePair<int, long>(r.Process.Pid, r.Process.Creation));
+			return list.ToArray();
+		}
+	}
+
+	/// <summary>
+	/// One pass over snapshot. Kept out: Pavise, the game's family (only the renderer when the game's
+	/// GameFamilyBackground is on), other sessions, the catalogs (GameSessionDetector.ElectionVetoed),
+	/// the whitelist's process rules and the hosts of its service rules. Returns how many processes
+	/// this pass governed; the first pass is logged.
+	/// </summary>
+	internal int Apply(ProcessSnapshot snapshot, GameDetection detection, PolicySnapshot policy, IList<WhitelistRule> rules, int session, int selfPid) {
+		if (snapshot == null || detection == null || policy == null || !policy.SuppressBackground) return 0;
+		rules = rules ?? new List<WhitelistRule>();
+		bool aggressive = BackgroundGovernancePolicy.Load() == BackgroundGovernancePolicy.Aggressive;
+		HashSet<int> guarded = new HashSet<int> { selfPid, detection.RendererPid };
+		if (detection.Profile == null || !detection.Profile.SuppressFamilyBackground) guarded.UnionWith(detection.FamilyPids);
+		List<string> serviceNames = new List<string>();
+		foreach (WhitelistRule rule in rules) if (rule != null && rule.Kind == WhitelistRuleKind.Service) serviceNames.Add(rule.Value);
+		ServiceWhitelistObservation services = serviceNames.Count == 0 ? null : serviceRules.Observe(Ledger.Session, Ledger.Session, rules.Count,
+			serviceNames, ReadServices, delegate { return false; }, delegate { return DateTime.UtcNow.Ticks; });
+		if (windowsServices == null) {
+			windowsServices = new List<KeyValuePair<string, int>>();
+			try {
+				foreach (KeyValuePair<string, ServiceHostBinding> host in ReadServices(WindowsServices, delegate { return false; }))
+					if (host.Value != null && host.Value.Known && host.Value.ProcessId > 4) windowsServices.Add(new KeyValuePair<string, int>(host.Key, host.Value.ProcessId));
+			} catch (Exception) { }
+		}
+		Dictionary<int, WindowsBackgroundTarget> windowsTargets = WindowsBackgroundPolicy.Select(snapshot, windowsServices, session,
+			Environment.GetFolderPath(Environment.SpecialFolder.Windows), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+			Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), delegate(ProcEntry e) { return e.Path; }, guarded);
+		int governed = 0, pending = 0, kept = 0;
+		using (SuccessLogBatch.Begin("sweep")) {
+			foreach (ProcEntry p in snapshot.Entries) {
+				string identity = p.Pid + "/" + p.Creation;
+				Receipt held;
+				if (settled.Contains(identity) || receipts.TryGetValue(p.Pid, out held) && held.Process.Creation == p.Creation) continue;
+				bool windowsTarget = windowsTargets.ContainsKey(p.Pid);
+				if (!windowsTarget && (p.Pid <= 4 || p.Creation <= 0 || p.Session != session || guarded.Contains(p.Pid)
+					|| GameSessionDetector.ElectionVetoed(p.Name, p.Path) || GameAffinityJobLease.IsGuardian(p.Pid, p.Creation)
+					|| WindowsBackgroundPolicy.ExplicitlyProtected(p, p.Path, rules, delegate { return false; })
+					|| services != null && services.Protects(p.Pid, p.Creation))) { kept++; continue; }
+				int tries;
+				failures.TryGetValue(identity, out tries);
+				if (tries >= Attempts) continue;
+				BackgroundRecoveryLedger.Ticket ticket = Ledger.Admit(p.Pid, p.Creation);
+				int want = windowsTarget || aggressive ? Idle : BelowNormal;
+				int original = ReadPriority(p.Pid, p.Creation);
+				if (original == 0) { Ledger.Record(ticket, BackgroundRecoveryLedger.State.Exited); settled.Add(identity); continue; }
+				if (original > 0 && original != Normal) { Ledger.Record(ticket, BackgroundRecoveryLedger.State.NotRequired); settled.Add(identity); continue; }
+				if (original < 0 || !WritePriority(p.Pid, p.Creation, want)) {
+					failures[identity] = tries + 1;
+					Ledger.Record(ticket, BackgroundRecoveryLedger.State.Pending);
+					pending++;
+					continue;
+				}
+				Ledger.ObserveForwardEffects(ticket);
+				receipts[p.Pid] = new Receipt { Process = p, Original = original, Applied = want, Ticket = ticket };
+				SuccessLogBatch.Record("priority", p.Name, p.Pid, p.Creation, want == Idle ? "idle" : "below-normal");
+				governed++;
+			}
+		}
+		if (!logged) {
+			logged = true;
+			Logger.Info(Lang.T("log.gamemodesweep.1").TrimEnd() + (aggressive ? Lang.T("t.gamemodesweep.2") : "") + Lang.T("log.gamemodesweep.7") + governed
+				+ Lang.T("log.gamemodesweep.8") + " " + pending + Lang.T("log.gamemodesweep.9") + " " + kept + Lang.T("log.gamemodesweep.10"));
+		}
+		return governed;
+	}
+
+	/// <summary>
+	/// Puts back every class still reading as written here and drops the receipts of exited
+	/// processes and of classes someone else changed since. True when no receipt is left; the
+	/// rest stay for the next call.
+	/// </summary>
+	internal bool Restore() {
+		foreach (Receipt r in new List<Receipt>(receipts.Values)) {
+			int now = ReadPriority(r.Process.Pid, r.Process.Creation);
+			if (now < 0) { Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.Pending); continue; }
+			if (now == 0) Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.Exited);
+			else if (now != r.Applied) Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.OtherGovernance);
+			else if (WritePriority(r.Process.Pid, r.Process.Creation, r.Original) && ReadPriority(r.Process.Pid, r.Process.Creation) == r.Original)
+				Ledger.RecordVerifiedRestore(r.Ticket);
+			else { Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.Pending); continue; }
+			receipts.Remove(r.Process.Pid);
+		}
+		return receipts.Count == 0;
+	}
+
+	[DllImport("kernel32.dll", SetLastError = true)] static extern bool SetPriorityClass(IntPtr process, uint priority);
+
+	static int NativeRead(int pid, long birth) {
+		return WithProcess(pid, birth, 0x1000, delegate(IntPtr h) { int c = (int)Native.GetPriorityClass(h); return c == 0 ? -1 : c; });
+	}
+
+	static bool NativeWrite(int pid, long birth, int value) {
+		return WithProcess(pid, birth, 0x1200, delegate(IntPtr h) { return SetPriorityClass(h, (uint)value) ? 1 : -1; }) > 0;
+	}
+
+	static int WithProcess(int pid, long birth, uint access, Func<IntPtr, int> work) {
+		IntPtr h;
+		try { h = Native.OpenProcess(access, false, pid); }
+		catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { return -1; }
+		if (h == IntPtr.Zero) return Native.LastOpenProcessFailureWasNoSuchProcess() ? 0 : -1;
+		try {
+			int id = Native.QueryProcessIdentityState(h, birth);
+			return id == Native.IdentityGone ? 0 : id != Native.IdentityMatch ? -1 : work(h);
+		} catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { return -1; }
+		finally { try { Native.CloseHandle(h); } catch (Exception) { } }
 	}
 }
 }

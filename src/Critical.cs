@@ -108,8 +108,9 @@ internal static class CriticalThreadRuntimePolicy {
 		var batch = new List<HardThreadIdentity>();
 		var newWorkerBudget = 0;
 		foreach (var choice in plan.Choices) batch.Add(choice.Thread);
-		for (var index = 0; index < sample.Ids.Length; index++) {
-			var observed = new HardThreadIdentity((int)sample.Ids[index],
+		var ids = sample != null && CoreThreadTracker.ValidShape(sample) ? sample.Ids : new long[0];
+		for (var index = 0; index < ids.Length; index++) {
+			var observed = new HardThreadIdentity((int)ids[index],
 				sample.Created[index]);
 			if (plan.IsCandidate(observed)) continue;
 			var known = verified.Contains(observed.Key);
@@ -117,7 +118,7 @@ internal static class CriticalThreadRuntimePolicy {
 			batch.Add(observed);
 			if (!known) newWorkerBudget++;
 		}
-		coverage = batch.Count == sample.Ids.Length ? HardThreadCoverage.Complete
+		coverage = ids.Length > 0 && batch.Count == ids.Length ? HardThreadCoverage.Complete
 			: HardThreadCoverage.Partial;
 		return batch.ToArray();
 	}

@@ -54,7 +54,7 @@ namespace PaviseApp
         /// Marks ledgers of earlier sessions gone when their game has provably exited, so their
         /// debt does not block new forward work. Ledgers of live games are left to their guardian.
         /// </summary>
-        static void SettleGoneHistory(string root)
+        internal static void SettleGoneHistory(string root)
         {
             HardThreadJournal[] journals;
             try

@@ -2300,7 +2300,7 @@ namespace PaviseApp {
 		/// <summary>
 		/// Status starts from the durable journal. Loss of the guardian triggers a restore.
 		/// </summary>
-		CriticalThreadHardAffinitySession(IHardThreadGate gate, IHardThreadNative native,
+		internal CriticalThreadHardAffinitySession(IHardThreadGate gate, IHardThreadNative native,
 			IHardThreadStore store, IHardThreadGuardian guardian = null) {
 			this.gate = gate;
 			this.native = native;

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace PaviseApp {
     /// <summary>
@@ -81,25 +83,43 @@ namespace PaviseApp {
 
         internal bool InMatch { get { return Current != null; } }
 
-        /// <summary>Starts the guard; false once disposed.</summary>
+        /// <summary>The SESSION token of the match being served, or of the last one ("" before any).</summary>
+        internal string SessionToken { get { Match m = match ?? leftover; return m == null ? lastToken : m.Token; } }
+
+        /// <summary>What the background sweep holds in this match (overview guard line); null outside a match.</summary>
+        internal GuardActivitySnapshot Activity { get; private set; }
+
+        /// <summary>Starts the guard and its worker thread; false once disposed.</summary>
         internal bool Start() {
             lock (gate) {
                 if (disposed) return false;
                 if (running) return true;
                 running = true;
+                stopReason = null;
+                worker = new Thread(Loop) { IsBackground = true, Name = "Pavise.GameMode" };
+                worker.Start();
             }
             Logger.Info("GameMode started profiles=" + GetProfiles().Count);
             RaiseStateChanged();
             return true;
         }
 
-        /// <summary>Stops the guard; reason is one of the t.gamemode.* end reasons (logged).</summary>
+        /// <summary>
+        /// Stops the guard; reason is one of the t.gamemode.* end reasons (logged). Waits for the
+        /// worker, which ends the match being served and restores it.
+        /// </summary>
         internal void Stop(string reason) {
+            Thread current;
             lock (gate) {
                 if (!running) return;
                 running = false;
+                stopReason = reason ?? "";
+                current = worker;
+                worker = null;
             }
-            Current = null;
+            wake.Set();
+            if (current != null && current != Thread.CurrentThread && !current.Join(30000)) Logger.Warn("GameMode worker did not stop within 30 s");
+            actions.Queue(false, false, null);
             Logger.Info("GameMode stopped reason=" + (reason ?? ""));
             RaiseStateChanged();
         }
@@ -112,9 +132,17 @@ namespace PaviseApp {
             return true;
         }
 
+        /// <summary>Program exit: ends and restores the match, then closes the session parts.</summary>
         public void Dispose() {
             Stop(Lang.T("t.gamemode.53"));
-            lock (gate) disposed = true;
+            lock (gate) {
+                if (disposed) return;
+                disposed = true;
+            }
+            if (leftover != null) RetryLeftover(true);
+            if (!actions.Close(5000)) Logger.Warn("PerformanceActionCoordinator close timed out");
+            if (!laboratory.Close(5000)) Logger.Warn("LaboratorySession close timed out");
+            gpu.Dispose();
         }
 
         private void RaiseStateChanged() {
@@ -149,6 +177,71 @@ namespace PaviseApp {
                 if (!GameProfileStore.SaveIgnored(dataDir, next)) return false;
                 ignoredPaths.Clear();
                 ignoredPaths.AddRange(next);
+            }
+            RaiseStateChanged();
+            return true;
+        }
+
+        /// <summary>
+        /// Adds the EXE the user picked as a game, named after the file and rooted at its folder.
+        /// Null with a message in error when the path is no game EXE (IsLibraryCandidate also
+        /// refuses EXEs in shared folders), is already in the library or the library could not be saved.
+        /// </summary>
+        internal GameProfile AddGame(string exePath, out string error) {
+            string path = GameProfileStore.NormalizePath(exePath), file = path.Substring(path.LastIndexOf('\\') + 1);
+            error = null;
+            if (!GameSessionDetector.IsLibraryCandidate(file, path, Environment.GetFolderPath(Environment.SpecialFolder.Windows))) {
+                error = PerformancePolicy.Text("请选择游戏本体的 EXE", "Choose the game's own EXE");
+                return null;
+            }
+            GameProfile profile = new GameProfile {
+                Id = Guid.NewGuid().ToString("N"), Name = WhitelistRule.NormalizeName(file),
+                Root = path.Substring(0, path.LastIndexOf('\\')), ExecutablePath = path
+            };
+            profile.RecordSource(path, true);
+            lock (gate) {
+                if (profiles.Exists(p => WhitelistRule.PathEquals(p.ExecutablePath, path) || WhitelistRule.PathEquals(p.LearnedExecutablePath, path)))
+                    error = Lang.T("scan.already");
+                else if (!GameProfileStore.Save(dataDir, new List<GameProfile>(profiles) { profile }))
+                    error = Lang.T("lib.family.save.failed");
+                else profiles.Add(profile);
+            }
+            if (error != null) return null;
+            RaiseStateChanged();
+            return profile.Clone();
+        }
+
+        /// <summary>Changes a copy of the game with id and saves it; false when the game is gone or saving failed.</summary>
+        internal bool UpdateGame(string id, Action<GameProfile> change) {
+            lock (gate) {
+                int index = profiles.FindIndex(p => p.Id == id);
+                if (index < 0) return false;
+                List<GameProfile> next = new List<GameProfile>(profiles);
+                next[index] = profiles[index].Clone();
+                change(next[index]);
+                if (!GameProfileStore.Save(dataDir, next)) return false;
+                profiles[index] = next[index];
+            }
+            RaiseStateChanged();
+            return true;
+        }
+
+        /// <summary>
+        /// Removes the game and puts its EXE on the auto-add ignore list, so automatic adding
+        /// does not bring it back; false when the game is gone or the library could not be saved.
+        /// </summary>
+        internal bool RemoveGame(string id) {
+            lock (gate) {
+                GameProfile profile = profiles.Find(p => p.Id == id);
+                if (profile == null) return false;
+                List<GameProfile> next = new List<GameProfile>(profiles);
+                next.Remove(profile);
+                if (!GameProfileStore.Save(dataDir, next)) return false;
+                profiles.Remove(profile);
+                string path = GameProfileStore.NormalizePath(profile.ExecutablePath);
+                if (path.Length != 0 && !ignoredPaths.Exists(p => WhitelistRule.PathEquals(p, path))) {
+                    if (GameProfileStore.SaveIgnored(dataDir, new List<string>(ignoredPaths) { path })) ignoredPaths.Add(path);
+                }
             }
             RaiseStateChanged();
             return true;
@@ -261,6 +354,241 @@ namespace PaviseApp {
                 : PerformancePolicy.Text("已保存，下局生效", "Saved; applies from the next match");
             RaiseStateChanged();
             return true;
+        }
+
+        // ---- guard loop ----
+
+        private const int TickMs = 2000;
+        private static readonly object laboratoryPower = new object();
+        private static readonly int ownSession = OwnProcess(p => p.SessionId), selfPid = OwnProcess(p => p.Id);
+        private readonly AutoResetEvent wake = new AutoResetEvent(false);
+        private readonly PerformanceActionCoordinator actions = new PerformanceActionCoordinator();
+
+        /// <summary>Last state of an automatic per-game action ("" before its first pass), for the feature cards.</summary>
+        internal string PerformanceActionState(string id) { return actions.State(id); }
+        private readonly LaboratorySession laboratory = new LaboratorySession(laboratoryPower);
+        private readonly TimerResolutionLease timerLease = new TimerResolutionLease();
+        private readonly GpuEngineSampler gpu = new GpuEngineSampler();
+        private Thread worker;
+        private string stopReason, pending, lastToken = "";
+        private Match match, leftover;
+        private int leftoverRetries;
+        private long leftoverDue;
+
+        /// <summary>One match: its detection, policy, SESSION token and what its parts hold.</summary>
+        private sealed class Match {
+            internal GameDetection Detection;
+            internal PolicySnapshot Policy;
+            internal string Token;
+            internal long Serial;
+            internal DateTime Started;
+            internal long LostAtMs = -1;
+            internal BackgroundSweep Sweep;
+            internal GpuPriorityLease Gpu;
+            internal bool Maintenance, Awake;
+            internal bool? Timer;
+        }
+
+        private static int OwnProcess(Func<System.Diagnostics.Process, int> read) {
+            using (System.Diagnostics.Process self = System.Diagnostics.Process.GetCurrentProcess()) return read(self);
+        }
+
+        private static long NowMs { get { return DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond; } }
+
+        /// <summary>The worker: one Tick every TickMs while running; on stop it ends the match being served.</summary>
+        private void Loop() {
+            while (true) {
+                lock (gate) if (!running) break;
+                try { Tick(); }
+                catch (Exception ex) {
+                    Logger.Warn(Lang.T("log.gamemode.52") + ex.GetType().Name + " " + ex.Message);
+                    try { if (match != null) EndMatch(Lang.T("t.gamemode.42")); } catch (Exception inner) { Logger.Warn(Lang.T("log.gamemode.52") + inner.Message); }
+                }
+                wake.WaitOne(TickMs);
+            }
+            string reason;
+            lock (gate) reason = stopReason;
+            try { if (match != null) EndMatch(reason); } catch (Exception ex) { Logger.Warn(Lang.T("log.gamemode.52") + ex.GetType().Name + " " + ex.Message); }
+        }
+
+        private void Tick() {
+            List<GameProfile> library = GetProfiles();
+            ProcessSnapshot snapshot; bool windowsKnown;
+            HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (GameProfile profile in library)
+                foreach (string path in new[] { profile.ExecutablePath ?? "", profile.LearnedExecutablePath ?? "" })
+                    names.Add(WhitelistRule.NormalizeName(path.Substring(path.LastIndexOfAny(new[] { '/', '\\' }) + 1)));
+            List<GameProcessSnapshot> processes = GameSessionDetector.Scan(names, out snapshot, out windowsKnown);
+            Dictionary<int, double> load = gpu.Sample();
+            Func<GameProcessSnapshot, GameSessionDetector.Evidence> measure = null;
+            if (load != null) measure = p => { double share; load.TryGetValue(p.Pid, out share); return new GameSessionDetector.Evidence { Gpu3dPercent = share }; };
+            Match m = match;
+            if (m == null) {
+                if (leftover != null && NowMs >= leftoverDue) RetryLeftover(false);
+                GameDetection found = GameSessionDetector.Elect(library, processes, measure, NowMs, windowsKnown);
+                // A windowed candidate waits for GPU evidence while the GPU can be read.
+                if (found != null && found.RequiresGpuConfirm && load != null) {
+                    if (found.RendererName != pending) Logger.Info(Lang.T("log.gamemode.54") + found.RendererName + Lang.T("log.gamemode.55"));
+                    pending = found.RendererName;
+                    found = null;
+                } else if (pending != null) {
+                    if (found == null) Logger.Info(Lang.T("log.gamemode.56") + pending + Lang.T("log.gamemode.57"));
+                    pending = null;
+                }
+                if (found != null) Activate(found, snapshot);
+                else actions.Queue(true, false, LibraryPaths(library));
+                return;
+            }
+            GameDetection d = m.Detection;
+            if (!processes.Exists(p => p.Pid == d.RendererPid && p.Creation == d.RendererCreation)) {
+                // The renderer is gone: another member of the same game may take over.
+                GameDetection again = GameSessionDetector.Elect(new[] { d.Profile }, processes, measure, NowMs, windowsKnown);
+                if (again == null) {
+                    if (m.LostAtMs < 0) {
+                        m.LostAtMs = NowMs;
+                        Logger.Info(Lang.T("log.gamemode.47") + ExitGraceSeconds + Lang.T("log.gamemode.48"));
+                        m.Sweep.Restore();
+                        Activity = null;
+                    }
+                    if (NowMs - m.LostAtMs >= ExitGraceSeconds * 1000L) EndMatch(Lang.T("t.gamemode.50"));
+                    return;
+                }
+                Logger.Info(Lang.T("log.gamemode.46") + again.RendererName + " pid=" + again.RendererPid + " " + again.Evidence);
+                if (m.LostAtMs >= 0) Logger.Info(Lang.T("log.gamemode.44"));
+                m.LostAtMs = -1;
+                m.Detection = d = again;
+                Current = again;
+                GameExtension.Current.NotifySession(d.Profile, d.RendererPid, d.RendererCreation, WeGameGameExtension.CanAutoDetachRenderer(d, true));
+                RaiseStateChanged();
+            }
+            foreach (GameProcessSnapshot p in processes) if (GameSessionDetector.Rank(d.Profile, p) < 3) d.FamilyPids.Add(p.Pid);
+            RunParts(m, snapshot);
+        }
+
+        /// <summary>
+        /// Starts a match: the activation and SESSION lines LogEventProjection reads, a new recovery
+        /// cycle, the game's policy (its profile's overrides over the global values), the
+        /// environment items, the per-game parts and the first background sweep.
+        /// </summary>
+        private void Activate(GameDetection d, ProcessSnapshot snapshot) {
+            long serial = PerformanceTuning.AdvanceRecoveryCycle();
+            Match m = new Match {
+                Detection = d, Policy = PolicyResolver.For(d.Profile), Serial = serial, Started = DateTime.Now, Sweep = new BackgroundSweep(serial),
+                Token = serial.ToString(CultureInfo.InvariantCulture) + "-" + DateTime.Now.ToString("HHmmss", CultureInfo.InvariantCulture)
+            };
+            string name = d.Profile.Name;
+            Logger.Info(PerformancePolicy.Text("游戏模式激活 检测到 ", "Game mode activated, detected ") + name);
+            Logger.Info("SESSION [" + m.Token + "] start | " + name);
+            Logger.Info(Lang.T("log.gamemode.45") + d.RendererName + " pid=" + d.RendererPid + " " + d.Evidence);
+            // A renderer elsewhere under the game's root, elected on its own evidence, becomes the game's confirmed renderer.
+            if (d.RendererLearnable && d.RendererMatchRank == 2 && UpdateGame(d.Profile.Id, p => p.LearnedExecutablePath = d.RendererPath))
+                Logger.Info(Lang.T("log.gamemodelibrary.2") + name + Lang.T("log.gamemodelibrary.3") + d.RendererName + Lang.T("log.gamemodelibrary.4"));
+            if (d.Profile.Overrides.Count > 0)
+                Logger.Info(Lang.T("log.gamemode.34") + name + Lang.T("log.gamemode.35") + d.Profile.Overrides.Count + Lang.T("log.gamemode.36"));
+            match = m;
+            lastToken = m.Token;
+            Current = d;
+            RaiseStateChanged();
+            actions.Queue(true, true, null, PerformanceTuning.ActionSelected("MatchVisualEffectsV1"));
+            laboratory.BeginAutomaticCycle(serial);
+            timerLease.BeginAutomaticCycle(m.Token);
+            if (m.Policy.ValueOf("GmPauseMaintenanceV1") == "1") Report(m, Lang.T("gm.pausemaint"), m.Maintenance = MaintenancePauseEngine.Shared.Activate(), false);
+            if (m.Policy.BoostGame) {
+                m.Gpu = new GpuPriorityLease();
+                Report(m, Lang.T("log.gamemodeboost.31").Trim(), GpuPriorityLease.Run(m.Gpu, d.RendererPid, d.RendererCreation, false), false);
+            }
+            if (m.Policy.ValueOf("GmAwake") == "1" && BackgroundSessionPolicy.KeepAwake(true, d)) Report(m, Lang.T("set.awake"), m.Awake = KeepAwake(true), false);
+            GameExtension.Current.NotifySession(d.Profile, d.RendererPid, d.RendererCreation, WeGameGameExtension.CanAutoDetachRenderer(d, true));
+            BeginMatchParts(d);
+            RunParts(m, snapshot);
+        }
+
+        /// <summary>Each tick of a match: laboratory, timer resolution, background sweep, activity line, boost parts.</summary>
+        private void RunParts(Match m, ProcessSnapshot snapshot) {
+            GameDetection d = m.Detection;
+            laboratory.Queue(LaboratorySelection.Read(true, d.RendererPid, d.RendererCreation));
+            if (m.Policy.ValueOf("AutoGlobalTimer") == "1") {
+                bool timer = timerLease.Update(true, DateTime.UtcNow.Ticks);
+                if (m.Timer != timer) Report(m, Lang.T("set.gtimer"), (m.Timer = timer).Value, false);
+            }
+            m.Sweep.Apply(snapshot, d, m.Policy, GetWhitelistRules(), ownSession, selfPid);
+            Activity = GuardActivitySnapshot.Create(m.Serial, snapshot, m.Sweep.Governed, new string[0]);
+            MaintainMatchParts();
+        }
+
+        /// <summary>
+        /// Ends the match: "本局结束 …" and SESSION end, then every part is restored; what does not
+        /// restore stays as the leftover, retried with backoff between matches and at exit.
+        /// </summary>
+        private void EndMatch(string reason) {
+            Match m = match;
+            if (m == null) return;
+            GameDetection d = m.Detection;
+            string name = d.Profile.Name;
+            TimeSpan length = DateTime.Now - m.Started;
+            Logger.Info(Lang.T("log.gamemodesession.1") + name + " · " + reason + " · " + (int)length.TotalMinutes + ":" + length.Seconds.ToString("00", CultureInfo.InvariantCulture));
+            Logger.Info("SESSION [" + m.Token + "] end | " + name);
+            match = null;
+            Current = null;
+            Activity = null;
+            RaiseStateChanged();
+            EndMatchParts();
+            GameExtension.Current.NotifySession(d.Profile, d.RendererPid, d.RendererCreation, false);
+            if (m.Awake) m.Awake = !KeepAwake(false);
+            bool restored = RestoreParts(m, 5000);
+            Logger.Info(Lang.T("log.gamemodeboost.52") + reason + Lang.T("log.gamemodeboost.53") + m.Sweep.Ledger.Capture().Restored + Lang.T("log.gamemodeboost.54"));
+            Logger.Info("SESSION [" + m.Token + "] " + (restored ? "restored" : "restore-failed") + " | " + name);
+            if (restored) return;
+            leftover = m;
+            leftoverRetries = 0;
+            leftoverDue = NowMs + 5000;
+            Logger.Warn(Lang.T("log.gamemodeenv.38") + name + Lang.T("log.gamemodeenv.39"));
+        }
+
+        /// <summary>One restore attempt of every part a match holds; true when nothing is left.</summary>
+        private bool RestoreParts(Match m, int waitMs) {
+            bool guard;
+            lock (gate) guard = running;
+            actions.Queue(guard, false, guard ? LibraryPaths(GetProfiles()) : null);
+            bool ok = actions.WaitForSessionRestore(waitMs);
+            ok &= laboratory.WaitForRestore(waitMs);
+            ok &= timerLease.Update(false, DateTime.UtcNow.Ticks);
+            if (m.Maintenance) Report(m, Lang.T("gm.pausemaint"), !(m.Maintenance = !MaintenancePauseEngine.Shared.Restore()), true);
+            if (m.Gpu != null && GpuPriorityLease.Run(m.Gpu, m.Detection.RendererPid, m.Detection.RendererCreation, true)) m.Gpu = null;
+            return m.Sweep.Restore() && ok && !m.Maintenance && m.Gpu == null;
+        }
+
+        private void RetryLeftover(bool final) {
+            Match m = leftover;
+            leftoverRetries++;
+            if (RestoreParts(m, final ? 5000 : 1000)) {
+                leftover = null;
+                Logger.Info(Lang.T("log.gamemodeenv.40") + Lang.T("log.gamemodeenv.41") + leftoverRetries);
+                Logger.Info("SESSION [" + m.Token + "] restored | " + m.Detection.Profile.Name);
+                return;
+            }
+            Logger.Warn(Lang.T("t.gamemode.51") + " " + m.Detection.Profile.Name + " #" + leftoverRetries);
+            leftoverDue = NowMs + Math.Min(300000L, 5000L << Math.Min(leftoverRetries, 6));
+        }
+
+        /// <summary>"AUTO [token] item | state", the form the action log reads.</summary>
+        private static void Report(Match m, string item, bool ok, bool restore) {
+            string text = "AUTO [" + m.Token + "] " + item + " | " + PerformanceTuning.Label(restore ? (ok ? "restored" : "restore-failed") : (ok ? "applied" : "failed"));
+            if (ok) Logger.Info(text); else Logger.Warn(text);
+        }
+
+        private static string[] LibraryPaths(List<GameProfile> library) {
+            List<string> paths = new List<string>();
+            foreach (GameProfile profile in library) if (!string.IsNullOrEmpty(profile.PreferredExecutablePath)) paths.Add(profile.PreferredExecutablePath);
+            return paths.ToArray();
+        }
+
+        [DllImport("kernel32.dll")] private static extern uint SetThreadExecutionState(uint flags);
+
+        /// <summary>ES_CONTINUOUS with ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED on the worker thread, or ES_CONTINUOUS alone to release.</summary>
+        private static bool KeepAwake(bool on) {
+            try { return SetThreadExecutionState(on ? 0x80000003u : 0x80000000u) != 0; }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { return false; }
         }
     }
 }

@@ -106,5 +106,35 @@ namespace PaviseApp {
             id=identity(); if(id==1) return Settle(checkpoint); if(id!=0 || !Read(handle,out current) || current!=Previous) return false;
             return Settle(checkpoint);
         }
+
+        /// <summary>Settings key of the crash record "pid;birth;lease" (empty once settled).</summary>
+        internal const string CheckpointKey="GmGpuPriorityLeaseV1";
+        /// <summary>D3DKMT_SCHEDULINGPRIORITYCLASS_HIGH.</summary>
+        internal const int High=4;
+        /// <summary>
+        /// One Apply (restore false) or Restore on the live process pid/birth, checkpointed under
+        /// CheckpointKey. A pid with no process reads as gone, which settles the lease.
+        /// </summary>
+        internal static bool Run(GpuPriorityLease lease,int pid,long birth,bool restore){
+            IntPtr handle;
+            try{ handle=Native.OpenProcess(0x1200,false,pid); }
+            catch(Exception e) when(e is DllNotFoundException||e is EntryPointNotFoundException){ return false; }
+            bool gone=handle==IntPtr.Zero&&Native.LastOpenProcessFailureWasNoSuchProcess();
+            if(handle==IntPtr.Zero&&!gone) return false;
+            Func<int> identity=delegate{ return gone?Native.IdentityGone:Native.QueryProcessIdentityState(handle,birth); };
+            Func<bool> checkpoint=delegate{ return Settings.SaveStrDurable(CheckpointKey,lease.Phase=='N'||lease.Phase=='S'?"":pid.ToString(CultureInfo.InvariantCulture)+";"+birth.ToString(CultureInfo.InvariantCulture)+";"+lease.Encode()); };
+            try{ bool wrote; return restore?lease.Restore(handle,identity,checkpoint):lease.Apply(handle,High,identity,checkpoint,out wrote); }
+            catch(Exception e) when(e is DllNotFoundException||e is EntryPointNotFoundException){ return false; }
+            finally{ if(handle!=IntPtr.Zero) try{ Native.CloseHandle(handle); }catch(Exception){} }
+        }
+        /// <summary>Start-up recovery: restores the lease a crashed session left; true when none is left.</summary>
+        internal static bool Recover(){
+            string[] p=Settings.LoadStr(CheckpointKey,"").Split(';');
+            int pid; long birth; GpuPriorityLease lease;
+            if(p.Length==1&&p[0].Length==0) return true;
+            if(p.Length!=3||(lease=Parse(p[2]))==null||!Int32.TryParse(p[0],NumberStyles.None,CultureInfo.InvariantCulture,out pid)
+                ||!Int64.TryParse(p[1],NumberStyles.None,CultureInfo.InvariantCulture,out birth)) return false;
+            return Run(lease,pid,birth,true);
+        }
     }
 }

@@ -9,16 +9,16 @@ using System.Windows.Forms;
 namespace PaviseApp {
     /// <summary>
     /// The Logs page: an action log (the current or latest session, ActionLogProjection) and a
-    /// diagnostic log (all of Pavise.log, LogEventProjection), newest first and limited to a
-    /// preview. Double-click copies a row; Export saves the full session actions or the whole raw
-    /// log; Clear empties Pavise.log; the toggle switches LogWritesEnabled.
+    /// diagnostic log (Pavise.log through one of its filters, LogEventProjection), newest first
+    /// and limited to a preview. Double-click copies a row; Export saves the full session actions
+    /// or the whole raw log; Clear empties Pavise.log; the toggle switches LogWritesEnabled.
     /// </summary>
     internal sealed class LogStreamView : DBPanel {
         private const int PreviewRows = 300;
         private static readonly HashSet<string> Modules = new HashSet<string>(StringComparer.Ordinal) {
             "SYSTEM", "AUTO", "SESSION", "THREAD", "FRAME", "POWER", "SUPPRESSION", "STARTUP", "RUNTIME"
         };
-        private readonly TechTabs tabs = new TechTabs();
+        private readonly TechTabs tabs = new TechTabs(), filters = new TechTabs();
         private readonly Label hint = new Label(), status = new Label(), writesLabel = new Label();
         private readonly TechListBox list = new TechListBox();
         private readonly TechListScrollHost host;
@@ -38,6 +38,11 @@ namespace PaviseApp {
             BackColor = Theme.Bg;
             tabs.SetTabs(new[] { Lang.T("log.category.actions"), Lang.T("log.category.diagnostics") }, null);
             tabs.IndexChanged += delegate { status.Text = ""; Reload(); };
+            // Diagnostic filters in LogEventProjection's order: all, warnings and errors, errors,
+            // AUTO lines, the selected session.
+            filters.SetTabs(new[] { Lang.T("white.auto.state"), Lang.T("dlg.tag.danger"), LogText.Chinese("FAIL ").Trim(),
+                Lang.T("auto.log.module"), Lang.T("log.latest.session") }, null);
+            filters.IndexChanged += delegate { Reload(); };
             foreach (Label label in new[] { hint, status, writesLabel }) {
                 label.AutoSize = false; label.BackColor = Color.Transparent; label.ForeColor = Theme.Dim;
                 label.Font = Theme.UI(9f); label.TextAlign = ContentAlignment.MiddleLeft; label.UseMnemonic = false;
@@ -53,14 +58,21 @@ namespace PaviseApp {
             writes.CheckedChanged += delegate { SetWrites(writes.Checked); };
             export.Click += delegate { Export(); };
             clear.Click += delegate { Clear(); };
-            Controls.AddRange(new Control[] { tabs, hint, host, writes, writesLabel, export, clear, status });
-            Reload();
+            Controls.AddRange(new Control[] { tabs, filters, hint, host, writes, writesLabel, export, clear, status });
+        }
+
+        /// <summary>The log is read again each time the page is shown.</summary>
+        protected override void OnParentChanged(EventArgs e) {
+            base.OnParentChanged(e);
+            if (Parent != null) Reload();
         }
 
         /// <summary>
         /// Splits the raw log into chronological entries. The stamp gives Timestamp, Date and
         /// Time, the level word gives Severity, the leading module keyword gives Module (SYSTEM
-        /// when there is none), and Message is the display text. Empty lines are skipped.
+        /// when there is none), and Message is the display text. Empty lines are skipped. The
+        /// entries come tagged with their sessions (LogEventProjection.AssignSessions), which both
+        /// projections and the action export rely on.
         /// </summary>
         internal static List<LogEventEntry> ParseEvents(string raw) {
             var entries = new List<LogEventEntry>();
@@ -89,6 +101,7 @@ namespace PaviseApp {
                 entry.Message = LogText.DisplayBody(text);
                 entries.Add(entry);
             }
+            LogEventProjection.AssignSessions(entries);
             return entries;
         }
 
@@ -99,13 +112,11 @@ namespace PaviseApp {
             raw = ReadLog();
             List<LogEventEntry> entries = ParseEvents(raw);
             bool actions = tabs.Index == 0;
-            if (actions) rows = ActionLogProjection.Project(entries, 4, ActiveSession);
-            else {
-                LogEventProjection.AssignSessions(entries);
-                rows = LogEventProjection.Project(entries, 0, ActiveSession);
-            }
+            rows = actions ? ActionLogProjection.Project(entries, 4, ActiveSession)
+                : LogEventProjection.Project(entries, filters.Index, ActiveSession);
             if (rows.Count > PreviewRows) rows.RemoveRange(PreviewRows, rows.Count - PreviewRows);
-            string session = actions && rows.Count > 0 ? rows[0].SessionName : "";
+            LogEventEntry named = actions ? rows.Find(row => row.SessionName.Length > 0) : null;
+            string session = named == null ? "" : named.SessionName;
             hint.Text = Lang.T(actions ? "log.actions.hint" : "log.diagnostics.hint")
                 + (session.Length > 0 ? "  ·  " + Lang.T("log.latest.session") + " " + session : "");
             list.BeginUpdate();
@@ -157,7 +168,9 @@ namespace PaviseApp {
             base.OnLayout(e);
             int pad = Theme.S(16), w = Math.Max(1, ClientSize.Width - 2 * pad), bar = Theme.S(36);
             tabs.SetBounds(pad, pad, w, Theme.S(40));
-            hint.SetBounds(pad, tabs.Bottom + Theme.S(4), w, Theme.S(22));
+            filters.Visible = tabs.Index == 1;
+            filters.SetBounds(pad, tabs.Bottom, w, filters.Visible ? Theme.S(36) : 0);
+            hint.SetBounds(pad, filters.Bottom + Theme.S(4), w, Theme.S(22));
             int bottom = ClientSize.Height - pad - bar;
             status.SetBounds(pad, bottom - Theme.S(24), w, Theme.S(22));
             host.SetBounds(pad, hint.Bottom + Theme.S(6), w, Math.Max(1, status.Top - hint.Bottom - Theme.S(10)));

@@ -7,6 +7,8 @@ namespace PaviseApp {
     /// in the ledger so Restore can put it back.
     /// </summary>
     internal sealed class MaintenancePauseEngine {
+        /// <summary>The program's engine; its ledger is the recovery record "PrevMaintDisabled".</summary>
+        internal static readonly MaintenancePauseEngine Shared = new MaintenancePauseEngine(new MaintenanceControl(), new OptionalServiceSettingsLedger("PrevMaintDisabled"));
         internal bool Active { get { lock (gate) return active; } }
         /// <summary>
         /// An unreadable ledger counts as residue, the same as a non-empty one.

@@ -13,6 +13,12 @@ namespace PaviseApp {
         const int MemoryEmptyWorkingSets = 2, MemoryFlushModifiedList = 3, MemoryPurgeStandbyList = 4;
 
         public int Execute(ManualMemoryStep step) {
+            // Without ntdll/kernel32 (not Windows) every step is STATUS_NOT_IMPLEMENTED: unsupported.
+            try { return Run(step); }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { return unchecked((int)0xC0000002); }
+        }
+
+        static int Run(ManualMemoryStep step) {
             switch (step) {
                 case ManualMemoryStep.CombinePages:
                     Native.EnablePrivilege("SeProfileSingleProcessPrivilege");

@@ -1,6 +1,6 @@
 namespace PaviseApp {
-    /// <summary>A ledger kept in one Settings key; writes are durable.</summary>
-    internal sealed class OptionalServiceSettingsLedger : IOptionalServiceLedger {
+    /// <summary>A ledger kept in one Settings key; writes are durable. Also the per-app GPU preference ledger.</summary>
+    internal sealed class OptionalServiceSettingsLedger : IOptionalServiceLedger, IAppGpuPreferenceLedger {
         private readonly string key;
         internal OptionalServiceSettingsLedger(string key) { this.key = key; }
         public bool TryRead(out string raw) {

@@ -1168,10 +1168,9 @@ namespace PaviseApp
         int PlanStatus(Guid plan);
     }
 
-    internal interface ILaboratoryManualStore
+    /// <summary>The receipt store of a manual laboratory action: the same store as core isolation's.</summary>
+    internal interface ILaboratoryManualStore : ICoreIsolationStore
     {
-        bool Read(out string value);
-        bool Write(string value);
     }
 
     /// <summary>

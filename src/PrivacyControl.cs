@@ -586,6 +586,20 @@ namespace PaviseApp {
                 }
             });
         }
+        private static System.Threading.Timer retiredTimer;
+        private static long retiredSerial;
+        /// <summary>
+        /// The host of the retired-item recovery: a pass now and a check every minute, admitted
+        /// by AdmissionAllowed; each new recovery cycle renews the failure budget. TryRestoreRetired
+        /// keeps the back-off and stops once a pass is clean.
+        /// </summary>
+        internal static void StartRetiredRecovery() {
+            lock (gate) if (retiredTimer == null) retiredTimer = new System.Threading.Timer(delegate {
+                long serial = PerformanceTuning.RecoveryCycleSerial;
+                if (Interlocked.Exchange(ref retiredSerial, serial) != serial) BeginRecoveryCycle(serial);
+                TryRestoreRetired(MayApply);
+            }, null, 0, 60000);
+        }
         internal static bool RestoreAll(out string failure) {
             failure = null;
             // This runs on the caller's thread. It claims working directly, with no active action,

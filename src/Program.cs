@@ -496,12 +496,16 @@ namespace PaviseApp
 
     static partial class Program
     {
+        /// <summary>Set by a finished app-data reset: Main starts the program again once the lease is released.</summary>
+        internal static bool ReopenAfterExit;
+
         [STAThread]
         static int Main(string[] args)
         {
             // Helper modes of the same executable run before the lease: they are not the main instance.
             if (GameAffinityJobGuard.TryHandleArgs(args)) return Environment.ExitCode;
             if (CriticalThreadGuardian.TryHandleArgs(args)) return Environment.ExitCode;
+            if (SelfUpdateInstaller.TryHandleArgs(args)) return Environment.ExitCode;
             if (args.Length == 2 && args[0] == "--finish-uninstall") return UninstallFinalizer.Run(args[1]) ? 0 : 1;
             GameExtension.Current = new CompositeGameExtension(new WeGameGameExtension());
             if (GameExtension.Current.TryHandleArgs(args)) return Environment.ExitCode;
@@ -517,6 +521,22 @@ namespace PaviseApp
                 SharedSpiBootstrap.Prepare(lease);
                 RetiredBackgroundCpuCap.Retire();
                 LegacyMonitoringCleanup.Start();
+                // Start-up recoveries of the system back ends, each guarded so a failure only logs.
+                void Recover(string name, Func<bool> step)
+                {
+                    try { if (!step()) Logger.Warn("启动恢复 | " + name + " | 未完成"); }
+                    catch (Exception e) { Logger.Warn("启动恢复 | " + name + " | " + e.GetType().Name); }
+                }
+                Recover("privacy", () => { PrivacyControl.ClearRetiredPreferences(); PrivacyControl.StartRetiredRecovery(); return true; });
+                Recover("maintenance", () => !MaintenancePauseEngine.Shared.HasResidue || MaintenancePauseEngine.Shared.Restore());
+                Recover("fgboost", () => !FgBoost.HasResidue() || FgBoost.Restore());
+                Recover("laboratory", () => !LaboratoryPower.HasResidue && !LaboratoryGpu.HasResidue || LaboratorySession.Recover());
+                Recover("gpupriority", GpuPriorityLease.Recover);
+                Recover("clockrepair", () => { string error = ""; if (!LaboratoryClockRepair.HasUnfinishedRecovery || LaboratoryClockRepair.RecoverInterrupted(out error)) return true; Logger.Warn("启动恢复 | clockrepair | " + error); return false; });
+                Recover("affinityjob", () => { string reason; if (GameAffinityJobLease.Recover(out reason)) return true; Logger.Warn("启动恢复 | affinityjob | " + reason); return false; });
+                Recover("hardthread", () => GameMode.RecoverThreadBoost(Paths.Data));
+                Recover("framecoordination", FrameCoordination.HealFromCrash);
+                Recover("nvprofile", () => GameNvPersistentRecovery.Restore(Paths.Data));
                 ThreadPool.QueueUserWorkItem(state =>
                 {
                     try { SecurityProductCatalog.StartupScanOnce(); }
@@ -531,7 +551,11 @@ namespace PaviseApp
                     Application.Run(new PanelForm(gameMode));
                 }
                 GameExtension.Current.Shutdown(3000);
+                if (!FrameCoordination.Close(3000)) Logger.Warn("FrameCoordination close | restore left to its worker");
             }
+            if (ReopenAfterExit)
+                try { System.Diagnostics.Process.Start(Application.ExecutablePath); }
+                catch (Exception e) { Logger.Warn(Lang.T("wipe.restartfail") + " " + e.GetType().Name); }
             return 0;
         }
 

@@ -1,0 +1,127 @@
+using System.Drawing;
+using System.Windows.Forms;
+using PaviseApp;
+using Xunit;
+
+namespace PaviseApp.Tests
+{
+    // The interface scale is process-wide: these tests run alone.
+    [CollectionDefinition("InterfaceScale", DisableParallelization = true)]
+    public class InterfaceScaleCollection { }
+
+    [Collection("InterfaceScale")]
+    public class DesignSystemTests
+    {
+        private sealed class KeyToggle : Toggle
+        {
+            internal void Key(Keys keys) { OnKeyDown(new KeyEventArgs(keys)); }
+        }
+
+        private sealed class KeySelect : TechSelect
+        {
+            internal bool Key(Keys keys) { Message m = new Message(); return ProcessCmdKey(ref m, keys); }
+        }
+
+        [Fact]
+        public void FontsAreCachedPerSizeWeightAndScale()
+        {
+            int before = Dpi.Percent;
+            try
+            {
+                Dpi.SetPercent(100);
+                Font regular = Theme.UI(9f);
+                Assert.Same(regular, Theme.UI(9f, false));
+                Assert.NotSame(regular, Theme.UI(9f, true));
+                Assert.Equal(12f, regular.Size);
+                Assert.Equal(GraphicsUnit.Pixel, regular.Unit);
+
+                Dpi.SetPercent(150);
+                Assert.Equal(15, Theme.S(10));
+                Font scaled = Theme.UI(9f);
+                Assert.NotSame(regular, scaled);
+                Assert.Equal(18f, scaled.Size);
+                Assert.Same(scaled, Theme.UI(9f));
+            }
+            finally { Dpi.SetPercent(before); }
+        }
+
+        [Fact]
+        public void MotionEasesToItsTargetAndSnapsWhileFrozen()
+        {
+            Motion m = new Motion { Speed = 0.5f };
+            m.To(1f);
+            Assert.Equal(0f, m.Value);
+            Assert.True(m.Step());
+            Assert.Equal(0.5f, m.Value);
+            int steps = 0;
+            while (m.Step()) Assert.True(++steps < 20);
+            Assert.Equal(1f, m.Value);
+
+            UiClock.Frozen = true;
+            try { m.To(0f); }
+            finally { UiClock.Frozen = false; }
+            Assert.Equal(0f, m.Value);
+            Assert.False(m.Step());
+        }
+
+        [Fact]
+        public void ToggleFlipsOnPlainActivationKeysOnly()
+        {
+            using (var toggle = new KeyToggle())
+            {
+                int changed = 0;
+                toggle.CheckedChanged += (s, e) => changed++;
+                toggle.Key(Keys.Space);
+                Assert.True(toggle.Checked);
+                toggle.Key(Keys.Enter);
+                Assert.False(toggle.Checked);
+                toggle.Key(Keys.Space | Keys.Shift);
+                toggle.Busy = true;
+                toggle.Key(Keys.Space);
+                Assert.False(toggle.Checked);
+                toggle.Busy = false;
+                toggle.SetSilently(true);
+                Assert.True(toggle.Checked);
+                Assert.Equal(2, changed);
+            }
+        }
+
+        [Fact]
+        public void TechSelectRaisesOnRealChangesAndOpensFromTheKeyboard()
+        {
+            using (var form = new Form())
+            using (var select = new KeySelect())
+            {
+                form.Controls.Add(select);
+                form.Show();
+                int raised = 0, last = -1;
+                select.SelectionChanged += i => { raised++; last = i; };
+                select.SetItems(new[] { "a", "b", "c" });
+                Assert.Equal(0, select.SelectedIndex);
+                select.SelectIndex(2);
+                select.SelectIndex(2);
+                select.SetSilently(1);
+                Assert.Equal(1, raised);
+                Assert.Equal(2, last);
+                Assert.Equal("b", select.SelectedText);
+                // A shorter list clamps the index without an event.
+                select.SetItems(new[] { "x" });
+                Assert.Equal(0, select.SelectedIndex);
+                select.SetItems(new[] { "a", "b", "c" });
+
+                Assert.True(select.Key(Keys.Down));
+                Assert.True(select.DropDownVisible);
+                Assert.True(select.Key(Keys.Escape));
+                Assert.False(select.DropDownVisible);
+                Assert.False(select.Key(Keys.Escape));
+                Assert.False(select.Key(Keys.Shift | Keys.Down));
+
+                select.Busy = true;
+                select.SelectIndex(1);
+                Assert.True(select.Key(Keys.Down));
+                Assert.False(select.DropDownVisible);
+                Assert.Equal(1, raised);
+            }
+        }
+    }
+}
