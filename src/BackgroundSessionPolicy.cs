@@ -21,11 +21,14 @@ internal static class BackgroundSessionPolicy {
 
 // One match's background governance. It lowers the CPU priority class of this session's ordinary
 // background processes (below normal; idle in aggressive mode) and of the Windows background
-// targets (idle), keeps a receipt per pid and creation, counts every outcome in a
-// BackgroundRecoveryLedger and, at restore, puts back each class that still reads as written here.
+// targets (idle), keeps a receipt per pid and creation (also in Settings, for Recover after a
+// crash), counts every outcome in a BackgroundRecoveryLedger and, at restore, puts back each class
+// that still reads as written here.
 internal sealed class BackgroundSweep {
 	internal const int Normal = 0x20, BelowNormal = 0x4000, Idle = 0x40;
+	internal const string JournalKey = "PrevBackgroundPriorityV1";
 	const int Attempts = 3;
+	static readonly List<BackgroundSweep> journaled = new List<BackgroundSweep>();
 	static readonly string[] WindowsServices = { "WSearch", "DiagTrack", "DPS", "WdiServiceHost", "WdiSystemHost", "diagsvc" };
 
 	/// <summary>The class of pid/birth: positive the class, 0 gone (or the pid is reused), -1 unreadable.</summary>
@@ -110,6 +113,7 @@ internal sealed class BackgroundSweep {
 				governed++;
 			}
 		}
+		if (governed > 0) Journal();
 		if (!logged) {
 			logged = true;
 			Logger.Info(Lang.T("log.gamemodesweep.1").TrimEnd() + (aggressive ? Lang.T("t.gamemodesweep.2") : "") + Lang.T("log.gamemodesweep.7") + governed
@@ -134,7 +138,45 @@ internal sealed class BackgroundSweep {
 			else { Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.Pending); continue; }
 			receipts.Remove(r.Process.Pid);
 		}
+		Journal();
 		return receipts.Count == 0;
+	}
+
+	/// <summary>Saves "pid,creation,original,applied" of every receipt that any sweep holds (the key is dropped when none).</summary>
+	void Journal() {
+		lock (journaled) {
+			journaled.Remove(this);
+			if (receipts.Count > 0) journaled.Add(this);
+			List<string> items = new List<string>();
+			foreach (BackgroundSweep sweep in journaled)
+				foreach (Receipt r in sweep.receipts.Values) items.Add(r.Process.Pid + "," + r.Process.Creation + "," + r.Original + "," + r.Applied);
+			if (items.Count == 0 ? !Settings.TryRemove(JournalKey, true) : !Settings.SaveStrDurable(JournalKey, string.Join(";", items.ToArray())))
+				Logger.Warn("Suppression background journal: phase=save failed");
+		}
+	}
+
+	/// <summary>
+	/// Start-up: puts back the classes a run that ended without restoring left in the journal, where
+	/// they still read as written then. Receipts that cannot be read or written yet stay for the
+	/// next start; true when none is left.
+	/// </summary>
+	internal static bool Recover() { return Recover(NativeRead, NativeWrite); }
+
+	internal static bool Recover(Func<int, long, int> read, Func<int, long, int, bool> write) {
+		string text;
+		if (!Settings.TryLoadStr(JournalKey, out text) || text.Length == 0) return true;
+		List<string> kept = new List<string>();
+		int restored = 0;
+		foreach (string item in text.Split(';')) {
+			string[] f = item.Split(',');
+			int pid, original, applied, now; long birth;
+			if (f.Length != 4 || !int.TryParse(f[0], out pid) || !long.TryParse(f[1], out birth) || !int.TryParse(f[2], out original) || !int.TryParse(f[3], out applied)) continue;
+			if ((now = read(pid, birth)) < 0 || now == applied && !(write(pid, birth, original) && read(pid, birth) == original)) kept.Add(item);
+			else if (now == applied) restored++;
+		}
+		if (restored > 0) Logger.Info(Lang.T("log.program.2") + restored + Lang.T("log.program.3"));
+		bool saved = kept.Count == 0 ? Settings.TryRemove(JournalKey, true) : Settings.SaveStrDurable(JournalKey, string.Join(";", kept.ToArray()));
+		return kept.Count == 0 && saved;
 	}
 
 	[DllImport("kernel32.dll", SetLastError = true)] static extern bool SetPriorityClass(IntPtr process, uint priority);

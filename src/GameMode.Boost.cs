@@ -32,6 +32,7 @@ namespace PaviseApp {
             internal ThreadPriorityReservation Reservation;
             internal HardThreadPlan Plan;
             internal ulong JobMask;
+            internal readonly Dictionary<string, string> Failures = new Dictionary<string, string>(StringComparer.Ordinal);
         }
 
         /// <summary>The render-thread reading of the game's last session, for RenderAffinityDialog; null when none was taken.</summary>
@@ -50,7 +51,7 @@ namespace PaviseApp {
             b.Rule = m.Policy.GameSchedulingOn ? PolicyResolver.StoredSchedulingRule(d.Profile) : null;
             if (b.Rule != null && !b.Rule.IsOff && !b.Rule.UsesClassicThreadBoost) Step(b, Lang.T("lib.threads.title"), () => OpenScheduling(b));
             string own;
-            b.Classic = b.Capture == null && ThreadBoostSelection.IsOn(d.Profile.Overrides.TryGetValue(ThreadBoostSelection.Key, out own) ? own : ThreadBoostSelection.RawGlobal);
+            b.Classic = (b.Rule == null || b.Rule.IsOff || b.Rule.UsesClassicThreadBoost) && ThreadBoostSelection.IsOn(d.Profile.Overrides.TryGetValue(ThreadBoostSelection.Key, out own) ? own : ThreadBoostSelection.RawGlobal);
             Step(b, "cores", () => EnsureCores(b, m.Policy));
             Step(b, "nvidia", () => Logger.Info("AUTO [" + b.Token + "] NVIDIA | " + InspectNvProfile(d.Profile, d.RendererPath, null)));
             MaintainMatchParts();
@@ -85,7 +86,7 @@ namespace PaviseApp {
                 FrameCoordination.ConfigureLayoutObservation(null);
                 FrameCoordination.ReleaseObserver();
             }
-            Restored(b, "FrameCoordination", () => FrameCoordination.ReleaseBoost(pid, birth));
+            if (b.Classic) Restored(b, "FrameCoordination", () => FrameCoordination.ReleaseBoost(pid, birth));
             if (b.Lease != null) b.Lease.Revoke();
             if (b.Hard != null) Restored(b, Lang.T("lib.threads.title"), () => {
                 // Restore stops game thread control first; what stays unproven is left to the guardian.
@@ -103,10 +104,6 @@ namespace PaviseApp {
         private void OpenScheduling(BoostParts b) {
             GameDetection d = b.Detection;
             CriticalThreadRule rule = b.Rule;
-            b.Capture = new ThreadLayoutCaptureRequest(d.RendererPid, d.RendererCreation, d.Profile.Id, AutoCores.NowTicks,
-                (stage, detail, usable) => Logger.Info("线程调度 " + stage + " | " + b.Name + " | " + (usable ? "" : "× ") + detail), rule.UsesWorkloadDiscovery);
-            b.Load = new SchedulingLoadWatch();
-            FrameCoordination.ConfigureLayoutObservation(b.Capture);
             CriticalThreadAllowedRange range = CriticalThreadAllowedRange.For(d.Profile);
             if (range.Error != null) throw new InvalidOperationException(range.Error);
             b.Lease = new CriticalThreadTargetLease(Guid.NewGuid(), d.RendererPid, d.RendererCreation, d.RendererPath, range.Mask,
@@ -114,6 +111,10 @@ namespace PaviseApp {
             b.Hard = CriticalThreadHardAffinitySession.OpenNative(b.Lease);
             b.Hard.UseWorkerAdmissionBudget(new HardThreadWorkerAdmissionBudget());
             b.Control = b.Hard.OpenGameThreadControl(rule.IsTimeCriticalRender ? rule : null);
+            b.Capture = new ThreadLayoutCaptureRequest(d.RendererPid, d.RendererCreation, d.Profile.Id, AutoCores.NowTicks,
+                (stage, detail, usable) => Logger.Info("线程调度 " + stage + " | " + b.Name + " | " + (usable ? "" : "× ") + detail), rule.UsesWorkloadDiscovery);
+            b.Load = new SchedulingLoadWatch();
+            FrameCoordination.ConfigureLayoutObservation(b.Capture);
         }
 
         /// <summary>
@@ -161,15 +162,17 @@ namespace PaviseApp {
                 lock (lastBottleneck) lastBottleneck[b.Detection.Profile.Id ?? ""] = SchedulingBottleneckEvidence.From(baseline.Relation, baseline.Presenter, DateTime.Now, b.Capture.PresentIdentityOnly);
             ulong allowed = b.Lease == null ? 0UL : b.Lease.AllowedMask;
             ulong[] physical = CpuTopology.PhysicalCoreMasks();
-            HardThreadChoice[] pins = new HardThreadChoice[0];
+            HardThreadChoice[] pins = new HardThreadChoice[0], workers = new HardThreadChoice[0];
             HardThreadIdentity[] raise;
             string reason;
             if (rule.UsesWorkloadDiscovery) {
                 UnifiedWorkloadPlan plan = UnifiedWorkloadPlan.Create(UnifiedWorkloadDiscovery.Select(baseline, sample, pid, birth, now), allowed, physical, CpuTopology.PerfMask, 0UL);
                 reason = plan.Describe();
                 raise = plan.Valid ? plan.PriorityRoles ?? new HardThreadIdentity[0] : new HardThreadIdentity[0];
-                if (plan.Valid && rule.WritesOtherThreadRanges)
-                    pins = new[] { plan.Primary, plan.Secondary }.Where(c => c != null).Concat(plan.SelectedWorkers ?? new HardThreadChoice[0]).ToArray();
+                if (plan.Valid && rule.WritesOtherThreadRanges) {
+                    pins = new[] { plan.Primary, plan.Secondary }.Where(c => c != null).ToArray();
+                    workers = plan.SelectedWorkers;
+                }
             } else if (rule.PinsRenderThread) {
                 raise = UnifiedThreadAdmissionPolicy.Select(baseline, sample, null, pid, birth, now, false, out reason);
                 string why = "";
@@ -185,11 +188,12 @@ namespace PaviseApp {
                 b.Placed = b.Capture.ObservationExhausted;
                 return;
             }
+            if (b.Reservation != null) b.Reservation.Dispose();
             b.Reservation = ThreadPriorityReservation.Create(pid, birth, raise.Concat(pins.Select(p => p.Thread)).GroupBy(t => t.Key).Select(g => g.First()).ToArray());
             FrameCoordination.ReleaseReservedPriority();
             bool ok = true;
             if (pins.Length > 0 && b.Hard != null) {
-                HardThreadPlan plan = b.Plan = b.Hard.CreatePlan(pins);
+                HardThreadPlan plan = b.Plan = b.Hard.CreatePlan(pins, false, false, workers, false, workers.Length > 0);
                 HardThreadCoverage coverage;
                 ok = b.Hard.Apply(plan, CriticalThreadRuntimePolicy.Batch(sample, plan, b.Hard.ActiveReceipts, out coverage), coverage);
             }
@@ -292,9 +296,16 @@ namespace PaviseApp {
             return !LegacyPurge.HasHardThreadRecoveryDebt(dataDir);
         }
 
+        /// <summary>Runs one part; a failure is logged once until it changes or the part succeeds.</summary>
         private static void Step(BoostParts b, string item, Action work) {
-            try { work(); }
-            catch (Exception e) { Logger.Warn("AUTO [" + b.Token + "] " + item + " | " + PerformanceTuning.Label("failed") + " | " + e.GetType().Name + " " + e.Message); }
+            string last;
+            try { work(); b.Failures.Remove(item); }
+            catch (Exception e) {
+                string text = e.GetType().Name + " " + e.Message;
+                if (b.Failures.TryGetValue(item, out last) && last == text) return;
+                b.Failures[item] = text;
+                Logger.Warn("AUTO [" + b.Token + "] " + item + " | " + PerformanceTuning.Label("failed") + " | " + text);
+            }
         }
 
         private static void Restored(BoostParts b, string item, Func<bool> work) {

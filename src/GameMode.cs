@@ -496,6 +496,8 @@ namespace PaviseApp {
             if (m.Policy.BoostGame) {
                 m.Gpu = new GpuPriorityLease();
                 Report(m, Lang.T("log.gamemodeboost.31").Trim(), GpuPriorityLease.Run(m.Gpu, d.RendererPid, d.RendererCreation, false), false);
+                // A lease that claimed nothing has nothing to restore.
+                if (m.Gpu.Phase == 'N' && !m.Gpu.PendingCheckpoint) m.Gpu = null;
             }
             if (m.Policy.ValueOf("GmAwake") == "1" && BackgroundSessionPolicy.KeepAwake(true, d)) Report(m, Lang.T("set.awake"), m.Awake = KeepAwake(true), false);
             GameExtension.Current.NotifySession(d.Profile, d.RendererPid, d.RendererCreation, WeGameGameExtension.CanAutoDetachRenderer(d, true));
@@ -535,39 +537,44 @@ namespace PaviseApp {
             EndMatchParts();
             GameExtension.Current.NotifySession(d.Profile, d.RendererPid, d.RendererCreation, false);
             if (m.Awake) m.Awake = !KeepAwake(false);
-            bool restored = RestoreParts(m, 5000);
+            string left = RestoreParts(m, 5000);
             Logger.Info(Lang.T("log.gamemodeboost.52") + reason + Lang.T("log.gamemodeboost.53") + m.Sweep.Ledger.Capture().Restored + Lang.T("log.gamemodeboost.54"));
-            Logger.Info("SESSION [" + m.Token + "] " + (restored ? "restored" : "restore-failed") + " | " + name);
-            if (restored) return;
+            Logger.Info("SESSION [" + m.Token + "] " + (left.Length == 0 ? "restored" : "restore-failed") + " | " + name);
+            if (left.Length == 0) return;
             leftover = m;
             leftoverRetries = 0;
             leftoverDue = NowMs + 5000;
-            Logger.Warn(Lang.T("log.gamemodeenv.38") + name + Lang.T("log.gamemodeenv.39"));
+            Logger.Warn(Lang.T("log.gamemodeenv.38") + name + " " + left + Lang.T("log.gamemodeenv.39"));
         }
 
-        /// <summary>One restore attempt of every part a match holds; true when nothing is left.</summary>
-        private bool RestoreParts(Match m, int waitMs) {
+        /// <summary>One restore attempt of every part a match holds; the parts still left ("" when none).</summary>
+        private string RestoreParts(Match m, int waitMs) {
             bool guard;
             lock (gate) guard = running;
             actions.Queue(guard, false, guard ? LibraryPaths(GetProfiles()) : null);
-            bool ok = actions.WaitForSessionRestore(waitMs);
-            ok &= laboratory.WaitForRestore(waitMs);
-            ok &= timerLease.Update(false, DateTime.UtcNow.Ticks);
+            List<string> left = new List<string>();
+            if (!actions.WaitForSessionRestore(waitMs)) left.Add("actions");
+            if (!laboratory.WaitForRestore(waitMs)) left.Add("laboratory");
+            if (!timerLease.Update(false, DateTime.UtcNow.Ticks)) left.Add("timer");
             if (m.Maintenance) Report(m, Lang.T("gm.pausemaint"), !(m.Maintenance = !MaintenancePauseEngine.Shared.Restore()), true);
+            if (m.Maintenance) left.Add("maintenance");
             if (m.Gpu != null && GpuPriorityLease.Run(m.Gpu, m.Detection.RendererPid, m.Detection.RendererCreation, true)) m.Gpu = null;
-            return m.Sweep.Restore() && ok && !m.Maintenance && m.Gpu == null;
+            if (m.Gpu != null) left.Add("gpu");
+            if (!m.Sweep.Restore()) left.Add("background");
+            return string.Join(",", left.ToArray());
         }
 
         private void RetryLeftover(bool final) {
             Match m = leftover;
             leftoverRetries++;
-            if (RestoreParts(m, final ? 5000 : 1000)) {
+            string left = RestoreParts(m, final ? 5000 : 1000);
+            if (left.Length == 0) {
                 leftover = null;
                 Logger.Info(Lang.T("log.gamemodeenv.40") + Lang.T("log.gamemodeenv.41") + leftoverRetries);
                 Logger.Info("SESSION [" + m.Token + "] restored | " + m.Detection.Profile.Name);
                 return;
             }
-            Logger.Warn(Lang.T("t.gamemode.51") + " " + m.Detection.Profile.Name + " #" + leftoverRetries);
+            Logger.Warn(Lang.T("t.gamemode.51") + " " + m.Detection.Profile.Name + " " + left + " #" + leftoverRetries);
             leftoverDue = NowMs + Math.Min(300000L, 5000L << Math.Min(leftoverRetries, 6));
         }
 

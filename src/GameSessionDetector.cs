@@ -266,7 +266,8 @@ namespace PaviseApp {
                     if (PdhOpenQueryW(null, IntPtr.Zero, out query) != 0
                         || PdhAddEnglishCounterW(query, "\\GPU Engine(*engtype_3D)\\Utilization Percentage", IntPtr.Zero, out counter) != 0
                         || PdhCollectQueryData(query) != 0) { failed = true; return null; }
-                    return null;
+                    // Readable, but the first interval has not passed yet.
+                    return new Dictionary<int, double>();
                 }
                 if (PdhCollectQueryData(query) != 0) return null;
                 uint bytes = 0, count = 0;

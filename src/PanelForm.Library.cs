@@ -216,7 +216,7 @@ internal sealed partial class PanelForm {
       string conflict = PolicyResolver.GlobalValue("GmGameSchedulingV1") != "1" ? "gm.scheduling.masteroff"
           : !PolicyResolver.For(p).GameSchedulingOn ? "gm.scheduling.gameoff" : null;
       using (RenderAffinityDialog dialog = new RenderAffinityDialog(p, PolicyResolver.StoredSchedulingRule(p),
-          (rule, resource) => SaveSchedulingRule(gameMode, id, rule, resource), conflict))
+          (rule, resource) => SaveSchedulingRule(gameMode, id, rule, resource), conflict, null, GameMode.LastBottleneck(p)))
         dialog.ShowDialog(content.FindForm());
       sync();
     };

@@ -6,14 +6,14 @@ using System.Windows.Forms;
 
 namespace PaviseApp {
 internal sealed partial class PanelForm {
+  /// <summary>The Settings tab shown, kept across page rebuilds.</summary>
+  private int settingsTab;
+
   /// <summary>
   /// Settings: a frame with the General, Maintenance and Appearance tabs over one category panel
   /// of tiles each. Language, scale, light mode and accents rebuild the pages; the mode animation
   /// panel saves each pick at once.
   /// </summary>
-  /// <summary>The Settings tab shown, kept across page rebuilds.</summary>
-  private int settingsTab;
-
   private Control BuildSettingsPage() {
     var surface = new SettingsWorkspaceSurface { Name = "SettingsPage" };
     var title = new Label { Text = Lang.T("nav.set"), Font = Theme.UI(15f, true), ForeColor = Theme.Fg, BackColor = Color.Transparent, AutoSize = true };

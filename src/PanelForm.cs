@@ -57,7 +57,7 @@ internal sealed partial class PanelForm : Form {
     tray.ContextMenuStrip.Items.Add(Lang.T("tray.exit"), null, (s, e) => Close());
     tray.DoubleClick += (s, e) => { Show(); WindowState = FormWindowState.Normal; Activate(); };
     tray.Visible = true;
-    gameMode.StateChanged += () => { if (IsHandleCreated) BeginInvoke((Action)UpdateGuardState); };
+    gameMode.StateChanged += () => { if (IsHandleCreated) BeginInvoke((Action)(() => { UpdateGuardState(); HideForMatch(); })); };
     UpdateGuardState();
     ShowPage(0);
   }
@@ -75,6 +75,8 @@ internal sealed partial class PanelForm : Form {
   }
 
   private void ShowPage(int index) {
+    // The About tab carries a mark while release notes are unseen; showing the page marks them seen.
+    nav.SetHot(new bool[] { false, false, false, false, false, false, index != (int)PageId.About && ReleaseNotes.HasUnseen });
     if (pages[index] == null) {
       pages[index] = CreatePage((PageId)index);
       pages[index].Dock = DockStyle.Top;
@@ -111,6 +113,8 @@ internal sealed partial class PanelForm : Form {
       pages[i] = null;
     }
     BackColor = Theme.Bg;
+    if (Dpi.Scale != builtScale)
+      ClientSize = new Size(Theme.S(WorkspaceLayout.DefaultWidth), Theme.S(WorkspaceLayout.DefaultHeight));
     nav.SetTabs(Array.ConvertAll(NavKeys, Lang.T), null);
     settings.AccessibleName = Lang.T("nav.set");
     tray.ContextMenuStrip.Items[0].Text = Lang.T("tray.exit");
@@ -123,6 +127,23 @@ internal sealed partial class PanelForm : Form {
   }
 
   private string caption = "";
+  private string hiddenFor = "";
+
+  /// <summary>
+  /// With AutoHideOnGame on, the window goes to the tray 10 s after a game is detected, once per
+  /// match, if that match is still on.
+  /// </summary>
+  private void HideForMatch() {
+    string token = gameMode.SessionToken;
+    if (gameMode.Current == null || token == hiddenFor || !Settings.Load("AutoHideOnGame", true)) return;
+    hiddenFor = token;
+    Timer wait = new Timer { Interval = 10000 };
+    wait.Tick += (s, e) => {
+      wait.Dispose();
+      if (gameMode.Current != null && gameMode.SessionToken == token && Visible) Hide();
+    };
+    wait.Start();
+  }
 
   /// <summary>The header caption and the tray text follow the guard: admin, not elevated, guarding.</summary>
   private void UpdateGuardState() {

@@ -537,6 +537,8 @@ namespace PaviseApp
                 Recover("hardthread", () => GameMode.RecoverThreadBoost(Paths.Data));
                 Recover("framecoordination", FrameCoordination.HealFromCrash);
                 Recover("nvprofile", () => GameNvPersistentRecovery.Restore(Paths.Data));
+                Recover("background", BackgroundSweep.Recover);
+                Recover("powerplan", PowerPlan.RestoreMatchPlan);
                 ThreadPool.QueueUserWorkItem(state =>
                 {
                     try { SecurityProductCatalog.StartupScanOnce(); }
@@ -545,12 +547,15 @@ namespace PaviseApp
                 GameExtension.Current.Start();
                 using (GameMode gameMode = new GameMode())
                 {
+                    PrivacyControl.AdmissionAllowed = () => !gameMode.InMatch;
                     if (GameMode.SwitchedOn) gameMode.Start();
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
                     Application.Run(new PanelForm(gameMode));
                 }
                 GameExtension.Current.Shutdown(3000);
+                PrivacyControl.CloseWork(3000);
+                PerformanceTuning.CloseEnvironmentWork(3000);
                 if (!FrameCoordination.Close(3000)) Logger.Warn("FrameCoordination close | restore left to its worker");
             }
             if (ReopenAfterExit)

@@ -8,6 +8,11 @@ using Xunit;
 
 namespace PaviseApp.Tests
 {
+    /// <summary>A running guard shares process-wide parts (recovery cycle, laboratory session, log), so these run alone.</summary>
+    [CollectionDefinition("GameSession", DisableParallelization = true)]
+    public class GameSessionCollection { }
+
+    [Collection("GameSession")]
     public class GameSessionTests
     {
         private static bool WaitFor(Func<bool> done, int ms)
