@@ -21,29 +21,35 @@ internal static class BackgroundSessionPolicy {
 
 // One match's background governance. It lowers the CPU priority class of this session's ordinary
 // background processes (below normal; idle in aggressive mode) and of the Windows background
-// targets (idle), keeps a receipt per pid and creation (also in Settings, for Recover after a
-// crash), counts every outcome in a BackgroundRecoveryLedger and, at restore, puts back each class
-// that still reads as written here.
+// targets (idle) and, with GmGpuDemote while HAGS reads off, their GPU scheduling class (idle). It
+// keeps a receipt per pid and creation (also in Settings, for Recover after a crash), counts every
+// outcome in a BackgroundRecoveryLedger and, at restore, puts back each class that still reads as
+// written here.
 internal sealed class BackgroundSweep {
 	internal const int Normal = 0x20, BelowNormal = 0x4000, Idle = 0x40;
 	internal const string JournalKey = "PrevBackgroundPriorityV1";
 	const int Attempts = 3;
 	static readonly List<BackgroundSweep> journaled = new List<BackgroundSweep>();
-	static readonly string[] WindowsServices = { "WSearch", "DiagTrack", "DPS", "WdiServiceHost", "WdiSystemHost", "diagsvc" };
+	static readonly string[] WindowsServices = { "WSearch", "DiagTrack", "DPS", "WdiServiceHost", "WdiSystemHost", "diagsvc", "Spooler" };
 
 	/// <summary>The class of pid/birth: positive the class, 0 gone (or the pid is reused), -1 unreadable.</summary>
 	internal Func<int, long, int> ReadPriority = NativeRead;
 	internal Func<int, long, int, bool> WritePriority = NativeWrite;
 	internal Func<IList<string>, Func<bool>, Dictionary<string, ServiceHostBinding>> ReadServices = ServiceCatalog.ReadHosts;
+	/// <summary>GpuPriorityLease.Run(lease, pid, birth, restore, Idle, checkpoint).</summary>
+	internal Func<GpuPriorityLease, int, long, bool, Func<bool>, bool> RunGpu = RunGpuLease;
+	internal Func<bool> HagsOff = delegate { bool supported, on; return HagsTweak.TryQueryState(out supported, out on) && !on; };
 	internal readonly BackgroundRecoveryLedger Ledger;
 
-	sealed class Receipt { internal ProcEntry Process; internal int Original, Applied; internal BackgroundRecoveryLedger.Ticket Ticket; }
+	/// <summary>Applied 0 once the CPU class is settled; Gpu null when no GPU class is held.</summary>
+	sealed class Receipt { internal ProcEntry Process; internal int Original, Applied; internal GpuPriorityLease Gpu; internal BackgroundRecoveryLedger.Ticket Ticket; }
 	readonly Dictionary<int, Receipt> receipts = new Dictionary<int, Receipt>();
 	readonly HashSet<string> settled = new HashSet<string>(StringComparer.Ordinal);
 	readonly Dictionary<string, int> failures = new Dictionary<string, int>(StringComparer.Ordinal);
 	readonly ServiceWhitelistObserver serviceRules = new ServiceWhitelistObserver();
 	List<KeyValuePair<string, int>> windowsServices;
 	bool logged;
+	bool? hagsOff;
 
 	internal BackgroundSweep(long session) { Ledger = new BackgroundRecoveryLedger(session); }
 
@@ -58,7 +64,8 @@ internal sealed class BackgroundSweep {
 
 	/// <summary>
 	/// One pass over snapshot. Kept out: Pavise, the game's family (only the renderer when the game's
-	/// GameFamilyBackground is on), other sessions, the catalogs (GameSessionDetector.ElectionVetoed),
+	/// GameFamilyBackground is on), other sessions (but the session-0 services BackgroundServicePolicy
+	/// admits), the catalogs (GameSessionDetector.ElectionVetoed),
 	/// the whitelist's process rules and the hosts of its service rules. Returns how many processes
 	/// this pass governed; the first pass is logged.
 	/// </summary>
@@ -66,6 +73,7 @@ internal sealed class BackgroundSweep {
 		if (snapshot == null || detection == null || policy == null || !policy.SuppressBackground) return 0;
 		rules = rules ?? new List<WhitelistRule>();
 		bool aggressive = BackgroundGovernancePolicy.Load() == BackgroundGovernancePolicy.Aggressive;
+		bool gpuDemote = policy.ValueOf("GmGpuDemote") == "1" && (hagsOff ?? (hagsOff = HagsOff()).Value);
 		HashSet<int> guarded = new HashSet<int> { selfPid, detection.RendererPid };
 		if (detection.Profile == null || !detection.Profile.SuppressFamilyBackground) guarded.UnionWith(detection.FamilyPids);
 		List<string> serviceNames = new List<string>();
@@ -79,8 +87,9 @@ internal sealed class BackgroundSweep {
 					if (host.Value != null && host.Value.Known && host.Value.ProcessId > 4) windowsServices.Add(new KeyValuePair<string, int>(host.Key, host.Value.ProcessId));
 			} catch (Exception) { }
 		}
+		string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 		Dictionary<int, WindowsBackgroundTarget> windowsTargets = WindowsBackgroundPolicy.Select(snapshot, windowsServices, session,
-			Environment.GetFolderPath(Environment.SpecialFolder.Windows), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+			windows, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
 			Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), delegate(ProcEntry e) { return e.Path; }, guarded);
 		int governed = 0, pending = 0, kept = 0;
 		using (SuccessLogBatch.Begin("sweep")) {
@@ -89,7 +98,9 @@ internal sealed class BackgroundSweep {
 				Receipt held;
 				if (settled.Contains(identity) || receipts.TryGetValue(p.Pid, out held) && held.Process.Creation == p.Creation) continue;
 				bool windowsTarget = windowsTargets.ContainsKey(p.Pid);
-				if (!windowsTarget && (p.Pid <= 4 || p.Creation <= 0 || p.Session != session || guarded.Contains(p.Pid)
+				// Session-0 services join only where BackgroundServicePolicy admits them (extreme preset).
+				bool serviceTarget = !windowsTarget && BackgroundServicePolicy.Eligible(policy.Preset, p, p.Path, windowsServices, windows);
+				if (!windowsTarget && (p.Pid <= 4 || p.Creation <= 0 || p.Session != session && !serviceTarget || guarded.Contains(p.Pid)
 					|| GameSessionDetector.ElectionVetoed(p.Name, p.Path) || GameAffinityJobLease.IsGuardian(p.Pid, p.Creation)
 					|| WindowsBackgroundPolicy.ExplicitlyProtected(p, p.Path, rules, delegate { return false; })
 					|| services != null && services.Protects(p.Pid, p.Creation))) { kept++; continue; }
@@ -108,7 +119,13 @@ internal sealed class BackgroundSweep {
 					continue;
 				}
 				Ledger.ObserveForwardEffects(ticket);
-				receipts[p.Pid] = new Receipt { Process = p, Original = original, Applied = want, Ticket = ticket };
+				Receipt receipt = receipts[p.Pid] = new Receipt { Process = p, Original = original, Applied = want, Ticket = ticket };
+				if (gpuDemote) {
+					// An unreadable class claims nothing and is skipped.
+					receipt.Gpu = new GpuPriorityLease();
+					RunGpu(receipt.Gpu, p.Pid, p.Creation, false, Journal);
+					if (receipt.Gpu.Phase == 'N' && !receipt.Gpu.PendingCheckpoint) receipt.Gpu = null;
+				}
 				SuccessLogBatch.Record("priority", p.Name, p.Pid, p.Creation, want == Idle ? "idle" : "below-normal");
 				governed++;
 			}
@@ -129,29 +146,38 @@ internal sealed class BackgroundSweep {
 	/// </summary>
 	internal bool Restore() {
 		foreach (Receipt r in new List<Receipt>(receipts.Values)) {
-			int now = ReadPriority(r.Process.Pid, r.Process.Creation);
-			if (now < 0) { Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.Pending); continue; }
-			if (now == 0) Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.Exited);
-			else if (now != r.Applied) Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.OtherGovernance);
-			else if (WritePriority(r.Process.Pid, r.Process.Creation, r.Original) && ReadPriority(r.Process.Pid, r.Process.Creation) == r.Original)
-				Ledger.RecordVerifiedRestore(r.Ticket);
-			else { Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.Pending); continue; }
-			receipts.Remove(r.Process.Pid);
+			if (r.Gpu != null && RunGpu(r.Gpu, r.Process.Pid, r.Process.Creation, true, Journal)) r.Gpu = null;
+			if (r.Applied != 0) {
+				int now = ReadPriority(r.Process.Pid, r.Process.Creation);
+				if (now < 0) { Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.Pending); continue; }
+				if (now == 0) Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.Exited);
+				else if (now != r.Applied) Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.OtherGovernance);
+				else if (WritePriority(r.Process.Pid, r.Process.Creation, r.Original) && ReadPriority(r.Process.Pid, r.Process.Creation) == r.Original)
+					Ledger.RecordVerifiedRestore(r.Ticket);
+				else { Ledger.Record(r.Ticket, BackgroundRecoveryLedger.State.Pending); continue; }
+				r.Applied = 0;
+			}
+			if (r.Gpu == null) receipts.Remove(r.Process.Pid);
 		}
 		Journal();
 		return receipts.Count == 0;
 	}
 
-	/// <summary>Saves "pid,creation,original,applied" of every receipt that any sweep holds (the key is dropped when none).</summary>
-	void Journal() {
+	/// <summary>
+	/// Saves "pid|creation|original|applied|GPU lease" of every receipt that any sweep holds (the
+	/// key is dropped when none); false when that failed.
+	/// </summary>
+	bool Journal() {
 		lock (journaled) {
 			journaled.Remove(this);
 			if (receipts.Count > 0) journaled.Add(this);
 			List<string> items = new List<string>();
 			foreach (BackgroundSweep sweep in journaled)
-				foreach (Receipt r in sweep.receipts.Values) items.Add(r.Process.Pid + "," + r.Process.Creation + "," + r.Original + "," + r.Applied);
-			if (items.Count == 0 ? !Settings.TryRemove(JournalKey, true) : !Settings.SaveStrDurable(JournalKey, string.Join(";", items.ToArray())))
-				Logger.Warn("Suppression background journal: phase=save failed");
+				foreach (Receipt r in sweep.receipts.Values)
+					items.Add(r.Process.Pid + "|" + r.Process.Creation + "|" + r.Original + "|" + r.Applied + "|" + (r.Gpu == null ? "" : r.Gpu.Encode()));
+			if (items.Count == 0 ? Settings.TryRemove(JournalKey, true) : Settings.SaveStrDurable(JournalKey, string.Join(";", items.ToArray()))) return true;
+			Logger.Warn("Suppression background journal: phase=save failed");
+			return false;
 		}
 	}
 
@@ -160,19 +186,26 @@ internal sealed class BackgroundSweep {
 	/// they still read as written then. Receipts that cannot be read or written yet stay for the
 	/// next start; true when none is left.
 	/// </summary>
-	internal static bool Recover() { return Recover(NativeRead, NativeWrite); }
+	internal static bool Recover() { return Recover(NativeRead, NativeWrite, RunGpuLease); }
 
-	internal static bool Recover(Func<int, long, int> read, Func<int, long, int, bool> write) {
+	internal static bool Recover(Func<int, long, int> read, Func<int, long, int, bool> write, Func<GpuPriorityLease, int, long, bool, Func<bool>, bool> runGpu) {
 		string text;
 		if (!Settings.TryLoadStr(JournalKey, out text) || text.Length == 0) return true;
 		List<string> kept = new List<string>();
 		int restored = 0;
 		foreach (string item in text.Split(';')) {
-			string[] f = item.Split(',');
-			int pid, original, applied, now; long birth;
-			if (f.Length != 4 || !int.TryParse(f[0], out pid) || !long.TryParse(f[1], out birth) || !int.TryParse(f[2], out original) || !int.TryParse(f[3], out applied)) continue;
-			if ((now = read(pid, birth)) < 0 || now == applied && !(write(pid, birth, original) && read(pid, birth) == original)) kept.Add(item);
-			else if (now == applied) restored++;
+			string[] f = item.Split('|');
+			int pid, original, applied, now = 0; long birth; GpuPriorityLease gpu = null;
+			if (f.Length != 5 || !int.TryParse(f[0], out pid) || !long.TryParse(f[1], out birth) || !int.TryParse(f[2], out original)
+				|| !int.TryParse(f[3], out applied) || f[4].Length > 0 && (gpu = GpuPriorityLease.Parse(f[4])) == null) continue;
+			// The journal is rewritten below, so the GPU restore keeps no checkpoint of its own.
+			bool gpuLeft = gpu != null && !runGpu(gpu, pid, birth, true, delegate { return true; });
+			if (applied != 0 && ((now = read(pid, birth)) < 0 || now == applied && !(write(pid, birth, original) && read(pid, birth) == original))) {
+				kept.Add(item);
+				continue;
+			}
+			if (now == applied && applied != 0) restored++;
+			if (gpuLeft) kept.Add(pid + "|" + birth + "|" + original + "|0|" + f[4]);
 		}
 		if (restored > 0) Logger.Info(Lang.T("log.program.2") + restored + Lang.T("log.program.3"));
 		bool saved = kept.Count == 0 ? Settings.TryRemove(JournalKey, true) : Settings.SaveStrDurable(JournalKey, string.Join(";", kept.ToArray()));
@@ -180,6 +213,10 @@ internal sealed class BackgroundSweep {
 	}
 
 	[DllImport("kernel32.dll", SetLastError = true)] static extern bool SetPriorityClass(IntPtr process, uint priority);
+
+	static bool RunGpuLease(GpuPriorityLease lease, int pid, long birth, bool restore, Func<bool> checkpoint) {
+		return GpuPriorityLease.Run(lease, pid, birth, restore, GpuPriorityLease.Idle, checkpoint);
+	}
 
 	static int NativeRead(int pid, long birth) {
 		return WithProcess(pid, birth, 0x1000, delegate(IntPtr h) { int c = (int)Native.GetPriorityClass(h); return c == 0 ? -1 : c; });

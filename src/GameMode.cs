@@ -204,7 +204,12 @@ namespace PaviseApp {
                     error = Lang.T("scan.already");
                 else if (!GameProfileStore.Save(dataDir, new List<GameProfile>(profiles) { profile }))
                     error = Lang.T("lib.family.save.failed");
-                else profiles.Add(profile);
+                else {
+                    profiles.Add(profile);
+                    // A manual re-add lifts the path's auto-add ignore entry.
+                    List<string> lifted = ignoredPaths.FindAll(p => !WhitelistRule.PathEquals(p, path));
+                    if (lifted.Count != ignoredPaths.Count && GameProfileStore.SaveIgnored(dataDir, lifted)) { ignoredPaths.Clear(); ignoredPaths.AddRange(lifted); }
+                }
             }
             if (error != null) return null;
             RaiseStateChanged();
@@ -245,6 +250,40 @@ namespace PaviseApp {
             }
             RaiseStateChanged();
             return true;
+        }
+
+        internal const string AutoAddKey = "GmAutoAdd";
+        private bool? autoAddOn;
+        private string autoAddSeen;
+
+        /// <summary>
+        /// Auto-add (Settings GmAutoAdd), between matches: the foreground, visible process with GPU
+        /// 3D activity at or above GpuConfirmPercent on two ticks in a row joins the library through
+        /// AddGame (a library candidate EXE not yet listed), unless its path is on the ignore list.
+        /// Without the window and GPU reads nothing is added.
+        /// </summary>
+        internal void AutoAdd(List<GameProcessSnapshot> processes, Dictionary<int, double> load, bool windowsKnown) {
+            bool on = Settings.Load(AutoAddKey, false);
+            if (on != autoAddOn) {
+                if (autoAddOn.HasValue || on) Logger.Info(Lang.T(on ? "log.autoadd.1" : "log.autoadd.2"));
+                autoAddOn = on;
+            }
+            string seen = null;
+            GameProcessSnapshot p = on && windowsKnown && load != null ? processes.Find(x => x.Foreground && x.Visible) : null;
+            double share = 0;
+            if (p != null && load.TryGetValue(p.Pid, out share) && share >= GameSessionDetector.GpuConfirmPercent && !IsAutoAddIgnored(p.Path)) {
+                seen = p.Pid + "/" + p.Creation;
+                string error;
+                GameProfile added = seen == autoAddSeen ? AddGame(p.Path, out error) : null;
+                if (added != null) Logger.Info(Lang.T("log.autoadd.3") + Math.Round(share) + Lang.T("log.autoadd.4") + added.Name
+                    + Lang.T("log.autoadd.5") + added.ExecutablePath + Lang.T("log.autoadd.6"));
+            }
+            autoAddSeen = seen;
+        }
+
+        private bool IsAutoAddIgnored(string exePath) {
+            string path = GameProfileStore.NormalizePath(exePath);
+            lock (gate) return ignoredPaths.Exists(p => WhitelistRule.PathEquals(p, path));
         }
 
         // ---- whitelist ----
@@ -301,20 +340,20 @@ namespace PaviseApp {
         internal bool LaptopPerformanceSupported { get; private set; }
 
         /// <summary>
-        /// Saved standby-cleaner thresholds "list|free|pollMs" (positive integers); null when
-        /// nothing valid is saved.
+        /// Saved standby-cleaner thresholds "list|free|pollMs" (0–1,048,576 MB each, 250–300,000 ms, as
+        /// standbycleaner.options.units states); null when nothing valid is saved.
         /// </summary>
         internal StandbyCleanerOptions StandbyCleaningOptions {
             get {
                 string[] parts = Settings.LoadStr(StandbyOptionsKey, "").Split('|');
                 int list, free, poll;
-                if (parts.Length != 3 || !Positive(parts[0], out list) || !Positive(parts[1], out free) || !Positive(parts[2], out poll)) return null;
+                if (parts.Length != 3 || !InRange(parts[0], 0, 1048576, out list) || !InRange(parts[1], 0, 1048576, out free) || !InRange(parts[2], 250, 300000, out poll)) return null;
                 return new StandbyCleanerOptions { ListMegabytes = list, FreeMegabytes = free, PollingMilliseconds = poll };
             }
         }
 
-        private static bool Positive(string text, out int value) {
-            return int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value) && value > 0;
+        private static bool InRange(string text, int min, int max, out int value) {
+            return int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value) && value >= min && value <= max;
         }
 
         /// <summary>Saves the background governance level (0 normal, 1 aggressive); the next sweep uses it.</summary>
@@ -386,7 +425,8 @@ namespace PaviseApp {
             internal BackgroundSweep Sweep;
             internal GpuPriorityLease Gpu;
             internal bool Maintenance, Awake;
-            internal bool? Timer;
+            internal bool? Timer, Power;
+            internal Timer Standby;
         }
 
         private static int OwnProcess(Func<System.Diagnostics.Process, int> read) {
@@ -436,7 +476,10 @@ namespace PaviseApp {
                     pending = null;
                 }
                 if (found != null) Activate(found, snapshot);
-                else actions.Queue(true, false, LibraryPaths(library));
+                else {
+                    AutoAdd(processes, load, windowsKnown);
+                    actions.Queue(true, false, LibraryPaths(library));
+                }
                 return;
             }
             GameDetection d = m.Detection;
@@ -493,6 +536,7 @@ namespace PaviseApp {
             laboratory.BeginAutomaticCycle(serial);
             timerLease.BeginAutomaticCycle(m.Token);
             if (m.Policy.ValueOf("GmPauseMaintenanceV1") == "1") Report(m, Lang.T("gm.pausemaint"), m.Maintenance = MaintenancePauseEngine.Shared.Activate(), false);
+            if ((m.Power = PowerPlan.ActivateMatchPlan()).HasValue) Report(m, Lang.T("power.name"), m.Power.Value, false);
             if (m.Policy.BoostGame) {
                 m.Gpu = new GpuPriorityLease();
                 Report(m, Lang.T("log.gamemodeboost.31").Trim(), GpuPriorityLease.Run(m.Gpu, d.RendererPid, d.RendererCreation, false), false);
@@ -500,6 +544,7 @@ namespace PaviseApp {
                 if (m.Gpu.Phase == 'N' && !m.Gpu.PendingCheckpoint) m.Gpu = null;
             }
             if (m.Policy.ValueOf("GmAwake") == "1" && BackgroundSessionPolicy.KeepAwake(true, d)) Report(m, Lang.T("set.awake"), m.Awake = KeepAwake(true), false);
+            if (m.Policy.ValueOf("GmStandbyCleanerV2") == "1") StartStandbyCleaner(m);
             GameExtension.Current.NotifySession(d.Profile, d.RendererPid, d.RendererCreation, WeGameGameExtension.CanAutoDetachRenderer(d, true));
             BeginMatchParts(d);
             RunParts(m, snapshot);
@@ -537,6 +582,7 @@ namespace PaviseApp {
             EndMatchParts();
             GameExtension.Current.NotifySession(d.Profile, d.RendererPid, d.RendererCreation, false);
             if (m.Awake) m.Awake = !KeepAwake(false);
+            if (m.Standby != null) m.Standby.Dispose();
             string left = RestoreParts(m, 5000);
             Logger.Info(Lang.T("log.gamemodeboost.52") + reason + Lang.T("log.gamemodeboost.53") + m.Sweep.Ledger.Capture().Restored + Lang.T("log.gamemodeboost.54"));
             Logger.Info("SESSION [" + m.Token + "] " + (left.Length == 0 ? "restored" : "restore-failed") + " | " + name);
@@ -560,6 +606,11 @@ namespace PaviseApp {
             if (m.Maintenance) left.Add("maintenance");
             if (m.Gpu != null && GpuPriorityLease.Run(m.Gpu, m.Detection.RendererPid, m.Detection.RendererCreation, true)) m.Gpu = null;
             if (m.Gpu != null) left.Add("gpu");
+            if (m.Power.HasValue) {
+                bool restored = PowerPlan.RestoreMatchPlan();
+                Report(m, Lang.T("power.name"), restored, true);
+                if (restored) m.Power = null; else left.Add("power");
+            }
             if (!m.Sweep.Restore()) left.Add("background");
             return string.Join(",", left.ToArray());
         }
@@ -588,6 +639,17 @@ namespace PaviseApp {
             List<string> paths = new List<string>();
             foreach (GameProfile profile in library) if (!string.IsNullOrEmpty(profile.PreferredExecutablePath)) paths.Add(profile.PreferredExecutablePath);
             return paths.ToArray();
+        }
+
+        /// <summary>Checks the standby list on its own timer for the match; invalid thresholds stop the cleanup.</summary>
+        private void StartStandbyCleaner(Match m) {
+            StandbyCleanerOptions options = StandbyCleaningOptions;
+            if (options == null) { Logger.Warn(Lang.T("standbycleaner.config.invalid")); return; }
+            StandbyCleaner cleaner = new StandbyCleaner(options);
+            m.Standby = new Timer(delegate {
+                bool? purged = cleaner.Check(NowMs);
+                if (purged.HasValue) Report(m, Lang.T("gm.standbycleaner"), purged.Value, false);
+            }, null, 0, options.PollingMilliseconds);
         }
 
         [DllImport("kernel32.dll")] private static extern uint SetThreadExecutionState(uint flags);

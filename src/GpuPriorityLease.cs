@@ -109,21 +109,22 @@ namespace PaviseApp {
 
         /// <summary>Settings key of the crash record "pid;birth;lease" (empty once settled).</summary>
         internal const string CheckpointKey="GmGpuPriorityLeaseV1";
-        /// <summary>D3DKMT_SCHEDULINGPRIORITYCLASS_HIGH.</summary>
-        internal const int High=4;
+        /// <summary>D3DKMT_SCHEDULINGPRIORITYCLASS_HIGH and _IDLE.</summary>
+        internal const int High=4, Idle=0;
         /// <summary>
-        /// One Apply (restore false) or Restore on the live process pid/birth, checkpointed under
-        /// CheckpointKey. A pid with no process reads as gone, which settles the lease.
+        /// One Apply of desired (restore false) or Restore on the live process pid/birth, checkpointed
+        /// under CheckpointKey unless the caller keeps its own checkpoint. A pid with no process reads
+        /// as gone, which settles the lease.
         /// </summary>
-        internal static bool Run(GpuPriorityLease lease,int pid,long birth,bool restore){
+        internal static bool Run(GpuPriorityLease lease,int pid,long birth,bool restore,int desired=High,Func<bool> checkpoint=null){
             IntPtr handle;
             try{ handle=Native.OpenProcess(0x1200,false,pid); }
             catch(Exception e) when(e is DllNotFoundException||e is EntryPointNotFoundException){ return false; }
             bool gone=handle==IntPtr.Zero&&Native.LastOpenProcessFailureWasNoSuchProcess();
             if(handle==IntPtr.Zero&&!gone) return false;
             Func<int> identity=delegate{ return gone?Native.IdentityGone:Native.QueryProcessIdentityState(handle,birth); };
-            Func<bool> checkpoint=delegate{ return Settings.SaveStrDurable(CheckpointKey,lease.Phase=='N'||lease.Phase=='S'?"":pid.ToString(CultureInfo.InvariantCulture)+";"+birth.ToString(CultureInfo.InvariantCulture)+";"+lease.Encode()); };
-            try{ bool wrote; return restore?lease.Restore(handle,identity,checkpoint):lease.Apply(handle,High,identity,checkpoint,out wrote); }
+            checkpoint=checkpoint??delegate{ return Settings.SaveStrDurable(CheckpointKey,lease.Phase=='N'||lease.Phase=='S'?"":pid.ToString(CultureInfo.InvariantCulture)+";"+birth.ToString(CultureInfo.InvariantCulture)+";"+lease.Encode()); };
+            try{ bool wrote; return restore?lease.Restore(handle,identity,checkpoint):lease.Apply(handle,desired,identity,checkpoint,out wrote); }
             catch(Exception e) when(e is DllNotFoundException||e is EntryPointNotFoundException){ return false; }
             finally{ if(handle!=IntPtr.Zero) try{ Native.CloseHandle(handle); }catch(Exception){} }
         }

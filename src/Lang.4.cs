@@ -352,6 +352,7 @@ messages.Add("standbycleaner.options.savefailed", new[] {
             messages.Add("t.gamemodeenv.3", new[] { "Windows 更新暂停", "Windows Update pause" });
             messages.Add("t.gamemodeenv.4", new[] { "无输入降级关闭", "No-input throttling off" });
             messages.Add("t.gamemodeenv.5", new[] { "息屏防护", "Keep-display-awake" });
+            messages.Add("t.gamemodeenv.7", new[] { "MMCSS 多媒体调度", "MMCSS multimedia scheduling" });
             messages.Add("t.gamemodeenv.8", new[] { "AMD 流体运动帧", "AMD Fluid Motion Frames" });
             messages.Add("log.gamemodeenv.9", new[] { "环境项 ", "Environment item " });
             // The cut points let the item name and the failure count be inserted in each

@@ -33,6 +33,70 @@ namespace PaviseApp
 
         internal static bool NoSwitchSelected { get { return EffectivePlanId == "off"; } }
 
+        /// <summary>"previous,applied" of the plan a match switched to, until it is restored (a recovery record).</summary>
+        internal const string ReceiptKey = "PrevPowerPlan";
+        internal static IManagedPowerPlans Plans = new NativeManagedPowerPlans();
+        internal static Func<Guid> ReadActive = Native.ActivePowerScheme;
+        internal static Func<Guid, bool> SetActive = Native.SetActivePowerScheme;
+
+        /// <summary>
+        /// Match start: activates the chosen existing plan, with the previous one saved first.
+        /// Null when nothing is to be switched ("off", a handheld, the managed plan, or the plan is
+        /// already active); false when the plan could not be activated and verified.
+        /// </summary>
+        internal static bool? ActivateMatchPlan()
+        {
+            Guid plan, previous;
+            if (!Guid.TryParse(EffectivePlanId, out plan)) return null;
+            if ((previous = ReadActive()) == plan) return null;
+            if (previous == Guid.Empty || !Plans.Exists(plan) || !RestoreMatchPlan()
+                || !Settings.SaveStrDurable(ReceiptKey, previous.ToString("D") + "," + plan.ToString("D"))) return false;
+            if (SetActive(plan) && ReadActive() == plan)
+            {
+                Logger.Info("POWER event=activation-verified plan=" + plan.ToString("D"));
+                return true;
+            }
+            RestoreMatchPlan();
+            return false;
+        }
+
+        /// <summary>
+        /// Match end and start-up: puts back the saved previous plan while the plan a match
+        /// applied is still active; a plan changed since, or a previous plan that no longer
+        /// exists, is left alone. True when no receipt is left.
+        /// </summary>
+        internal static bool RestoreMatchPlan()
+        {
+            string[] receipt = Settings.LoadStr(ReceiptKey, "").Split(',');
+            Guid previous, applied;
+            if (receipt.Length == 2 && Guid.TryParse(receipt[0], out previous) && Guid.TryParse(receipt[1], out applied))
+            {
+                Guid active = ReadActive();
+                if (active == Guid.Empty) return false;
+                if (active == applied && Plans.Exists(previous) && !(SetActive(previous) && ReadActive() == previous)) return false;
+            }
+            return Settings.TryRemove(ReceiptKey, true);
+        }
+
+        /// <summary>
+        /// The plans through the powrprof members of Native: a plan exists when its name reads,
+        /// and is owned when it carries the managed plan's name. Only AC values can be read and
+        /// written; DC reads are unknown.
+        /// </summary>
+        internal sealed class NativeManagedPowerPlans : IManagedPowerPlans
+        {
+            public bool Exists(Guid scheme) { bool gone; return Native.PowerSchemeName(scheme, out gone) != null; }
+
+            public bool IsOwned(Guid scheme)
+            {
+                bool gone; string name = Native.PowerSchemeName(scheme, out gone);
+                return name != null && (name.StartsWith("由软件调度 ", StringComparison.Ordinal) || name.StartsWith("Scheduled by Pavise ", StringComparison.Ordinal));
+            }
+
+            public uint? Read(Guid scheme, Guid sub, Guid setting, bool ac) { return ac ? Native.ReadPowerAcValue(scheme, sub, setting) : null; }
+            public bool Write(Guid scheme, Guid sub, Guid setting, bool ac, uint value) { return ac && Native.WritePowerAcValue(scheme, sub, setting, value); }
+        }
+
         /// <summary>
         /// Power plans through powrprof (AC values of the processor sub-group), the journal in
         /// Settings, and renderer samples from the "GPU Engine", "Processor Information" and

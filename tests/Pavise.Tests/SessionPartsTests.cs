@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using PaviseApp;
+using Xunit;
+
+namespace PaviseApp.Tests
+{
+    [Collection("GameSession")]
+    public class SessionPartsTests
+    {
+        private static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pv-parts-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        private static bool WaitFor(Func<bool> done, int ms)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (!done()) { if (clock.ElapsedMilliseconds > ms) return false; Thread.Sleep(100); }
+            return true;
+        }
+
+        private static string LogSince(long from)
+        {
+            using (FileStream stream = new FileStream(Logger.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (StreamReader reader = new StreamReader(stream)) { stream.Seek(from, SeekOrigin.Begin); return reader.ReadToEnd(); }
+        }
+
+        private static long LogEnd { get { return File.Exists(Logger.FilePath) ? new FileInfo(Logger.FilePath).Length : 0; } }
+
+        [Fact]
+        public void AutoAddTakesAForegroundGpuGameOnTheSecondLookAndRespectsTheIgnoreList()
+        {
+            const string exe = @"C:\Games\Nova\nova.exe";
+            GameMode mode = new GameMode(NewDir());
+            List<GameProcessSnapshot> processes = new List<GameProcessSnapshot> {
+                new GameProcessSnapshot { Pid = 40, Creation = 7, Name = "nova", Path = exe, Visible = true, Foreground = true } };
+            Dictionary<int, double> busy = new Dictionary<int, double> { { 40, 42 } };
+            Assert.True(Settings.Save(GameMode.AutoAddKey, true));
+            try
+            {
+                // Unknown windows or GPU (as on Linux) and a switched-off setting add nothing.
+                for (int i = 0; i < 2; i++) { mode.AutoAdd(processes, busy, false); mode.AutoAdd(processes, null, true); }
+                Assert.Empty(mode.GetProfiles());
+                mode.AutoAdd(processes, busy, true);
+                Assert.Empty(mode.GetProfiles());
+                mode.AutoAdd(processes, busy, true);
+                GameProfile added = Assert.Single(mode.GetProfiles());
+                Assert.Equal(exe, added.ExecutablePath);
+
+                Assert.True(mode.RemoveGame(added.Id));
+                for (int i = 0; i < 3; i++) mode.AutoAdd(processes, busy, true);
+                Assert.Empty(mode.GetProfiles());
+                // A manual re-add lifts the ignore entry.
+                string error;
+                Assert.NotNull(mode.AddGame(exe, out error));
+                Assert.Empty(mode.GetAutoAddIgnoredPaths());
+            }
+            finally { Settings.Save(GameMode.AutoAddKey, false); }
+        }
+
+        private sealed class Machine
+        {
+            internal readonly Dictionary<int, int> Cpu = new Dictionary<int, int>();
+            internal readonly List<string> Gpu = new List<string>();
+            internal bool GpuRestores = true;
+            internal int Read(int pid, long birth) { return Cpu.TryGetValue(pid, out int c) ? c : 0; }
+            internal bool Write(int pid, long birth, int value) { Cpu[pid] = value; return true; }
+            internal bool RunGpu(GpuPriorityLease lease, int pid, long birth, bool restore, Func<bool> checkpoint)
+            {
+                Gpu.Add(pid + (restore ? " restore" : " apply"));
+                if (!restore) { lease.Phase = 'A'; lease.Previous = 2; lease.Applied = GpuPriorityLease.Idle; return checkpoint(); }
+                return GpuRestores;
+            }
+        }
+
+        private static ProcEntry Row(int pid, string name) => new ProcEntry { Pid = pid, ParentPid = 1, Session = 1, Creation = 1000 + pid, Name = name, Path = @"C:\Apps\" + name + ".exe" };
+
+        [Fact]
+        public void SweepReceiptsWithTheirGpuDemotionSurviveACrashAndAreRestoredAtTheNextStart()
+        {
+            Machine machine = new Machine();
+            foreach (int pid in new[] { 300, 400, 700 }) machine.Cpu[pid] = BackgroundSweep.Normal;
+            BackgroundSweep sweep = new BackgroundSweep(31) {
+                ReadPriority = machine.Read, WritePriority = machine.Write, RunGpu = machine.RunGpu, HagsOff = () => true,
+                ReadServices = (names, cancel) => new Dictionary<string, ServiceHostBinding>()
+            };
+            GameDetection detection = new GameDetection { Profile = new GameProfile { Id = "g", Name = "G" }, RendererPid = 200, RendererCreation = 1200 };
+            ProcessSnapshot snapshot = new ProcessSnapshot(new[] { Row(200, "game"), Row(300, "helper"), Row(400, "tool"), Row(700, "chat") });
+            Assert.Equal(3, sweep.Apply(snapshot, detection, PolicyResolver.For(detection.Profile), null, 1, 1));
+            Assert.Equal(new[] { "300 apply", "400 apply", "700 apply" }, machine.Gpu.ToArray());
+            Assert.Contains("300|1300|32|16384|A,2,0", Settings.LoadStr(BackgroundSweep.JournalKey, ""));
+
+            // The run ends without a restore. At the next start: 300 still reads as written, 700 was
+            // changed by someone else (left as it is), 400 cannot be read yet (kept for later).
+            machine.Cpu[700] = 0x8000;
+            machine.Gpu.Clear();
+            long log = LogEnd;
+            Func<int, long, int> read = (pid, birth) => pid == 400 ? -1 : machine.Read(pid, birth);
+            Assert.False(BackgroundSweep.Recover(read, machine.Write, machine.RunGpu));
+            Assert.Equal(BackgroundSweep.Normal, machine.Cpu[300]);
+            Assert.Equal(0x8000, machine.Cpu[700]);
+            Assert.Equal(3, machine.Gpu.Count);
+            Assert.Contains(Lang.T("log.program.2") + 1 + Lang.T("log.program.3"), LogSince(log));
+            Assert.Equal("400|1400|32|16384|A,2,0", Settings.LoadStr(BackgroundSweep.JournalKey, ""));
+            // A GPU class still held keeps its receipt even when the CPU class is settled.
+            machine.GpuRestores = false;
+            Assert.False(BackgroundSweep.Recover(machine.Read, machine.Write, machine.RunGpu));
+            Assert.Equal("400|1400|32|0|A,2,0", Settings.LoadStr(BackgroundSweep.JournalKey, ""));
+            machine.GpuRestores = true;
+            Assert.True(BackgroundSweep.Recover(machine.Read, machine.Write, machine.RunGpu));
+            Assert.Equal("", Settings.LoadStr(BackgroundSweep.JournalKey, ""));
+            sweep.Restore();
+        }
+
+        private sealed class Plans : IManagedPowerPlans
+        {
+            public bool Exists(Guid scheme) => true;
+            public bool IsOwned(Guid scheme) => false;
+            public uint? Read(Guid scheme, Guid sub, Guid setting, bool ac) => null;
+            public bool Write(Guid scheme, Guid sub, Guid setting, bool ac, uint value) => false;
+        }
+
+        [Fact]
+        public void MatchSwitchesToTheChosenPlanAndRestoresThePreviousOneAtItsEnd()
+        {
+            Guid system = Guid.NewGuid(), chosen = Guid.NewGuid();
+            Guid active = system;
+            IManagedPowerPlans plans = PowerPlan.Plans; Func<Guid> readActive = PowerPlan.ReadActive; Func<Guid, bool> setActive = PowerPlan.SetActive;
+            PowerPlan.Plans = new Plans();
+            PowerPlan.ReadActive = () => active;
+            PowerPlan.SetActive = plan => { active = plan; return true; };
+            string dir = NewDir(), exe = Path.Combine(dir, "plangame");
+            File.Copy("/bin/sleep", exe);
+            Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            Assert.True(GameProfileStore.Save(dir, new[] { new GameProfile { Id = "p1", Name = "Plan Game", ExecutablePath = exe } }));
+            Assert.True(Settings.SaveStr(GameMode.ExitGraceKey, "0"));
+            Assert.True(Settings.SaveStr(PowerPlan.ChoiceKey, chosen.ToString("D")));
+            GameExtension.Current = new CompositeGameExtension();
+            try
+            {
+                using (GameMode mode = new GameMode(dir))
+                {
+                    Assert.True(mode.Start());
+                    Process game = Process.Start(exe, "60");
+                    try
+                    {
+                        Assert.True(WaitFor(() => mode.Current != null && active == chosen, 10000));
+                        Assert.Equal(system.ToString("D") + "," + chosen.ToString("D"), Settings.LoadStr(PowerPlan.ReceiptKey, ""));
+                        game.Kill();
+                        Assert.True(WaitFor(() => mode.Current == null && active == system, 10000));
+                        Assert.Equal("", Settings.LoadStr(PowerPlan.ReceiptKey, ""));
+                    }
+                    finally { if (!game.HasExited) game.Kill(); }
+                }
+                // A plan changed by someone during the match is kept; the receipt is dropped.
+                Assert.True(PowerPlan.ActivateMatchPlan() == true);
+                Guid other = Guid.NewGuid();
+                active = other;
+                Assert.True(PowerPlan.RestoreMatchPlan());
+                Assert.Equal(other, active);
+                Assert.Equal("", Settings.LoadStr(PowerPlan.ReceiptKey, ""));
+                // "Don't switch" and the managed plan switch nothing.
+                foreach (string choice in new[] { "off", "managed" })
+                {
+                    Settings.SaveStr(PowerPlan.ChoiceKey, choice);
+                    Assert.Null(PowerPlan.ActivateMatchPlan());
+                    Assert.Equal(other, active);
+                }
+            }
+            finally
+            {
+                Settings.SaveStr(PowerPlan.ChoiceKey, "managed");
+                Settings.SaveStr(GameMode.ExitGraceKey, "");
+                PowerPlan.Plans = plans; PowerPlan.ReadActive = readActive; PowerPlan.SetActive = setActive;
+            }
+        }
+    }
+}
