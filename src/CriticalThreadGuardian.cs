@@ -320,7 +320,7 @@ namespace PaviseApp
             internal IDisposable EnterUse()
             {
                 Monitor.Enter(gate);
-                return new Use(gate);
+                return new CriticalThreadTargetLease.Use(gate);
             }
 
             internal void RequireStopped()
@@ -378,18 +378,6 @@ namespace PaviseApp
                     throw new InvalidDataException("gone proof does not cover this ledger");
                 if (!Gone()) throw new InvalidOperationException("原游戏进程尚未确认退出");
                 acceptedHash = sha256Hex;
-            }
-        }
-
-        sealed class Use : IDisposable
-        {
-            object held;
-            internal Use(object held) { this.held = held; }
-            public void Dispose()
-            {
-                object owned = held;
-                held = null;
-                if (owned != null) Monitor.Exit(owned);
             }
         }
 

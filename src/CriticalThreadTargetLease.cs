@@ -64,7 +64,8 @@ namespace PaviseApp
 
         public void Dispose() { revoked = true; disposed = true; }
 
-        sealed class Use : IDisposable
+        /// <summary>Exits the monitor entered before it, once; CriticalThreadGuardian's ledgers use it too.</summary>
+        internal sealed class Use : IDisposable
         {
             object held;
             internal Use(object held) { this.held = held; }

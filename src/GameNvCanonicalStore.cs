@@ -64,17 +64,8 @@ namespace PaviseApp {
         static byte[] ReadOriginalBytes(string journalDir) {
             string path = Path.Combine(journalDir, "original.tsv");
             NoReparse.CheckPath(path);
-            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) {
-                if (stream.Length < 1 || stream.Length > 1048576) throw new InvalidDataException("Invalid game NVIDIA original bytes");
-                byte[] bytes = new byte[(int)stream.Length];
-                int offset = 0, count;
-                while (offset < bytes.Length) {
-                    count = stream.Read(bytes, offset, bytes.Length - offset);
-                    if (count <= 0) throw new EndOfStreamException();
-                    offset += count;
-                }
-                return bytes;
-            }
+            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                return GameNvProfileLease.ReadPinned(stream);
         }
 
         internal GameNvRecoveryIdentity ReadOriginal(string journalDir) {

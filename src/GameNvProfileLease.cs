@@ -481,7 +481,7 @@ namespace PaviseApp
             }
             catch { stream.Dispose(); throw; }
         }
-        private static byte[] ReadPinned(FileStream stream)
+        internal static byte[] ReadPinned(FileStream stream)
         {
             // Accepted size is 1 byte to 1 MiB. The loop is needed because Read may return fewer
             // bytes than asked. Position is reset so the pinned stream can be read again.

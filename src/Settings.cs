@@ -345,12 +345,16 @@ internal static class Settings {
         } catch (Exception) { return false; }
     }
 
+    /// <summary>
+    /// A null value removes the key; a value that is already missing counts as removed.
+    /// </summary>
     private static bool Write(string key, object value, RegistryValueKind kind, bool durable) {
         if (suspended || key == null) return false;
         try {
             lock (gate) {
                 RegistryKey store = Root();
-                store.SetValue(key, value, kind);
+                if (value == null) store.DeleteValue(key, false);
+                else store.SetValue(key, value, kind);
                 if (durable) store.Flush();
                 Interlocked.Increment(ref generation);
             }
@@ -400,23 +404,8 @@ internal static class Settings {
         TryRemove(key, false);
     }
 
-    /// <summary>
-    /// A value that is already missing counts as removed.
-    /// </summary>
     internal static bool TryRemove(string key, bool durable) {
-        if (suspended || key == null) return false;
-        try {
-            lock (gate) {
-                RegistryKey store = Root();
-                store.DeleteValue(key, false);
-                if (durable) store.Flush();
-                Interlocked.Increment(ref generation);
-            }
-            return true;
-        } catch (Exception ex) {
-            Logger.Warn(Lang.T("log.settings.2") + key + " " + ex.GetType().Name);
-            return false;
-        }
+        return Write(key, null, RegistryValueKind.Unknown, durable);
     }
 
     /// <summary>

@@ -9,20 +9,15 @@ namespace PaviseApp {
 /// hint of the chosen tab is drawn after the tabs when there is room. Tabs that do not fit scroll,
 /// and SnapToSelection scrolls the chosen one into view.
 /// </summary>
-internal class TechTabs : FxControl {
-    private string[] labels = new string[0];
+internal class TechTabs : LabelStrip {
     private string[] hints = new string[0];
     private bool[] hot = new bool[0];
-    private int index;
     private int offset;
-    private int hoverTab = -1;
 
     public event Action<int> IndexChanged;
 
     public TechTabs() {
         Size = new Size(Theme.S(500), Theme.S(40));
-        TabStop = true;
-        AccessibleRole = AccessibleRole.PageTabList;
     }
 
     public int Count { get { return labels.Length; } }
@@ -63,7 +58,7 @@ internal class TechTabs : FxControl {
     private int TabWidth { get { return Theme.S(DsMetrics.Tabs.TabWidth); } }
     private int Gap { get { return Theme.S(DsMetrics.Tabs.Gap); } }
 
-    private Rectangle TabBounds(int i) {
+    protected override Rectangle ItemBounds(int i) {
         int top = Theme.S(DsMetrics.Tabs.Top);
         return new Rectangle(i * (TabWidth + Gap) - offset, top, TabWidth, Math.Max(1, Height - top - Theme.S(DsMetrics.Tabs.BottomPad)));
     }
@@ -78,58 +73,19 @@ internal class TechTabs : FxControl {
         Invalidate();
     }
 
-    private void Pick(int next) {
-        if (!CanInteract || next < 0 || next >= labels.Length) return;
+    protected override void Pick(int next) {
         Index = next;
         SnapToSelection();
     }
-
-    private int HitTest(Point p) {
-        for (int i = 0; i < labels.Length; i++) if (TabBounds(i).Contains(p)) return i;
-        return -1;
-    }
+    protected override string NextAction { get { return DsLabels.Pick("下一页", "Next tab"); } }
 
     protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); SnapToSelection(); }
-    protected override void OnMouseMove(MouseEventArgs e) {
-        base.OnMouseMove(e);
-        int next = HitTest(e.Location);
-        if (next != hoverTab) { hoverTab = next; Invalidate(); }
-    }
-    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); hoverTab = -1; Invalidate(); }
-    protected override void OnMouseClick(MouseEventArgs e) {
-        base.OnMouseClick(e);
-        if (e.Button == MouseButtons.Left) { Focus(); Pick(HitTest(e.Location)); }
-    }
     protected override void OnMouseWheel(MouseEventArgs e) {
         base.OnMouseWheel(e);
         int total = labels.Length * (TabWidth + Gap) - Gap;
         if (total <= Width) return;
         offset = Math.Max(0, Math.Min(total - Width, offset - Math.Sign(e.Delta) * (TabWidth + Gap)));
         Invalidate();
-    }
-    protected override bool IsInputKey(Keys keyData) {
-        if ((keyData & Keys.Modifiers) == 0 && DsKeys.IsHorizontalNavigation(keyData & Keys.KeyCode)) return true;
-        return base.IsInputKey(keyData);
-    }
-    protected override void OnKeyDown(KeyEventArgs e) {
-        base.OnKeyDown(e);
-        if (e.Modifiers != Keys.None || !CanInteract) return;
-        int next = DsKeys.NavigateHorizontal(e.KeyCode, index, labels.Length);
-        if (next < 0) return;
-        e.Handled = true;
-        Pick(next);
-    }
-
-    protected override AccessibleObject CreateAccessibilityInstance() { return new TabsAccessibleObject(this); }
-
-    private sealed class TabsAccessibleObject : FxAccessibleObject {
-        private readonly TechTabs owner;
-        internal TabsAccessibleObject(TechTabs tabs) : base(tabs) { owner = tabs; }
-        public override string Value { get { return owner.index < owner.labels.Length ? owner.labels[owner.index] : ""; } }
-        public override string DefaultAction { get { return DsLabels.Pick("下一页", "Next tab"); } }
-        public override void DoDefaultAction() {
-            if (owner.labels.Length > 0) owner.Pick((owner.index + 1) % owner.labels.Length);
-        }
     }
 
     protected override void OnPaint(PaintEventArgs e) {
@@ -142,10 +98,10 @@ internal class TechTabs : FxControl {
         Font number = DsType.Mono(DsMono.TabNumber);
         int lastRight = 0;
         for (int i = 0; i < labels.Length; i++) {
-            Rectangle r = TabBounds(i);
+            Rectangle r = ItemBounds(i);
             if (r.Right < 0 || r.Left > Width) continue;
             bool selected = i == index;
-            float h = Enabled && i == hoverTab ? hover.Value : 0f;
+            float h = Enabled && i == hoverIndex ? hover.Value : 0f;
             Color fill = selected ? Col.Lerp(Theme.Card, Theme.Accent, Theme.LightMode ? .12f : .18f) : Col.Lerp(Theme.Inset, Theme.CardHover, h);
             using (GraphicsPath path = Theme.TechPath(r, cut)) {
                 using (var b = new SolidBrush(fill)) g.FillPath(b, path);

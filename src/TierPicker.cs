@@ -5,13 +5,72 @@ using System.Windows.Forms;
 
 namespace PaviseApp {
 /// <summary>
+/// A row of labelled items (TierPicker, TechTabs) picked by a click, Left/Right/Home/End or the
+/// accessibility default action (the next item); Pick gets only an index in range while the
+/// control can take input.
+/// </summary>
+internal abstract class LabelStrip : FxControl {
+    protected string[] labels = new string[0];
+    protected int index;
+    protected int hoverIndex = -1;
+
+    protected LabelStrip() {
+        TabStop = true;
+        AccessibleRole = AccessibleRole.PageTabList;
+    }
+
+    protected abstract Rectangle ItemBounds(int i);
+    protected abstract void Pick(int next);
+    protected abstract string NextAction { get; }
+
+    private void TryPick(int next) { if (CanInteract && next >= 0 && next < labels.Length) Pick(next); }
+
+    private int HitTest(Point p) {
+        for (int i = 0; i < labels.Length; i++) if (ItemBounds(i).Contains(p)) return i;
+        return -1;
+    }
+
+    protected override void OnMouseMove(MouseEventArgs e) {
+        base.OnMouseMove(e);
+        int next = HitTest(e.Location);
+        if (next != hoverIndex) { hoverIndex = next; Invalidate(); }
+    }
+    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); hoverIndex = -1; Invalidate(); }
+    protected override void OnMouseClick(MouseEventArgs e) {
+        base.OnMouseClick(e);
+        if (e.Button == MouseButtons.Left) { Focus(); TryPick(HitTest(e.Location)); }
+    }
+    protected override bool IsInputKey(Keys keyData) {
+        if ((keyData & Keys.Modifiers) == 0 && DsKeys.IsHorizontalNavigation(keyData & Keys.KeyCode)) return true;
+        return base.IsInputKey(keyData);
+    }
+    protected override void OnKeyDown(KeyEventArgs e) {
+        base.OnKeyDown(e);
+        if (e.Modifiers != Keys.None || !CanInteract) return;
+        int next = DsKeys.NavigateHorizontal(e.KeyCode, index, labels.Length);
+        if (next < 0) return;
+        e.Handled = true;
+        TryPick(next);
+    }
+
+    protected override AccessibleObject CreateAccessibilityInstance() { return new StripAccessibleObject(this); }
+
+    private sealed class StripAccessibleObject : FxAccessibleObject {
+        private readonly LabelStrip owner;
+        internal StripAccessibleObject(LabelStrip strip) : base(strip) { owner = strip; }
+        public override string Value { get { return owner.index < owner.labels.Length ? owner.labels[owner.index] : ""; } }
+        public override string DefaultAction { get { return owner.NextAction; } }
+        public override void DoDefaultAction() {
+            if (owner.labels.Length > 0) owner.TryPick((owner.index + 1) % owner.labels.Length);
+        }
+    }
+}
+
+/// <summary>
 /// Segmented selector (DsMetrics.Tier). Setting Index is silent; a click or Left/Right/Home/End
 /// selects and calls IndexChanged. With WrapChoices the segments wrap into rows that fit the width.
 /// </summary>
-internal class TierPicker : FxControl {
-    private string[] labels = new string[0];
-    private int index;
-    private int hot = -1;
+internal class TierPicker : LabelStrip {
     private bool strongSelection, plainSegments, wrapChoices;
 
     /// <summary>Called with the new index when the user picks a segment.</summary>
@@ -20,8 +79,6 @@ internal class TierPicker : FxControl {
     public TierPicker() {
         Size = new Size(Theme.S(300), Theme.S(32));
         Font = DsType.Font(DsText.Label, true);
-        TabStop = true;
-        AccessibleRole = AccessibleRole.PageTabList;
     }
 
     public string[] Labels {
@@ -67,7 +124,7 @@ internal class TierPicker : FxControl {
         return rows * RowHeight + (rows - 1) * Theme.S(DsMetrics.Tier.Gap);
     }
 
-    private Rectangle Segment(int i) {
+    protected override Rectangle ItemBounds(int i) {
         int gap = Theme.S(DsMetrics.Tier.Gap);
         int columns = Columns(Width);
         int rows = Math.Max(1, (labels.Length + columns - 1) / columns);
@@ -78,53 +135,12 @@ internal class TierPicker : FxControl {
         return new Rectangle(col * (w + gap), row * (h + gap), w, Math.Max(1, rows == 1 ? Height - 1 : h));
     }
 
-    private int HitTest(Point p) {
-        for (int i = 0; i < labels.Length; i++) if (Segment(i).Contains(p)) return i;
-        return -1;
-    }
+    protected override string NextAction { get { return DsLabels.Pick("下一项", "Next"); } }
 
-    private void Pick(int next) {
-        if (!CanInteract || next < 0 || next >= labels.Length) return;
+    protected override void Pick(int next) {
         bool changed = next != index;
         Index = next;
         if (changed && IndexChanged != null) IndexChanged(next);
-    }
-
-    protected override void OnMouseMove(MouseEventArgs e) {
-        base.OnMouseMove(e);
-        int next = HitTest(e.Location);
-        if (next != hot) { hot = next; Invalidate(); }
-    }
-    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); hot = -1; Invalidate(); }
-    protected override void OnMouseClick(MouseEventArgs e) {
-        base.OnMouseClick(e);
-        if (e.Button == MouseButtons.Left) { Focus(); Pick(HitTest(e.Location)); }
-    }
-    protected override bool IsInputKey(Keys keyData) {
-        if ((keyData & Keys.Modifiers) == 0 && DsKeys.IsHorizontalNavigation(keyData & Keys.KeyCode)) return true;
-        return base.IsInputKey(keyData);
-    }
-    protected override void OnKeyDown(KeyEventArgs e) {
-        base.OnKeyDown(e);
-        if (e.Modifiers != Keys.None || !CanInteract) return;
-        int next = DsKeys.NavigateHorizontal(e.KeyCode, index, labels.Length);
-        if (next < 0) return;
-        e.Handled = true;
-        Pick(next);
-    }
-
-    protected override AccessibleObject CreateAccessibilityInstance() { return new TierAccessibleObject(this); }
-
-    private sealed class TierAccessibleObject : FxAccessibleObject {
-        private readonly TierPicker owner;
-        internal TierAccessibleObject(TierPicker picker) : base(picker) { owner = picker; }
-        public override string Value {
-            get { return owner.index < owner.labels.Length ? owner.labels[owner.index] : ""; }
-        }
-        public override string DefaultAction { get { return DsLabels.Pick("下一项", "Next"); } }
-        public override void DoDefaultAction() {
-            if (owner.labels.Length > 0) owner.Pick((owner.index + 1) % owner.labels.Length);
-        }
     }
 
     protected override void OnPaint(PaintEventArgs e) {
@@ -134,9 +150,9 @@ internal class TierPicker : FxControl {
         g.SmoothingMode = SmoothingMode.AntiAlias;
         int cut = plainSegments ? 0 : Theme.S(DsMetrics.Tier.Cut);
         for (int i = 0; i < labels.Length; i++) {
-            Rectangle r = Segment(i);
+            Rectangle r = ItemBounds(i);
             bool selected = i == index;
-            float h = Enabled && i == hot ? hover.Value : 0f;
+            float h = Enabled && i == hoverIndex ? hover.Value : 0f;
             Color fill = selected
                 ? (strongSelection ? Theme.Accent : Col.Lerp(Theme.Inset, Theme.Accent, Theme.LightMode ? .14f : .2f))
                 : Col.Lerp(Theme.Inset, Theme.CardHover, h);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using PaviseApp;
 using Xunit;
 
@@ -11,15 +12,22 @@ namespace PaviseApp.Tests
         const string Exe = "/games/Shooter/shooter.exe";
         static readonly string Hex = new string('a', 64);
 
-        /// <summary>A driver database of profiles (name → exact application paths and settings) and the global values.</summary>
-        sealed class Drs : IGameNvProfileReader
+        /// <summary>
+        /// A driver database of profiles (name → exact application paths and user overrides) and the
+        /// global values. Writes are logged in call order and, as in the driver, persist only at Save.
+        /// </summary>
+        sealed class Drs : IGameNvProfileWriter
         {
             internal readonly Dictionary<string, string[]> Apps = new Dictionary<string, string[]>();
             internal readonly Dictionary<string, GameNvSetting> Settings = new Dictionary<string, GameNvSetting>();
             internal GameNvSetting Global = new GameNvSetting(true, 0, 1, 0, 0, 0);
+            internal readonly List<string> Calls = new List<string>();
+            readonly List<Action> staged = new List<Action>();
             GameNvProfile Profile(string name)
             {
-                return new GameNvProfile(name, 0, 1, Array.ConvertAll(Apps[name], a => new GameNvApplication(a, "", "", "", 0, "", 0)));
+                uint local = 0;
+                foreach (uint id in new[] { GameNvPrelaunchPlan.PStateId, GameNvPrelaunchPlan.OpenGlId }) if (Settings.ContainsKey(name + id)) local++;
+                return new GameNvProfile(name, 0, local, Array.ConvertAll(Apps[name], a => new GameNvApplication(a, "", "", "", 0, "", 0)));
             }
             public GameNvProfile FindApplication(string pathOrName)
             {
@@ -31,6 +39,23 @@ namespace PaviseApp.Tests
             public GameNvSetting Reference(uint id) { return Global; }
             public void Reload() { }
             public void Dispose() { }
+            void Stage(string call, Action change) { Calls.Add(call); staged.Add(change); }
+            public void CreateProfile(string name) { Stage("create " + name, () => Apps.Add(name, new string[0])); }
+            public void Bind(string name, string exactPath) { Stage("bind " + name, () => Apps[name] = new List<string>(Apps[name]) { exactPath }.ToArray()); }
+            public void SetUserOverride(string name, uint id, uint? value)
+            {
+                Stage("set " + name + " " + id.ToString("X8") + "=" + value, () => { if (value == null) Settings.Remove(name + id); else Settings[name + id] = new GameNvSetting(true, value.Value, 0, 0, 0, 0); });
+            }
+            public void Unbind(string name, string exactPath) { Stage("unbind " + name, () => Apps[name] = Array.FindAll(Apps[name], a => a != exactPath)); }
+            public void DeleteEmptyProfile(string name) { Stage("delete " + name, () => Apps.Remove(name)); }
+            public void Save() { Calls.Add("save"); staged.ForEach(c => c()); staged.Clear(); }
+        }
+
+        sealed class Admission : IGameNvRuntimeAdmission
+        {
+            internal GameNvRecoveryIdentity Receipt;
+            public GameNvTargetPhase Recheck(GameNvPrelaunchPlan plan) { return GameNvTargetPhase.Closed; }
+            public void RequireRecovery(GameNvRecoveryIdentity receipt) { Receipt = receipt; }
         }
 
         static GameNvApprovalInput Approval(bool onAc = true)
@@ -121,6 +146,55 @@ namespace PaviseApp.Tests
             Assert.True(File.Exists(Path.Combine(journal, "original.tsv")));
             Assert.False(File.Exists(Path.Combine(journal, "terminal.tsv")));
             Assert.False(GameNvCanonicalStore.SafeToClear(data));
+        }
+
+        [Fact]
+        public void RecoveryFromTheJournalUndoesAnOwnedProfileAndRefusesAJournalOfAnotherIdentity()
+        {
+            const string other = "/games/Other/other.exe";
+            uint pstate = GameNvPrelaunchPlan.PStateId;
+            Drs drs = new Drs();
+            drs.Apps["Other"] = new[] { other };
+            drs.Settings["Other" + pstate] = new GameNvSetting(true, 2, 0, 0, 0, 0);
+            GameNvPrelaunchPlan plan = ReadyPlan();
+            GameNvInspection inspection = GameNvProfileLease.Inspect(plan, drs);
+            string data = Path.Combine(Path.GetTempPath(), "pv-nv-" + Guid.NewGuid().ToString("N"));
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            ConstructorInfo[] ctors = typeof(GameNvProfileLease).GetConstructors(flags);
+            ConstructorInfo forward = Array.Find(ctors, c => c.GetParameters().Length == 7), recover = Array.Find(ctors, c => c.GetParameters().Length == 4);
+            var lease = (GameNvProfileLease)forward.Invoke(new object[] { plan, Path.Combine(data, "GameNv"), new Admission(), drs, inspection, null, null });
+            typeof(GameNvProfileLease).GetMethod("Apply", flags).Invoke(lease, null);
+            // The program ends before the game does: the handles close and the journal stays owed.
+            typeof(GameNvProfileLease).GetMethod("Release", flags).Invoke(lease, null);
+            string name = inspection.ProfileName, journal = lease.JournalDirectory, receipt = Path.Combine(journal, "original.tsv");
+            Assert.True(lease.ConfiguredForNextLaunch);
+            Assert.Equal(new[] { "create " + name, "save", "bind " + name, "save", "set " + name + " 1057EB71=1", "save" }, drs.Calls);
+            Assert.Equal("1,1,0,0,0,0", drs.Read(name, pstate).Text);
+            Assert.False(GameNvCanonicalStore.SafeToClear(data));
+
+            // A later start opens a fresh driver session over what was saved.
+            Drs live = new Drs();
+            foreach (var p in drs.Apps) live.Apps.Add(p.Key, p.Value);
+            foreach (var p in drs.Settings) live.Settings.Add(p.Key, p.Value);
+            byte[] original = File.ReadAllBytes(receipt);
+            Dictionary<string, string> claim = GameNvText.Decode(original);
+            claim["profile"] = "Other";
+            File.WriteAllBytes(receipt, GameNvText.Encode(claim));
+            var refused = Assert.Throws<TargetInvocationException>(() => recover.Invoke(new object[] { journal, new Admission(), live, null }));
+            Assert.IsType<InvalidDataException>(refused.InnerException);
+            Assert.Empty(live.Calls);
+
+            File.WriteAllBytes(receipt, original);
+            Admission admission = new Admission();
+            using (var recovery = (GameNvProfileLease)recover.Invoke(new object[] { journal, admission, live, null })) recovery.Restore();
+            Assert.Equal(new[] { "set " + name + " 1057EB71=", "save", "unbind " + name, "save", "delete " + name, "save" }, live.Calls);
+            Assert.Equal(new[] { "Other" }, live.Apps.Keys);
+            Assert.Equal(new[] { other }, live.Apps["Other"]);
+            Assert.Equal(new[] { "Other" + pstate }, live.Settings.Keys);
+            Assert.Equal("1,2,0,0,0,0", live.Settings["Other" + pstate].Text);
+            Assert.True(admission.Receipt.OwnResources && admission.Receipt.ProfileName == name && admission.Receipt.JournalDirectory == journal);
+            Assert.True(File.Exists(Path.Combine(journal, "terminal.tsv")));
+            Assert.True(GameNvCanonicalStore.SafeToClear(data));
         }
 
         [Fact]

@@ -180,5 +180,33 @@ namespace PaviseApp.Tests
                 PowerPlan.Plans = plans; PowerPlan.ReadActive = readActive; PowerPlan.SetActive = setActive;
             }
         }
+
+        [Fact]
+        public void StandbyCleanupPurgesOnlyWhenBothThresholdsPassThenRestsAMinute()
+        {
+            Assert.True(Settings.SaveStr(GameMode.StandbyOptionsKey, "2048|0|250"));
+            Assert.Equal(0, new GameMode(NewDir()).StandbyCleaningOptions.FreeMegabytes);
+            Assert.True(Settings.SaveStr(GameMode.StandbyOptionsKey, "2048|512|100"));
+            Assert.Null(new GameMode(NewDir()).StandbyCleaningOptions);
+            const long MB = 1048576;
+            long[] lists = { 2047 * MB, 100 * MB };
+            int purges = 0;
+            StandbyCleaner cleaner = new StandbyCleaner(new StandbyCleanerOptions { ListMegabytes = 2048, FreeMegabytes = 512, PollingMilliseconds = 250 }) {
+                ReadLists = () => lists, Purge = () => { purges++; return 0; }
+            };
+            Assert.Null(cleaner.Check(0));
+            lists = new[] { 2048 * MB, 512 * MB };
+            Assert.Null(cleaner.Check(250));
+            lists[1] = 511 * MB;
+            Assert.Null(cleaner.Check(300));            // not yet due
+            StandbyMemoryControl.ManualCleanupActive = 1;
+            Assert.Null(cleaner.Check(500));            // a manual cleanup runs
+            StandbyMemoryControl.ManualCleanupActive = 0;
+            Assert.True(cleaner.Check(750));
+            Assert.Null(cleaner.Check(60749));
+            Assert.True(cleaner.Check(60750));
+            Assert.Equal(2, purges);
+            Settings.SaveStr(GameMode.StandbyOptionsKey, "");
+        }
     }
 }

@@ -57,6 +57,8 @@ namespace PaviseApp.Tests
             return root;
         }
 
+        static HardThreadTarget Target() { return new HardThreadTarget(Guid.NewGuid(), 4242, 1000, "/games/game.exe", 0xFF); }
+
         static CriticalThreadHardAffinitySession Open(HardThreadTarget target, Threads native, string root)
         {
             return new CriticalThreadHardAffinitySession(new Gate(target), native, new HardThreadFileStore(root));
@@ -81,7 +83,7 @@ namespace PaviseApp.Tests
         {
             string root = Root();
             Threads native = Game();
-            HardThreadTarget target = new HardThreadTarget(Guid.NewGuid(), 4242, 1000, "/games/game.exe", 0xFF);
+            HardThreadTarget target = Target();
             using (CriticalThreadHardAffinitySession session = Open(target, native, root))
             {
                 Assert.True(Pin(session));
@@ -101,7 +103,7 @@ namespace PaviseApp.Tests
         public void HardAffinityRestoreLeavesAValueTheGameChangedItself()
         {
             Threads native = Game();
-            HardThreadTarget target = new HardThreadTarget(Guid.NewGuid(), 4242, 1000, "/games/game.exe", 0xFF);
+            HardThreadTarget target = Target();
             using (CriticalThreadHardAffinitySession session = Open(target, native, Root()))
             {
                 Assert.True(Pin(session));
@@ -118,7 +120,7 @@ namespace PaviseApp.Tests
         {
             string root = Root();
             Threads native = Game();
-            HardThreadTarget target = new HardThreadTarget(Guid.NewGuid(), 4242, 1000, "/games/game.exe", 0xFF);
+            HardThreadTarget target = Target();
             CriticalThreadHardAffinitySession crashed = Open(target, native, root);
             Assert.True(Pin(crashed));
             crashed.Dispose();
@@ -137,7 +139,7 @@ namespace PaviseApp.Tests
         public void LedgerStoreRefusesAStaleRevisionAndStartUpRecoveryCreatesTheRoot()
         {
             string root = Root();
-            HardThreadTarget target = new HardThreadTarget(Guid.NewGuid(), 4242, 1000, "/games/game.exe", 0xFF);
+            HardThreadTarget target = Target();
             using (HardThreadFileStore store = new HardThreadFileStore(root))
             {
                 HardThreadJournal journal = store.Load(target);
@@ -217,7 +219,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void BestEffortBatchWithoutASampleKeepsTheChoicesOnly()
         {
-            HardThreadTarget target = new HardThreadTarget(Guid.NewGuid(), 4242, 1000, "/games/game.exe", 0xFF);
+            HardThreadTarget target = Target();
             HardThreadPlan plan = HardThreadPlan.Create(target, new Threads().ReadMachine(), new[] { new HardThreadChoice(render, 0x4) },
                 HardThreadWorkerMode.AvoidWorkers, false, false, null, false, false, false);
             HardThreadCoverage coverage;
@@ -253,7 +255,7 @@ namespace PaviseApp.Tests
             new HardThreadFileStore(root).Dispose();
             Assert.False(parsed.ThreadRecoveryPending());
             Threads native = Game();
-            CriticalThreadHardAffinitySession left = Open(new HardThreadTarget(Guid.NewGuid(), 4242, 1000, "/games/game.exe", 0xFF), native, root);
+            CriticalThreadHardAffinitySession left = Open(Target(), native, root);
             Assert.True(Pin(left));
             left.Dispose();
             Assert.True(parsed.ThreadRecoveryPending());
