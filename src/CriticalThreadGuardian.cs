@@ -138,7 +138,7 @@ namespace PaviseApp
                 root, target.SessionId.ToString("N"), target.ProcessId.ToString(CultureInfo.InvariantCulture),
                 target.ProcessCreation.ToString(CultureInfo.InvariantCulture), target.ExecutablePath,
                 target.AllowedMask.ToString(CultureInfo.InvariantCulture), nonce });
-            using (SHA256 sha = SHA256.Create()) return Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(scope)));
+            return GameNvText.Hash(Encoding.UTF8.GetBytes(scope));
         }
 
         static string Hex(byte[] bytes)

@@ -64,7 +64,7 @@ namespace PaviseApp
 
         public void Dispose() { revoked = true; disposed = true; }
 
-        /// <summary>Exits the monitor entered before it, once; CriticalThreadGuardian's ledgers use it too.</summary>
+        /// <summary>Exits the entered monitor once; StopProof uses it too.</summary>
         internal sealed class Use : IDisposable
         {
             object held;

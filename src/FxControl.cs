@@ -121,6 +121,14 @@ internal class FxControl : Control, IBusyInteractive {
     protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); press.To(0f); Animate(); }
     protected override void OnEnabledChanged(EventArgs e) { base.OnEnabledChanged(e); Invalidate(); }
     protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
+
+    /// <summary>Enter and Space (claimed as input keys) click the control when it can take input.</summary>
+    protected bool ClickOnActivationKeys;
+    protected override bool IsInputKey(Keys keyData) { return ClickOnActivationKeys && DsKeys.IsActivation(keyData) || base.IsInputKey(keyData); }
+    protected override void OnKeyDown(KeyEventArgs e) {
+        base.OnKeyDown(e);
+        if (ClickOnActivationKeys && DsKeys.IsPlainActivation(e) && CanInteract) { e.SuppressKeyPress = true; OnClick(EventArgs.Empty); }
+    }
     protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
 
     protected override AccessibleObject CreateAccessibilityInstance() { return new FxAccessibleObject(this); }

@@ -25,6 +25,7 @@ internal sealed class MotionPresetButton : FxControl {
         AccessibleDescription = CoreMotionCatalog.Description(motionId);
         AccessibleRole = AccessibleRole.RadioButton;
         TabStop = true;
+        ClickOnActivationKeys = true;
         Cursor = Cursors.Hand;
         Size = new Size(Theme.S(120), Theme.S(86));
     }
@@ -38,14 +39,6 @@ internal sealed class MotionPresetButton : FxControl {
     protected override void OnClick(EventArgs e) {
         base.OnClick(e);
         if (CanInteract && Picked != null) Picked(MotionId);
-    }
-    protected override bool IsInputKey(Keys keyData) {
-        if (DsKeys.IsActivation(keyData)) return true;
-        return base.IsInputKey(keyData);
-    }
-    protected override void OnKeyDown(KeyEventArgs e) {
-        base.OnKeyDown(e);
-        if (DsKeys.IsPlainActivation(e) && CanInteract) { e.SuppressKeyPress = true; OnClick(EventArgs.Empty); }
     }
 
     protected override AccessibleObject CreateAccessibilityInstance() { return new PresetAccessibleObject(this); }

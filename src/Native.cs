@@ -125,6 +125,15 @@ namespace PaviseApp
         static extern uint PowerReadACValueIndex(IntPtr root, ref Guid scheme, ref Guid subgroup, ref Guid setting, out uint value);
         [DllImport("powrprof.dll")]
         static extern uint PowerWriteACValueIndex(IntPtr root, ref Guid scheme, ref Guid subgroup, ref Guid setting, uint value);
+        [DllImport("powrprof.dll")]
+        static extern uint PowerReadDCValueIndex(IntPtr root, ref Guid scheme, ref Guid subgroup, ref Guid setting, out uint value);
+        [DllImport("powrprof.dll")]
+        static extern uint PowerWriteDCValueIndex(IntPtr root, ref Guid scheme, ref Guid subgroup, ref Guid setting, uint value);
+        [DllImport("powrprof.dll")] static extern uint PowerDuplicateScheme(IntPtr root, ref Guid source, ref IntPtr destination);
+        [DllImport("powrprof.dll")] static extern uint PowerDeleteScheme(IntPtr root, ref Guid scheme);
+        [DllImport("powrprof.dll")]
+        static extern uint PowerWriteFriendlyName(IntPtr root, ref Guid scheme, IntPtr subgroup, IntPtr setting, byte[] buffer, uint size);
+        [DllImport("powrprof.dll")] static extern int PowerDeterminePlatformRoleEx(uint version);
 
         // gdi32: GPU scheduling priority class (NTSTATUS, 0 = success).
         [DllImport("gdi32.dll")] internal static extern int D3DKMTGetProcessSchedulingPriorityClass(IntPtr process, out int priorityClass);
@@ -333,6 +342,46 @@ namespace PaviseApp
         {
             try { return PowerWriteACValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, value) == 0; }
             catch (Exception e) when (Unsupported(e)) { return false; }
+        }
+        /// <summary>The on-battery (DC) value of a setting in the scheme, or null.</summary>
+        internal static uint? ReadPowerDcValue(Guid scheme, Guid subgroup, Guid setting)
+        {
+            uint value;
+            try { return PowerReadDCValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, out value) == 0 ? value : (uint?)null; }
+            catch (Exception e) when (Unsupported(e)) { return null; }
+        }
+        internal static bool WritePowerDcValue(Guid scheme, Guid subgroup, Guid setting, uint value)
+        {
+            try { return PowerWriteDCValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, value) == 0; }
+            catch (Exception e) when (Unsupported(e)) { return false; }
+        }
+        /// <summary>A copy of the source scheme under a new GUID, Guid.Empty when it failed.</summary>
+        internal static Guid DuplicatePowerScheme(Guid source)
+        {
+            IntPtr copy = IntPtr.Zero;
+            try
+            {
+                if (PowerDuplicateScheme(IntPtr.Zero, ref source, ref copy) != 0 || copy == IntPtr.Zero) return Guid.Empty;
+                try { return (Guid)Marshal.PtrToStructure(copy, typeof(Guid)); } finally { LocalFree(copy); }
+            }
+            catch (Exception e) when (Unsupported(e)) { return Guid.Empty; }
+        }
+        internal static bool WritePowerSchemeName(Guid scheme, string name)
+        {
+            byte[] text = Encoding.Unicode.GetBytes(name + "\0");
+            try { return PowerWriteFriendlyName(IntPtr.Zero, ref scheme, IntPtr.Zero, IntPtr.Zero, text, (uint)text.Length) == 0; }
+            catch (Exception e) when (Unsupported(e)) { return false; }
+        }
+        internal static bool DeletePowerScheme(Guid scheme)
+        {
+            try { return PowerDeleteScheme(IntPtr.Zero, ref scheme) == 0; }
+            catch (Exception e) when (Unsupported(e)) { return false; }
+        }
+        /// <summary>POWER_PLATFORM_ROLE (1 desktop, 2 mobile, 3 workstation, 8 slate), -1 when unread.</summary>
+        internal static int PowerPlatformRole()
+        {
+            try { return PowerDeterminePlatformRoleEx(2); }
+            catch (Exception e) when (Unsupported(e)) { return -1; }
         }
         /// <summary>A system battery is present (BatteryFlag is neither 128 "no battery" nor 255 "unknown").</summary>
         internal static bool HasSystemBattery()

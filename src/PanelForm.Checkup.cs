@@ -83,6 +83,7 @@ internal sealed partial class PanelForm {
     var refreshers = new List<Action>();
     Action refreshAll = () => { foreach (Action r in refreshers) r(); };
     var needs = new Dictionary<RepairTweak, bool>();
+    Func<bool> fthConfirmed = () => MessageBox.Show(this, Lang.T("audit.fth.confirm"), Lang.T(RepairTitles["fth"]), MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK;
     foreach (RepairTweak tweak in RepairCatalog.All) {
       RepairTweak t = tweak;
       string titleKey;
@@ -102,7 +103,7 @@ internal sealed partial class PanelForm {
       }));
       button.Click += (s, e) => {
         bool revert = t.RepairedByPavise();
-        if (!revert && t.Key == "fth" && MessageBox.Show(this, Lang.T("audit.fth.confirm"), c.Title, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
+        if (!revert && t.Key == "fth" && !fthConfirmed()) return;
         button.Busy = true;
         OffUi(c, () => revert ? t.Restore() : t.Repair(), ok => {
           button.Busy = false;
@@ -114,7 +115,7 @@ internal sealed partial class PanelForm {
     fixAll.Click += (s, e) => {
       var due = new List<RepairTweak>();
       foreach (KeyValuePair<RepairTweak, bool> n in needs)
-        if (n.Value && (n.Key.Key != "fth" || MessageBox.Show(this, Lang.T("audit.fth.confirm"), Lang.T("t.systemaudit.151"), MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK)) due.Add(n.Key);
+        if (n.Value && (n.Key.Key != "fth" || fthConfirmed())) due.Add(n.Key);
       fixAll.Busy = true;
       OffUi(fixAll, () => { int done = 0; foreach (RepairTweak t in due) if (t.NeedsRepair() && t.Repair()) done++; return done; }, done => {
         fixAll.Busy = false;

@@ -204,12 +204,13 @@ internal sealed partial class PanelForm {
       if (card != null) { card.SetBounds(0, y, width, card.PreferredHeightForWidth(width)); y = card.Bottom; }
       content.Height = Math.Max(1, y);
     };
-    scheduling.Click += (s, e) => {
-      bool on = !scheduling.Checked;
-      if (!on || LibraryAsk(content.FindForm(), Lang.T("lib.threads.enable.warn")))
-        SaveLibraryGame(content.FindForm(), id, p => p.Overrides["GmGameSchedulingV1"] = on ? "1" : "0");
+    Action<FamilySuppressionSwitch, string, string> overrideSwitch = (row, key, warning) => row.Click += (s, e) => {
+      bool on = !row.Checked;
+      if (!on || LibraryAsk(content.FindForm(), warning)) SaveLibraryGame(content.FindForm(), id, p => p.Overrides[key] = on ? "1" : "0");
       sync();
     };
+    overrideSwitch(scheduling, "GmGameSchedulingV1", Lang.T("lib.threads.enable.warn"));
+    overrideSwitch(family, "GameFamilyBackground", Lang.T("lib.family.warning.title") + "\r\n\r\n" + Lang.T("lib.family.warning.body"));
     adjust.Click += (s, e) => {
       GameProfile p = current();
       if (p == null) return;
@@ -218,12 +219,6 @@ internal sealed partial class PanelForm {
       using (RenderAffinityDialog dialog = new RenderAffinityDialog(p, PolicyResolver.StoredSchedulingRule(p),
           (rule, resource) => SaveSchedulingRule(gameMode, id, rule, resource), conflict, null, GameMode.LastBottleneck(p)))
         dialog.ShowDialog(content.FindForm());
-      sync();
-    };
-    family.Click += (s, e) => {
-      bool on = !family.Checked;
-      if (!on || LibraryAsk(content.FindForm(), Lang.T("lib.family.warning.title") + "\r\n\r\n" + Lang.T("lib.family.warning.body")))
-        SaveLibraryGame(content.FindForm(), id, p => p.Overrides["GameFamilyBackground"] = on ? "1" : "0");
       sync();
     };
     wegame.Click += (s, e) => {

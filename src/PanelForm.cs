@@ -190,7 +190,7 @@ internal sealed partial class PanelForm : Form {
         TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix);
     TextRenderer.DrawText(g, caption, Theme.UI(9f, true),
         new Rectangle(mark.Right + Theme.S(170), 0, Theme.S(260), header), elevated ? Theme.Accent : Theme.Warning,
-        TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
+        TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
     using (Pen line = new Pen(Theme.Stroke)) g.DrawLine(line, 0, header - 1, ClientSize.Width, header - 1);
   }
 

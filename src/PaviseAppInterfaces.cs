@@ -1208,6 +1208,11 @@ namespace PaviseApp
         bool IsOwned(Guid scheme);
         uint? Read(Guid scheme, Guid sub, Guid setting, bool ac);
         bool Write(Guid scheme, Guid sub, Guid setting, bool ac, uint value);
+        /// <summary>The plan's name, or null.</summary>
+        string Name(Guid scheme);
+        /// <summary>A named copy of the source plan, Guid.Empty when it failed.</summary>
+        Guid Create(Guid source, string name);
+        bool Delete(Guid scheme);
     }
 
     /// <summary>Execute returns an NTSTATUS; 0xC0000120 asks for the game-protected fallback.</summary>

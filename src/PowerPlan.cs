@@ -39,18 +39,27 @@ namespace PaviseApp
         internal static Func<Guid> ReadActive = Native.ActivePowerScheme;
         internal static Func<Guid, bool> SetActive = Native.SetActivePowerScheme;
 
+        internal const string CreationKey = "ManagedPresetCreationV1";
+        static readonly Guid Balanced = new Guid("381b4222-f694-41f0-9685-ff5bb260df2e");
+        internal static Func<ManagedPowerHardwareFacts> ReadFacts = ManagedPowerPreset.ReadFacts;
+
         /// <summary>
-        /// Match start: activates the chosen existing plan, with the previous one saved first.
-        /// Null when nothing is to be switched ("off", a handheld, the managed plan, or the plan is
-        /// already active); false when the plan could not be activated and verified.
+        /// Match start: activates the chosen existing plan or the managed plan, with the previous
+        /// one saved first. Null when nothing is to be switched ("off", a handheld, no managed
+        /// preset fits the machine, or the plan is already active); false when the managed plan
+        /// could not be made, or the plan could not be activated and verified.
         /// </summary>
         internal static bool? ActivateMatchPlan()
         {
             Guid plan, previous;
-            if (!Guid.TryParse(EffectivePlanId, out plan)) return null;
-            if ((previous = ReadActive()) == plan) return null;
-            if (previous == Guid.Empty || !Plans.Exists(plan) || !RestoreMatchPlan()
-                || !Settings.SaveStrDurable(ReceiptKey, previous.ToString("D") + "," + plan.ToString("D"))) return false;
+            string id = EffectivePlanId;
+            Guid? managed = id == "managed" ? ManagedPlan() : null;
+            if (managed == Guid.Empty) return false;
+            if (managed.HasValue) plan = managed.Value;
+            else if (!Guid.TryParse(id, out plan)) return null;
+            if (!RestoreMatchPlan() || (previous = ReadActive()) == Guid.Empty) return false;
+            if (previous == plan) return null;
+            if (!Plans.Exists(plan) || !Settings.SaveStrDurable(ReceiptKey, previous.ToString("D") + "," + plan.ToString("D"))) return false;
             if (SetActive(plan) && ReadActive() == plan)
             {
                 Logger.Info("POWER event=activation-verified plan=" + plan.ToString("D"));
@@ -58,6 +67,47 @@ namespace PaviseApp
             }
             RestoreMatchPlan();
             return false;
+        }
+
+        /// <summary>
+        /// The program's own plan for the preset the hardware facts select: the plan recorded under
+        /// CreationKey while it carries that preset's managed name, else a named copy of the base
+        /// ChooseBase picks (the active or saved previous plan for the legacy preset, the balanced
+        /// template for a desktop preset), after deleting an owned plan of another preset. Every
+        /// preset value the plan has is written and read back. Null when no preset fits; Guid.Empty
+        /// when the plan could not be made or a value did not verify.
+        /// </summary>
+        internal static Guid? ManagedPlan()
+        {
+            ManagedPowerPresetSelection s = ManagedPowerPreset.Select(ReadFacts());
+            if (s.Preset == null) return null;
+            Guid plan, previous;
+            if (!Guid.TryParse(Settings.LoadStr(CreationKey, "").Split(',')[0], out plan) || !ManagedPowerPlanPolicy.HasManagedName(Plans.Name(plan), s.Preset.Id))
+            {
+                if (plan != Guid.Empty && Plans.IsOwned(plan) && Plans.Delete(plan)) Logger.Info(Lang.T("log.powerplan.15") + plan.ToString("D"));
+                Guid.TryParse(Settings.LoadStr(ReceiptKey, "").Split(',')[0], out previous);
+                Guid source = s.PreferOem ? ManagedPowerPlanPolicy.ChooseBase(ReadActive(), previous, Balanced, Plans) : ManagedPowerPlanPolicy.ChooseBase(null, Guid.Empty, Balanced, Plans);
+                if (source == Guid.Empty || (plan = Plans.Create(source, Lang.T("t.powerplan.2") + s.Preset.Id)) == Guid.Empty
+                    || !Settings.SaveStrDurable(CreationKey, plan.ToString("D") + "," + s.Preset.Id)) return Guid.Empty;
+            }
+            int written = 0, unsupported = 0, failed = 0;
+            foreach (ManagedPowerPresetValue v in s.Preset.Values)
+            {
+                if (s.PreserveParking && (v.Setting == new Guid(ManagedPowerPreset.MinCores) || v.Setting == new Guid(ManagedPowerPreset.MinCores1))) continue;
+                foreach (bool ac in new[] { true, false })
+                {
+                    uint? value = ac ? v.Ac : v.Dc;
+                    if (!value.HasValue) continue;
+                    if (!Plans.Read(plan, v.Sub, v.Setting, ac).HasValue) unsupported++;
+                    else if (ManagedPowerPlanPolicy.WriteVerified(Plans, plan, v.Sub, v.Setting, ac, value.Value)) written++;
+                    else failed++;
+                }
+            }
+            Logger.Info(Lang.T("log.powerplanschemes.37") + plan.ToString("D") + Lang.T("log.powerplanschemes.40") + s.Reason + Lang.T("log.powerplanschemes.41") + written + Lang.T("log.powerplanschemes.44")
+                + (s.PreserveParking ? Lang.T("log.powerplanschemes.42") : "") + (unsupported > 0 ? Lang.T("log.powerplanschemes.43") + unsupported + Lang.T("log.powerplanschemes.44") : ""));
+            if (failed == 0) return plan;
+            Logger.Warn(Lang.T("log.powerplanschemes.35") + failed + Lang.T("log.powerplanschemes.36"));
+            return Guid.Empty;
         }
 
         /// <summary>
@@ -80,21 +130,31 @@ namespace PaviseApp
 
         /// <summary>
         /// The plans through the powrprof members of Native: a plan exists when its name reads,
-        /// and is owned when it carries the managed plan's name. Only AC values can be read and
-        /// written; DC reads are unknown.
+        /// and is owned when it carries the managed plan's name.
         /// </summary>
         internal sealed class NativeManagedPowerPlans : IManagedPowerPlans
         {
-            public bool Exists(Guid scheme) { bool gone; return Native.PowerSchemeName(scheme, out gone) != null; }
+            public bool Exists(Guid scheme) { return Name(scheme) != null; }
 
             public bool IsOwned(Guid scheme)
             {
-                bool gone; string name = Native.PowerSchemeName(scheme, out gone);
+                string name = Name(scheme);
                 return name != null && (name.StartsWith("由软件调度 ", StringComparison.Ordinal) || name.StartsWith("Scheduled by Pavise ", StringComparison.Ordinal));
             }
 
-            public uint? Read(Guid scheme, Guid sub, Guid setting, bool ac) { return ac ? Native.ReadPowerAcValue(scheme, sub, setting) : null; }
-            public bool Write(Guid scheme, Guid sub, Guid setting, bool ac, uint value) { return ac && Native.WritePowerAcValue(scheme, sub, setting, value); }
+            public uint? Read(Guid scheme, Guid sub, Guid setting, bool ac) { return ac ? Native.ReadPowerAcValue(scheme, sub, setting) : Native.ReadPowerDcValue(scheme, sub, setting); }
+            public bool Write(Guid scheme, Guid sub, Guid setting, bool ac, uint value) { return ac ? Native.WritePowerAcValue(scheme, sub, setting, value) : Native.WritePowerDcValue(scheme, sub, setting, value); }
+            public string Name(Guid scheme) { bool gone; return Native.PowerSchemeName(scheme, out gone); }
+            public bool Delete(Guid scheme) { return Native.DeletePowerScheme(scheme); }
+
+            /// <summary>A copy that cannot be named is deleted again.</summary>
+            public Guid Create(Guid source, string name)
+            {
+                Guid plan = Native.DuplicatePowerScheme(source);
+                if (plan == Guid.Empty || Native.WritePowerSchemeName(plan, name)) return plan;
+                Native.DeletePowerScheme(plan);
+                return Guid.Empty;
+            }
         }
 
         /// <summary>

@@ -21,6 +21,7 @@ internal class RogLinkButton : FxControl {
         this.glyph = glyph ?? "";
         Size = new Size(Theme.S(220), Theme.S(48));
         TabStop = true;
+        ClickOnActivationKeys = true;
         Cursor = Cursors.Hand;
         AccessibleRole = AccessibleRole.Link;
         AccessibleName = Text;
@@ -37,15 +38,6 @@ internal class RogLinkButton : FxControl {
     protected override void OnTextChanged(EventArgs e) { base.OnTextChanged(e); Invalidate(); }
 
     protected override void OnClick(EventArgs e) { if (CanInteract) base.OnClick(e); }
-
-    protected override bool IsInputKey(Keys keyData) {
-        if (DsKeys.IsActivation(keyData)) return true;
-        return base.IsInputKey(keyData);
-    }
-    protected override void OnKeyDown(KeyEventArgs e) {
-        base.OnKeyDown(e);
-        if (DsKeys.IsPlainActivation(e) && CanInteract) { e.SuppressKeyPress = true; OnClick(EventArgs.Empty); }
-    }
 
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;

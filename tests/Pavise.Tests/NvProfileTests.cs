@@ -182,6 +182,7 @@ namespace PaviseApp.Tests
             File.WriteAllBytes(receipt, GameNvText.Encode(claim));
             var refused = Assert.Throws<TargetInvocationException>(() => recover.Invoke(new object[] { journal, new Admission(), live, null }));
             Assert.IsType<InvalidDataException>(refused.InnerException);
+            Assert.Contains("identity", refused.InnerException.Message);
             Assert.Empty(live.Calls);
 
             File.WriteAllBytes(receipt, original);

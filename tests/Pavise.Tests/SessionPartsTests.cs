@@ -124,6 +124,9 @@ namespace PaviseApp.Tests
             public bool IsOwned(Guid scheme) => false;
             public uint? Read(Guid scheme, Guid sub, Guid setting, bool ac) => null;
             public bool Write(Guid scheme, Guid sub, Guid setting, bool ac, uint value) => false;
+            public string Name(Guid scheme) => null;
+            public Guid Create(Guid source, string name) => Guid.Empty;
+            public bool Delete(Guid scheme) => false;
         }
 
         [Fact]
@@ -165,7 +168,7 @@ namespace PaviseApp.Tests
                 Assert.True(PowerPlan.RestoreMatchPlan());
                 Assert.Equal(other, active);
                 Assert.Equal("", Settings.LoadStr(PowerPlan.ReceiptKey, ""));
-                // "Don't switch" and the managed plan switch nothing.
+                // "Don't switch", and the managed plan where no preset fits the machine, switch nothing.
                 foreach (string choice in new[] { "off", "managed" })
                 {
                     Settings.SaveStr(PowerPlan.ChoiceKey, choice);
