@@ -310,11 +310,6 @@ namespace PaviseApp {
             }
         }
 
-        /// <summary>Drops every custom rule and returns to the presets.</summary>
-        internal bool RestoreWhitelistPresets() {
-            lock (gate) return ReplaceWhitelist(WhitelistRule.Presets());
-        }
-
         private bool ReplaceWhitelist(List<WhitelistRule> next) {
             if (!WhitelistRule.Save(Path.Combine(dataDir, WhitelistRule.FileName), next)) return false;
             whitelist = next;
