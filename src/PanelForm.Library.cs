@@ -127,7 +127,7 @@ internal sealed partial class PanelForm {
       MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, BackColor = Theme.Card, ForeColor = Theme.Fg,
       Font = Theme.UI(9f), ClientSize = new Size(Theme.S(380), Theme.S(138))
     }) {
-      Label sub = new Label { Text = Lang.F("lib.rename.sub", p.Name), Bounds = new Rectangle(Theme.S(16), Theme.S(12), Theme.S(348), Theme.S(36)) };
+      Label sub = new Label { Text = Lang.F("lib.rename.sub", p.Name), AutoEllipsis = true, Bounds = new Rectangle(Theme.S(16), Theme.S(12), Theme.S(348), Theme.S(36)) };
       TextBox name = new TextBox { Text = p.Name, BackColor = Theme.Inset, ForeColor = Theme.Fg, Bounds = new Rectangle(Theme.S(16), Theme.S(52), Theme.S(348), Theme.S(24)) };
       LibraryDialogButton ok = new LibraryDialogButton(Lang.T("lib.rename"), true) { DialogResult = DialogResult.OK };
       LibraryDialogButton cancel = new LibraryDialogButton(Lang.T("btn.cancel")) { DialogResult = DialogResult.Cancel };

@@ -39,6 +39,8 @@ internal sealed partial class PanelForm {
       flyout.BringToFront();
     };
     drawerTrigger.Click += (s, e) => ToggleDrawer();
+    strategyTrigger.TextChanged += (s, e) => PerformLayout();
+    drawerTrigger.TextChanged += (s, e) => PerformLayout();
     Controls.AddRange(new Control[] { presetStrip, strategyTrigger, drawerTrigger, flyout });
     headerTimer.Tick += (s, e) => { if (ShouldRunUi(Visible, WindowState)) UpdateHeaderParts(); };
     headerTimer.Start();
@@ -50,10 +52,12 @@ internal sealed partial class PanelForm {
   private void LayoutHeaderParts(int right) {
     // OnLayout runs already while the constructor sets the size, before the parts exist.
     if (presetStrip == null) return;
-    int height = Theme.S(40), top = (HeaderHeight - height) / 2, width = Theme.S(128), gap = Theme.S(8);
+    int height = Theme.S(40), top = (HeaderHeight - height) / 2, gap = Theme.S(8);
+    // A trigger is as wide as its title needs (English titles are longer), at least 128.
+    Func<Control, int> width = c => Theme.S(DsMetrics.Link.TextX + DsMetrics.Link.RightPad) + Math.Max(Theme.S(49), TextRenderer.MeasureText(c.Text, DsType.Font(DsText.Body, true)).Width);
     presetStrip.SetBounds(right - presetStrip.PreferredStripWidth, top, presetStrip.PreferredStripWidth, height);
-    strategyTrigger.SetBounds(presetStrip.Left - gap - width, top, width, height);
-    drawerTrigger.SetBounds(strategyTrigger.Left - gap - width, top, width, height);
+    strategyTrigger.SetBounds(presetStrip.Left - gap - width(strategyTrigger), top, width(strategyTrigger), height);
+    drawerTrigger.SetBounds(strategyTrigger.Left - gap - width(drawerTrigger), top, width(drawerTrigger), height);
     if (drawer != null) drawer.Bounds = PageArea;
   }
 
@@ -84,8 +88,11 @@ internal sealed partial class PanelForm {
     drawer = new PerformanceDrawer(new ConfigurationPresetBackend(gameMode), gameMode.PerformanceActionState) { Trigger = drawerTrigger, Bounds = PageArea };
     drawer.Changed = PresetInputsChanged;
     drawer.Dismiss = () => BeginInvoke((Action)delegate { if (drawer != null) ToggleDrawer(); });
-    drawer.Bar.Select(drawerCategory, true);
+    // The category is shown once the drawer has a window: Mono lays out the scroll bar of a grid
+    // made visible earlier only when it is shown again.
     Controls.Add(drawer);
+    drawer.Bar.Select(drawerCategory, true);
+    drawer.Grids[drawer.Category].Visible = true;
     drawer.BringToFront();
     flyout.BringToFront();
     drawer.RefreshAll();
@@ -258,7 +265,7 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
     BackColor = Theme.Bg;
     Bar = new PerformanceCategoryBar(Array.ConvertAll(CategoryLabels, Words)) { Name = "PerformanceCategories" };
     Bar.SelectionChanged = ShowCategory;
-    for (int i = 0; i < Grids.Length; i++) Grids[i] = new PerformanceFeatureGrid { Name = "PerformanceGrid" + i, Visible = i == 0 };
+    for (int i = 0; i < Grids.Length; i++) Grids[i] = new PerformanceFeatureGrid { Name = "PerformanceGrid" + i, Visible = false };
     PrivacyOptionsPanel privacy = new PrivacyOptionsPanel { Name = "PrivacyOptions" };
     char[] lifetimes = new char[Grids.Length];
     foreach (string[] row in Features) {

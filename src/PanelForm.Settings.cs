@@ -46,6 +46,8 @@ internal sealed partial class PanelForm {
     scale.SetSilently(Dpi.Percent == 0 ? 0 : (Dpi.Percent - 75) / 25);
     scale.SelectionChanged += i => {
       if (!Dpi.SetPercent(i == 0 ? 0 : 75 + i * 25)) MessageBox.Show(this, Lang.T("set.scale.fail"), App.DisplayName);
+      Rectangle work = Screen.FromControl(this).WorkingArea;
+      Dpi.Fit(Math.Min(work.Width / (float)WorkspaceLayout.DefaultWidth, work.Height / (float)WorkspaceLayout.DefaultHeight));
       BeginInvoke((Action)RebuildPages);
     };
     var motion = new MotionAppearancePanel(new PolicySnapshot(null).Preset);

@@ -113,8 +113,10 @@ internal sealed partial class PanelForm : Form {
       pages[i] = null;
     }
     BackColor = Theme.Bg;
-    if (Dpi.Scale != builtScale)
+    if (Dpi.Scale != builtScale) {
       ClientSize = new Size(Theme.S(WorkspaceLayout.DefaultWidth), Theme.S(WorkspaceLayout.DefaultHeight));
+      CenterToScreen();
+    }
     nav.SetTabs(Array.ConvertAll(NavKeys, Lang.T), null);
     settings.AccessibleName = Lang.T("nav.set");
     tray.ContextMenuStrip.Items[0].Text = Lang.T("tray.exit");
@@ -173,7 +175,12 @@ internal sealed partial class PanelForm : Form {
 
   protected override void OnResize(EventArgs e) {
     base.OnResize(e);
-    // Nothing animates while the window is minimized.
+    // Nothing animates while the window is hidden or minimized.
+    UiClock.Suspended = !ShouldRunUi(Visible, WindowState);
+  }
+
+  protected override void OnVisibleChanged(EventArgs e) {
+    base.OnVisibleChanged(e);
     UiClock.Suspended = !ShouldRunUi(Visible, WindowState);
   }
 
@@ -188,8 +195,12 @@ internal sealed partial class PanelForm : Form {
     TextRenderer.DrawText(g, App.DisplayName + "  v" + App.Version, Theme.UI(9f, false),
         new Rectangle(mark.Right + Theme.S(16), 0, Theme.S(150), header), Theme.Dim,
         TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix);
+    // The caption ends where the first header control on its right begins.
+    int captionLeft = mark.Right + Theme.S(170), captionRight = settings.Left;
+    foreach (Control part in Controls)
+      if (part.Visible && part.Top < header && part.Left > captionLeft) captionRight = Math.Min(captionRight, part.Left);
     TextRenderer.DrawText(g, caption, Theme.UI(9f, true),
-        new Rectangle(mark.Right + Theme.S(170), 0, Theme.S(260), header), elevated ? Theme.Accent : Theme.Warning,
+        new Rectangle(captionLeft, 0, Math.Max(0, captionRight - captionLeft - Theme.S(8)), header), elevated ? Theme.Accent : Theme.Warning,
         TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
     using (Pen line = new Pen(Theme.Stroke)) g.DrawLine(line, 0, header - 1, ClientSize.Width, header - 1);
   }

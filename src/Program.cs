@@ -512,6 +512,7 @@ namespace PaviseApp
             Directory.CreateDirectory(Paths.Data);
             Lang.Init();
             Dpi.Load();
+            Dpi.Fit(Math.Min(Screen.PrimaryScreen.WorkingArea.Width / (float)WorkspaceLayout.DefaultWidth, Screen.PrimaryScreen.WorkingArea.Height / (float)WorkspaceLayout.DefaultHeight));
             Theme.Load();
             Backdrop.Load();
             using (MainInstanceBootstrapLease lease = MainInstanceBootstrapLease.TryAcquire(Path.Combine(Paths.Data, "Pavise.instance.lock")))

@@ -51,6 +51,7 @@ namespace PaviseApp.Tests
             using (PanelForm form = new PanelForm(mode))
             {
                 form.Show();
+                Assert.False(UiClock.Suspended);
                 NotifyIcon tray = (NotifyIcon)typeof(PanelForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                 ToolStripItem exit = tray.ContextMenuStrip.Items[0];
                 Assert.Equal(Lang.T("tray.exit"), exit.Text);
