@@ -220,6 +220,8 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
     new[] { "NvShaderCache", "1L1", "@set.nvshader", "@set.nvshader.n" },
     new[] { "AutoOpenGlThreadsV1", "1L1", "", "" },
     new[] { "Hags", "1L2", "@set.hags", "开启或关闭硬件加速 GPU 调度，重启电脑后生效；原配置按记录恢复。|Turns hardware-accelerated GPU scheduling on or off after a PC restart; the original setting is restored from its record." },
+    new[] { "WindowedOptimizations", "1L1", "窗口化游戏优化|Windowed game optimizations", "开启或关闭窗口/无边框游戏优化，重启游戏生效；原配置按记录恢复。|Turns windowed/borderless game optimizations on or off after a game restart; the original setting is restored from its record." },
+    new[] { "VariableRefreshRate", "1L1", "Windows 可变刷新率补充|Windows variable refresh rate", "开启或关闭 DX11 全屏可变刷新率补充，重启游戏生效；原配置按记录恢复。|Turns the DX11 full-screen variable refresh rate supplement on or off after a game restart; the original setting is restored from its record." },
     new[] { "AmdSam", "1L2", "@set.amdsam", "开启或关闭 AMD Smart Access Memory，需 BIOS 开启 ReBAR/Above 4G，重启后生效。|Turns AMD Smart Access Memory on or off; needs ReBAR/Above 4G in the BIOS and a restart." },
     new[] { "EnvPerformanceBundleV1", "2L2", "系统性能增强|System performance bundle", "联动关闭 VBS/Hypervisor、CPU 软件缓解、NTFS 最后访问时间更新与交流音频省电；关闭恢复原值，需重启电脑。|Turns off VBS/hypervisor, CPU software mitigations, NTFS last-access updates and AC audio idle together; off restores the originals. PC restart required." },
     new[] { "EnvCpuMitigationsV1", "2L2", "", "" },
@@ -360,6 +362,12 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
 
   private bool Write(Feature feature, string value, out string detail) {
     detail = "";
+    DirectXGlobalPreference directX = DirectX(feature.Key);
+    if (directX != null) {
+      bool ok = value == "1" ? directX.Enable() : directX.Disable();
+      if (!ok) detail = Lang.T("env.graphics.failed");
+      return ok;
+    }
     if (feature.Key == "Hags" || feature.Key == "AmdSam") {
       bool ok = feature.Key == "Hags" ? HagsPreference.Set(value == "1") : AmdSamPreference.Set(value == "1");
       if (!ok) detail = Lang.T("env.graphics.failed");
@@ -378,8 +386,14 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
     return Array.IndexOf(BadStates, state) < 0;
   }
 
+  private static DirectXGlobalPreference DirectX(string key) {
+    return key == "WindowedOptimizations" ? DirectXGlobalPreference.Windowed : key == "VariableRefreshRate" ? DirectXGlobalPreference.Vrr : null;
+  }
+
   private string Read(Feature feature) {
     bool supported, on;
+    DirectXGlobalPreference directX = DirectX(feature.Key);
+    if (directX != null) return directX.Supported && directX.TryReadState(out on) ? (on ? "1" : "0") : null;
     if (feature.Key == "Hags") return HagsTweak.TryQueryState(out supported, out on) && supported ? (on ? "1" : "0") : null;
     if (feature.Key == "AmdSam") return AdlxTweaks.SamGet(out supported, out on) && supported ? (on ? "1" : "0") : null;
     return backend.Read(feature.Entry);

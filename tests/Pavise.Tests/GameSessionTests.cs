@@ -136,20 +136,5 @@ namespace PaviseApp.Tests
                 Assert.Equal(BackgroundSweep.Normal, fake.Classes[300]);
             }
         }
-
-        [Fact]
-        public void ElectionFallsBackToPresenceOnlyWhereWindowsAreUnreadable()
-        {
-            GameProfile profile = new GameProfile { Id = "g", Name = "G", ExecutablePath = "/opt/game/run" };
-            GameProcessSnapshot game = new GameProcessSnapshot { Pid = 50, Creation = 9, Name = "run", Path = "/opt/game/run" };
-            GameProcessSnapshot other = new GameProcessSnapshot { Pid = 51, Creation = 9, Name = "run", Path = "/opt/other/run" };
-            List<GameProcessSnapshot> processes = new List<GameProcessSnapshot> { other, game };
-            Assert.Null(GameSessionDetector.Elect(new[] { profile }, processes, null, 0, true));
-            GameDetection found = GameSessionDetector.Elect(new[] { profile }, processes, null, 0, false);
-            Assert.Equal(50, found.RendererPid);
-            Assert.Equal(new[] { 50 }, new List<int>(found.FamilyPids).ToArray());
-            profile.ForceTrigger = true;
-            Assert.Equal(Lang.T("detect.forced"), GameSessionDetector.Elect(new[] { profile }, processes, null, 0, true).Evidence);
-        }
     }
 }

@@ -11,11 +11,7 @@ namespace PaviseApp.Tests
             Assert.Equal("退出", Lang.T("tray.exit", 0));
             Assert.Equal("Exit", Lang.T("tray.exit", 1));
             Assert.Equal("no.such.key", Lang.T("no.such.key", 1));
-        }
-
-        [Fact]
-        public void LogKeysAlwaysResolveToChinese()
-        {
+            // Log keys always resolve to Chinese.
             Assert.Equal("运行日志记录已开启", Lang.T("log.logwrites.on", 1));
         }
     }

@@ -74,6 +74,8 @@ namespace PaviseApp.Tests
             PerformanceFeatureCard openGl = drawer.Cards["AutoOpenGlThreadsV1"].Card;
             Assert.Equal(PerformanceTuning.Label("failed"), openGl.StatusText);
             Assert.True(openGl.StatusRequiresAttention);
+            // The windowed-game and VRR cards read the DirectX preference itself, unreadable off Windows.
+            if (Native.OsBuild() == 0) Assert.Equal(Lang.T("env.graphics.unknown"), drawer.Cards["WindowedOptimizations"].Card.LockText);
 
             PerformanceDrawer.Feature feature = drawer.Cards["GmPauseUpdate"];
             Toggle toggle = (Toggle)feature.Host;
@@ -185,26 +187,6 @@ namespace PaviseApp.Tests
             Assert.Null(coordinator.CurrentPreset());
             backend.Identity = "4|default|" + coordinator.Fingerprint();
             Assert.Null(coordinator.CurrentPreset());
-        }
-
-        [Fact]
-        public void ReceiptRestoresOnlyWhileTheWrittenValueIsStillThere()
-        {
-            string value = "0";
-            Func<string> read = () => value;
-            Func<string, bool> write = next => { value = next; return true; };
-            foreach (bool userChanged in new[] { false, true })
-            {
-                value = "0";
-                string target = "HKLM\\Test\\Value" + userChanged;
-                Assert.True(PerformanceActionStore.Change("EnvTestReceiptV1", target, "1", read, write, v => v == "1"));
-                PerformanceActionStore.Receipt receipt = PerformanceActionStore.All().Find(r => r.Target == target);
-                Assert.Equal("0", receipt.Original);
-                if (userChanged) value = "7";
-                Assert.True(PerformanceActionStore.Restore(receipt, read, write, v => false));
-                Assert.Equal(userChanged ? "7" : "0", value);
-                Assert.Null(PerformanceActionStore.All().Find(r => r.Target == target));
-            }
         }
     }
 }

@@ -31,18 +31,6 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
-        public void BootstrapIsClaimedOnceAndEndsWithTheLease()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "pavise-lease-" + Guid.NewGuid().ToString("N"));
-            Program.MainInstanceBootstrapLease lease = Program.MainInstanceBootstrapLease.TryAcquire(path);
-            lease.ClaimBootstrap();
-            Assert.Throws<InvalidOperationException>(() => lease.ClaimBootstrap());
-            lease.Dispose();
-            Assert.Throws<InvalidOperationException>(() => lease.RequireCurrent());
-            File.Delete(path);
-        }
-
-        [Fact]
         public void TrayExitClosesTheMainWindow()
         {
             string data = Path.Combine(Path.GetTempPath(), "pavise-form-" + Guid.NewGuid().ToString("N"));

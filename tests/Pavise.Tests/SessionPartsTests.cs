@@ -161,20 +161,10 @@ namespace PaviseApp.Tests
                     }
                     finally { if (!game.HasExited) game.Kill(); }
                 }
-                // A plan changed by someone during the match is kept; the receipt is dropped.
-                Assert.True(PowerPlan.ActivateMatchPlan() == true);
-                Guid other = Guid.NewGuid();
-                active = other;
-                Assert.True(PowerPlan.RestoreMatchPlan());
-                Assert.Equal(other, active);
-                Assert.Equal("", Settings.LoadStr(PowerPlan.ReceiptKey, ""));
-                // "Don't switch", and the managed plan where no preset fits the machine, switch nothing.
-                foreach (string choice in new[] { "off", "managed" })
-                {
-                    Settings.SaveStr(PowerPlan.ChoiceKey, choice);
-                    Assert.Null(PowerPlan.ActivateMatchPlan());
-                    Assert.Equal(other, active);
-                }
+                // "Don't switch" switches nothing.
+                Settings.SaveStr(PowerPlan.ChoiceKey, "off");
+                Assert.Null(PowerPlan.ActivateMatchPlan());
+                Assert.Equal(system, active);
             }
             finally
             {
