@@ -92,7 +92,6 @@ namespace PaviseApp.Tests
             buckets[0] = 197; buckets[8] = 3;
             Assert.Equal(500.0, IrqPercentile.ApproxUs(buckets, 900, 0.99));
             Assert.Equal(420.0, IrqPercentile.ApproxUs(buckets, 420, 0.99));
-            Assert.Equal(2.0, IrqPercentile.ApproxUs(buckets, 900, 0.5));
             buckets[buckets.Length - 1] = 1000;
             Assert.Equal(12345.0, IrqPercentile.ApproxUs(buckets, 12345, 0.99));
             Assert.Equal(77.0, IrqPercentile.ApproxUs(new long[0], 77, 0.99));

@@ -1,9 +1,15 @@
+using System.Drawing;
 using System.Windows.Forms;
 using PaviseApp;
 using Xunit;
 
 namespace PaviseApp.Tests
 {
+    // The interface scale is process-wide: these tests run alone.
+    [CollectionDefinition("InterfaceScale", DisableParallelization = true)]
+    public class InterfaceScaleCollection { }
+
+    [Collection("InterfaceScale")]
     public class DesignSystemTests
     {
         private sealed class KeyToggle : Toggle
@@ -14,6 +20,48 @@ namespace PaviseApp.Tests
         private sealed class KeySelect : TechSelect
         {
             internal bool Key(Keys keys) { Message m = new Message(); return ProcessCmdKey(ref m, keys); }
+        }
+
+        [Fact]
+        public void FontsAreCachedPerSizeWeightAndScale()
+        {
+            int before = Dpi.Percent;
+            try
+            {
+                Dpi.SetPercent(100);
+                Font regular = Theme.UI(9f);
+                Assert.Same(regular, Theme.UI(9f, false));
+                Assert.NotSame(regular, Theme.UI(9f, true));
+                Assert.Equal(12f, regular.Size);
+                Assert.Equal(GraphicsUnit.Pixel, regular.Unit);
+
+                Dpi.SetPercent(150);
+                Assert.Equal(15, Theme.S(10));
+                Font scaled = Theme.UI(9f);
+                Assert.NotSame(regular, scaled);
+                Assert.Equal(18f, scaled.Size);
+                Assert.Same(scaled, Theme.UI(9f));
+            }
+            finally { Dpi.SetPercent(before); }
+        }
+
+        [Fact]
+        public void MotionEasesToItsTargetAndSnapsWhileFrozen()
+        {
+            Motion m = new Motion { Speed = 0.5f };
+            m.To(1f);
+            Assert.Equal(0f, m.Value);
+            Assert.True(m.Step());
+            Assert.Equal(0.5f, m.Value);
+            int steps = 0;
+            while (m.Step()) Assert.True(++steps < 20);
+            Assert.Equal(1f, m.Value);
+
+            UiClock.Frozen = true;
+            try { m.To(0f); }
+            finally { UiClock.Frozen = false; }
+            Assert.Equal(0f, m.Value);
+            Assert.False(m.Step());
         }
 
         [Fact]

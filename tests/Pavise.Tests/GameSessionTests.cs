@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Threading;
 using PaviseApp;
 using Xunit;
 
@@ -15,25 +13,13 @@ namespace PaviseApp.Tests
     [Collection("GameSession")]
     public class GameSessionTests
     {
-        private static bool WaitFor(Func<bool> done, int ms)
-        {
-            Stopwatch clock = Stopwatch.StartNew();
-            while (!done()) { if (clock.ElapsedMilliseconds > ms) return false; Thread.Sleep(100); }
-            return true;
-        }
-
         [Fact]
         public void LibraryGameActivatesTheMatchAndItsExitEndsItAfterTheGrace()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "pv-session-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string exe = Path.Combine(dir, "mygame");
-            File.Copy("/bin/sleep", exe);
-            Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
-            Assert.True(GameProfileStore.Save(dir, new[] { new GameProfile { Id = "g1", Name = "Session Test Game", ExecutablePath = exe } }));
+            string dir = TestKit.NewDir(), exe = TestKit.LibraryGame(dir, "g1", "Session Test Game");
             Assert.True(Settings.SaveStr(GameMode.ExitGraceKey, "2"));
             GameExtension.Current = new CompositeGameExtension();
-            long logStart = File.Exists(Logger.FilePath) ? new FileInfo(Logger.FilePath).Length : 0;
+            long logStart = TestKit.LogEnd;
             List<GameDetection> seen = new List<GameDetection>();
             using (GameMode mode = new GameMode(dir))
             {
@@ -42,18 +28,18 @@ namespace PaviseApp.Tests
                 Process game = Process.Start(exe, "60");
                 try
                 {
-                    Assert.True(WaitFor(() => mode.Current != null, 10000));
+                    Assert.True(TestKit.WaitFor(() => mode.Current != null, 10000));
                     Assert.Equal("Session Test Game", mode.Current.Profile.Name);
                     Assert.Equal(game.Id, mode.Current.RendererPid);
-                    Assert.True(WaitFor(() => mode.Activity != null, 5000));
+                    Assert.True(TestKit.WaitFor(() => mode.Activity != null, 5000));
                     string token = mode.SessionToken;
                     game.Kill();
                     Stopwatch grace = Stopwatch.StartNew();
-                    Assert.True(WaitFor(() => mode.Current == null, 15000));
+                    Assert.True(TestKit.WaitFor(() => mode.Current == null, 15000));
                     Assert.True(grace.ElapsedMilliseconds >= 1500);
                     List<LogEventEntry> events = null;
                     // The restore closes the match with "SESSION [token] restored".
-                    Assert.True(WaitFor(() => (events = LogStreamView.ParseEvents(ReadLog(logStart))).Exists(e => e.SessionToken == token && e.Phase == "restored"), 10000));
+                    Assert.True(TestKit.WaitFor(() => (events = LogStreamView.ParseEvents(TestKit.LogSince(logStart))).Exists(e => e.SessionToken == token && e.Phase == "restored"), 10000));
                     // The activation line and the match end are both attributed to the match's token.
                     LogEventEntry start = events.Find(e => e.Raw.Contains("Session Test Game") && (e.Raw.Contains("游戏模式激活 检测到") || e.Raw.Contains("Game mode activated")));
                     LogEventEntry end = events.Find(e => e.Raw.Contains("本局结束 Session Test Game") || e.Raw.Contains("Match ended Session Test Game"));
@@ -65,12 +51,6 @@ namespace PaviseApp.Tests
                 finally { if (!game.HasExited) game.Kill(); }
             }
             lock (seen) Assert.Contains(seen, d => d != null);
-        }
-
-        private static string ReadLog(long from)
-        {
-            using (FileStream stream = new FileStream(Logger.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (StreamReader reader = new StreamReader(stream)) { stream.Seek(from, SeekOrigin.Begin); return reader.ReadToEnd(); }
         }
 
         private sealed class FakeProcesses

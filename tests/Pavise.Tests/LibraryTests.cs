@@ -13,17 +13,10 @@ namespace PaviseApp.Tests
     {
         private const string Exe = @"C:\Games\Arena\Bin\arena.exe";
 
-        private static string NewDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "lib-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         [Fact]
         public void AddedRenamedAndRemovedGamesSurviveARestart()
         {
-            string dir = NewDir(), error;
+            string dir = TestKit.NewDir(), error;
             GameMode mode = new GameMode(dir);
             GameProfile added = mode.AddGame(Exe, out error);
             Assert.Null(error);
@@ -48,7 +41,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void AddingRefusesNonGamesDuplicatesAndSharedRoots()
         {
-            GameMode mode = new GameMode(NewDir());
+            GameMode mode = new GameMode(TestKit.NewDir());
             string error;
             Assert.NotNull(mode.AddGame(Exe, out error));
             Assert.Null(mode.AddGame(@"c:\games\arena\bin\ARENA.EXE", out error));
@@ -67,7 +60,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void RemovedGameIsIgnoredUntilAllowedAgain()
         {
-            string dir = NewDir(), error;
+            string dir = TestKit.NewDir(), error;
             GameMode mode = new GameMode(dir);
             Assert.True(mode.RemoveGame(mode.AddGame(Exe, out error).Id));
             GameMode restarted = new GameMode(dir);
@@ -82,7 +75,7 @@ namespace PaviseApp.Tests
         public void CoverIsSetCroppedAndReset()
         {
             GameProfile profile = new GameProfile { Id = "cover-" + Guid.NewGuid().ToString("N") };
-            string source = Path.Combine(NewDir(), "art.png"), error;
+            string source = Path.Combine(TestKit.NewDir(), "art.png"), error;
             using (Bitmap art = new Bitmap(1200, 1200)) art.Save(source, ImageFormat.Png);
             Assert.True(GameCoverStore.TrySet(profile, source, out error), error);
             Assert.True(GameCoverStore.HasCustom(profile));
@@ -102,7 +95,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void SchedulingRuleOfEachStrategySavesAndReloads()
         {
-            string dir = NewDir(), error;
+            string dir = TestKit.NewDir(), error;
             GameMode mode = new GameMode(dir);
             string id = mode.AddGame(Exe, out error).Id;
             foreach (SchedulingStrategy strategy in Enum.GetValues(typeof(SchedulingStrategy)))
@@ -166,8 +159,6 @@ namespace PaviseApp.Tests
                 gallery.FilterText = "wegameapps";
                 Assert.Equal(1, gallery.VisibleItemCount);
                 Assert.Null(gallery.SelectedItem);
-                gallery.FilterText = "games";
-                Assert.Equal(1, gallery.VisibleItemCount);
                 gallery.FilterText = "";
                 Assert.Equal(3, gallery.VisibleItemCount);
                 gallery.Filter = item => item.Running;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using PaviseApp;
 using Xunit;
@@ -21,6 +22,28 @@ namespace PaviseApp.Tests
             "2026-12-15 10:30:01 PASS SESSION [s1] restored | Alpha\n" +
             "2026-12-15 11:00:00 INFO SESSION [s2] start | Beta\n" +
             "2026-12-15 11:00:01 INFO GameMode started profiles=2\n";
+
+        [Fact]
+        public void LoggerLinesAreParsedWithStampLevelAndModule()
+        {
+            Logger.Warn("AUTO [] Game mitigations | failed");
+            LogEventEntry last = LogStreamView.ParseEvents(File.ReadAllText(Logger.FilePath)).Last();
+            Assert.NotEqual(DateTime.MinValue, last.Timestamp);
+            Assert.Equal(LogEventSeverity.Warning, last.Severity);
+            Assert.Equal("AUTO", last.Module);
+        }
+
+        [Fact]
+        public void SessionsAreTaggedFromSessionAndAutoLines()
+        {
+            List<LogEventEntry> entries = LogStreamView.ParseEvents(Raw);
+            Assert.Equal("s1", entries[1].SessionToken);
+            Assert.Equal("Alpha", entries[1].SessionName);
+            Assert.Equal("s1", entries[2].SessionToken);
+            Assert.Equal("", entries[5].SessionToken);
+            Assert.Equal("restored", entries[7].Phase);
+            Assert.Equal("Beta", entries[9].SessionName);
+        }
 
         [Fact]
         public void DiagnosticFiltersMergeRepeatsNewestFirst()

@@ -136,8 +136,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void StartUpRecoveryIsCleanWithoutAStoreAndRefusesADamagedJournal()
         {
-            string data = Path.Combine(Path.GetTempPath(), "pv-nv-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(data);
+            string data = TestKit.NewDir();
             Assert.True(GameNvPersistentRecovery.Restore(data));
             string journal = Path.Combine(data, "GameNv", Hex, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(journal);
@@ -158,7 +157,7 @@ namespace PaviseApp.Tests
             drs.Settings["Other" + pstate] = new GameNvSetting(true, 2, 0, 0, 0, 0);
             GameNvPrelaunchPlan plan = ReadyPlan();
             GameNvInspection inspection = GameNvProfileLease.Inspect(plan, drs);
-            string data = Path.Combine(Path.GetTempPath(), "pv-nv-" + Guid.NewGuid().ToString("N"));
+            string data = TestKit.NewDir();
             BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
             ConstructorInfo[] ctors = typeof(GameNvProfileLease).GetConstructors(flags);
             ConstructorInfo forward = Array.Find(ctors, c => c.GetParameters().Length == 7), recover = Array.Find(ctors, c => c.GetParameters().Length == 4);

@@ -119,8 +119,20 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
-        public void GpuReadFailureWaitsForTheBackOff()
+        public void GpuBudgetWaitsAfterAFailureAndPausesAfterThreeFailedInitializations()
         {
+            var budget = new OverviewGpuSamplingBudget();
+            string detail; bool blocked;
+            Assert.True(budget.CanSample(true, out detail, out blocked));
+            budget.Failed(true, "PdhOpenQuery", "0x1");
+            Assert.False(budget.CanSample(true, out detail, out blocked));
+            Assert.False(blocked);
+            Assert.Contains("PdhOpenQuery 0x1", detail);
+            budget.Failed(true, "PdhOpenQuery", "0x1");
+            budget.Failed(true, "PdhAddEnglishCounter", "0x2");
+            Assert.False(budget.CanSample(false, out detail, out blocked));
+            Assert.True(blocked);
+            Assert.Contains("PdhAddEnglishCounter 0x2", detail);
             if (Windows) return;
             // Off Windows the reader's PDH calls fail: the first sample reports the failure, the
             // next one waits for the back-off.

@@ -188,5 +188,25 @@ namespace PaviseApp.Tests
             backend.Identity = "4|default|" + coordinator.Fingerprint();
             Assert.Null(coordinator.CurrentPreset());
         }
+
+        [Fact]
+        public void ReceiptRestoresOnlyWhileTheWrittenValueIsStillThere()
+        {
+            string value = "0";
+            Func<string> read = () => value;
+            Func<string, bool> write = next => { value = next; return true; };
+            foreach (bool userChanged in new[] { false, true })
+            {
+                value = "0";
+                string target = "HKLM\\Test\\Value" + userChanged;
+                Assert.True(PerformanceActionStore.Change("EnvTestReceiptV1", target, "1", read, write, v => v == "1"));
+                PerformanceActionStore.Receipt receipt = PerformanceActionStore.All().Find(r => r.Target == target);
+                Assert.Equal("0", receipt.Original);
+                if (userChanged) value = "7";
+                Assert.True(PerformanceActionStore.Restore(receipt, read, write, v => false));
+                Assert.Equal(userChanged ? "7" : "0", value);
+                Assert.Null(PerformanceActionStore.All().Find(r => r.Target == target));
+            }
+        }
     }
 }

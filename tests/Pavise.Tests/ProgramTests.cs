@@ -33,8 +33,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void TrayExitClosesTheMainWindow()
         {
-            string data = Path.Combine(Path.GetTempPath(), "pavise-form-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(data);
+            string data = TestKit.NewDir();
             using (GameMode mode = new GameMode(data))
             using (PanelForm form = new PanelForm(mode))
             {

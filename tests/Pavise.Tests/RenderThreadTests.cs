@@ -101,14 +101,36 @@ namespace PaviseApp.Tests
             Assert.Equal(FrameCaptureIssue.None, FrameCoordinationSampler.CaptureIssue(true, 0, true, true, 0, 0, FrameCaptureIssue.None, 0));
         }
 
-        static ThreadRelationSnapshot Relation()
+        static ThreadRelationSnapshot Relation(int frames, uint lost, bool invalidate)
         {
             using (Feed feed = new Feed())
             {
                 feed.Evidence.Relation = new ThreadRelationCollector(feed.Evidence.Sample.Threads, 0, 1600, 3200, 1000);
-                feed.Frames(40);
+                feed.Frames(frames);
+                if (invalidate) feed.Evidence.Relation.Invalidate("lost");
+                feed.Evidence.Sample.LostEvents = lost;
                 return feed.Evidence.Relation.Build(feed.Evidence.Sample, Presenter, feed.Evidence.Edges, FrameCaptureIssue.None, (tid, created) => true, false, () => true);
             }
+        }
+
+        [Fact]
+        public void RelationCollectorRebuildsRoleMetricsAndRefusesAnInvalidWindow()
+        {
+            ThreadRelationSnapshot relation = Relation(40, 0, false);
+            Assert.True(relation.Valid, relation.Reason);
+            Assert.Equal(Presenter, relation.Presenter.Tid);
+            Assert.Equal(Worker, relation.Worker.Tid);
+            Assert.Equal(39, relation.PresentIntervals);
+            Assert.True(relation.ForwardFirst >= 12 && relation.ForwardSecond >= 12 && relation.ReverseFirst >= 12);
+            Assert.True(relation.Presenter.RunningMs > 0 && relation.Presenter.ReadyMs > 0);
+            Assert.Equal(0, relation.Presenter.StateConflicts);
+            Assert.Null(Relation(8, 0, false).Worker);
+            ThreadRelationSnapshot lost = Relation(40, 3, true);
+            Assert.False(lost.Valid);
+            Assert.Null(lost.Presenter);
+            Assert.Equal(3u, lost.LostEvents);
+            string reason;
+            Assert.False(UnifiedThreadPressurePolicy.Accept(lost, relation.Presenter, out reason));
         }
 
         [Fact]
@@ -195,7 +217,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void LastSessionReadingGivesTheDialogAHintPerStrategy()
         {
-            ThreadRelationSnapshot relation = Relation();
+            ThreadRelationSnapshot relation = Relation(40, 0, false);
             SchedulingBottleneckEvidence evidence = SchedulingBottleneckEvidence.From(relation, new HardThreadIdentity(Presenter, 10), DateTime.Now);
             Assert.False(string.IsNullOrEmpty(evidence.Hint(SchedulingStrategy.RenderCore)));
             Assert.False(string.IsNullOrEmpty(evidence.Describe()));

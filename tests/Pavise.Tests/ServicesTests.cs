@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using PaviseApp;
 using Xunit;
 
@@ -7,6 +8,18 @@ namespace PaviseApp.Tests
 {
     public class ServicesTests
     {
+        [Fact]
+        public void MissingKeyReadsAsEmptyAndFallbacksApply()
+        {
+            string value;
+            Assert.True(Settings.TryLoadStr("SvcTest_Missing", out value));
+            Assert.Equal("", value);
+            Assert.Equal("fb", Settings.LoadStr("SvcTest_Missing", "fb"));
+            Assert.True(Settings.Load("SvcTest_Missing", true));
+            bool stored;
+            Assert.False(Settings.TryLoadStoredBool("SvcTest_Missing", out stored));
+        }
+
         [Fact]
         public void ValuesRoundTripReachTheStoreFileAndRemoveClearsThem()
         {
@@ -26,7 +39,7 @@ namespace PaviseApp.Tests
 
             Settings.Remove("SvcTest_Text");
             Assert.True(Settings.TryRemove("SvcTest_Flag", true));
-            Assert.Equal("fb", Settings.LoadStr("SvcTest_Text", "fb"));
+            Assert.Equal("", Settings.LoadStr("SvcTest_Text", ""));
             bool stored;
             Assert.False(Settings.TryLoadStoredBool("SvcTest_Flag", out stored));
             Assert.True(Settings.TryRemove("SvcTest_Flag", false));
@@ -45,15 +58,28 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
-        public void LogWritesSwitchedOffWriteNothing()
+        public void LoggerWritesTheLogTextRecordOnlyWhileAllowed()
         {
-            Logger.Info("svc-test-on");
+            const string message = "THREAD placement action=pin attempt=2\ndetail=svc-test";
+            Logger.Info(message);
+            string last = File.ReadAllLines(Logger.FilePath).Last(l => l.Contains("svc-test"));
+            Assert.Matches("^\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d " + Regex.Escape(LogText.Record("INFO " + message.Replace('\n', ' '))) + "$", last);
+
             Settings.Save("LogWritesEnabled", false);
             try { Logger.Warn("svc-test-muted"); }
             finally { Settings.Remove("LogWritesEnabled"); }
-            string log = File.ReadAllText(Logger.FilePath);
-            Assert.Contains("svc-test-on", log);
-            Assert.DoesNotContain("svc-test-muted", log);
+            Assert.DoesNotContain("svc-test-muted", File.ReadAllText(Logger.FilePath));
+        }
+
+        [Fact]
+        public void LoggerRollsAFullLogOverToOld()
+        {
+            Directory.CreateDirectory(Paths.Data);
+            File.WriteAllText(Logger.FilePath, new string('x', 4 * 1024 * 1024 - 10) + "\n");
+            Logger.Warn("svc-test-roll");
+            Assert.True(new FileInfo(Logger.FilePath + ".old").Length >= 4 * 1024 * 1024 - 10);
+            Assert.Contains("svc-test-roll", File.ReadAllText(Logger.FilePath));
+            Assert.True(new FileInfo(Logger.FilePath).Length < 4096);
         }
     }
 }

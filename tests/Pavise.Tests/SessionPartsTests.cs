@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Threading;
 using PaviseApp;
 using Xunit;
 
@@ -11,33 +9,11 @@ namespace PaviseApp.Tests
     [Collection("GameSession")]
     public class SessionPartsTests
     {
-        private static string NewDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "pv-parts-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        private static bool WaitFor(Func<bool> done, int ms)
-        {
-            Stopwatch clock = Stopwatch.StartNew();
-            while (!done()) { if (clock.ElapsedMilliseconds > ms) return false; Thread.Sleep(100); }
-            return true;
-        }
-
-        private static string LogSince(long from)
-        {
-            using (FileStream stream = new FileStream(Logger.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (StreamReader reader = new StreamReader(stream)) { stream.Seek(from, SeekOrigin.Begin); return reader.ReadToEnd(); }
-        }
-
-        private static long LogEnd { get { return File.Exists(Logger.FilePath) ? new FileInfo(Logger.FilePath).Length : 0; } }
-
         [Fact]
         public void AutoAddTakesAForegroundGpuGameOnTheSecondLookAndRespectsTheIgnoreList()
         {
             const string exe = @"C:\Games\Nova\nova.exe";
-            GameMode mode = new GameMode(NewDir());
+            GameMode mode = new GameMode(TestKit.NewDir());
             List<GameProcessSnapshot> processes = new List<GameProcessSnapshot> {
                 new GameProcessSnapshot { Pid = 40, Creation = 7, Name = "nova", Path = exe, Visible = true, Foreground = true } };
             Dictionary<int, double> busy = new Dictionary<int, double> { { 40, 42 } };
@@ -100,13 +76,13 @@ namespace PaviseApp.Tests
             // changed by someone else (left as it is), 400 cannot be read yet (kept for later).
             machine.Cpu[700] = 0x8000;
             machine.Gpu.Clear();
-            long log = LogEnd;
+            long log = TestKit.LogEnd;
             Func<int, long, int> read = (pid, birth) => pid == 400 ? -1 : machine.Read(pid, birth);
             Assert.False(BackgroundSweep.Recover(read, machine.Write, machine.RunGpu));
             Assert.Equal(BackgroundSweep.Normal, machine.Cpu[300]);
             Assert.Equal(0x8000, machine.Cpu[700]);
             Assert.Equal(3, machine.Gpu.Count);
-            Assert.Contains(Lang.T("log.program.2") + 1 + Lang.T("log.program.3"), LogSince(log));
+            Assert.Contains(Lang.T("log.program.2") + 1 + Lang.T("log.program.3"), TestKit.LogSince(log));
             Assert.Equal("400|1400|32|16384|A,2,0", Settings.LoadStr(BackgroundSweep.JournalKey, ""));
             // A GPU class still held keeps its receipt even when the CPU class is settled.
             machine.GpuRestores = false;
@@ -138,10 +114,7 @@ namespace PaviseApp.Tests
             PowerPlan.Plans = new Plans();
             PowerPlan.ReadActive = () => active;
             PowerPlan.SetActive = plan => { active = plan; return true; };
-            string dir = NewDir(), exe = Path.Combine(dir, "plangame");
-            File.Copy("/bin/sleep", exe);
-            Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
-            Assert.True(GameProfileStore.Save(dir, new[] { new GameProfile { Id = "p1", Name = "Plan Game", ExecutablePath = exe } }));
+            string dir = TestKit.NewDir(), exe = TestKit.LibraryGame(dir, "p1", "Plan Game");
             Assert.True(Settings.SaveStr(GameMode.ExitGraceKey, "0"));
             Assert.True(Settings.SaveStr(PowerPlan.ChoiceKey, chosen.ToString("D")));
             GameExtension.Current = new CompositeGameExtension();
@@ -153,10 +126,10 @@ namespace PaviseApp.Tests
                     Process game = Process.Start(exe, "60");
                     try
                     {
-                        Assert.True(WaitFor(() => mode.Current != null && active == chosen, 10000));
+                        Assert.True(TestKit.WaitFor(() => mode.Current != null && active == chosen, 10000));
                         Assert.Equal(system.ToString("D") + "," + chosen.ToString("D"), Settings.LoadStr(PowerPlan.ReceiptKey, ""));
                         game.Kill();
-                        Assert.True(WaitFor(() => mode.Current == null && active == system, 10000));
+                        Assert.True(TestKit.WaitFor(() => mode.Current == null && active == system, 10000));
                         Assert.Equal("", Settings.LoadStr(PowerPlan.ReceiptKey, ""));
                     }
                     finally { if (!game.HasExited) game.Kill(); }
@@ -178,9 +151,9 @@ namespace PaviseApp.Tests
         public void StandbyCleanupPurgesOnlyWhenBothThresholdsPassThenRestsAMinute()
         {
             Assert.True(Settings.SaveStr(GameMode.StandbyOptionsKey, "2048|0|250"));
-            Assert.Equal(0, new GameMode(NewDir()).StandbyCleaningOptions.FreeMegabytes);
+            Assert.Equal(0, new GameMode(TestKit.NewDir()).StandbyCleaningOptions.FreeMegabytes);
             Assert.True(Settings.SaveStr(GameMode.StandbyOptionsKey, "2048|512|100"));
-            Assert.Null(new GameMode(NewDir()).StandbyCleaningOptions);
+            Assert.Null(new GameMode(TestKit.NewDir()).StandbyCleaningOptions);
             const long MB = 1048576;
             long[] lists = { 2047 * MB, 100 * MB };
             int purges = 0;

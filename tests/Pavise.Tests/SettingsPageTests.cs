@@ -89,6 +89,32 @@ namespace PaviseApp.Tests
             Assert.False(ReleaseNotes.HasUnseen);
         }
 
+        private static string Manifest(string version = "9.0.0.0", string url = "https://cdn.example/Pavise.exe", string extra = "")
+        {
+            return "{\"version\":\"" + version + "\",\"size\":1024,\"sha256\":\"" + new string('a', 64) + "\",\"urls\":[\"" + url + "\"],\"signature\":\"AAAA\"" + extra + "}";
+        }
+
+        [Fact]
+        public void UpdateManifestIsRefusedWithoutTheSignerKeyAndForBadFields()
+        {
+            // Well formed, but this build carries no signer key: nothing verifies.
+            Assert.Throws<CryptographicException>(() => SelfUpdateManifest.ParseAndVerify(Manifest()));
+            Assert.Throws<InvalidDataException>(() => SelfUpdateManifest.ParseAndVerify(Manifest(version: "9.0")));
+            Assert.Throws<InvalidDataException>(() => SelfUpdateManifest.ParseAndVerify(Manifest(url: "http://cdn.example/Pavise.exe")));
+            Assert.Throws<InvalidDataException>(() => SelfUpdateManifest.ParseAndVerify(Manifest(extra: ",\"size2\":1")));
+            Assert.Throws<InvalidDataException>(() => SelfUpdateManifest.ParseAndVerify("{\"version\":\"9.0.0.0\",\"version\":\"9.0.0.1\"}"));
+        }
+
+        [Fact]
+        public void RedirectsMustStayOnHttpsWithoutUserInformation()
+        {
+            Uri ignored;
+            Assert.True(SelfUpdateManifest.IsAllowedRedirect(new Uri("https://a.example/x"), new Uri("https://b.example/y")));
+            Assert.False(SelfUpdateManifest.IsAllowedRedirect(new Uri("https://a.example/x"), new Uri("http://a.example/x")));
+            Assert.False(SelfUpdateManifest.IsHttpsUrl("https://user:pw@a.example/x", out ignored));
+            Assert.False(SelfUpdateManifest.IsHttpsUrl("/relative", out ignored));
+        }
+
         [Fact]
         public void DownloadIsBoundBySizeAndHash()
         {
@@ -188,6 +214,7 @@ namespace PaviseApp.Tests
                 string prompt = AiTuningPrompt.Build("[处理器] X", features, "");
                 Assert.Contains("[处理器] X", prompt);
                 Assert.Contains(line.TrimEnd(), prompt);
+                Assert.Throws<ArgumentException>(() => AiTuningPrompt.Build("", " ", ""));
             }
             finally { Settings.TryRemove("AutoHideOnGame", false); }
         }

@@ -50,13 +50,6 @@ namespace PaviseApp.Tests
 
         static readonly HardThreadIdentity render = new HardThreadIdentity(11, 500), other = new HardThreadIdentity(12, 600);
 
-        static string Root()
-        {
-            string root = Path.Combine(Path.GetTempPath(), "pv-hard-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root);
-            return root;
-        }
-
         static HardThreadTarget Target() { return new HardThreadTarget(Guid.NewGuid(), 4242, 1000, "/games/game.exe", 0xFF); }
 
         static CriticalThreadHardAffinitySession Open(HardThreadTarget target, Threads native, string root)
@@ -81,7 +74,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void HardAffinityPinsCorrectsDriftAndRestoresOnlyItsOwnWrite()
         {
-            string root = Root();
+            string root = TestKit.NewDir();
             Threads native = Game();
             HardThreadTarget target = Target();
             using (CriticalThreadHardAffinitySession session = Open(target, native, root))
@@ -104,7 +97,7 @@ namespace PaviseApp.Tests
         {
             Threads native = Game();
             HardThreadTarget target = Target();
-            using (CriticalThreadHardAffinitySession session = Open(target, native, Root()))
+            using (CriticalThreadHardAffinitySession session = Open(target, native, TestKit.NewDir()))
             {
                 Assert.True(Pin(session));
                 native.Masks[render.Key] = 0x30;
@@ -118,7 +111,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void HardAffinityJournalSurvivesACrashAndRecoveryRestoresIt()
         {
-            string root = Root();
+            string root = TestKit.NewDir();
             Threads native = Game();
             HardThreadTarget target = Target();
             CriticalThreadHardAffinitySession crashed = Open(target, native, root);
@@ -138,7 +131,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void LedgerStoreRefusesAStaleRevisionAndStartUpRecoveryCreatesTheRoot()
         {
-            string root = Root();
+            string root = TestKit.NewDir();
             HardThreadTarget target = Target();
             using (HardThreadFileStore store = new HardThreadFileStore(root))
             {
@@ -150,7 +143,7 @@ namespace PaviseApp.Tests
                 stale.Revision = 1;
                 Assert.Throws<IOException>(() => store.Save(0, stale));
             }
-            string data = Root();
+            string data = TestKit.NewDir();
             Directory.CreateDirectory(LegacyPurge.HardThreadRoot(data));
             bool undetermined;
             Assert.False(HardThreadFileStore.TryCanonicalRootHasRecoveryDebt(LegacyPurge.HardThreadRoot(data), out undetermined));
@@ -242,7 +235,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void AffinityJobReceiptIsBoundToItsGameAndWaitsForTheThreadLedgers()
         {
-            string root = Root();
+            string root = TestKit.NewDir();
             string name = "Local\\Pavise.GameAffinity.V1." + Guid.NewGuid().ToString("N") + ".4242.1000";
             GameAffinityJobRecord record = new GameAffinityJobRecord { Name = name, Pid = 4242, Birth = 1000, Original = 0xFF, Desired = 0xF0, Phase = "armed", OwnerPid = 77, OwnerBirth = 5, ThreadRecoveryRoot = root };
             GameAffinityJobRecord parsed = GameAffinityJobRecord.Parse(record.Encode());

@@ -49,11 +49,12 @@ namespace PaviseApp.Tests
             string file = Path.Combine(dir, WhitelistRule.FileName);
             string tampered = File.ReadAllText(file).Replace("name:Discord", "name:Spotify");
             File.WriteAllText(file, tampered);
+            Assert.Throws<InvalidDataException>(() => WhitelistRule.Load(file));
             Assert.Equal(WhitelistRule.Presets().Select(r => r.Key), new GameMode(dir).GetWhitelistRules().Select(r => r.Key));
             Assert.Equal(tampered, File.ReadAllText(file));
 
             File.WriteAllText(file, "discord.exe\r\nsteam\r\n");
-            Assert.Equal(new[] { "Name|DISCORD", "Name|STEAM" }, new GameMode(dir).GetWhitelistRules().Select(r => r.Key).Where(k => k.StartsWith("Name|")));
+            Assert.Equal(new[] { "Name|DISCORD", "Name|STEAM" }, WhitelistRule.Load(file).Select(r => r.Key));
         }
 
         [Fact]
@@ -65,6 +66,10 @@ namespace PaviseApp.Tests
                 new ServiceListEntry("BITS", "Background Intelligent Transfer", 4), new ServiceListEntry("spooler", "dup", 1) }, listed);
             Assert.Equal(new[] { "BITS", "Spooler" }, rows.Select(row => row.Service.Name));
 
+            // A service value is kept exactly; one that would need trimming is refused.
+            Assert.Equal("Audiosrv", Rule(WhitelistRuleKind.Service, "Audiosrv").Value);
+            WhitelistRule refused;
+            Assert.False(WhitelistRule.TryCreate(WhitelistRuleKind.Service, " Audiosrv", out refused));
             // Here the service manager is out of reach: every name is reported, none as known.
             Dictionary<string, ServiceHostBinding> hosts = ServiceCatalog.ReadHosts(new[] { "Audiosrv", " Audiosrv" }, null);
             Assert.Equal(new[] { "Audiosrv", " Audiosrv" }, hosts.Keys);
@@ -72,21 +77,41 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
-        public void RulesProtectTheProcessesTheSweepChecks()
+        public void NamesAndPathsAreNormalized()
         {
-            Func<WhitelistRule, string, string, bool> guards = (rule, name, image) =>
-                WindowsBackgroundPolicy.ExplicitlyProtected(new ProcEntry { Name = name, Path = image }, image, new[] { rule }, id => false);
-            var family = Rule(WhitelistRuleKind.Family, @"C:\Games\Foo\foo.exe");
+            Assert.Equal("chrome.x64", WhitelistRule.NormalizeName("chrome.x64"));
+            Assert.Equal("Game", WhitelistRule.NormalizeName("Game.EXE"));
+            Assert.Equal(@"C:\Games\a.exe", WhitelistRule.NormalizeImagePath(@"c:/Games/x/../a.exe"));
+            Assert.Equal(@"\\srv\share\a.exe", WhitelistRule.NormalizeImagePath(@"\\?\UNC\srv\share\a.exe"));
+            Assert.Equal("", WhitelistRule.NormalizeImagePath(@"Games\a.exe"));
+            Assert.Equal("", WhitelistRule.NormalizeImagePath(@"C:\..\a.exe"));
+            WhitelistRule rule;
+            Assert.False(WhitelistRule.TryCreate(WhitelistRuleKind.Name, @"C:\Games\a.exe", out rule));
+            Assert.False(WhitelistRule.TryCreate(WhitelistRuleKind.Path, @"C:\Games\readme.txt", out rule));
+            Assert.False(WhitelistRule.TryCreate(WhitelistRuleKind.Family, @"C:\Windows\System32\svchost.exe", out rule));
+            Assert.False(WhitelistRule.TryCreate(WhitelistRuleKind.Family, @"C:\Program Files\tool.exe", out rule));
+            Assert.False(WhitelistRule.TryCreate(WhitelistRuleKind.Preset, "nosuchplatform", out rule));
+        }
+
+        [Fact]
+        public void RulesMatchTheProcessesTheSweepChecks()
+        {
+            var name = Rule(WhitelistRuleKind.Name, "discord.exe");
             var path = Rule(WhitelistRuleKind.Path, @"C:\Tools\obs64.exe");
+            var family = Rule(WhitelistRuleKind.Family, @"C:\Games\Foo\foo.exe");
             var preset = Rule(WhitelistRuleKind.Preset, "Steam");
-            Assert.True(guards(Rule(WhitelistRuleKind.Name, "discord.exe"), "Discord.exe", @"D:\any\Discord.exe"));
-            Assert.True(guards(path, "x", @"c:\tools\OBS64.exe"));
-            Assert.False(guards(path, "obs64", @"C:\Other\obs64.exe"));
-            Assert.True(guards(family, "helper", @"C:\Games\Foo\bin\helper.exe"));
-            Assert.False(guards(family, "helper", @"C:\Games\Foobar\helper.exe"));
-            Assert.True(guards(preset, "steamwebhelper", ""));
-            Assert.False(guards(Rule(WhitelistRuleKind.Service, "Audiosrv"), "Audiosrv", @"C:\Windows\System32\svchost.exe"));
-            // A preset the caller skips protects nothing.
+            var service = Rule(WhitelistRuleKind.Service, "Audiosrv");
+            Assert.True(name.MatchesNormalized("Discord", @"D:\any\Discord.exe"));
+            Assert.True(path.MatchesNormalized("x", @"c:\tools\OBS64.exe"));
+            Assert.False(path.MatchesNormalized("obs64", @"C:\Other\obs64.exe"));
+            Assert.True(family.MatchesNormalized("helper", @"C:\Games\Foo\bin\helper.exe"));
+            Assert.False(family.MatchesNormalized("helper", @"C:\Games\Foobar\helper.exe"));
+            Assert.True(preset.MatchesNormalized("steamwebhelper", ""));
+            Assert.False(service.MatchesNormalized("Audiosrv", @"C:\Windows\System32\svchost.exe"));
+
+            var process = new ProcEntry { Name = "Discord.exe", Path = @"D:\Discord\Discord.exe" };
+            var rules = new List<WhitelistRule> { preset, name };
+            Assert.True(WindowsBackgroundPolicy.ExplicitlyProtected(process, process.Path, rules, id => false));
             Assert.False(WindowsBackgroundPolicy.ExplicitlyProtected(new ProcEntry { Name = "steam" }, "", new[] { preset }, id => true));
         }
     }
