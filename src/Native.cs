@@ -331,28 +331,16 @@ namespace PaviseApp
             }
             catch (Exception e) when (Unsupported(e)) { return null; }
         }
-        /// <summary>The plugged-in (AC) value of a setting in the scheme, or null.</summary>
-        internal static uint? ReadPowerAcValue(Guid scheme, Guid subgroup, Guid setting)
+        /// <summary>The plugged-in (AC) or on-battery (DC) value of a setting in the scheme, or null.</summary>
+        internal static uint? ReadPowerValue(Guid scheme, Guid subgroup, Guid setting, bool ac)
         {
             uint value;
-            try { return PowerReadACValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, out value) == 0 ? value : (uint?)null; }
+            try { return (ac ? PowerReadACValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, out value) : PowerReadDCValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, out value)) == 0 ? value : (uint?)null; }
             catch (Exception e) when (Unsupported(e)) { return null; }
         }
-        internal static bool WritePowerAcValue(Guid scheme, Guid subgroup, Guid setting, uint value)
+        internal static bool WritePowerValue(Guid scheme, Guid subgroup, Guid setting, bool ac, uint value)
         {
-            try { return PowerWriteACValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, value) == 0; }
-            catch (Exception e) when (Unsupported(e)) { return false; }
-        }
-        /// <summary>The on-battery (DC) value of a setting in the scheme, or null.</summary>
-        internal static uint? ReadPowerDcValue(Guid scheme, Guid subgroup, Guid setting)
-        {
-            uint value;
-            try { return PowerReadDCValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, out value) == 0 ? value : (uint?)null; }
-            catch (Exception e) when (Unsupported(e)) { return null; }
-        }
-        internal static bool WritePowerDcValue(Guid scheme, Guid subgroup, Guid setting, uint value)
-        {
-            try { return PowerWriteDCValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, value) == 0; }
+            try { return (ac ? PowerWriteACValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, value) : PowerWriteDCValueIndex(IntPtr.Zero, ref scheme, ref subgroup, ref setting, value)) == 0; }
             catch (Exception e) when (Unsupported(e)) { return false; }
         }
         /// <summary>A copy of the source scheme under a new GUID, Guid.Empty when it failed.</summary>

@@ -142,8 +142,8 @@ namespace PaviseApp
                 return name != null && (name.StartsWith("由软件调度 ", StringComparison.Ordinal) || name.StartsWith("Scheduled by Pavise ", StringComparison.Ordinal));
             }
 
-            public uint? Read(Guid scheme, Guid sub, Guid setting, bool ac) { return ac ? Native.ReadPowerAcValue(scheme, sub, setting) : Native.ReadPowerDcValue(scheme, sub, setting); }
-            public bool Write(Guid scheme, Guid sub, Guid setting, bool ac, uint value) { return ac ? Native.WritePowerAcValue(scheme, sub, setting, value) : Native.WritePowerDcValue(scheme, sub, setting, value); }
+            public uint? Read(Guid scheme, Guid sub, Guid setting, bool ac) { return Native.ReadPowerValue(scheme, sub, setting, ac); }
+            public bool Write(Guid scheme, Guid sub, Guid setting, bool ac, uint value) { return Native.WritePowerValue(scheme, sub, setting, ac, value); }
             public string Name(Guid scheme) { bool gone; return Native.PowerSchemeName(scheme, out gone); }
             public bool Delete(Guid scheme) { return Native.DeletePowerScheme(scheme); }
 
@@ -215,11 +215,11 @@ namespace PaviseApp
             public bool EppSupported(Guid plan)
             {
                 // EPP only steers the processor under autonomous (hardware-controlled) performance.
-                return Read(plan, LaboratoryPower.Epp).HasValue && Native.ReadPowerAcValue(plan, LaboratoryPower.Processor, Autonomous) == 1;
+                return Read(plan, LaboratoryPower.Epp).HasValue && Native.ReadPowerValue(plan, LaboratoryPower.Processor, Autonomous, true) == 1;
             }
 
-            public uint? Read(Guid plan, Guid setting) { return Native.ReadPowerAcValue(plan, LaboratoryPower.Processor, setting); }
-            public bool Write(Guid plan, Guid setting, uint value) { return Native.WritePowerAcValue(plan, LaboratoryPower.Processor, setting, value); }
+            public uint? Read(Guid plan, Guid setting) { return Native.ReadPowerValue(plan, LaboratoryPower.Processor, setting, true); }
+            public bool Write(Guid plan, Guid setting, uint value) { return Native.WritePowerValue(plan, LaboratoryPower.Processor, setting, true, value); }
 
             /// <summary>
             /// Values written to the active plan take effect when it is applied again; an inactive
