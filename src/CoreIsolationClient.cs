@@ -1,5 +1,3 @@
-using System.Threading;
-
 namespace PaviseApp
 {
     /// <summary>
@@ -7,7 +5,6 @@ namespace PaviseApp
     /// </summary>
     internal static class CoreIsolationClient
     {
-        static long active;
-        internal static ulong ActiveMask { get { return (ulong)Interlocked.Read(ref active); } }
+        internal static ulong ActiveMask { get { return 0; } }
     }
 }

@@ -4,7 +4,6 @@ namespace PaviseApp {
     /// </summary>
     internal static class LangId {
         internal const int Zh = 0;
-        internal const int En = 1;
         internal const int Ja = 2;
     }
 }

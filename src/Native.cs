@@ -77,7 +77,6 @@ namespace PaviseApp
         [DllImport("ntdll.dll")] static extern int RtlGetVersion([In, Out] int[] info);
         /// <summary>NTSTATUS; the caller's buffer holds the class's structure.</summary>
         [DllImport("ntdll.dll")] internal static extern int NtSetSystemInformation(int infoClass, IntPtr info, int length);
-        [DllImport("ntdll.dll")] static extern int NtSetSystemInformation(int infoClass, ulong[] info, int length);
         [DllImport("ntdll.dll")] static extern int NtQuerySystemInformation(int infoClass, byte[] info, int length, out int returned);
         [DllImport("ntdll.dll")] static extern int NtQueryInformationProcess(IntPtr process, int infoClass, [In, Out] int[] info, int size, out int returned);
         [DllImport("ntdll.dll")] static extern int NtQueryInformationProcess(IntPtr process, int infoClass, [In, Out] IntPtr[] info, int size, out int returned);
@@ -261,40 +260,6 @@ namespace PaviseApp
             }
             catch (Exception e) when (Unsupported(e)) { return null; }
         }
-        /// <summary>
-        /// Restricts the system allowed CPU sets (SystemAllowedCpuSetsInformation, 168) to these ids;
-        /// none clears the restriction. The kernel takes one processor mask per group, built from the
-        /// ids' group and logical processor index; an unknown id fails.
-        /// </summary>
-        internal static bool SetSystemAllowedCpuSets(uint[] ids)
-        {
-            if (ids == null) return false;
-            var masks = new ulong[0];
-            if (ids.Length > 0)
-            {
-                byte[] raw = SystemCpuSetInformation(IntPtr.Zero);
-                if (raw == null) return false;
-                var remaining = new HashSet<uint>(ids);
-                for (int at = 0, size; at + 8 <= raw.Length; at += size)
-                {
-                    size = BitConverter.ToInt32(raw, at);
-                    if (size < 8 || size > raw.Length - at) return false;
-                    if (BitConverter.ToInt32(raw, at + 4) != 0 || size < 32 || !remaining.Remove(BitConverter.ToUInt32(raw, at + 8))) continue;
-                    int group = BitConverter.ToUInt16(raw, at + 12), bit = raw[at + 14];
-                    if (group >= 20 || bit >= 64) return false;
-                    if (masks.Length <= group) Array.Resize(ref masks, group + 1);
-                    masks[group] |= 1UL << bit;
-                }
-                if (remaining.Count > 0) return false;
-            }
-            try
-            {
-                EnablePrivilege("SeIncreaseBasePriorityPrivilege");
-                return NtSetSystemInformation(168, masks, masks.Length * 8) >= 0;
-            }
-            catch (Exception e) when (Unsupported(e)) { return false; }
-        }
-
         // Power schemes.
         /// <summary>The active power scheme, Guid.Empty when unread.</summary>
         internal static Guid ActivePowerScheme()

@@ -10,7 +10,7 @@ namespace PaviseApp {
 /// frame glow in the accent; Dot shows a notice dot; Tint replaces the accent.
 /// </summary>
 internal class RogLinkButton : FxControl {
-    private string code;
+    private readonly string code;
     private string glyph;
     private bool external = true, attention, dot;
     private Color tint = Color.Empty;
@@ -31,7 +31,6 @@ internal class RogLinkButton : FxControl {
     public bool Attention { get { return attention; } set { attention = value; Invalidate(); } }
     public bool Dot { get { return dot; } set { dot = value; Invalidate(); } }
     public Color Tint { get { return tint; } set { tint = value; Invalidate(); } }
-    public string Code { get { return code; } set { code = value ?? ""; Invalidate(); } }
 
     private Color Ink { get { return tint.IsEmpty ? Theme.Accent : tint; } }
 

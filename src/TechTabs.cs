@@ -20,8 +20,6 @@ internal class TechTabs : LabelStrip {
         Size = new Size(Theme.S(500), Theme.S(40));
     }
 
-    public int Count { get { return labels.Length; } }
-
     /// <summary>Sets the tab texts; <paramref name="tabHints"/> may be null or shorter.</summary>
     public void SetTabs(string[] tabLabels, string[] tabHints) {
         labels = tabLabels ?? new string[0];

@@ -40,8 +40,6 @@ internal static class Theme {
     internal const string LightKey = "UiLight", AccentKeyPrefix = "ModeAccent";
 
     public static bool LightMode { get { return light; } }
-    /// <summary>The raw PerformancePreset value whose accent is shown.</summary>
-    public static int Mode { get { return mode; } }
 
     public static Color Bg { get { return P.Bg; } }
     public static Color Nav { get { return P.Nav; } }
@@ -101,8 +99,6 @@ internal static class Theme {
         if (color.IsEmpty) accents.Remove(presetValue); else accents[presetValue] = Color.FromArgb(color.R, color.G, color.B);
         return Settings.SaveStr(AccentKeyPrefix + presetValue, color.IsEmpty ? "" : Col.ToHex(color));
     }
-    /// <summary>Shows the accent of another mode.</summary>
-    public static void SetMode(int presetValue) { mode = presetValue; }
 
     public static int S(int logical) { return Dpi.S(logical); }
 

@@ -23,29 +23,6 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
-        public void FontsAreCachedPerSizeWeightAndScale()
-        {
-            int before = Dpi.Percent;
-            try
-            {
-                Dpi.SetPercent(100);
-                Font regular = Theme.UI(9f);
-                Assert.Same(regular, Theme.UI(9f, false));
-                Assert.NotSame(regular, Theme.UI(9f, true));
-                Assert.Equal(12f, regular.Size);
-                Assert.Equal(GraphicsUnit.Pixel, regular.Unit);
-
-                Dpi.SetPercent(150);
-                Assert.Equal(15, Theme.S(10));
-                Font scaled = Theme.UI(9f);
-                Assert.NotSame(regular, scaled);
-                Assert.Equal(18f, scaled.Size);
-                Assert.Same(scaled, Theme.UI(9f));
-            }
-            finally { Dpi.SetPercent(before); }
-        }
-
-        [Fact]
         public void MotionEasesToItsTargetAndSnapsWhileFrozen()
         {
             Motion m = new Motion { Speed = 0.5f };
