@@ -205,6 +205,8 @@ namespace PaviseApp {
       messages.Add("env.performance.failed", new string[] { "执行受限 · 查看日志", "Could not apply or restore; see logs" });
       messages.Add("env.performance.requested", new string[] { "对局计时请求已执行", "Match timer request active" });
       messages.Add("env.performance.ready", new string[] { "配置已就绪", "Configuration ready" });
+      messages.Add("env.lab.clockrepair", new string[] { "计时配置修复", "Clock configuration repair" });
+      messages.Add("env.lab.audioeffects", new string[] { "系统音频效果旁路", "System audio effects bypass" });
       messages.Add("shader.busy", new string[] { "正在清理", "Cleaning" });
       // \r\n\r\n separates the question from the warning in the confirmation dialog.
       messages.Add("shader.confirm", new string[] { "清空 NVIDIA、AMD、Intel、DirectX 着色器缓存？\r\n\r\n先退出游戏；首次启动会重新编译并更卡。", "Clear NVIDIA, AMD, Intel, and DirectX shader caches?\r\n\r\nExit games first; first launches will recompile and stutter more." });

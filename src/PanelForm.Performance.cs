@@ -235,7 +235,9 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
     new[] { "LabGpuClockMaxV1", "3S0", "", "请求驱动支持的最高核心频率，仍受温度与功耗限制；退局恢复。|Requests the highest core clock the driver supports, still bound by heat and power; restored after the match." },
     new[] { "LabGpuPowerMaxV1", "3S0", "", "请求驱动允许的最大 GPU 功耗上限，不改电压；关闭或退局恢复。|Requests the highest GPU power limit the driver allows without touching voltage; restored when off or after the match." },
     new[] { "LabAudioLowBufferV1", "3S0", "", "为默认输出申请较短的共享音频周期并读回，跳过蓝牙；可能爆音。|Requests a shorter shared audio period for the default output and reads it back, skipping Bluetooth; may crackle." },
-    new[] { "LabCpuIdleStrategyV1", "3S0", "", "跟随计划、提高空闲门槛或禁止 CPU 空闲，覆盖当前电源计划；退局恢复原值。|Follow the plan, raise the idle threshold or disable CPU idle on the current power plan; restored after the match." }
+    new[] { "LabCpuIdleStrategyV1", "3S0", "", "跟随计划、提高空闲门槛或禁止 CPU 空闲，覆盖当前电源计划；退局恢复原值。|Follow the plan, raise the idle threshold or disable CPU idle on the current power plan; restored after the match." },
+    new[] { LaboratoryClockRepair.Key, "3L2", "@env.lab.clockrepair", "" },
+    new[] { LaboratoryAudioEffects.Key, "3L0", "@env.lab.audioeffects", "" }
   };
 
   internal sealed class Feature {
@@ -306,7 +308,7 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
     Feature feature = new Feature { Key = key, Entry = entry ?? new ConfigurationPresetEntry(key, title, title, "0", "1", row[1][2] == '2') };
     feature.Card = new PerformanceFeatureCard {
       Name = key, Title = title, Lifetime = lifetime, RestartScope = (PerformanceRestartScope)(row[1][2] - '0'),
-      Desc = row[3].Length > 0 ? Words(row[3]) : action != null ? action.Detail : privacy.Detail,
+      Desc = row[3].Length > 0 ? Words(row[3]) : action != null ? action.Detail : privacy != null ? privacy.Detail : "",
       IconKey = new[] { "game", "gpu", "chip", "pulse" }[row[1][0] - '0']
     };
     if (key == PerformanceActionCatalog.Quantum) {
@@ -319,6 +321,11 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
       select.SetItems(new[] { Words("跟随计划|Follow the plan"), Words("提高空闲门槛|Raise the idle threshold"), Words("禁止 CPU 空闲|Disable CPU idle") });
       select.SelectionChanged += index => Apply(feature, LabStrategies[index]);
       feature.Host = select;
+    } else if (IsManual(key)) {
+      // The laboratory's manual actions: one button that applies or restores, as Inspect allows.
+      PillButton button = new PillButton("", BtnKind.Secondary) { Name = key + "Action", AccessibleName = title, Width = Theme.S(120) };
+      button.Click += (s, e) => Apply(feature, (string)button.Tag);
+      feature.Host = button;
     } else {
       Toggle toggle = new Toggle { Name = key + "Toggle", PerformanceConsole = true, AccessibleName = title };
       toggle.CheckedChanged += (s, e) => Apply(feature, OnOffValue(key, toggle.Checked));
@@ -360,8 +367,18 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
     })) Show(feature, null, Lang.T("env.performance.failed"), true, "");
   }
 
+  private static bool IsManual(string key) { return key == LaboratoryClockRepair.Key || key == LaboratoryAudioEffects.Key; }
+
   private bool Write(Feature feature, string value, out string detail) {
     detail = "";
+    if (IsManual(feature.Key)) {
+      string error = "";
+      bool clock = feature.Key == LaboratoryClockRepair.Key;
+      bool ok = LaboratoryManualActions.Run(() => value == "1" ? (clock ? LaboratoryClockRepair.Apply(out error) : LaboratoryAudioEffects.Apply(out error))
+          : clock ? LaboratoryClockRepair.Restore(out error) : LaboratoryAudioEffects.Restore(out error));
+      detail = error;
+      return ok;
+    }
     DirectXGlobalPreference directX = DirectX(feature.Key);
     if (directX != null) {
       bool ok = value == "1" ? directX.Enable() : directX.Disable();
@@ -405,6 +422,11 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
   /// </summary>
   private void Refresh(Feature feature, string detail, bool failed) {
     string value = null, status = detail ?? "", lockText = "";
+    if (IsManual(feature.Key)) {
+      LaboratoryManualState state = feature.Key == LaboratoryClockRepair.Key ? LaboratoryClockRepair.Inspect() : LaboratoryAudioEffects.Inspect();
+      Post(this, () => ShowManual(feature, state, status, failed));
+      return;
+    }
     try {
       value = Read(feature);
       if (detail == null) {
@@ -438,6 +460,20 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
     feature.Card.StatusRequiresAttention = failed;
     feature.Card.SetStatus(status, failed ? Theme.Warning : Theme.Dim);
     feature.Card.SetLock(lockText, lockText.Length > 0 && !on);
+  }
+
+  /// <summary>A manual action's card: the inspected summary and reason, and restore when offered, else apply.</summary>
+  private void ShowManual(Feature feature, LaboratoryManualState state, string status, bool failed) {
+    PillButton button = (PillButton)feature.Host;
+    button.Text = Words(state.CanRestore ? "恢复|Restore" : "应用|Apply");
+    button.Tag = state.CanRestore ? "0" : "1";
+    button.Busy = false;
+    button.Enabled = state.CanApply || state.CanRestore;
+    feature.Card.Summary = state.Summary;
+    feature.Card.Invalidate();
+    feature.Card.StatusRequiresAttention = failed;
+    feature.Card.SetStatus(status, failed ? Theme.Warning : Theme.Dim);
+    feature.Card.SetLock(state.Reason, !button.Enabled);
   }
 
   /// <summary>Runs work on the control's thread; before the control has a window, at once.</summary>

@@ -102,6 +102,50 @@ namespace PaviseApp.Tests
             Assert.Equal(PerformanceTuning.Label(PerformanceTuning.State(PerformanceActionCatalog.Quantum)), quantum.Card.StatusText);
         }
 
+        /// <summary>The card offers restore for a receipt left in the settings and runs it through its controller.</summary>
+        private static void RestoreRunsThroughTheController(string key, string receiptKey, string receipt)
+        {
+            Assert.True(Settings.SaveStr(receiptKey, receipt));
+            try
+            {
+                PerformanceDrawer drawer = Drawer(new Backend());
+                PerformanceDrawer.Feature feature = drawer.Cards[key];
+                PillButton action = (PillButton)feature.Host;
+                drawer.RefreshAll();
+                Assert.True(action.Enabled);
+                Assert.Equal(PerformancePolicy.Text("恢复", "Restore"), action.Text);
+                action.PerformClick();
+                // The device cannot be matched here: the controller keeps its record and the card shows why.
+                Assert.NotEqual("", feature.Card.StatusText);
+                Assert.Equal(feature.Card.LockText, feature.Card.StatusText);
+                Assert.True(feature.Card.StatusRequiresAttention);
+                Assert.Equal(receipt, Settings.LoadStr(receiptKey, ""));
+            }
+            finally { Settings.Remove(receiptKey); }
+        }
+
+        [Fact]
+        public void ClockRepairCardShowsItsStateAndRestoresAReceipt()
+        {
+            PerformanceDrawer drawer = Drawer(new Backend());
+            drawer.RefreshAll();
+            PerformanceDrawer.Feature clock = drawer.Cards[LaboratoryClockRepair.Key];
+            // Off Windows the boot store is unreadable: nothing to apply, and the card says why.
+            if (Native.OsBuild() == 0) Assert.False(clock.Host.Enabled);
+            Assert.Equal(LaboratoryClockRepair.Inspect().Reason, clock.Card.LockText);
+            ClockRepairReceipt receipt = new ClockRepairReceipt { Phase = "applied", EntryId = Guid.NewGuid().ToString("B"), Boot = BootSessionIdentity.Create(Guid.NewGuid(), 1), Attempted = 1 };
+            receipt.Values.Add(new KeyValuePair<uint, ulong>(ClockRepairNative.UsePlatformClock, 1));
+            RestoreRunsThroughTheController(LaboratoryClockRepair.Key, LaboratoryClockRepair.ReceiptKey, receipt.Encode());
+        }
+
+        [Fact]
+        public void AudioEffectsCardRestoresAReceipt()
+        {
+            Func<string, string> text = value => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value));
+            RestoreRunsThroughTheController(LaboratoryAudioEffects.Key, LaboratoryAudioEffects.ReceiptKey,
+                "1;A;" + text("{0.0.0.00000000}.{speakers}") + ";0;" + text("fx1") + ";" + text("Speakers"));
+        }
+
         [Fact]
         public void StrategyFlyoutSavesSceneGovernanceAndPower()
         {
