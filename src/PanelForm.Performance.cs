@@ -285,6 +285,15 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
         if (privacy.Parent == null) Grids[category].Controls.Add(privacy);
       }
     }
+    // The application GPU preferences close the Graphics category; their card opens the dialog.
+    PerformanceFeatureCard apps = new PerformanceFeatureCard {
+      Name = "AppGpuPreferences", Title = Lang.T("set.apppref"), Lifetime = PerformanceLifetime.Persistent, RestartScope = PerformanceRestartScope.ProcessRestart, IconKey = "gpu",
+      Desc = Words("为选定程序设置省电显卡偏好，下次启动该程序生效；原偏好按记录恢复。|Sets chosen programs to the power-saving GPU preference from their next launch; the original preference is restored from its record.")
+    };
+    PillButton open = new PillButton(Words("管理|Manage"), BtnKind.Secondary) { Name = "AppGpuPreferencesOpen", Width = Theme.S(120) };
+    open.Click += (s, e) => { using (AppGpuPreferenceDialog dialog = new AppGpuPreferenceDialog(AppGpuPreferenceManager.Shared)) dialog.ShowDialog(FindForm()); };
+    apps.Host(open);
+    Grids[1].Controls.Add(apps);
     Controls.AddRange(Grids);
     Controls.Add(Bar);
     foreach (PerformanceFeatureGrid grid in Grids) grid.Complete();

@@ -33,6 +33,26 @@ namespace PaviseApp.Tests
             public string LoadIdentity() { return Identity; }
         }
 
+        /// <summary>The per-app GPU preference values and the manager's journal, in memory.</summary>
+        private sealed class GpuPreferences : IAppGpuPreferenceControl, IAppGpuPreferenceLedger
+        {
+            internal readonly Dictionary<string, string> Values = new Dictionary<string, string>();
+            private string journal = "";
+            public bool Supported { get { return true; } }
+            public bool IsExecutablePresent(string path) { return true; }
+            public bool TryRead(string path, out string value) { Values.TryGetValue(path, out value); return true; }
+            public AppGpuPreferenceWriteResult CompareExchange(string path, string expected, string replacement)
+            {
+                string current;
+                Values.TryGetValue(path, out current);
+                if (current != expected) return AppGpuPreferenceWriteResult.Changed;
+                if (replacement == null) Values.Remove(path); else Values[path] = replacement;
+                return AppGpuPreferenceWriteResult.Written;
+            }
+            public bool TryRead(out string value) { value = journal; return true; }
+            public bool TryWrite(string value) { journal = value; return true; }
+        }
+
         private static PerformanceDrawer Drawer(Backend backend)
         {
             return new PerformanceDrawer(backend, id => id == "AutoOpenGlThreadsV1" ? "failed" : "") { Queue = work => { work(null); return true; } };
@@ -100,6 +120,27 @@ namespace PaviseApp.Tests
             drawer.Apply(quantum, "3");
             Assert.Equal("36", Settings.LoadStr(QuantumProfiles.SettingKey, ""));
             Assert.Equal(PerformanceTuning.Label(PerformanceTuning.State(PerformanceActionCatalog.Quantum)), quantum.Card.StatusText);
+        }
+
+        [Fact]
+        public void AppGpuPreferenceDialogAddsTwoProgramsAndRestoresTheSelectedOne()
+        {
+            GpuPreferences store = new GpuPreferences();
+            using (AppGpuPreferenceDialog dialog = new AppGpuPreferenceDialog(new AppGpuPreferenceManager(store, store)))
+            {
+                ListBox list = (ListBox)dialog.Controls["AppGpuPreferenceList"];
+                dialog.Add("/games/one.exe");
+                dialog.Add("/games/two.exe");
+                Assert.Equal(2, list.Items.Count);
+                Assert.Equal("GpuPreference=1;", store.Values["/games/two.exe"]);
+                Assert.Equal(Lang.T("apppref.nextlaunch"), dialog.Controls["AppGpuPreferenceStatus"].Text);
+                Assert.False(dialog.Controls["AppGpuPreferenceForget"].Enabled);
+                list.SelectedIndex = 0;
+                ((PillButton)dialog.Controls["AppGpuPreferenceRestore"]).PerformClick();
+                Assert.Single(list.Items);
+                Assert.StartsWith("two · ", (string)list.Items[0]);
+                Assert.False(store.Values.ContainsKey("/games/one.exe"));
+            }
         }
 
         [Fact]
