@@ -87,13 +87,18 @@ internal sealed partial class PanelForm {
     foreach (RepairTweak tweak in RepairCatalog.All) {
       RepairTweak t = tweak;
       string titleKey;
-      SettingCard c = card(Lang.T(RepairTitles.TryGetValue(t.Key, out titleKey) ? titleKey : t.Key), 84);
+      SettingCard c = card(Lang.T(RepairTitles.TryGetValue(t.Key, out titleKey) ? titleKey : t.Key), t.Key == "quantum" ? 112 : 84);
       PillButton button = host(c, new PillButton("", BtnKind.Secondary));
-      refreshers.Add(() => OffUi(c, () => new object[] { t.RepairedByPavise(), t.NeedsRepair(), t.Describe() }, state => {
+      RogLinkButton link = t.Key == "quantum" ? QuantumLink(c, button) : null;
+      // The quantum row shows the audit's finding: its value as status (a warning in its colour) and its note.
+      refreshers.Add(() => OffUi(c, () => new object[] { t.RepairedByPavise(), t.NeedsRepair(), link != null ? (object)QuantumAudit.Inspect() : t.Describe() }, state => {
         bool owned = (bool)state[0];
+        QuantumAudit.Finding finding = state[2] as QuantumAudit.Finding;
         needs[t] = !owned && (bool)state[1];
-        c.Desc = (string)state[2];
-        c.SetStatus(owned ? Lang.T("audit.irq.owned") : "", Theme.Accent);
+        c.Desc = finding != null ? finding.Note : (string)state[2];
+        if (finding == null) c.SetStatus(owned ? Lang.T("audit.irq.owned") : "", Theme.Accent);
+        else c.SetStatus(finding.Value, finding.Warn ? Theme.Warning : Theme.Accent);
+        if (link != null) link.Visible = finding.OfferSetting;
         button.Text = Lang.T(owned ? "audit.fix.revert" : "audit.fix");
         button.Enabled = owned || needs[t];
         int count = 0;
@@ -127,6 +132,21 @@ internal sealed partial class PanelForm {
     slow = card(Lang.T("irqcheck.slow.title"), 120);
     showIrq();
     return page;
+  }
+
+  /// <summary>
+  /// The quantum row hosts its button over a link to the drawer's Foreground-quantum card, shown
+  /// while the audit offers the setting.
+  /// </summary>
+  private RogLinkButton QuantumLink(SettingCard row, PillButton button) {
+    var link = new RogLinkButton(PerformanceActionCatalog.Find(PerformanceActionCatalog.Quantum).Title, "", "pulse") { Name = "QuantumAuditLink", External = false, Visible = false };
+    link.SetBounds(0, button.Height + Theme.S(6), Theme.S(220), Theme.S(44));
+    button.Location = new Point(link.Width - button.Width, 0);
+    var pair = new Panel { BackColor = Theme.Card, Size = new Size(link.Width, link.Bottom) };
+    row.Host(pair);
+    pair.Controls.AddRange(new Control[] { button, link });
+    link.Click += (s, e) => OpenDrawerAt(PerformanceActionCatalog.Quantum);
+    return link;
   }
 
   /// <summary>Runs work on the thread pool and hands its result to done on the UI thread while owner lives.</summary>

@@ -98,6 +98,15 @@ internal sealed partial class PanelForm {
     drawer.RefreshAll();
   }
 
+  /// <summary>Opens the drawer at the category of the card key and scrolls that card into view.</summary>
+  private void OpenDrawerAt(string key) {
+    if (drawer == null) ToggleDrawer();
+    PerformanceFeatureCard card = drawer.Cards[key].Card;
+    int category = Array.FindIndex(drawer.Grids, grid => grid.Contains(card));
+    drawer.Bar.Select(category, true);
+    drawer.Grids[category].Reveal(card);
+  }
+
   private void OpenPresetGuide() {
     using (ConfigurationPresetGuideDialog dialog = new ConfigurationPresetGuideDialog(presetRuntime.CurrentPreset)) {
       dialog.ApplyRequested += kind => ApplyPreset(presetRuntime, dialog, kind, () => {

@@ -24,14 +24,8 @@ namespace PaviseApp {
             } catch { return false; }
         }
 
-        internal static string Describe() {
-            try {
-                string current = Current();
-                if (current == "absent") return Lang.T("quantum.absent");
-                int v = int.Parse(current.Substring(2), CultureInfo.InvariantCulture);
-                return "0x" + v.ToString("X", CultureInfo.InvariantCulture) + " · " + QuantumDecoder.Decode(v).Describe();
-            } catch { return Lang.T("netthrottle.invalid"); }
-        }
+        /// <summary>The health scan's own note on the value (QuantumAudit), which the checkup row shows.</summary>
+        internal static string Describe() { return QuantumAudit.Inspect().Note; }
 
         internal static bool Repair() {
             try {

@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using PaviseApp;
 using Xunit;
 
 namespace PaviseApp.Tests
 {
+    /// <summary>The quantum row reads the value the drawer's quantum test writes, so these run in its collection.</summary>
+    [Collection("GlobalPreferences")]
     public class CheckupTests
     {
+        private const string PriorityKey = @"SYSTEM\CurrentControlSet\Control\PriorityControl";
         private const string NetKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
         private const string LayersKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers";
         private const string Device = @"PCI\VEN_TEST&DEV_CHECKUP\0";
@@ -72,6 +77,46 @@ namespace PaviseApp.Tests
             {
                 using (RegistryKey layers = Machine(LayersKey)) { layers.DeleteValue(shimmed, false); layers.DeleteValue(other, false); }
                 using (RegistryKey key = Machine(@"SOFTWARE\Microsoft\FTH")) key.DeleteValue("ExclusionList", false);
+            }
+        }
+
+        [Fact]
+        public void QuantumRowShowsTheAuditFindingAndItsLinkOpensTheDrawerAtTheQuantumCard()
+        {
+            string data = TestKit.NewDir();
+            object before;
+            using (RegistryKey key = Machine(PriorityKey))
+            {
+                before = key.GetValue("Win32PrioritySeparation");
+                // Foreground separation bits 3: undocumented, so the audit warns and offers the setting.
+                key.SetValue("Win32PrioritySeparation", 0x27, RegistryValueKind.DWord);
+            }
+            try
+            {
+                using (GameMode mode = new GameMode(data))
+                using (PanelForm form = new PanelForm(mode))
+                {
+                    form.Show();
+                    form.Navigate(PanelForm.PageId.Checkup);
+                    QuantumAudit.Finding finding = QuantumAudit.Inspect();
+                    Assert.True(finding.Warn && finding.OfferSetting);
+                    RogLinkButton link = (RogLinkButton)form.Controls.Find("QuantumAuditLink", true)[0];
+                    SettingCard row = (SettingCard)link.Parent.Parent;
+                    Assert.True(TestKit.WaitFor(() => { Application.DoEvents(); return link.Visible; }, 10000));
+                    Assert.Equal(finding.Value, row.StatusText);
+                    Assert.Equal(Theme.Warning, row.StatusColor);
+                    Assert.Equal(finding.Note, row.Desc);
+                    link.AccessibleActivate();
+                    PerformanceDrawer drawer = (PerformanceDrawer)form.Controls["PerformanceDrawer"];
+                    Assert.Equal(2, drawer.Category);
+                    Assert.True(drawer.Grids[2].Visible);
+                }
+            }
+            finally
+            {
+                using (RegistryKey key = Machine(PriorityKey))
+                    if (before == null) key.DeleteValue("Win32PrioritySeparation", false); else key.SetValue("Win32PrioritySeparation", before, RegistryValueKind.DWord);
+                Directory.Delete(data, true);
             }
         }
 
