@@ -98,6 +98,15 @@ internal sealed partial class PanelForm {
     drawer.RefreshAll();
   }
 
+  /// <summary>Opens the drawer at the category of the card key and scrolls that card into view.</summary>
+  private void OpenDrawerAt(string key) {
+    if (drawer == null) ToggleDrawer();
+    PerformanceFeatureCard card = drawer.Cards[key].Card;
+    int category = Array.FindIndex(drawer.Grids, grid => grid.Contains(card));
+    drawer.Bar.Select(category, true);
+    drawer.Grids[category].Reveal(card);
+  }
+
   private void OpenPresetGuide() {
     using (ConfigurationPresetGuideDialog dialog = new ConfigurationPresetGuideDialog(presetRuntime.CurrentPreset)) {
       dialog.ApplyRequested += kind => ApplyPreset(presetRuntime, dialog, kind, () => {
@@ -287,6 +296,15 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
         if (privacy.Parent == null) Grids[category].Controls.Add(privacy);
       }
     }
+    // The application GPU preferences close the Graphics category; their card opens the dialog.
+    PerformanceFeatureCard apps = new PerformanceFeatureCard {
+      Name = "AppGpuPreferences", Title = Lang.T("set.apppref"), Lifetime = PerformanceLifetime.Persistent, RestartScope = PerformanceRestartScope.ProcessRestart, IconKey = "gpu",
+      Desc = Words("为选定程序设置省电显卡偏好，下次启动该程序生效；原偏好按记录恢复。|Sets chosen programs to the power-saving GPU preference from their next launch; the original preference is restored from its record.")
+    };
+    PillButton open = new PillButton(Words("管理|Manage"), BtnKind.Secondary) { Name = "AppGpuPreferencesOpen", Width = Theme.S(120) };
+    open.Click += (s, e) => { using (AppGpuPreferenceDialog dialog = new AppGpuPreferenceDialog(AppGpuPreferenceManager.Shared)) dialog.ShowDialog(FindForm()); };
+    apps.Host(open);
+    Grids[1].Controls.Add(apps);
     Controls.AddRange(Grids);
     Controls.Add(Bar);
     foreach (PerformanceFeatureGrid grid in Grids) grid.Complete();
