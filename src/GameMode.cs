@@ -17,7 +17,7 @@ namespace PaviseApp {
         internal const string SwitchKey = "GameModeOn";
         internal const string ExitGraceKey = "GameExitGraceSeconds";
         internal const string StandbyOptionsKey = "GmStandbyCleanerOptionsV1";
-        private static readonly int[] ExitGraceChoices = { 0, 2, 5, 8, 15, 30 };
+        internal static readonly int[] ExitGraceChoices = { 0, 2, 5, 8, 15, 30 };
         private const int DefaultExitGraceSeconds = 8;
         private static readonly string[] LabStrategies = { "default", "threshold", "disabled" };
 

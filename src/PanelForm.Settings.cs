@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -21,9 +22,33 @@ internal sealed partial class PanelForm {
     surface.Controls.Add(title);
     surface.Controls.Add(hint);
 
-    // General: language and the AI tuning prompt.
+    // General: language, launch at startup, auto-hide, exit grace and the AI tuning prompt.
     var language = new TierPicker { Labels = new[] { "简体中文", "English" }, Index = Lang.Cur == 1 ? 1 : 0 };
     language.IndexChanged = i => { if (i != Lang.Cur) { Lang.Set(i); BeginInvoke((Action)RebuildPages); } };
+    // Launch at startup: the task is read off the UI thread; a failed change puts the switch back.
+    var autostart = new Toggle { Name = "SettingsAutostart", Size = new Size(Theme.S(46), Theme.S(24)), Enabled = false };
+    OffUi(autostart, () => { string command, failure; return TaskHelper.Query(out command, out failure) == true; }, on => { autostart.SetSilently(on); autostart.Enabled = true; });
+    autostart.CheckedChanged += delegate {
+      bool on = autostart.Checked;
+      autostart.Enabled = false;
+      OffUi(autostart, () => { string failure; return (on ? TaskHelper.Enable(Application.ExecutablePath, out failure) : TaskHelper.Remove(out failure)) ? null : failure ?? ""; }, failure => {
+        autostart.Enabled = true;
+        if (failure == null) return;
+        autostart.SetSilently(!on);
+        MessageBox.Show(this, Lang.T("msg.taskfail") + "\r\n\r\n" + failure, Lang.T("set.autostart"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+      });
+    };
+    var autoHide = new Toggle { Name = "SettingsAutoHide", Size = new Size(Theme.S(46), Theme.S(24)) };
+    autoHide.SetSilently(Settings.Load("AutoHideOnGame", true));
+    autoHide.CheckedChanged += delegate { Settings.Save("AutoHideOnGame", autoHide.Checked); };
+    var exitGrace = new TechSelect { Name = "SettingsExitGrace" };
+    exitGrace.SetItems(Array.ConvertAll(GameMode.ExitGraceChoices, seconds => Lang.F("set.exitgrace.seconds", seconds)));
+    exitGrace.SetSilently(Array.IndexOf(GameMode.ExitGraceChoices, gameMode.ExitGraceSeconds));
+    exitGrace.SelectionChanged += i => {
+      if (Settings.SaveStr(GameMode.ExitGraceKey, GameMode.ExitGraceChoices[i].ToString(CultureInfo.InvariantCulture))) return;
+      exitGrace.SetSilently(Array.IndexOf(GameMode.ExitGraceChoices, gameMode.ExitGraceSeconds));
+      MessageBox.Show(this, Lang.T("set.exitgrace.fail"), App.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+    };
     var prompt = new PillButton(PerformancePolicy.Text("生成提示词", "Build prompt"));
     prompt.Click += delegate {
       using (var dialog = new AiTuningPromptDialog(AiTuningFeatureCatalog.Describe(gameMode), Screen.FromControl(this).DeviceName)) dialog.ShowDialog(this);
@@ -56,6 +81,9 @@ internal sealed partial class PanelForm {
 
     var categories = new[] {
       Category(Tile("language", Lang.T("set.lang"), Lang.T("set.lang.n"), language),
+          Tile("startup", Lang.T("set.autostart"), Lang.T("set.autostart.n"), autostart),
+          Tile("hide", Lang.T("set.autohide"), Lang.T("set.autohide.n"), autoHide),
+          Tile("clock", Lang.T("set.exitgrace"), Lang.T("set.exitgrace.n"), exitGrace),
           Tile("general", PerformancePolicy.Text("AI 调优提示词", "AI tuning prompt"),
               PerformancePolicy.Text("只读汇总硬件、全部功能与当前设置，补充目标后复制给任意 AI；不联网、不应用。",
                   "A read-only summary of the hardware, every feature and the current settings; add goals and copy it to any AI. Offline; nothing is applied."), prompt)),
@@ -201,8 +229,10 @@ internal sealed partial class PanelForm {
   }
 
   /// <summary>
-  /// Uninstall: refused in a match; stops the guard (which restores the session), clears the data,
-  /// hands the executable to the --finish-uninstall copy and exits.
+  /// Uninstall: refused in a match; stops the guard (which restores the session), restores the
+  /// recorded system changes, deletes the startup task, clears the data, hands the executable to
+  /// the --finish-uninstall copy and exits. Each unfinished restore or task removal is one skipped
+  /// item.
   /// </summary>
   private void Uninstall() {
     if (gameMode.InMatch) { MessageBox.Show(this, Lang.T("uninstall.ingame"), App.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
@@ -210,16 +240,57 @@ internal sealed partial class PanelForm {
     DataOperationProgressCard card = ShowProgressCard(Lang.T("wipe.progress.stop"));
     ThreadPool.QueueUserWorkItem(delegate {
       var report = new UninstallReport { RuntimeStopped = StopRuntime() };
+      string taskFailure = null;
       if (report.RuntimeStopped) {
-        ResetDataReport data = AppDataReset.ClearStoppedData(Paths.Data, text => PostSettings(() => card.Status.Text = text));
-        report.Cleared = data.Completed; report.Files = data.Files; report.Warnings = data.Warnings; report.Failure = data.Failure;
+        Action<string> progress = text => PostSettings(() => card.Status.Text = text);
+        int skipped = RestoreRecorded(progress);
+        report.StartupRemoved = TaskHelper.Remove(out taskFailure);
+        ResetDataReport data = AppDataReset.ClearStoppedData(Paths.Data, progress);
+        report.Cleared = data.Completed; report.Files = data.Files; report.Failure = data.Failure;
+        report.Warnings = data.Warnings + skipped + (report.StartupRemoved ? 0 : 1);
       } else report.Failure = Lang.T("wipe.stopfail");
       string failure = null;
       bool started = report.RuntimeStopped && UninstallFinalizer.Launch(Application.ExecutablePath, out failure);
       PostSettings(() => DataOperationCompletion.CompleteUninstall(report, started, failure,
-          (warning, text) => MessageBox.Show(this, text, App.DisplayName, MessageBoxButtons.OK, warning ? MessageBoxIcon.Warning : MessageBoxIcon.Information),
+          (warning, text) => MessageBox.Show(this, report.RuntimeStopped && !report.StartupRemoved ? text + "\r\n\r\n" + Lang.F("uninstall.taskfail", taskFailure) : text,
+              App.DisplayName, MessageBoxButtons.OK, warning ? MessageBoxIcon.Warning : MessageBoxIcon.Information),
           () => { card.Dispose(); Close(); }));
     });
+  }
+
+  /// <summary>
+  /// The uninstall's restores of the recorded system changes, each tried, logged and shown as
+  /// progress; a failed one keeps its records. Returns how many did not finish.
+  /// </summary>
+  internal static int RestoreRecorded(Action<string> progress) {
+    int failed = 0;
+    void Restore(string name, Func<bool> step) {
+      progress(PerformancePolicy.Text("正在还原记录的系统改动：", "Restoring recorded system changes: ") + name);
+      bool done;
+      try { done = step(); } catch (Exception e) { done = false; name += " | " + e.GetType().Name; }
+      if (done) Logger.Info("卸载还原 | " + name + " | 完成");
+      else { Logger.Warn("卸载还原 | " + name + " | 未完成"); failed++; }
+    }
+    string failure;
+    Restore("privacy", () => PrivacyControl.RestoreAll(out failure));
+    Restore("quantum", QuantumRecovery.RestoreAll);
+    Restore("performance", () => {
+      bool all = true;
+      List<PerformanceActionStore.Receipt> receipts = PerformanceActionStore.All();
+      receipts.Reverse();
+      foreach (PerformanceActionStore.Receipt receipt in receipts)
+        if (!PrivacyControl.IsAction(receipt.Id) && receipt.Id != PerformanceActionCatalog.Quantum) all &= PerformanceTuning.RestorePerformanceReceipt(receipt);
+      return all;
+    });
+    Restore("hags", HagsPreference.Restore);
+    Restore("amdsam", AmdSamPreference.Restore);
+    Restore("windowed", () => !DirectXGlobalPreference.Windowed.HasResidue || DirectXGlobalPreference.Windowed.Restore());
+    Restore("vrr", () => !DirectXGlobalPreference.Vrr.HasResidue || DirectXGlobalPreference.Vrr.Restore());
+    Restore("laboratory", () => !LaboratoryPower.HasResidue && !LaboratoryGpu.HasResidue || LaboratorySession.Recover());
+    foreach (RepairTweak tweak in RepairCatalog.All) Restore("checkup " + tweak.Key, () => !tweak.RepairedByPavise() || tweak.Restore());
+    Restore("checkup irq", () => !GpuIrqCheck.HasResidue || GpuIrqCheck.RestoreAll());
+    Restore("apppref", AppGpuPreferenceManager.Shared.RestoreAll);
+    return failed;
   }
 
   /// <summary>Stops the guard; true once it no longer runs.</summary>

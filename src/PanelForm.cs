@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace PaviseApp {
@@ -29,11 +30,13 @@ internal sealed partial class PanelForm : Form {
   private float builtScale;
   private Point dragFrom;
   private bool dragging;
+  private bool trayOnly;
 
-  internal PanelForm(GameMode gameMode) {
+  internal PanelForm(GameMode gameMode, bool trayOnly = false) {
     if (NavKeys.Length != (int)PageId.Count)
       throw new InvalidOperationException(Lang.T("t.panelform.1") + NavKeys.Length + Lang.T("t.panelform.2") + (int)PageId.Count + Lang.T("t.panelform.3"));
     this.gameMode = gameMode;
+    this.trayOnly = trayOnly;
     settings = new SettingsButton(Lang.T("nav.set"), Lang.T("nav.set"));
     Text = App.DisplayName;
     Icon = SystemIcons.Application;
@@ -177,6 +180,25 @@ internal sealed partial class PanelForm : Form {
     base.OnResize(e);
     // Nothing animates while the window is hidden or minimized.
     UiClock.Suspended = !ShouldRunUi(Visible, WindowState);
+  }
+
+  [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern IntPtr FindWindow(string className, string windowName);
+
+  /// <summary>
+  /// A tray-only start keeps the window hidden the first time it would show; the tray icon opens
+  /// it. Logs when the shell's notification area is not there yet.
+  /// </summary>
+  protected override void SetVisibleCore(bool value) {
+    if (value && trayOnly) {
+      trayOnly = false;
+      value = false;
+      if (!IsHandleCreated) CreateHandle();
+      bool trayReady;
+      try { trayReady = FindWindow("Shell_TrayWnd", null) != IntPtr.Zero; }
+      catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { trayReady = false; }
+      if (!trayReady) Logger.Info(Lang.T("log.program.autostart.traywaiting"));
+    }
+    base.SetVisibleCore(value);
   }
 
   protected override void OnVisibleChanged(EventArgs e) {

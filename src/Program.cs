@@ -546,13 +546,15 @@ namespace PaviseApp
                     catch (Exception e) { Logger.Warn("SecurityProductCatalog startup scan: " + e.GetType().Name); }
                 });
                 GameExtension.Current.Start();
+                ThreadPool.QueueUserWorkItem(state => TaskHelper.CheckStartedCopy(Application.ExecutablePath));
                 using (GameMode gameMode = new GameMode())
                 {
                     PrivacyControl.AdmissionAllowed = () => !gameMode.InMatch;
                     if (GameMode.SwitchedOn) gameMode.Start();
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
-                    Application.Run(new PanelForm(gameMode));
+                    // A start through the autostart task shows only the tray icon.
+                    Application.Run(new PanelForm(gameMode, args.Length == 1 && args[0] == TaskHelper.StartArgument));
                 }
                 GameExtension.Current.Shutdown(3000);
                 PrivacyControl.CloseWork(3000);

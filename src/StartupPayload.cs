@@ -42,14 +42,32 @@ namespace PaviseApp {
                 string full = Path.GetFullPath(path);
                 NoReparse.CheckPath(full);
                 if (!File.Exists(full)) return false;
-                using (FileStream stream = new FileStream(full, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (SHA256 sha = SHA256.Create()) {
-                    var text = new StringBuilder(64);
-                    foreach (byte value in sha.ComputeHash(stream)) text.Append(value.ToString("x2"));
-                    return String.Equals(text.ToString(), Path.GetFileName(Path.GetDirectoryName(full)), StringComparison.OrdinalIgnoreCase);
-                }
+                return String.Equals(Hash(full), Path.GetFileName(Path.GetDirectoryName(full)), StringComparison.OrdinalIgnoreCase);
             } catch {
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// The managed copy of executable, copied there unless a verified copy is already in place;
+        /// returns its path. Throws when the copy cannot be made or verified.
+        /// </summary>
+        internal static string Install(string executable) {
+            string root = ManagedRoot, copy = Path.Combine(root, Hash(executable), ExecutableName);
+            if (IsVerifiedExecutable(copy, root)) return copy;
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(executable, copy, true);
+            if (!IsVerifiedExecutable(copy, root)) throw new IOException("Startup copy failed verification");
+            return copy;
+        }
+
+        /// <summary>The SHA-256 of a file, 64 lowercase hex digits.</summary>
+        internal static string Hash(string path) {
+            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (SHA256 sha = SHA256.Create()) {
+                var text = new StringBuilder(64);
+                foreach (byte value in sha.ComputeHash(stream)) text.Append(value.ToString("x2"));
+                return text.ToString();
             }
         }
 

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using PaviseApp;
 using Xunit;
 
@@ -255,6 +257,111 @@ namespace PaviseApp.Tests
                 Assert.Contains("already claimed", second.Detail);
             }
             File.Delete(path);
+        }
+
+        /// <summary>Runs use over a guard on a fresh folder and the shown main window with its Settings page built.</summary>
+        private static void OnSettingsPage(Action<GameMode, PanelForm> use)
+        {
+            string data = TestKit.NewDir();
+            try
+            {
+                using (GameMode mode = new GameMode(data))
+                using (PanelForm form = new PanelForm(mode))
+                {
+                    form.Show();
+                    form.Navigate(PanelForm.PageId.Settings);
+                    use(mode, form);
+                }
+            }
+            finally { Directory.Delete(data, true); }
+        }
+
+        private static T Find<T>(Control form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true)[0];
+        }
+
+        [Fact]
+        public void AutoHideSwitchIsStoredForTheMatchWindow()
+        {
+            try
+            {
+                OnSettingsPage((mode, form) =>
+                {
+                    Toggle autoHide = Find<Toggle>(form, "SettingsAutoHide");
+                    Assert.True(autoHide.Checked);
+                    autoHide.Checked = false;
+                    Assert.False(Settings.Load("AutoHideOnGame", true));
+                });
+            }
+            finally { Settings.TryRemove("AutoHideOnGame", false); }
+        }
+
+        [Fact]
+        public void ExitGraceChoiceIsStoredAndReadByTheGuard()
+        {
+            try
+            {
+                OnSettingsPage((mode, form) =>
+                {
+                    TechSelect grace = Find<TechSelect>(form, "SettingsExitGrace");
+                    Assert.Equal(Lang.F("set.exitgrace.seconds", 8), grace.SelectedText);
+                    grace.SelectIndex(Array.IndexOf(GameMode.ExitGraceChoices, 15));
+                    Assert.Equal(15, mode.ExitGraceSeconds);
+                });
+            }
+            finally { Settings.TryRemove(GameMode.ExitGraceKey, false); }
+        }
+
+        [Fact]
+        public void StartupSwitchReportsTheFailedTaskAndStaysOff()
+        {
+            bool hadCopies = Directory.Exists(StartupPayload.ManagedRoot);
+            string shown = null;
+            var closer = new System.Windows.Forms.Timer { Interval = 100 };
+            closer.Tick += delegate
+            {
+                foreach (Form open in Application.OpenForms)
+                    if (open.Text == Lang.T("set.autostart")) { shown = open.Text; open.Close(); return; }
+            };
+            try
+            {
+                OnSettingsPage((mode, form) =>
+                {
+                    Func<Func<bool>, bool> pump = done => TestKit.WaitFor(() => { Application.DoEvents(); return done(); }, 30000);
+                    Toggle autostart = Find<Toggle>(form, "SettingsAutostart");
+                    // No schtasks here: the query gives no answer, so the switch reads off.
+                    Assert.True(pump(() => autostart.Enabled));
+                    Assert.False(autostart.Checked);
+                    closer.Start();
+                    autostart.Checked = true;
+                    Assert.True(pump(() => shown != null && autostart.Enabled));
+                    Assert.False(autostart.Checked);
+                });
+            }
+            finally
+            {
+                closer.Dispose();
+                if (!hadCopies && Directory.Exists(StartupPayload.ManagedRoot)) Directory.Delete(StartupPayload.ManagedRoot, true);
+            }
+        }
+
+        [Fact]
+        public void UninstallTriesEachRestoreAndKeepsTheUnfinishedRecord()
+        {
+            const string receipt = "1|7|0|5";
+            Settings.SaveStr("LinkMetricReceipt", receipt);
+            long from = TestKit.LogEnd;
+            var tried = new List<string>();
+            try
+            {
+                // The network interface is out of reach here (no WMI): that restore stays unfinished.
+                Assert.Equal(1, PanelForm.RestoreRecorded(tried.Add));
+                Assert.Equal(receipt, Settings.LoadStr("LinkMetricReceipt", ""));
+                Assert.Equal(14, tried.Count);
+                Assert.Contains("卸载还原 | checkup linkmetric | 未完成", TestKit.LogSince(from));
+            }
+            finally { Settings.TryRemove("LinkMetricReceipt", false); }
         }
 
         [Fact]
