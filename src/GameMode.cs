@@ -540,6 +540,9 @@ namespace PaviseApp {
             }
             if (m.Policy.ValueOf("GmAwake") == "1" && BackgroundSessionPolicy.KeepAwake(true, d)) Report(m, Lang.T("set.awake"), m.Awake = KeepAwake(true), false);
             if (m.Policy.ValueOf("GmStandbyCleanerV2") == "1") StartStandbyCleaner(m);
+            NvDrsTweaks.Apply(m.Policy, d.RendererPath, (item, ok) => Report(m, item, ok, false));
+            if (m.Policy.ValueOf("NvVrrWindowed") == "1") Report(m, Lang.T("set.nvvrr"), NvVrrTweak.Apply(), Lang.T("set.nvvrr.na"));
+            if (m.Policy.ValueOf("GmIntelEnduranceV1") == "1") Report(m, Lang.T("set.intel.endurance"), IntelEnduranceTweak.Apply(), Lang.T("set.intel.endurance.desktop"));
             GameExtension.Current.NotifySession(d.Profile, d.RendererPid, d.RendererCreation, WeGameGameExtension.CanAutoDetachRenderer(d, true));
             BeginMatchParts(d);
             RunParts(m, snapshot);
@@ -599,6 +602,9 @@ namespace PaviseApp {
             if (!timerLease.Update(false, DateTime.UtcNow.Ticks)) left.Add("timer");
             if (m.Maintenance) Report(m, Lang.T("gm.pausemaint"), !(m.Maintenance = !MaintenancePauseEngine.Shared.Restore()), true);
             if (m.Maintenance) left.Add("maintenance");
+            if (NvDrsTweaks.Pending && !NvDrsTweaks.Restore((item, ok) => Report(m, item, ok, true))) left.Add("nvdrs");
+            if (NvVrrTweak.Pending) { bool ok = NvVrrTweak.Restore(false); Report(m, Lang.T("set.nvvrr"), ok, true); if (!ok) left.Add("nvvrr"); }
+            if (IntelEnduranceTweak.Pending) { bool ok = IntelEnduranceTweak.Restore(false); Report(m, Lang.T("set.intel.endurance"), ok, true); if (!ok) left.Add("intelend"); }
             if (m.Gpu != null && GpuPriorityLease.Run(m.Gpu, m.Detection.RendererPid, m.Detection.RendererCreation, true)) m.Gpu = null;
             if (m.Gpu != null) left.Add("gpu");
             if (m.Power.HasValue) {
@@ -628,6 +634,11 @@ namespace PaviseApp {
         private static void Report(Match m, string item, bool ok, bool restore) {
             string text = "AUTO [" + m.Token + "] " + item + " | " + PerformanceTuning.Label(restore ? (ok ? "restored" : "restore-failed") : (ok ? "applied" : "failed"));
             if (ok) Logger.Info(text); else Logger.Warn(text);
+        }
+
+        /// <summary>A driver part's outcome; null is its not-applicable text.</summary>
+        private static void Report(Match m, string item, bool? ok, string notApplicable) {
+            if (ok.HasValue) Report(m, item, ok.Value, false); else Logger.Info("AUTO [" + m.Token + "] " + item + " | " + notApplicable);
         }
 
         private static string[] LibraryPaths(List<GameProfile> library) {

@@ -605,8 +605,10 @@ private static PerformanceActionStore.Receipt ReconcileMitigations(PerformanceAc
                      return null; }
             return root.TrimEnd('\\');
         }
-        private static uint NvId(string id) { return id == "AutoOpenGlThreadsV1" ? 0x20C1221Eu : 0x10835016u; }
-private static string ReadNv(string id, string target)
+        /// <summary>The two action ids, else an NvDrsTweaks setting kind.</summary>
+        private static uint NvId(string id) { return id == "AutoOpenGlThreadsV1" ? 0x20C1221Eu : id == "AutoBackgroundFpsV1" ? 0x10835016u : NvDrsTweaks.SettingIdOf(id); }
+        /// <summary>A null target is the current global profile.</summary>
+        internal static string ReadNv(string id, string target)
         {
             // SessionGate serialises driver-settings sessions.
             lock (NvDrsTweaks.SessionGate) return ReadNvCore(id, target);
@@ -616,20 +618,22 @@ private static string ReadNv(string id, string target)
             if (!NvApi.Available) throw new NotSupportedException("NVIDIA unavailable");
             IntPtr session; if (!NvApi.TryOpenSession(out session)) throw new InvalidOperationException("NVIDIA session unavailable");
             // The profile is keyed by file name only, so images with the same name share settings.
-            try { IntPtr profile; if (!NvApi.FindOrCreateAppProfile(session, Path.GetFileName(target), out profile)) throw new InvalidOperationException("NVIDIA profile unavailable");
+            try { IntPtr profile; if (!Profile(session, target, out profile)) throw new InvalidOperationException("NVIDIA profile unavailable");
                 // A negative status throws, and 0 means the setting is absent.
                 uint value; int status = NvApi.TryGetDword(session, profile, NvId(id), out value); if (status < 0) throw new InvalidOperationException("NVIDIA setting unavailable");
                 return status == 0 ? "absent" : value.ToString(CultureInfo.InvariantCulture); } finally { NvApi.CloseSession(session); }
         }
-        private static bool WriteNv(string id, string target, string value)
+        internal static bool WriteNv(string id, string target, string value)
         { lock (NvDrsTweaks.SessionGate) return WriteNvCore(id, target, value); }
         private static bool WriteNvCore(string id, string target, string value)
         { IntPtr session; if (!NvApi.TryOpenSession(out session)) return false;
-            try { IntPtr profile; if (!NvApi.FindOrCreateAppProfile(session, Path.GetFileName(target), out profile)) return false;
+            try { IntPtr profile; if (!Profile(session, target, out profile)) return false;
                 // Success needs both the change and SaveSession.
                 int status; return (value == "absent" ? NvApi.DeleteSetting(session, profile, NvId(id))
                     : NvApi.SetDword(session, profile, NvId(id), uint.Parse(value, CultureInfo.InvariantCulture), out status)) && NvApi.SaveSession(session); }
             finally { NvApi.CloseSession(session); } }
+        private static bool Profile(IntPtr session, string target, out IntPtr profile)
+        { return target == null ? NvApi.TryGlobalProfile(session, out profile) : NvApi.FindOrCreateAppProfile(session, Path.GetFileName(target), out profile); }
         /// <summary>
         /// A snapshot is validated before the script is built, so only fixed tokens and quoted
         /// strings reach PowerShell. Add-Type runs only when the type is not already loaded in the

@@ -142,6 +142,14 @@ namespace PaviseApp
             catch { profile = IntPtr.Zero; return false; }
         }
 
+        /// <summary>The current global profile, which the driver's global settings belong to.</summary>
+        internal static bool TryGlobalProfile(IntPtr session, out IntPtr profile)
+        {
+            profile = IntPtr.Zero;
+            try { return session != IntPtr.Zero && Entry<GlobalCall>(0x617BFF9F)(session, out profile) == 0 && profile != IntPtr.Zero; }
+            catch { profile = IntPtr.Zero; return false; }
+        }
+
         /// <summary>1 = user override found, 0 = absent, negative = NVAPI status or other error.</summary>
         internal static int TryGetDword(IntPtr session, IntPtr profile, uint id, out uint value)
         {
@@ -195,8 +203,7 @@ namespace PaviseApp
             try
             {
                 IntPtr global;
-                if (Entry<GlobalCall>(0x617BFF9F)(session, out global) != 0 || global == IntPtr.Zero)
-                    return PerformancePolicy.Text("无法读取全局配置", "Global profile unreadable");
+                if (!TryGlobalProfile(session, out global)) return PerformancePolicy.Text("无法读取全局配置", "Global profile unreadable");
                 Setting s = NewSetting(id);
                 int status = Entry<GetCall>(0x73BF8338)(session, global, id, ref s);
                 if (status == SettingNotFound) return PerformancePolicy.Text("驱动不支持此设置", "Driver does not offer this setting");

@@ -540,6 +540,9 @@ namespace PaviseApp
                 Recover("nvprofile", () => GameNvPersistentRecovery.Restore(Paths.Data));
                 Recover("background", BackgroundSweep.Recover);
                 Recover("powerplan", PowerPlan.RestoreMatchPlan);
+                Recover("nvdrs", () => !NvDrsTweaks.Pending || NvDrsTweaks.Restore(null));
+                Recover("nvvrr", () => NvVrrTweak.Restore(true));
+                Recover("intelendurance", () => IntelEnduranceTweak.Restore(true));
                 ThreadPool.QueueUserWorkItem(state =>
                 {
                     try { SecurityProductCatalog.StartupScanOnce(); }

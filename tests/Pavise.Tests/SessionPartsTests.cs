@@ -174,5 +174,47 @@ namespace PaviseApp.Tests
             Assert.Equal(2, purges);
             Settings.SaveStr(GameMode.StandbyOptionsKey, "");
         }
+
+        [Fact]
+        public void DriverPartsSwitchedOnAreTriedAtMatchEntryAndTheMissingDriversReported()
+        {
+            string dir = TestKit.NewDir(), exe = TestKit.LibraryGame(dir, "d1", "Driver Game");
+            string[] toggles = { "NvMaxPerf", "NvShaderCache", "NvVrrWindowed", "GmIntelEnduranceV1" };
+            foreach (string key in toggles) Assert.True(Settings.Save(key, true));
+            Assert.True(Settings.SaveStr("NvLowLat", "on"));
+            Assert.True(Settings.SaveStr(GameMode.ExitGraceKey, "0"));
+            GameExtension.Current = new CompositeGameExtension();
+            long log = TestKit.LogEnd;
+            try
+            {
+                using (GameMode mode = new GameMode(dir))
+                {
+                    Assert.True(mode.Start());
+                    Process game = Process.Start(exe, "60");
+                    try
+                    {
+                        Assert.True(TestKit.WaitFor(() => mode.Current != null, 10000));
+                        string token = mode.SessionToken;
+                        game.Kill();
+                        List<LogEventEntry> events = null;
+                        Assert.True(TestKit.WaitFor(() => (events = LogStreamView.ParseEvents(TestKit.LogSince(log))).Exists(e => e.SessionToken == token && e.Phase == "restored"), 15000));
+                        // On Linux neither nvapi64.dll nor ControlLib.dll loads: each part reports its failure and leaves no record.
+                        foreach (string item in new[] { "set.nvmax", "set.nvll", "set.nvshader", "set.nvvrr", "set.intel.endurance" })
+                            Assert.Contains(events, e => e.SessionToken == token && e.Module == "AUTO" && e.Raw.Contains(Lang.T(item) + " | " + PerformanceTuning.Label("failed")));
+                        string text = TestKit.LogSince(log);
+                        Assert.Contains(Lang.T("log.nvvrr.1"), text);
+                        Assert.Contains(Lang.T("set.intel.none"), text);
+                        Assert.False(NvDrsTweaks.Pending || NvVrrTweak.Pending || IntelEnduranceTweak.Pending);
+                    }
+                    finally { if (!game.HasExited) game.Kill(); }
+                }
+            }
+            finally
+            {
+                foreach (string key in toggles) Settings.Save(key, false);
+                Settings.SaveStr("NvLowLat", "off");
+                Settings.SaveStr(GameMode.ExitGraceKey, "");
+            }
+        }
     }
 }
