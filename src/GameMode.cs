@@ -422,6 +422,7 @@ namespace PaviseApp {
             internal bool Maintenance, Awake;
             internal bool? Timer, Power;
             internal Timer Standby;
+            internal bool Updates; internal bool? Downloads;
         }
 
         private static int OwnProcess(Func<System.Diagnostics.Process, int> read) {
@@ -444,9 +445,11 @@ namespace PaviseApp {
             string reason;
             lock (gate) reason = stopReason;
             try { if (match != null) EndMatch(reason); } catch (Exception ex) { Logger.Warn(Lang.T("log.gamemode.52") + ex.GetType().Name + " " + ex.Message); }
+            GuardParts(false);
         }
 
         private void Tick() {
+            GuardParts(true);
             List<GameProfile> library = GetProfiles();
             ProcessSnapshot snapshot; bool windowsKnown;
             HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -531,6 +534,7 @@ namespace PaviseApp {
             laboratory.BeginAutomaticCycle(serial);
             timerLease.BeginAutomaticCycle(m.Token);
             if (m.Policy.ValueOf("GmPauseMaintenanceV1") == "1") Report(m, Lang.T("gm.pausemaint"), m.Maintenance = MaintenancePauseEngine.Shared.Activate(), false);
+            if (m.Policy.ValueOf("GmPauseUpdate") == "1") Report(m, Lang.T("gm.pausewu"), m.Updates = UpdatePause.Pause(), false);
             if ((m.Power = PowerPlan.ActivateMatchPlan()).HasValue) Report(m, Lang.T("power.name"), m.Power.Value, false);
             if (m.Policy.BoostGame) {
                 m.Gpu = new GpuPriorityLease();
@@ -553,6 +557,8 @@ namespace PaviseApp {
                 bool timer = timerLease.Update(true, DateTime.UtcNow.Ticks);
                 if (m.Timer != timer) Report(m, Lang.T("set.gtimer"), (m.Timer = timer).Value, false);
             }
+            if (m.Downloads == null && BackgroundSessionPolicy.PauseDownloads(m.Policy, true, d) && DeliveryOptimizationActivity.IsDownloading())
+                Report(m, Lang.T("gm.pausedl"), (m.Downloads = DoTweak.Pause()).Value, false);
             m.Sweep.Apply(snapshot, d, m.Policy, GetWhitelistRules(), ownSession, selfPid);
             Activity = GuardActivitySnapshot.Create(m.Serial, snapshot, m.Sweep.Governed, new string[0]);
             MaintainMatchParts();
@@ -599,6 +605,10 @@ namespace PaviseApp {
             if (!timerLease.Update(false, DateTime.UtcNow.Ticks)) left.Add("timer");
             if (m.Maintenance) Report(m, Lang.T("gm.pausemaint"), !(m.Maintenance = !MaintenancePauseEngine.Shared.Restore()), true);
             if (m.Maintenance) left.Add("maintenance");
+            if (m.Updates) Report(m, Lang.T("gm.pausewu"), !(m.Updates = !UpdatePause.Resume()), true);
+            if (m.Updates) left.Add("updates");
+            if (m.Downloads == true) Report(m, Lang.T("gm.pausedl"), !(m.Downloads = !DoTweak.Resume()).Value, true);
+            if (m.Downloads == true) left.Add("downloads");
             if (m.Gpu != null && GpuPriorityLease.Run(m.Gpu, m.Detection.RendererPid, m.Detection.RendererCreation, true)) m.Gpu = null;
             if (m.Gpu != null) left.Add("gpu");
             if (m.Power.HasValue) {
@@ -624,10 +634,32 @@ namespace PaviseApp {
             leftoverDue = NowMs + Math.Min(300000L, 5000L << Math.Min(leftoverRetries, 6));
         }
 
-        /// <summary>"AUTO [token] item | state", the form the action log reads.</summary>
-        private static void Report(Match m, string item, bool ok, bool restore) {
-            string text = "AUTO [" + m.Token + "] " + item + " | " + PerformanceTuning.Label(restore ? (ok ? "restored" : "restore-failed") : (ok ? "applied" : "failed"));
+        private static void Report(Match m, string item, bool ok, bool restore) { Report(m.Token, item, ok, restore); }
+
+        /// <summary>"AUTO [token] item | state", the form the action log reads (token "" outside a match).</summary>
+        private static void Report(string token, string item, bool ok, bool restore) {
+            string text = "AUTO [" + token + "] " + item + " | " + PerformanceTuning.Label(restore ? (ok ? "restored" : "restore-failed") : (ok ? "applied" : "failed"));
             if (ok) Logger.Info(text); else Logger.Warn(text);
+        }
+
+        private bool? mmcssHeld, gameDvrHeld;
+
+        /// <summary>
+        /// The guard-lifetime parts (GmMmcss, GameDvrOff): applied once when their key is on while the
+        /// guard runs, restored when the key goes off or the guard stops; a restore left undone is
+        /// healed at the next start.
+        /// </summary>
+        private void GuardParts(bool guard) {
+            GuardPart(Lang.T("auto.mmcss"), guard && Settings.Load(Mmcss.Key, false), ref mmcssHeld, Mmcss.Apply, Mmcss.Restore);
+            GuardPart(Lang.T("set.dvr"), guard && Settings.Load(GameDvr.Key, true), ref gameDvrHeld, GameDvr.Apply, GameDvr.Restore);
+        }
+
+        private static void GuardPart(string item, bool want, ref bool? held, Func<bool> apply, Func<bool> restore) {
+            if (held == want) return;
+            bool was = held == true;
+            held = want;
+            if (want) Report("", item, apply(), false);
+            else if (was) Report("", item, restore(), true);
         }
 
         private static string[] LibraryPaths(List<GameProfile> library) {

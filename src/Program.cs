@@ -540,6 +540,10 @@ namespace PaviseApp
                 Recover("nvprofile", () => GameNvPersistentRecovery.Restore(Paths.Data));
                 Recover("background", BackgroundSweep.Recover);
                 Recover("powerplan", PowerPlan.RestoreMatchPlan);
+                Recover("mmcss", Mmcss.Restore);
+                Recover("gamedvr", GameDvr.Restore);
+                Recover("updatepause", UpdatePause.Resume);
+                Recover("dotweak", DoTweak.Resume);
                 ThreadPool.QueueUserWorkItem(state =>
                 {
                     try { SecurityProductCatalog.StartupScanOnce(); }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using Microsoft.Win32;
 using PaviseApp;
 using Xunit;
 
@@ -145,6 +146,85 @@ namespace PaviseApp.Tests
                 Settings.SaveStr(GameMode.ExitGraceKey, "");
                 PowerPlan.Plans = plans; PowerPlan.ReadActive = readActive; PowerPlan.SetActive = setActive;
             }
+        }
+
+        private const string SystemProfile = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
+
+        private static object Value(RegistryKey root, string path, string name)
+        {
+            using (RegistryKey key = root.OpenSubKey(path)) return key == null ? null : key.GetValue(name);
+        }
+
+        [Fact]
+        public void MmcssIsWrittenWhileTheGuardRunsAndPutBackWhenItsSwitchGoesOff()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SystemProfile)) { key.SetValue("SystemResponsiveness", 20); key.DeleteValue("NoLazyMode", false); }
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SystemProfile + @"\Tasks\Games")) key.SetValue("Scheduling Category", "Medium");
+            Assert.True(Settings.Save(Mmcss.Key, true));
+            try
+            {
+                using (GameMode mode = new GameMode(TestKit.NewDir()))
+                {
+                    Assert.True(mode.Start());
+                    Assert.True(TestKit.WaitFor(() => "High".Equals(Value(Registry.LocalMachine, SystemProfile + @"\Tasks\Games", "Scheduling Category")), 10000));
+                    Assert.Equal(10, Value(Registry.LocalMachine, SystemProfile, "SystemResponsiveness"));
+                    Assert.Equal(1, Value(Registry.LocalMachine, SystemProfile, "NoLazyMode"));
+                    // The originals are the recovery record that the next start restores after a crash.
+                    Assert.Equal("=20", Settings.LoadStr("Mmcss_SystemResponsiveness", ""));
+                    Assert.Equal("__pavise_absent__", Settings.LoadStr("Mmcss_NoLazyMode", ""));
+                    Assert.True(Settings.Save(Mmcss.Key, false));
+                    Assert.True(TestKit.WaitFor(() => "Medium".Equals(Value(Registry.LocalMachine, SystemProfile + @"\Tasks\Games", "Scheduling Category")), 10000));
+                    Assert.Equal(20, Value(Registry.LocalMachine, SystemProfile, "SystemResponsiveness"));
+                    Assert.Null(Value(Registry.LocalMachine, SystemProfile, "NoLazyMode"));
+                    Assert.Equal("", Settings.LoadStr("Mmcss_SystemResponsiveness", ""));
+                }
+            }
+            finally { Settings.Remove(Mmcss.Key); }
+        }
+
+        [Fact]
+        public void GameDvrIsTurnedOffWhileTheGuardRunsAndRestoredWhenItStops()
+        {
+            const string store = @"System\GameConfigStore", capture = @"Software\Microsoft\Windows\CurrentVersion\GameDVR";
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(store)) key.SetValue("GameDVR_Enabled", 1);
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(capture)) key.DeleteValue("AppCaptureEnabled", false);
+            Settings.Remove(GameDvr.Key);
+            long log = TestKit.LogEnd;
+            using (GameMode mode = new GameMode(TestKit.NewDir()))
+            {
+                Assert.True(mode.Start());
+                Assert.True(TestKit.WaitFor(() => 0.Equals(Value(Registry.CurrentUser, capture, "AppCaptureEnabled")), 10000));
+                Assert.Equal(0, Value(Registry.CurrentUser, store, "GameDVR_Enabled"));
+            }
+            Assert.Equal(1, Value(Registry.CurrentUser, store, "GameDVR_Enabled"));
+            Assert.Null(Value(Registry.CurrentUser, capture, "AppCaptureEnabled"));
+            Assert.Contains(LogText.Record("AUTO [] " + Lang.T("set.dvr") + " | " + PerformanceTuning.Label("restored")), TestKit.LogSince(log));
+        }
+
+        [Fact]
+        public void MatchStartTriesTheWindowsUpdatePause()
+        {
+            string dir = TestKit.NewDir(), exe = TestKit.LibraryGame(dir, "u1", "Update Pause Game");
+            Assert.True(Settings.Save("GmPauseUpdate", true));
+            GameExtension.Current = new CompositeGameExtension();
+            long log = TestKit.LogEnd;
+            try
+            {
+                using (GameMode mode = new GameMode(dir))
+                {
+                    Assert.True(mode.Start());
+                    Process game = Process.Start(exe, "60");
+                    try
+                    {
+                        Assert.True(TestKit.WaitFor(() => mode.Current != null, 10000));
+                        // On Linux the service control is unsupported: the attempt is reported as failed.
+                        string line = LogText.Record("AUTO [" + mode.SessionToken + "] " + Lang.T("gm.pausewu"));
+                        Assert.True(TestKit.WaitFor(() => TestKit.LogSince(log).Contains(line), 5000));
+                    }
+                    finally { game.Kill(); }
+                }
+            }
+            finally { Settings.Remove("GmPauseUpdate"); }
         }
 
         [Fact]
