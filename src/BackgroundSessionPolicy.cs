@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace PaviseApp {
@@ -20,7 +21,7 @@ internal static class BackgroundSessionPolicy {
 }
 
 // One match's background governance. It lowers the CPU priority class of this session's ordinary
-// background processes (below normal; idle in aggressive mode) and of the Windows background
+// background processes (below normal; idle in aggressive mode and in the scene's wide scope) and of the Windows background
 // targets (idle) and, with GmGpuDemote while HAGS reads off, their GPU scheduling class (idle). It
 // keeps a receipt per pid and creation (also in Settings, for Recover after a crash), counts every
 // outcome in a BackgroundRecoveryLedger and, at restore, puts back each class that still reads as
@@ -39,6 +40,8 @@ internal sealed class BackgroundSweep {
 	/// <summary>GpuPriorityLease.Run(lease, pid, birth, restore, Idle, checkpoint).</summary>
 	internal Func<GpuPriorityLease, int, long, bool, Func<bool>, bool> RunGpu = RunGpuLease;
 	internal Func<bool> HagsOff = delegate { bool supported, on; return HagsTweak.TryQueryState(out supported, out on) && !on; };
+	/// <summary>Total CPU load in percent; NaN when unreadable.</summary>
+	internal Func<double> ReadCpu = NativeCpu;
 	internal readonly BackgroundRecoveryLedger Ledger;
 
 	/// <summary>Applied 0 once the CPU class is settled; Gpu null when no GPU class is held.</summary>
@@ -48,8 +51,11 @@ internal sealed class BackgroundSweep {
 	readonly Dictionary<string, int> failures = new Dictionary<string, int>(StringComparer.Ordinal);
 	readonly ServiceWhitelistObserver serviceRules = new ServiceWhitelistObserver();
 	List<KeyValuePair<string, int>> windowsServices;
-	bool logged;
+	bool logged, escalated;
 	bool? hagsOff;
+	int episodes;
+	long hotSince, coolSince;
+	static readonly Lazy<PerformanceCounter> cpu = new Lazy<PerformanceCounter>(() => new PerformanceCounter("Processor", "% Processor Time", "_Total", true));
 
 	internal BackgroundSweep(long session) { Ledger = new BackgroundRecoveryLedger(session); }
 
@@ -73,6 +79,8 @@ internal sealed class BackgroundSweep {
 		if (snapshot == null || detection == null || policy == null || !policy.SuppressBackground) return 0;
 		rules = rules ?? new List<WhitelistRule>();
 		bool aggressive = BackgroundGovernancePolicy.Load() == BackgroundGovernancePolicy.Aggressive;
+		// The competitive scene, and the smart one while escalated, govern ordinary background at idle too.
+		bool wide = PerformancePolicy.SceneUsesWideBackgroundScope(policy.Preset) || Escalate(policy.Preset);
 		bool gpuDemote = policy.ValueOf("GmGpuDemote") == "1" && (hagsOff ?? (hagsOff = HagsOff()).Value);
 		HashSet<int> guarded = new HashSet<int> { selfPid, detection.RendererPid };
 		if (detection.Profile == null || !detection.Profile.SuppressFamilyBackground) guarded.UnionWith(detection.FamilyPids);
@@ -108,7 +116,7 @@ internal sealed class BackgroundSweep {
 				failures.TryGetValue(identity, out tries);
 				if (tries >= Attempts) continue;
 				BackgroundRecoveryLedger.Ticket ticket = Ledger.Admit(p.Pid, p.Creation);
-				int want = windowsTarget || aggressive ? Idle : BelowNormal;
+				int want = windowsTarget || aggressive || wide ? Idle : BelowNormal;
 				int original = ReadPriority(p.Pid, p.Creation);
 				if (original == 0) { Ledger.Record(ticket, BackgroundRecoveryLedger.State.Exited); settled.Add(identity); continue; }
 				if (original > 0 && original != Normal) { Ledger.Record(ticket, BackgroundRecoveryLedger.State.NotRequired); settled.Add(identity); continue; }
@@ -133,10 +141,41 @@ internal sealed class BackgroundSweep {
 		if (governed > 0) Journal();
 		if (!logged) {
 			logged = true;
-			Logger.Info(Lang.T("log.gamemodesweep.1").TrimEnd() + (aggressive ? Lang.T("t.gamemodesweep.2") : "") + Lang.T("log.gamemodesweep.7") + governed
+			Logger.Info(Lang.T("log.gamemodesweep.1").TrimEnd() + (aggressive ? Lang.T("t.gamemodesweep.2") : "") + (wide ? Lang.T("t.gamemodesweep.5") : "") + Lang.T("log.gamemodesweep.7") + governed
 				+ Lang.T("log.gamemodesweep.8") + " " + pending + Lang.T("log.gamemodesweep.9") + " " + kept + Lang.T("log.gamemodesweep.10"));
 		}
 		return governed;
+	}
+
+	/// <summary>
+	/// Adaptive escalation of the smart scene: CPU at or above 70% for 10 s widens the scope (at most
+	/// three times a match); below 60% for 5 s and calm for 120 s more puts every class back, so that
+	/// the next pass governs at the normal scope again.
+	/// </summary>
+	bool Escalate(PerformancePreset preset) {
+		if (!PerformancePolicy.SceneUsesAdaptiveEscalation(preset)) return false;
+		double load = ReadCpu();
+		long now = DateTime.UtcNow.Ticks;
+		if (!escalated) {
+			hotSince = load >= 70 ? (hotSince == 0 ? now : hotSince) : 0;
+			if (hotSince == 0 || now - hotSince < 10 * TimeSpan.TicksPerSecond || episodes >= 3) return false;
+			escalated = true;
+			coolSince = 0;
+			Logger.Info(Lang.T("log.adaptive.1") + ++episodes);
+			return true;
+		}
+		coolSince = load < 60 ? (coolSince == 0 ? now : coolSince) : 0;
+		if (coolSince == 0 || now - coolSince < 125 * TimeSpan.TicksPerSecond) return true;
+		escalated = false;
+		hotSince = 0;
+		Restore();
+		Logger.Info(Lang.T("log.adaptive.2"));
+		return false;
+	}
+
+	static double NativeCpu() {
+		try { return cpu.Value.NextValue(); }
+		catch (Exception) { return double.NaN; }
 	}
 
 	/// <summary>

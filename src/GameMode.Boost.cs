@@ -52,7 +52,7 @@ namespace PaviseApp {
             if (b.Rule != null && !b.Rule.IsOff && !b.Rule.UsesClassicThreadBoost) Step(b, Lang.T("lib.threads.title"), () => OpenScheduling(b));
             string own;
             b.Classic = (b.Rule == null || b.Rule.IsOff || b.Rule.UsesClassicThreadBoost) && ThreadBoostSelection.IsOn(d.Profile.Overrides.TryGetValue(ThreadBoostSelection.Key, out own) ? own : ThreadBoostSelection.RawGlobal);
-            Step(b, "cores", () => EnsureCores(b, m.Policy));
+            if (PerformancePolicy.SceneTunesProcessor(m.Policy.Preset)) Step(b, "cores", () => EnsureCores(b, m.Policy));
             Step(b, "nvidia", () => Logger.Info("AUTO [" + b.Token + "] NVIDIA | " + InspectNvProfile(d.Profile, d.RendererPath, null)));
             MaintainMatchParts();
         }

@@ -97,6 +97,29 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
+        public void CompetitiveSceneWidensTheSweepScopeToIdle()
+        {
+            ProcessSnapshot snapshot = new ProcessSnapshot(new[] { Row(200, "game"), Row(300, "helper") });
+            GameDetection detection = new GameDetection { Profile = new GameProfile { Id = "g", Name = "G" }, RendererPid = 200, RendererCreation = 1200 };
+            try
+            {
+                foreach (string scene in new[] { "0", "1" })
+                {
+                    Assert.True(Settings.SaveStr("PerformancePreset", scene));
+                    FakeProcesses fake = new FakeProcesses();
+                    fake.Classes[300] = BackgroundSweep.Normal;
+                    long log = TestKit.LogEnd;
+                    BackgroundSweep sweep = fake.Sweep(9);
+                    sweep.Apply(snapshot, detection, PolicyResolver.For(detection.Profile), null, 1, 1);
+                    Assert.Equal(scene == "1" ? BackgroundSweep.Idle : BackgroundSweep.BelowNormal, fake.Classes[300]);
+                    Assert.Equal(scene == "1", TestKit.LogSince(log).Contains(Lang.T("t.gamemodesweep.5")));
+                    Assert.True(sweep.Restore());
+                }
+            }
+            finally { Settings.SaveStr("PerformancePreset", ""); }
+        }
+
+        [Fact]
         public void FamilyBackgroundOverrideGovernsTheGamesOwnHelpersForThatMatchOnly()
         {
             ProcessSnapshot snapshot = new ProcessSnapshot(new[] { Row(200, "game"), Row(300, "launcher") });
