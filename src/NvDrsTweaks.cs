@@ -4,10 +4,11 @@ using System.IO;
 namespace PaviseApp
 {
     /// <summary>
-    /// NVIDIA driver-settings ids by feature kind, and the lock that serialises DRS sessions. For
-    /// a match, it also writes the switched-on driver settings (NvMaxPerf, NvLowLat, NvShaderCache)
-    /// into the game's profile: the originals wait under NvDrs_&lt;exe&gt; ("kind=value;…", "absent"
-    /// for no override of the profile's own) with the exe listed in NvDrsList until written back.
+    /// NVIDIA driver-settings ids by feature kind, and the lock that serialises DRS sessions. At
+    /// match entry it also writes the switched-on driver settings (NvMaxPerf, NvLowLat, NvShaderCache)
+    /// into the game's profile, where they stay while the guard runs, so that a game restart picks
+    /// them up: the originals wait under NvDrs_&lt;exe&gt; ("kind=value;…", "absent" for no override
+    /// of the profile's own) with the exe listed in NvDrsList until written back.
     /// </summary>
     internal static class NvDrsTweaks
     {
@@ -43,8 +44,10 @@ namespace PaviseApp
         internal static void Apply(PolicySnapshot policy, string exe, Action<string, bool> report)
         {
             foreach (string[] part in Parts)
-                if (policy.ValueOf(part[0]) == (part[0] == "NvLowLat" ? "on" : "1")) report(Lang.T(part[3]), Apply(part[1], exe, part[2]));
+                if (IsOn(policy, part[0])) report(Lang.T(part[3]), Apply(part[1], exe, part[2]));
         }
+
+        internal static bool IsOn(PolicySnapshot policy, string key) { return policy.ValueOf(key) == (key == "NvLowLat" ? "on" : "1"); }
 
         static bool Apply(string kind, string exe, string wanted)
         {
@@ -67,30 +70,35 @@ namespace PaviseApp
         }
 
         /// <summary>
-        /// Writes back every recorded original, reporting each by its title; what does not write
-        /// back stays recorded. True when nothing is left.
+        /// Writes back every recorded original whose key keep (exe, key) no longer wants on (all with
+        /// no keep), reporting each by its title; what does not write back stays recorded. True when
+        /// nothing is left.
         /// </summary>
-        internal static bool Restore(Action<string, bool> report)
+        internal static bool Restore(Func<string, string, bool> keep, Action<string, bool> report)
         {
             lock (SessionGate)
             {
-                string list = "";
-                foreach (string name in Settings.LoadStr(ListKey, "").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
+                string list = "", all = Settings.LoadStr(ListKey, "");
+                bool changed = false;
+                foreach (string name in all.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    string left = "";
-                    foreach (string pair in Settings.LoadStr(RecordPrefix + name, "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                    string left = "", record = Settings.LoadStr(RecordPrefix + name, "");
+                    foreach (string pair in record.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         string kind = pair.Substring(0, Math.Max(0, pair.IndexOf('=')));
+                        string[] part = Array.Find(Parts, p => p[1] == kind);
+                        if (keep != null && part != null && keep(name, part[0])) { left += pair + ";"; continue; }
                         bool restored;
                         try { restored = PerformanceActionBackend.WriteNv(kind, name, pair.Substring(kind.Length + 1)); }
                         catch (Exception e) { Logger.Warn("NVIDIA DRS " + kind + " | " + e.Message); restored = false; }
-                        string[] part = Array.Find(Parts, p => p[1] == kind);
                         if (report != null && part != null) report(Lang.T(part[3]), restored);
                         if (!restored) left += pair + ";";
                     }
+                    if (left == record) { list += (list.Length == 0 ? "" : "|") + name; continue; }
+                    changed = true;
                     if (!Settings.SaveStrDurable(RecordPrefix + name, left) || left.Length != 0) list += (list.Length == 0 ? "" : "|") + name;
                 }
-                return Settings.SaveStrDurable(ListKey, list) && list.Length == 0;
+                return (!changed || Settings.SaveStrDurable(ListKey, list)) && list.Length == 0;
             }
         }
     }

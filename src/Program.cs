@@ -540,9 +540,13 @@ namespace PaviseApp
                 Recover("nvprofile", () => GameNvPersistentRecovery.Restore(Paths.Data));
                 Recover("background", BackgroundSweep.Recover);
                 Recover("powerplan", PowerPlan.RestoreMatchPlan);
-                Recover("nvdrs", () => !NvDrsTweaks.Pending || NvDrsTweaks.Restore(null));
+                Recover("nvdrs", () => !NvDrsTweaks.Pending || NvDrsTweaks.Restore(null, null));
                 Recover("nvvrr", () => NvVrrTweak.Restore(true));
                 Recover("intelendurance", () => IntelEnduranceTweak.Restore(true));
+                Recover("mmcss", Mmcss.Restore);
+                Recover("gamedvr", GameDvr.Restore);
+                Recover("updatepause", UpdatePause.Resume);
+                Recover("dotweak", DoTweak.Resume);
                 ThreadPool.QueueUserWorkItem(state =>
                 {
                     try { SecurityProductCatalog.StartupScanOnce(); }
