@@ -540,6 +540,7 @@ namespace PaviseApp {
             }
             if (m.Policy.ValueOf("GmAwake") == "1" && BackgroundSessionPolicy.KeepAwake(true, d)) Report(m, Lang.T("set.awake"), m.Awake = KeepAwake(true), false);
             if (m.Policy.ValueOf("GmStandbyCleanerV2") == "1") StartStandbyCleaner(m);
+            if (m.Policy.ValueOf("GmEnglishInputV1") == "1") SwitchToEnglishOnce(m);
             GameExtension.Current.NotifySession(d.Profile, d.RendererPid, d.RendererCreation, WeGameGameExtension.CanAutoDetachRenderer(d, true));
             BeginMatchParts(d);
             RunParts(m, snapshot);

@@ -147,6 +147,62 @@ namespace PaviseApp.Tests
             }
         }
 
+        private sealed class InputLanguages : IGameInputLanguageApi, IGameInputProcessLease
+        {
+            internal static readonly IntPtr Pinyin = new IntPtr(0x08040804), English = new IntPtr(0x04090409);
+            internal int GamePid;
+            internal IntPtr Current = Pinyin;
+            internal readonly List<IntPtr> Requests = new List<IntPtr>();
+            public int CurrentProcessId => 1;
+            public long Creation { get; private set; }
+            public bool IsAlive => true;
+            public void Dispose() { }
+            public bool TryGetForeground(out GameInputWindow window) { window = new GameInputWindow { Handle = new IntPtr(5), ProcessId = GamePid, ThreadId = 9 }; return GamePid != 0; }
+            public IGameInputProcessLease OpenProcess(int pid, out bool knownGone)
+            {
+                knownGone = false;
+                using (Process game = Process.GetProcessById(pid)) Creation = game.StartTime.ToUniversalTime().ToFileTimeUtc();
+                return this;
+            }
+            public IntPtr[] GetKeyboardLayouts() => new[] { Pinyin, English };
+            public IntPtr GetKeyboardLayout(uint threadId) => Current;
+            public bool IsIme(IntPtr layout) => false;
+            public GameInputSendResult SendRequest(GameInputWindow window, IntPtr layout, uint timeoutMs, Func<bool> mayContinue, out int error)
+            {
+                error = 0; Requests.Add(layout); Current = layout; return GameInputSendResult.Processed;
+            }
+        }
+
+        [Fact]
+        public void MatchEntrySwitchesTheGameWindowToTheEnglishLayoutOnce()
+        {
+            InputLanguages languages = new InputLanguages();
+            IGameInputLanguageApi api = GameMode.InputLanguageApi;
+            GameMode.InputLanguageApi = languages;
+            string dir = TestKit.NewDir(), exe = TestKit.LibraryGame(dir, "e1", "English Game");
+            Assert.True(Settings.Save("GmEnglishInputV1", true));
+            GameExtension.Current = new CompositeGameExtension();
+            long log = TestKit.LogEnd;
+            try
+            {
+                using (GameMode mode = new GameMode(dir))
+                {
+                    Process game = Process.Start(exe, "60");
+                    languages.GamePid = game.Id;
+                    try
+                    {
+                        Assert.True(mode.Start());
+                        Assert.True(TestKit.WaitFor(() => TestKit.LogSince(log).Contains(Lang.T("gm.englishinput") + " | "), 10000));
+                        Assert.Equal(new[] { InputLanguages.English }, languages.Requests.ToArray());
+                        Assert.Contains(LogText.Record("INFO AUTO [" + mode.SessionToken + "] " + Lang.T("gm.englishinput") + " | " + PerformanceTuning.Label("applied")), TestKit.LogSince(log));
+                        Assert.Contains(Lang.F("log.englishinput.result", "English Game", Lang.T("englishinput.changed"), 0), TestKit.LogSince(log));
+                    }
+                    finally { game.Kill(); }
+                }
+            }
+            finally { GameMode.InputLanguageApi = api; Settings.Save("GmEnglishInputV1", false); }
+        }
+
         [Fact]
         public void StandbyCleanupPurgesOnlyWhenBothThresholdsPassThenRestsAMinute()
         {
