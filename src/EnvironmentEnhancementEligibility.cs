@@ -25,7 +25,7 @@ namespace PaviseApp {
             // GiB.
             return installedMemory && available >= 8UL * GiB && available >= total / 4UL;
         }
-        private static MemorySnapshot Sample() {
+        internal static MemorySnapshot Sample() {
             // Length must hold the struct size before the call.
             MemoryStatus status = new MemoryStatus { Length = (uint)Marshal.SizeOf(typeof(MemoryStatus)) };
             if (!GlobalMemoryStatusEx(ref status)) { return null; }

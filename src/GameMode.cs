@@ -403,6 +403,7 @@ namespace PaviseApp {
         private readonly LaboratorySession laboratory = new LaboratorySession(laboratoryPower);
         private readonly TimerResolutionLease timerLease = new TimerResolutionLease();
         private readonly GpuEngineSampler gpu = new GpuEngineSampler();
+        private readonly CacheWarm cacheWarm = new CacheWarm();
         private Thread worker;
         private string stopReason, pending, lastToken = "";
         private Match match, leftover;
@@ -474,6 +475,7 @@ namespace PaviseApp {
                 else {
                     AutoAdd(processes, load, windowsKnown);
                     actions.Queue(true, false, LibraryPaths(library));
+                    cacheWarm.Idle(NowMs, library, () => IsRunning && match == null);
                 }
                 return;
             }

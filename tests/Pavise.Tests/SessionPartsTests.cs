@@ -204,6 +204,18 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
+        public void CacheWarmReadsTheGameFilesUpToItsBudgetAndStopsOnceNoLongerIdle()
+        {
+            string dir = TestKit.NewDir();
+            foreach (string name in new[] { "a.pak", "b.pak" }) System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, name), new byte[3 << 19]);
+            Assert.Equal(2L << 20, CacheWarm.Read(2L << 20, new[] { dir, dir + "-missing" }, () => true));
+            int checks = 0;
+            long log = TestKit.LogEnd;
+            Assert.Equal(1L << 20, CacheWarm.Read(long.MaxValue, new[] { dir }, () => ++checks < 2));
+            Assert.Contains(Lang.T("cachewarm.stopped"), TestKit.LogSince(log));
+        }
+
+        [Fact]
         public void StandbyCleanupPurgesOnlyWhenBothThresholdsPassThenRestsAMinute()
         {
             Assert.True(Settings.SaveStr(GameMode.StandbyOptionsKey, "2048|0|250"));
