@@ -403,6 +403,7 @@ namespace PaviseApp {
         private readonly LaboratorySession laboratory = new LaboratorySession(laboratoryPower);
         private readonly TimerResolutionLease timerLease = new TimerResolutionLease();
         private readonly GpuEngineSampler gpu = new GpuEngineSampler();
+        private readonly CacheWarm cacheWarm = new CacheWarm();
         private Thread worker;
         private string stopReason, pending, lastToken = "";
         private Match match, leftover;
@@ -477,6 +478,7 @@ namespace PaviseApp {
                 else {
                     AutoAdd(processes, load, windowsKnown);
                     actions.Queue(true, false, LibraryPaths(library));
+                    cacheWarm.Idle(NowMs, library, () => IsRunning && match == null);
                 }
                 return;
             }
@@ -547,6 +549,7 @@ namespace PaviseApp {
             NvDrsTweaks.Apply(m.Policy, d.RendererPath, (item, ok) => Report(m, item, ok, false));
             if (m.Policy.ValueOf("NvVrrWindowed") == "1") Report(m, Lang.T("set.nvvrr"), NvVrrTweak.Apply(), Lang.T("set.nvvrr.na"));
             if (m.Policy.ValueOf("GmIntelEnduranceV1") == "1") Report(m, Lang.T("set.intel.endurance"), IntelEnduranceTweak.Apply(), Lang.T("set.intel.endurance.desktop"));
+            if (m.Policy.ValueOf("GmEnglishInputV1") == "1") SwitchToEnglishOnce(m);
             GameExtension.Current.NotifySession(d.Profile, d.RendererPid, d.RendererCreation, WeGameGameExtension.CanAutoDetachRenderer(d, true));
             BeginMatchParts(d);
             RunParts(m, snapshot);
