@@ -656,6 +656,7 @@ namespace PaviseApp {
         }
 
         private bool? mmcssHeld, gameDvrHeld;
+        private long nvDrsDue;
 
         /// <summary>
         /// The guard-lifetime parts (GmMmcss, GameDvrOff): applied once when their key is on while the
@@ -665,8 +666,12 @@ namespace PaviseApp {
         private void GuardParts(bool guard) {
             GuardPart(Lang.T("auto.mmcss"), guard && Settings.Load(Mmcss.Key, false), ref mmcssHeld, Mmcss.Apply, Mmcss.Restore);
             GuardPart(Lang.T("set.dvr"), guard && Settings.Load(GameDvr.Key, true), ref gameDvrHeld, GameDvr.Apply, GameDvr.Restore);
-            // The games' NVIDIA driver settings stay while the guard runs and their key is on.
-            if (NvDrsTweaks.Pending) NvDrsTweaks.Restore(guard ? (exe, key) => NvDrsTweaks.IsOn(PolicyOfExe(exe), key) : (Func<string, string, bool>)null, (item, ok) => Report("", item, ok, true));
+            // The games' NVIDIA driver settings stay while the guard runs and their key is on; a
+            // failed write-back is tried again a minute later.
+            if (!NvDrsTweaks.Pending || guard && NowMs < nvDrsDue) return;
+            bool failed = false;
+            NvDrsTweaks.Restore(guard ? (exe, key) => NvDrsTweaks.IsOn(PolicyOfExe(exe), key) : (Func<string, string, bool>)null, (item, ok) => { failed |= !ok; Report("", item, ok, true); });
+            if (failed) nvDrsDue = NowMs + 60000;
         }
 
         private PolicySnapshot PolicyOfExe(string exe) {

@@ -364,5 +364,29 @@ namespace PaviseApp.Tests
                 Settings.SaveStr(GameMode.ExitGraceKey, "");
             }
         }
+
+        [Fact]
+        public void DriverProfileSettingsStayWhileTheirKeyIsOnAndAreWrittenBackWhenItGoesOff()
+        {
+            Assert.True(Settings.SaveStr("NvDrsList", "kept.exe"));
+            Assert.True(Settings.SaveStr("NvDrs_kept.exe", "pstate=absent;"));
+            Assert.True(Settings.Save("NvMaxPerf", true));
+            string restore = LogText.Record("AUTO [] " + Lang.T("set.nvmax") + " | " + PerformanceTuning.Label("restore-failed"));
+            long log = TestKit.LogEnd;
+            try
+            {
+                using (GameMode mode = new GameMode(TestKit.NewDir()))
+                {
+                    Assert.True(mode.Start());
+                    System.Threading.Thread.Sleep(3000);
+                    Assert.DoesNotContain(restore, TestKit.LogSince(log));
+                    // Switched off: the original is written back (on Linux the driver is missing, so the record stays).
+                    Assert.True(Settings.Save("NvMaxPerf", false));
+                    Assert.True(TestKit.WaitFor(() => TestKit.LogSince(log).Contains(restore), 10000));
+                    Assert.Equal("pstate=absent;", Settings.LoadStr("NvDrs_kept.exe", ""));
+                }
+            }
+            finally { Settings.Remove("NvDrsList"); Settings.Remove("NvDrs_kept.exe"); Settings.Remove("NvMaxPerf"); }
+        }
     }
 }
