@@ -17,6 +17,7 @@ internal sealed class DropdownHost : IDisposable
     private readonly FxControl busySource;
     private readonly List<Control> watched = new List<Control>();
     private ContextMenuStrip menu;
+    private ContextMenuStrip retired;
     /// <summary>
     /// Set when a mouse gesture on the owner closed the menu, so the following click closes instead
     /// of reopening.
@@ -91,9 +92,11 @@ internal sealed class DropdownHost : IDisposable
     public void Attach(ContextMenuStrip next)
     {
         // Attaching the current menu again is a no-op; any other menu replaces the current one,
-        // which Close disposes first.
+        // which Close closes first, and the menu kept from the last close is disposed.
         if (next != null && ReferenceEquals(next, menu)) return;
         Close();
+        if (retired != null) retired.Dispose();
+        retired = null;
         if (next != null)
         {
             // The host owns every menu passed in, so a menu arriving after disposal is disposed
@@ -112,7 +115,7 @@ internal sealed class DropdownHost : IDisposable
     {
         if (next == null) { Close(); return; }
         bool reusing = ReferenceEquals(next, menu);
-        // A refused new menu is disposed here; a refused current menu is already disposed by
+        // A refused new menu is disposed here; a refused current menu is already closed by
         // Close.
         if (!OwnerCanInteract)
         {
@@ -156,17 +159,9 @@ internal sealed class DropdownHost : IDisposable
             }
             finally
             {
-                if (!owned.IsDisposed)
-                {
-                    // With a live handle, disposal goes through the message queue so it runs after
-                    // the strip's current close processing has finished.
-                    if (owned.IsHandleCreated)
-                        owned.BeginInvoke((MethodInvoker)delegate
-                        {
-                            if (!owned.IsDisposed) owned.Dispose();
-                        });
-                    else owned.Dispose();
-                }
+                // The closed strip is kept until the next menu replaces it or the owner is disposed:
+                // after a pick, the toolkit's message loop still holds it for the click that follows.
+                retired = owned;
             }
             // Closed fires only when a menu was actually held.
             var handler = Closed;
@@ -250,8 +245,9 @@ internal sealed class DropdownHost : IDisposable
         // acts.
         if (disposed) return;
         disposed = true;
-        // The menu is closed while the owner hooks are still attached, then they are removed.
-        Close();
+        // The menu is closed and released while the owner hooks are still attached, then they
+        // are removed.
+        Attach(null);
         if (busySource != null) busySource.BusyChanged -= OwnerBusyChanged;
         owner.ParentChanged -= ContextChanged;
         owner.LocationChanged -= ContextChanged;

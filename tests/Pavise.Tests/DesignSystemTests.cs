@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 using PaviseApp;
@@ -20,6 +21,14 @@ namespace PaviseApp.Tests
         private sealed class KeySelect : TechSelect
         {
             internal bool Key(Keys keys) { Message m = new Message(); return ProcessCmdKey(ref m, keys); }
+        }
+
+        private sealed class KeyPicker : PerformanceProfilePicker
+        {
+            internal KeyPicker() : base(new[] { 0, 1, 2 }, i => "p" + i, i => "", () => "list") { }
+            internal bool Key(Keys keys) { Message m = new Message(); return ProcessCmdKey(ref m, keys); }
+            internal ToolStripDropDown Strip { get { return popup; } }
+            internal Control List { get { return list; } }
         }
 
         [Fact]
@@ -121,6 +130,32 @@ namespace PaviseApp.Tests
                 Assert.True(select.Key(Keys.Down));
                 Assert.False(select.DropDownVisible);
                 Assert.Equal(1, raised);
+            }
+        }
+
+        [Fact]
+        public void PickedProfileListOutlivesTheClickThatFollows()
+        {
+            using (var form = new Form())
+            using (var picker = new KeyPicker())
+            {
+                form.Controls.Add(picker);
+                form.Show();
+                int picked = -1;
+                picker.SelectionChanged += (s, e) => picked = picker.SelectedIndex;
+                Assert.True(picker.Key(Keys.F4));
+                ToolStripDropDown first = picker.Strip;
+                foreach (Keys key in new[] { Keys.Down, Keys.Enter })
+                {
+                    Message down = Message.Create(picker.List.Handle, 0x100, (IntPtr)key, IntPtr.Zero);
+                    Assert.True(picker.List.PreProcessMessage(ref down));
+                }
+                Application.DoEvents();
+                Assert.Equal(1, picked);
+                // The message loop may still hold the closed list: it is released only by the next one.
+                Assert.False(first.IsDisposed);
+                Assert.True(picker.Key(Keys.F4));
+                Assert.True(first.IsDisposed);
             }
         }
     }
