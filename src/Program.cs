@@ -506,7 +506,7 @@ namespace PaviseApp
             if (GameAffinityJobGuard.TryHandleArgs(args)) return Environment.ExitCode;
             if (CriticalThreadGuardian.TryHandleArgs(args)) return Environment.ExitCode;
             if (SelfUpdateInstaller.TryHandleArgs(args)) return Environment.ExitCode;
-            if (args.Length == 2 && args[0] == "--finish-uninstall") return UninstallFinalizer.Run(args[1]) ? 0 : 1;
+            if (args.Length > 0 && args[0] == "--finish-uninstall") return args.Length == 2 && UninstallFinalizer.Run(args[1]) ? 0 : 1;
             GameExtension.Current = new CompositeGameExtension(new WeGameGameExtension());
             if (GameExtension.Current.TryHandleArgs(args)) return Environment.ExitCode;
             Directory.CreateDirectory(Paths.Data);

@@ -17,16 +17,28 @@ namespace PaviseApp.Tests
             using (Program.MainInstanceBootstrapLease lease = Program.MainInstanceBootstrapLease.TryAcquire(Path.Combine(Paths.Data, "Pavise.instance.lock")))
             {
                 Assert.NotNull(lease);
-                string exe = typeof(Program).Assembly.Location;
-                bool mono = Type.GetType("Mono.Runtime") != null;
-                ProcessStartInfo start = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\"" : "") { UseShellExecute = false };
-                using (Process second = Process.Start(start))
-                {
-                    bool exited = second.WaitForExit(60000);
-                    if (!exited) second.Kill();
-                    Assert.True(exited, "a second start opened the program instead of leaving");
-                    Assert.Equal(0, second.ExitCode);
-                }
+                Assert.Equal(0, RunExe(""));
+            }
+        }
+
+        [Fact]
+        public void FinishUninstallWithoutItsArgumentExitsOneWithoutAWindow()
+        {
+            Assert.Equal(1, RunExe("--finish-uninstall"));
+        }
+
+        /// <summary>Starts the program's exe with the arguments; its exit code, or fails when it stays open.</summary>
+        private static int RunExe(string arguments)
+        {
+            string exe = typeof(Program).Assembly.Location;
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            ProcessStartInfo start = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + arguments) { UseShellExecute = false };
+            using (Process process = Process.Start(start))
+            {
+                bool exited = process.WaitForExit(60000);
+                if (!exited) process.Kill();
+                Assert.True(exited, "the program opened instead of leaving");
+                return process.ExitCode;
             }
         }
 
