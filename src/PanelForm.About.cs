@@ -50,7 +50,8 @@ internal sealed partial class PanelForm {
     online.Click += delegate { Open(App.ChangelogUrl); };
     surface.Controls.Add(online);
     y = online.Bottom + Theme.S(22);
-    if (unseen) surface.VisibleChanged += delegate { if (surface.Visible && ReleaseNotes.HasUnseen) ReleaseNotes.MarkSeen(); };
+    // The page is built when it is first shown.
+    if (unseen) ReleaseNotes.MarkSeen();
 
     // Contacts, source and licence.
     add(Lang.T("contact.title"), 11f, true, Theme.Fg);

@@ -85,8 +85,13 @@ namespace PaviseApp.Tests
             Settings.TryRemove("LastSeenNotesVersion", false);
             Assert.True(ReleaseNotes.HasUnseen);
             Assert.Equal(App.Version, ReleaseNotes.Current.Version);
-            Assert.True(ReleaseNotes.MarkSeen());
-            Assert.False(ReleaseNotes.HasUnseen);
+            using (GameMode mode = new GameMode(TestKit.NewDir()))
+            using (PanelForm form = new PanelForm(mode))
+            {
+                form.Show();
+                form.Navigate(PanelForm.PageId.About);
+                Assert.False(ReleaseNotes.HasUnseen);
+            }
         }
 
         private static string Manifest(string version = "9.0.0.0", string url = "https://cdn.example/Pavise.exe", string extra = "")
