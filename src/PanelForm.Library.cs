@@ -48,7 +48,7 @@ internal sealed partial class PanelForm {
       tuning = null;
     };
     gallery.MoreRequested += (s, e) => ((GameCardMenuButton)e.Anchor).ShowMenu(GameCardMenu(e.Item.Profile, gallery));
-    gallery.KeyDown += (s, e) => { if (e.KeyCode == Keys.Delete && gallery.SelectedItem != null) RemoveLibraryGame(gallery.SelectedItem.Profile); };
+    gallery.KeyDown += (s, e) => { if (e.KeyCode == Keys.Delete && gallery.SelectedItem != null) { e.Handled = true; RemoveLibraryGame(gallery.SelectedItem.Profile); } };
     add.Click += (s, e) => {
       using (OpenFileDialog pick = new OpenFileDialog { Title = Lang.T("scan.title"), Filter = "EXE|*.exe" }) {
         string error;

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using PaviseApp;
 using Xunit;
 
@@ -55,6 +56,33 @@ namespace PaviseApp.Tests
                 Assert.False(string.IsNullOrEmpty(error));
             }
             Assert.Single(mode.GetProfiles());
+        }
+
+        [Fact]
+        public void DeleteOnASelectedCardAsksOnceAndIsConsumed()
+        {
+            string error;
+            using (GameMode mode = new GameMode(TestKit.NewDir()))
+            using (PanelForm form = new PanelForm(mode))
+            using (Timer answer = new Timer { Interval = 200 })
+            {
+                Assert.NotNull(mode.AddGame(Exe, out error));
+                form.Show();
+                form.Navigate(PanelForm.PageId.Library);
+                Func<Control, IEnumerable<Control>> all = null;
+                all = c => c.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(all(child)));
+                GameLibraryGallery gallery = all(form).OfType<GameLibraryGallery>().Single();
+                gallery.SelectedIndex = 0;
+                GameLibraryTile tile = gallery.Controls.OfType<GameLibraryTile>().First();
+                int asked = 0;
+                // The question is closed unanswered, so the game stays.
+                answer.Tick += (s, e) => { foreach (Form open in Application.OpenForms.Cast<Form>().ToList()) if (open.Owner == form) { asked++; open.Close(); } };
+                answer.Start();
+                Message delete = Message.Create(tile.Handle, 0x100, (IntPtr)Keys.Delete, IntPtr.Zero);
+                Assert.True(tile.PreProcessMessage(ref delete));
+                Assert.Equal(1, asked);
+                Assert.Single(mode.GetProfiles());
+            }
         }
 
         [Fact]
