@@ -188,7 +188,7 @@ namespace PaviseApp {
         /// refuses EXEs in shared folders), is already in the library or the library could not be saved.
         /// </summary>
         internal GameProfile AddGame(string exePath, out string error) {
-            string path = GameProfileStore.NormalizePath(exePath), file = path.Substring(path.LastIndexOf('\\') + 1);
+            string path = GameProfileStore.NormalizePath(exePath), file = path.Substring(path.LastIndexOfAny(new[] { '/', '\\' }) + 1);
             error = null;
             if (!GameSessionDetector.IsLibraryCandidate(file, path, Environment.GetFolderPath(Environment.SpecialFolder.Windows))) {
                 error = PerformancePolicy.Text("请选择游戏本体的 EXE", "Choose the game's own EXE");
@@ -196,7 +196,7 @@ namespace PaviseApp {
             }
             GameProfile profile = new GameProfile {
                 Id = Guid.NewGuid().ToString("N"), Name = WhitelistRule.NormalizeName(file),
-                Root = path.Substring(0, path.LastIndexOf('\\')), ExecutablePath = path
+                Root = path.Substring(0, path.LastIndexOfAny(new[] { '/', '\\' })), ExecutablePath = path
             };
             profile.RecordSource(path, true);
             lock (gate) {

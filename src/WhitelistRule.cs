@@ -35,10 +35,13 @@ namespace PaviseApp {
         /// <summary>
         /// A full Windows path with backslashes: "C:\dir\a.exe" or "\\server\share\a.exe", with
         /// "." and ".." segments folded and no trailing separator (except a drive root). Relative,
-        /// malformed or empty input gives "". Letter case is kept; compare with PathEquals.
+        /// malformed or empty input gives "". Letter case is kept; compare with PathEquals. Where
+        /// the host's paths are not Windows paths, a rooted path gives its full path.
         /// </summary>
         internal static string NormalizeImagePath(string path) {
-            string value = (path ?? "").Trim().Trim('"').Replace('/', '\\');
+            string value = (path ?? "").Trim().Trim('"');
+            if (Path.DirectorySeparatorChar != '\\' && value.IndexOfAny(Path.GetInvalidPathChars()) < 0 && Path.IsPathRooted(value)) return Path.GetFullPath(value);
+            value = value.Replace('/', '\\');
             if (value.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)) value = @"\\" + value.Substring(8);
             else if (value.StartsWith(@"\\?\", StringComparison.Ordinal) || value.StartsWith(@"\??\", StringComparison.Ordinal)) value = value.Substring(4);
             string prefix;
@@ -226,10 +229,10 @@ namespace PaviseApp {
         private static string Env(string name) { string v = Environment.GetEnvironmentVariable(name); return string.IsNullOrEmpty(v) ? null : v; }
         private static string Combine(string root, string child) { return string.IsNullOrEmpty(root) ? null : root.TrimEnd('\\', '/') + @"\" + child; }
         private static string ParentOf(string normalized) {
-            int slash = normalized.LastIndexOf('\\');
+            int slash = normalized.LastIndexOfAny(new[] { '/', '\\' });
             if (slash < 0) return "";
             return slash == 2 && normalized[1] == ':' ? normalized.Substring(0, 3) : normalized.Substring(0, slash);
         }
-        private static string FileOf(string normalized) { return normalized.Substring(normalized.LastIndexOf('\\') + 1); }
+        private static string FileOf(string normalized) { return normalized.Substring(normalized.LastIndexOfAny(new[] { '/', '\\' }) + 1); }
     }
 }

@@ -47,15 +47,23 @@ namespace PaviseApp.Tests
             Assert.NotNull(mode.AddGame(Exe, out error));
             Assert.Null(mode.AddGame(@"c:\games\arena\bin\ARENA.EXE", out error));
             Assert.Equal(Lang.T("scan.already"), error);
-            // Not an EXE, not a Windows path, a shell host, an EXE straight in a shared folder (its
-            // root would claim every program there).
-            foreach (string bad in new[] { @"C:\Games\readme.txt", "/home/user/game.exe", @"C:\Tools\explorer.exe", @"C:\Program Files\solo.exe", "" })
+            // Not an EXE, a shell host, an EXE straight in a shared folder (its root would claim
+            // every program there).
+            foreach (string bad in new[] { @"C:\Games\readme.txt", @"C:\Tools\explorer.exe", @"C:\Program Files\solo.exe", "" })
             {
                 error = null;
                 Assert.Null(mode.AddGame(bad, out error));
                 Assert.False(string.IsNullOrEmpty(error));
             }
-            Assert.Single(mode.GetProfiles());
+            // Where the host's paths are not Windows paths, a rooted path of this machine is a game's path.
+            if (Path.DirectorySeparatorChar == '/')
+            {
+                GameProfile local = mode.AddGame("/home/user/games/../game.exe", out error);
+                Assert.Equal("/home/user", local.Root);
+                Assert.Null(mode.AddGame("/home/user/game.exe", out error));
+                Assert.Equal(Lang.T("scan.already"), error);
+            }
+            Assert.Equal(Path.DirectorySeparatorChar == '/' ? 2 : 1, mode.GetProfiles().Count);
         }
 
         [Fact]

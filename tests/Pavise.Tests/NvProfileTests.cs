@@ -64,9 +64,8 @@ namespace PaviseApp.Tests
         }
 
         /// <summary>
-        /// A plan whose preferred-power-state member is ready. Build only admits Windows image
-        /// paths (GamePerformanceTargetPolicy), so on Linux the plan is made through its own
-        /// constructor with what Build would give for a closed, approved game on AC power.
+        /// A plan whose preferred-power-state member is ready, made through its own constructor
+        /// with what Build would give for a closed, approved game on AC power.
         /// </summary>
         static GameNvPrelaunchPlan ReadyPlan(GameNvPending openGl = GameNvPending.Off)
         {
@@ -107,15 +106,15 @@ namespace PaviseApp.Tests
         {
             GameNvPrelaunchPlan plan = GameNvPrelaunchPlan.Build("lib-1", Exe, Hex, Approval(), GameNvTargetPhase.Closed);
             Assert.Equal(plan.Hash, GameNvPrelaunchPlan.Build("lib-1", Exe, Hex, Approval(), GameNvTargetPhase.Closed).Hash);
-            Assert.Equal(GameNvPending.Target, plan.Members[GameNvMember.PState]);
-            Assert.Empty(plan.Targets);
+            Assert.Equal(GameNvPending.Ready, plan.Members[GameNvMember.PState]);
+            Assert.Single(plan.Targets);
             GameNvApprovalInput stale = Approval();
             stale.Current = false;
             GameNvPrelaunchPlan unapproved = GameNvPrelaunchPlan.Build("lib-1", Exe, Hex, stale, GameNvTargetPhase.Closed);
             Assert.Equal(GameNvPending.Approval, unapproved.Members[GameNvMember.PState]);
             Assert.NotEqual(plan.Hash, unapproved.Hash);
             Assert.NotEqual(plan.Hash, GameNvPrelaunchPlan.Build("lib-2", Exe, Hex, Approval(), GameNvTargetPhase.Closed).Hash);
-            Assert.Contains("pstate\t" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Target")), plan.Text);
+            Assert.Contains("pstate\t" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Ready")), plan.Text);
             // Without targets the inspection reports the plan's state and reads nothing.
             Assert.Equal(GameNvPending.Approval, GameNvProfileLease.Inspect(unapproved, null).State);
             Assert.NotEqual(ReadyPlan().Hash, plan.Hash);
