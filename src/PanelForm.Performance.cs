@@ -374,16 +374,23 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
       return ok;
     }
     if (feature.Key != PerformanceActionCatalog.Quantum) return backend.Write(feature.Entry, value, null, out detail);
-    using (System.Threading.ManualResetEvent done = new System.Threading.ManualResetEvent(false)) {
-      if (!PerformanceTuning.SetQuantumProfile(int.Parse(value, CultureInfo.InvariantCulture), () => done.Set())) {
-        detail = Lang.T("env.performance.savefail");
-        return false;
+    Func<int, bool> set = index => {
+      using (System.Threading.ManualResetEvent done = new System.Threading.ManualResetEvent(false)) {
+        if (!PerformanceTuning.SetQuantumProfile(index, () => done.Set())) return false;
+        done.WaitOne();
+        return true;
       }
-      done.WaitOne();
+    };
+    if (!set(int.Parse(value, CultureInfo.InvariantCulture))) {
+      detail = Lang.T("env.performance.savefail");
+      return false;
     }
     string state = PerformanceTuning.State(feature.Key);
     detail = PerformanceTuning.Label(state);
-    return Array.IndexOf(BadStates, state) < 0;
+    if (Array.IndexOf(BadStates, state) < 0) return true;
+    // A failed enable is withdrawn, as the preset path does.
+    if (value != "0" && state != "working") set(0);
+    return false;
   }
 
   private static DirectXGlobalPreference DirectX(string key) {

@@ -93,13 +93,13 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
-        public void QuantumPickerSelectsAndSavesTheProfile()
+        public void QuantumPickerSelectsAndSavesTheProfileAndWithdrawsAFailedEnable()
         {
             PerformanceDrawer drawer = Drawer(new Backend());
             PerformanceDrawer.Feature quantum = drawer.Cards[PerformanceActionCatalog.Quantum];
             drawer.Apply(quantum, "3");
             Assert.Equal("36", Settings.LoadStr(QuantumProfiles.SettingKey, ""));
-            Assert.Equal(PerformanceTuning.Label(PerformanceTuning.State(PerformanceActionCatalog.Quantum)), quantum.Card.StatusText);
+            Assert.Equal(!quantum.Card.StatusRequiresAttention, Settings.Load("EnvQuantumProfileV1", false));
         }
 
         [Fact]
