@@ -361,7 +361,8 @@ namespace PaviseApp {
         /// <summary>
         /// Saves a global preference from a configuration preset. Per-game keys and values the
         /// key does not accept are refused. pendingVerification is set when the preference is
-        /// carried out by a separate engine, so saving it does not yet prove its effect.
+        /// carried out by a separate engine and this save turned it on, so saving it does not yet
+        /// prove its effect.
         /// </summary>
         internal bool ApplyConfigurationPresetPreference(string key, string value, out string detail, out bool pendingVerification) {
             pendingVerification = false;
@@ -376,14 +377,16 @@ namespace PaviseApp {
                 detail = PerformancePolicy.Text("配置值无效，未修改", "Invalid value; unchanged");
                 return false;
             }
+            // An unset value counts as changed.
+            bool changed = text ? Settings.LoadStr(key, "") != value : Settings.Load(key, value != "1") != (value == "1");
             // Both durable saves read the value back.
             bool saved = text ? Settings.SaveStrDurable(key, value) : Settings.SaveDurable(key, value == "1");
             if (!saved) {
                 detail = PerformancePolicy.Text("配置保存失败", "Preference could not be saved");
                 return false;
             }
-            pendingVerification = key.StartsWith("Lab", StringComparison.Ordinal) || PerformancePolicy.IsIndependentManual(key)
-                || PerformanceActionCatalog.Find(key) != null || key == "GameDvrOff";
+            pendingVerification = changed && ConfigurationPresetEntry.IsEnabled(value) && (key.StartsWith("Lab", StringComparison.Ordinal)
+                || PerformancePolicy.IsIndependentManual(key) || PerformanceActionCatalog.Find(key) != null || key == "GameDvrOff");
             detail = pendingVerification ? PerformancePolicy.Text("已保存，生效待核验", "Saved; effect awaiting verification")
                 : PerformancePolicy.Text("已保存，下局生效", "Saved; applies from the next match");
             RaiseStateChanged();

@@ -103,6 +103,23 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
+        public void PresetPreferenceAwaitsVerificationOnlyWhenItTurnsOn()
+        {
+            GameMode mode = Mode();
+            string detail;
+            bool pending;
+            Settings.TryRemove("LabGpuPowerMaxV1", false);
+            Assert.True(mode.ApplyConfigurationPresetPreference("LabGpuPowerMaxV1", "1", out detail, out pending));
+            Assert.True(pending);
+            // Saving the same value again, or turning it off, leaves nothing to verify.
+            Assert.True(mode.ApplyConfigurationPresetPreference("LabGpuPowerMaxV1", "1", out detail, out pending));
+            Assert.False(pending);
+            Assert.True(mode.ApplyConfigurationPresetPreference("LabGpuPowerMaxV1", "0", out detail, out pending));
+            Assert.False(pending);
+            Settings.TryRemove("LabGpuPowerMaxV1", false);
+        }
+
+        [Fact]
         public void StrategyFlyoutSavesSceneGovernanceAndPower()
         {
             int changes = 0;
