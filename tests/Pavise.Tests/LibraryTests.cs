@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using PaviseApp;
 using Xunit;
 
@@ -46,15 +47,50 @@ namespace PaviseApp.Tests
             Assert.NotNull(mode.AddGame(Exe, out error));
             Assert.Null(mode.AddGame(@"c:\games\arena\bin\ARENA.EXE", out error));
             Assert.Equal(Lang.T("scan.already"), error);
-            // Not an EXE, not a Windows path, a shell host, an EXE straight in a shared folder (its
-            // root would claim every program there).
-            foreach (string bad in new[] { @"C:\Games\readme.txt", "/home/user/game.exe", @"C:\Tools\explorer.exe", @"C:\Program Files\solo.exe", "" })
+            // Not an EXE, a shell host, an EXE straight in a shared folder (its root would claim
+            // every program there).
+            foreach (string bad in new[] { @"C:\Games\readme.txt", @"C:\Tools\explorer.exe", @"C:\Program Files\solo.exe", "" })
             {
                 error = null;
                 Assert.Null(mode.AddGame(bad, out error));
                 Assert.False(string.IsNullOrEmpty(error));
             }
-            Assert.Single(mode.GetProfiles());
+            // Where the host's paths are not Windows paths, a rooted path of this machine is a game's path.
+            if (Path.DirectorySeparatorChar == '/')
+            {
+                GameProfile local = mode.AddGame("/home/user/games/../game.exe", out error);
+                Assert.Equal("/home/user", local.Root);
+                Assert.Null(mode.AddGame("/home/user/game.exe", out error));
+                Assert.Equal(Lang.T("scan.already"), error);
+            }
+            Assert.Equal(Path.DirectorySeparatorChar == '/' ? 2 : 1, mode.GetProfiles().Count);
+        }
+
+        [Fact]
+        public void DeleteOnASelectedCardAsksOnceAndIsConsumed()
+        {
+            string error;
+            using (GameMode mode = new GameMode(TestKit.NewDir()))
+            using (PanelForm form = new PanelForm(mode))
+            using (Timer answer = new Timer { Interval = 200 })
+            {
+                Assert.NotNull(mode.AddGame(Exe, out error));
+                form.Show();
+                form.Navigate(PanelForm.PageId.Library);
+                Func<Control, IEnumerable<Control>> all = null;
+                all = c => c.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(all(child)));
+                GameLibraryGallery gallery = all(form).OfType<GameLibraryGallery>().Single();
+                gallery.SelectedIndex = 0;
+                GameLibraryTile tile = gallery.Controls.OfType<GameLibraryTile>().First();
+                int asked = 0;
+                // The question is closed unanswered, so the game stays.
+                answer.Tick += (s, e) => { foreach (Form open in Application.OpenForms.Cast<Form>().ToList()) if (open.Owner == form) { asked++; open.Close(); } };
+                answer.Start();
+                Message delete = Message.Create(tile.Handle, 0x100, (IntPtr)Keys.Delete, IntPtr.Zero);
+                Assert.True(tile.PreProcessMessage(ref delete));
+                Assert.Equal(1, asked);
+                Assert.Single(mode.GetProfiles());
+            }
         }
 
         [Fact]

@@ -113,13 +113,30 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
-        public void QuantumPickerSelectsAndSavesTheProfile()
+        public void QuantumPickerSelectsAndSavesTheProfileAndWithdrawsAFailedEnable()
         {
             PerformanceDrawer drawer = Drawer(new Backend());
             PerformanceDrawer.Feature quantum = drawer.Cards[PerformanceActionCatalog.Quantum];
             drawer.Apply(quantum, "3");
             Assert.Equal("36", Settings.LoadStr(QuantumProfiles.SettingKey, ""));
-            Assert.Equal(PerformanceTuning.Label(PerformanceTuning.State(PerformanceActionCatalog.Quantum)), quantum.Card.StatusText);
+            Assert.Equal(!quantum.Card.StatusRequiresAttention, Settings.Load("EnvQuantumProfileV1", false));
+        }
+
+        [Fact]
+        public void PresetPreferenceAwaitsVerificationOnlyWhenItTurnsOn()
+        {
+            GameMode mode = Mode();
+            string detail;
+            bool pending;
+            Settings.TryRemove("LabGpuPowerMaxV1", false);
+            Assert.True(mode.ApplyConfigurationPresetPreference("LabGpuPowerMaxV1", "1", out detail, out pending));
+            Assert.True(pending);
+            // Saving the same value again, or turning it off, leaves nothing to verify.
+            Assert.True(mode.ApplyConfigurationPresetPreference("LabGpuPowerMaxV1", "1", out detail, out pending));
+            Assert.False(pending);
+            Assert.True(mode.ApplyConfigurationPresetPreference("LabGpuPowerMaxV1", "0", out detail, out pending));
+            Assert.False(pending);
+            Settings.TryRemove("LabGpuPowerMaxV1", false);
         }
 
         /// <summary>The card offers restore for a receipt left in the settings and runs it through its controller.</summary>
