@@ -85,9 +85,11 @@ namespace PaviseApp.Tests
             {
                 form.Controls.Add(page);
                 form.Show();
-                string failed = PerformancePolicy.Text("读取失败", "Read failed");
-                Pump(() => page.Gpu.Value == failed);
-                Assert.Equal(failed, page.Gpu.Value);
+                // The sampling budget is shared by every reader of the process: after three failed
+                // starts (earlier pages of this run) it pauses instead.
+                string[] failed = { PerformancePolicy.Text("读取失败", "Read failed"), PerformancePolicy.Text("读取暂停", "Sampling paused") };
+                Pump(() => Array.IndexOf(failed, page.Gpu.Value) >= 0);
+                Assert.Contains(page.Gpu.Value, failed);
                 Assert.Equal("--", page.Cpu.Value);
                 Assert.Equal("--", page.Memory.Value);
                 Assert.Equal(ManualMemoryText.Permission, page.Cleanup.StatusText);

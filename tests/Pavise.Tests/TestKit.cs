@@ -4,6 +4,10 @@ using System.IO;
 using System.Threading;
 using Xunit;
 
+// Mono's Windows Forms sets up its X connection unsafely when several threads make their first
+// control at once (heap corruption, "Could not set X locale modifiers"): the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PaviseApp.Tests
 {
     internal static class TestKit
