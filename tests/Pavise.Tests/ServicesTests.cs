@@ -23,6 +23,7 @@ namespace PaviseApp.Tests
         [Fact]
         public void ValuesRoundTripReachTheStoreFileAndRemoveClearsThem()
         {
+            Settings.Remove("SvcTest_Flag");
             Assert.True(Settings.SaveStrDurable("SvcTest_Text", "a|b"));
             Assert.Equal("a|b", Settings.LoadStr("SvcTest_Text", ""));
             Assert.True(Settings.LoadCached("SvcTest_Flag", true));
