@@ -201,32 +201,6 @@ namespace PaviseApp.Tests
             Assert.Contains(LogText.Record("AUTO [] " + Lang.T("set.dvr") + " | " + PerformanceTuning.Label("restored")), TestKit.LogSince(log));
         }
 
-        [Fact]
-        public void MatchStartTriesTheWindowsUpdatePause()
-        {
-            string dir = TestKit.NewDir(), exe = TestKit.LibraryGame(dir, "u1", "Update Pause Game");
-            Assert.True(Settings.Save("GmPauseUpdate", true));
-            GameExtension.Current = new CompositeGameExtension();
-            long log = TestKit.LogEnd;
-            try
-            {
-                using (GameMode mode = new GameMode(dir))
-                {
-                    Assert.True(mode.Start());
-                    Process game = Process.Start(exe, "60");
-                    try
-                    {
-                        Assert.True(TestKit.WaitFor(() => mode.Current != null, 10000));
-                        // On Linux the service control is unsupported: the attempt is reported as failed.
-                        string line = LogText.Record("AUTO [" + mode.SessionToken + "] " + Lang.T("gm.pausewu"));
-                        Assert.True(TestKit.WaitFor(() => TestKit.LogSince(log).Contains(line), 5000));
-                    }
-                    finally { game.Kill(); }
-                }
-            }
-            finally { Settings.Remove("GmPauseUpdate"); }
-        }
-
         private sealed class InputLanguages : IGameInputLanguageApi, IGameInputProcessLease
         {
             internal static readonly IntPtr Pinyin = new IntPtr(0x08040804), English = new IntPtr(0x04090409);
@@ -324,10 +298,10 @@ namespace PaviseApp.Tests
         }
 
         [Fact]
-        public void DriverPartsSwitchedOnAreTriedAtMatchEntryAndTheMissingDriversReported()
+        public void MatchPartsSwitchedOnAreTriedAtMatchEntryAndTheirFailuresReported()
         {
             string dir = TestKit.NewDir(), exe = TestKit.LibraryGame(dir, "d1", "Driver Game");
-            string[] toggles = { "NvMaxPerf", "NvShaderCache", "NvVrrWindowed", "GmIntelEnduranceV1" };
+            string[] toggles = { "NvMaxPerf", "NvShaderCache", "NvVrrWindowed", "GmIntelEnduranceV1", "GmPauseUpdate" };
             foreach (string key in toggles) Assert.True(Settings.Save(key, true));
             Assert.True(Settings.SaveStr("NvLowLat", "on"));
             Assert.True(Settings.SaveStr(GameMode.ExitGraceKey, "0"));
@@ -346,8 +320,9 @@ namespace PaviseApp.Tests
                         game.Kill();
                         List<LogEventEntry> events = null;
                         Assert.True(TestKit.WaitFor(() => (events = LogStreamView.ParseEvents(TestKit.LogSince(log))).Exists(e => e.SessionToken == token && e.Phase == "restored"), 15000));
-                        // On Linux neither nvapi64.dll nor ControlLib.dll loads: each part reports its failure and leaves no record.
-                        foreach (string item in new[] { "set.nvmax", "set.nvll", "set.nvshader", "set.nvvrr", "set.intel.endurance" })
+                        // On Linux neither nvapi64.dll nor ControlLib.dll loads and services are not controlled: each
+                        // part reports its failure and leaves no record.
+                        foreach (string item in new[] { "set.nvmax", "set.nvll", "set.nvshader", "set.nvvrr", "set.intel.endurance", "gm.pausewu" })
                             Assert.Contains(events, e => e.SessionToken == token && e.Module == "AUTO" && e.Raw.Contains(Lang.T(item) + " | " + PerformanceTuning.Label("failed")));
                         string text = TestKit.LogSince(log);
                         Assert.Contains(Lang.T("log.nvvrr.1"), text);
@@ -359,7 +334,7 @@ namespace PaviseApp.Tests
             }
             finally
             {
-                foreach (string key in toggles) Settings.Save(key, false);
+                foreach (string key in toggles) Settings.Remove(key);
                 Settings.SaveStr("NvLowLat", "off");
                 Settings.SaveStr(GameMode.ExitGraceKey, "");
             }
