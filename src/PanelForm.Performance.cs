@@ -340,9 +340,9 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
       select.SelectionChanged += index => Apply(feature, LabStrategies[index]);
       feature.Host = select;
     } else if (IsManual(key)) {
-      // The laboratory's manual actions: one button that applies or restores, as Inspect allows.
-      PillButton button = new PillButton("", BtnKind.Secondary) { Name = key + "Action", AccessibleName = title, Width = Theme.S(120) };
-      button.Click += (s, e) => Apply(feature, (string)button.Tag);
+      // The laboratory's retired manual actions: one button that restores a recorded change, as Inspect allows.
+      PillButton button = new PillButton(Words("恢复|Restore"), BtnKind.Secondary) { Name = key + "Action", AccessibleName = title, Width = Theme.S(120) };
+      button.Click += (s, e) => Apply(feature, "0");
       feature.Host = button;
     } else {
       Toggle toggle = new Toggle { Name = key + "Toggle", PerformanceConsole = true, AccessibleName = title };
@@ -392,8 +392,7 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
     if (IsManual(feature.Key)) {
       string error = "";
       bool clock = feature.Key == LaboratoryClockRepair.Key;
-      bool ok = LaboratoryManualActions.Run(() => value == "1" ? (clock ? LaboratoryClockRepair.Apply(out error) : LaboratoryAudioEffects.Apply(out error))
-          : clock ? LaboratoryClockRepair.Restore(out error) : LaboratoryAudioEffects.Restore(out error));
+      bool ok = LaboratoryManualActions.Run(() => clock ? LaboratoryClockRepair.Restore(out error) : LaboratoryAudioEffects.Restore(out error));
       detail = error;
       return ok;
     }
@@ -487,13 +486,11 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
     feature.Card.SetLock(lockText, lockText.Length > 0 && !on);
   }
 
-  /// <summary>A manual action's card: the inspected summary and reason, and restore when offered, else apply.</summary>
+  /// <summary>A manual action's card: the inspected summary and reason, and restore when offered.</summary>
   private void ShowManual(Feature feature, LaboratoryManualState state, string status, bool failed) {
     PillButton button = (PillButton)feature.Host;
-    button.Text = Words(state.CanRestore ? "恢复|Restore" : "应用|Apply");
-    button.Tag = state.CanRestore ? "0" : "1";
     button.Busy = false;
-    button.Enabled = state.CanApply || state.CanRestore;
+    button.Enabled = state.CanRestore;
     feature.Card.Summary = state.Summary;
     feature.Card.Invalidate();
     feature.Card.StatusRequiresAttention = failed;

@@ -139,15 +139,23 @@ namespace PaviseApp.Tests
             Settings.TryRemove("LabGpuPowerMaxV1", false);
         }
 
-        /// <summary>The card offers restore for a receipt left in the settings and runs it through its controller.</summary>
-        private static void RestoreRunsThroughTheController(string key, string receiptKey, string receipt)
+        /// <summary>
+        /// Without a record the card's only button, restore, is disabled and the card shows Inspect's reason; it
+        /// offers restore for a receipt left in the settings and runs it through its controller.
+        /// </summary>
+        private static void RestoreRunsThroughTheController(string key, string receiptKey, string receipt, Func<LaboratoryManualState> inspect)
         {
+            Settings.Remove(receiptKey);
+            PerformanceDrawer drawer = Drawer(new Backend());
+            PerformanceDrawer.Feature feature = drawer.Cards[key];
+            PillButton action = (PillButton)feature.Host;
+            drawer.RefreshAll();
+            Assert.False(action.Enabled);
+            Assert.Equal(PerformancePolicy.Text("恢复", "Restore"), action.Text);
+            Assert.Equal(inspect().Reason, feature.Card.LockText);
             Assert.True(Settings.SaveStr(receiptKey, receipt));
             try
             {
-                PerformanceDrawer drawer = Drawer(new Backend());
-                PerformanceDrawer.Feature feature = drawer.Cards[key];
-                PillButton action = (PillButton)feature.Host;
                 drawer.RefreshAll();
                 Assert.True(action.Enabled);
                 Assert.Equal(PerformancePolicy.Text("恢复", "Restore"), action.Text);
@@ -164,15 +172,9 @@ namespace PaviseApp.Tests
         [Fact]
         public void ClockRepairCardShowsItsStateAndRestoresAReceipt()
         {
-            PerformanceDrawer drawer = Drawer(new Backend());
-            drawer.RefreshAll();
-            PerformanceDrawer.Feature clock = drawer.Cards[LaboratoryClockRepair.Key];
-            // Off Windows the boot store is unreadable: nothing to apply, and the card says why.
-            if (Native.OsBuild() == 0) Assert.False(clock.Host.Enabled);
-            Assert.Equal(LaboratoryClockRepair.Inspect().Reason, clock.Card.LockText);
             ClockRepairReceipt receipt = new ClockRepairReceipt { Phase = "applied", EntryId = Guid.NewGuid().ToString("B"), Boot = BootSessionIdentity.Create(Guid.NewGuid(), 1), Attempted = 1 };
             receipt.Values.Add(new KeyValuePair<uint, ulong>(ClockRepairNative.UsePlatformClock, 1));
-            RestoreRunsThroughTheController(LaboratoryClockRepair.Key, LaboratoryClockRepair.ReceiptKey, receipt.Encode());
+            RestoreRunsThroughTheController(LaboratoryClockRepair.Key, LaboratoryClockRepair.ReceiptKey, receipt.Encode(), LaboratoryClockRepair.Inspect);
         }
 
         [Fact]
@@ -180,7 +182,7 @@ namespace PaviseApp.Tests
         {
             Func<string, string> text = value => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value));
             RestoreRunsThroughTheController(LaboratoryAudioEffects.Key, LaboratoryAudioEffects.ReceiptKey,
-                "1;A;" + text("{0.0.0.00000000}.{speakers}") + ";0;" + text("fx1") + ";" + text("Speakers"));
+                "1;A;" + text("{0.0.0.00000000}.{speakers}") + ";0;" + text("fx1") + ";" + text("Speakers"), LaboratoryAudioEffects.Inspect);
         }
 
         [Fact]
