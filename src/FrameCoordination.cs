@@ -121,7 +121,7 @@ namespace PaviseApp {
                 // A reserved thread is not a failure: ObserveCapture ignores the sample and the
                 // worker ends without retrying.
                 if(!appliedNow && sample!=null && sample.PriorityReserved) break;
-                if(!appliedNow && ActionFailureStore.IsBlocked(ActionKey,name)){ session.Stopped=true; SaveCaptureSessions(); state=4; break; }
+                if(!appliedNow && ActionFailureStore.IsBlocked(ActionKey,name)){ lock(captureSessionGate){ session.Stopped=true; SaveCaptureSessions(); } state=4; break; }
                 // A session stopped by the failure limit logs once, at INFO unless the line is
                 // FAIL, and ends the run. A fresh switch to presenter-only retries at once.
                 // Otherwise the worker waits the retry delay.
@@ -136,7 +136,7 @@ namespace PaviseApp {
                 while(Wait(LeaseCheckMs,alive)){ bool health; int releaseAfter; bool reserved; lock(ThreadPriorityReservation.Gate){ health=LeaseHealthy(); releaseAfter=Volatile.Read(ref priorityReleaseVersion); reserved=releaseAfter!=releaseBefore && LeaseReturnedByReservation(); if(health) releaseBefore=releaseAfter; } if(!health){ if(reserved) break; YieldBoostToGame(session); Logger.Info("线程协同 "+name+" | "+PerformancePolicy.Text("线程状态已变化；恢复自有设置并停止本进程重复提优","线程状态已被修改，本方设置已恢复，并停止对该进程反复提优")); break; } }
                 break;
             }
-            }catch(Exception ex){ state=3; if(session!=null){ ObserveCapture(session,new FrameCoordinationSample{Pid=target,Birth=created}.Reject(FrameCaptureIssue.CaptureFailed,null),false,clock.ElapsedMilliseconds); if(alive()){ ActionFailureStore.Trip(ActionKey,name,"Thread capture execution failed: "+ex.Message,null); session.Stopped=true; SaveCaptureSessions(); } } Logger.Error("线程协同 "+ex.Message);} finally {
+            }catch(Exception ex){ state=3; if(session!=null){ ObserveCapture(session,new FrameCoordinationSample{Pid=target,Birth=created}.Reject(FrameCaptureIssue.CaptureFailed,null),false,clock.ElapsedMilliseconds); if(alive()){ ActionFailureStore.Trip(ActionKey,name,"Thread capture execution failed: "+ex.Message,null); lock(captureSessionGate){ session.Stopped=true; SaveCaptureSessions(); } } } Logger.Error("线程协同 "+ex.Message);} finally {
                 // Priorities and trace are restored on every exit. State is reset only while this
                 // epoch is current, so a newer worker's state survives. State 4 marks a session
                 // stopped by failures; a yielded session reads as 0.
