@@ -188,7 +188,7 @@ namespace PaviseApp
             if (path == null) return true;
             lock (Gate) {
                 try {
-                    File.Delete(path);
+                    if (Directory.Exists(Path.GetDirectoryName(path))) File.Delete(path);
                     Invalidate(path);
                     return true;
                 } catch (Exception error2) {
