@@ -82,7 +82,11 @@ namespace PaviseApp
                     System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
                     process.WaitForExit();
                     if (process.ExitCode != 0) Logger.Warn("旧 RTSS 清理未完成，保留所有权供有限恢复使用。");
-                    else Logger.Log("旧组件清理： " + output.Result.Trim());
+                    else
+                    {
+                        Logger.Log("旧组件清理： " + output.Result.Trim());
+                        Settings.TryRemove(OwnershipKey, false);
+                    }
                     GC.KeepAlive(error);
                 }
             }
