@@ -422,6 +422,7 @@ namespace PaviseApp
             new Fragment(" lost=", " 丢失数="),
             new Fragment(" tracing=", " 跟踪="),
             new Fragment("SESSION event=end", "会话 事件=结束"),
+            new Fragment("SESSION event=end", "会话 事件=end"),
             new Fragment("POWER event=activation-verified", "电源 事件=激活已核验"),
         };
 

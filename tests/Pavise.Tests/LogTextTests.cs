@@ -13,6 +13,9 @@ namespace PaviseApp.Tests
             Assert.Contains(" 动作=", stored);
             Assert.Contains(" 尝试=", stored);
             Assert.Equal(line, LogText.Canonical(stored));
+            // The stored end line's state is mapped back before its fragment is matched.
+            const string end = "SESSION event=end restoredProcessCount=2";
+            Assert.Equal(end, LogText.Canonical(LogText.Record(end)));
         }
     }
 }
