@@ -218,7 +218,7 @@ namespace PaviseApp
         private void DropAction(string id)
         {
             foreach (string key in new List<string>(attempts.Keys))
-                if (key.StartsWith(id + "\n", StringComparison.Ordinal)) attempts.Remove(key);
+                if (key.IndexOf('\n') >= 0 && key.Substring(key.IndexOf('\n') + 1).StartsWith(id + "\n", StringComparison.Ordinal)) attempts.Remove(key);
         }
         private bool Resolve(string id, string target, Func<string> query, out string resolved)
         {
