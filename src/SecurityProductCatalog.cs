@@ -64,6 +64,7 @@ namespace PaviseApp {
     /// This object does not decide per events; it only declares ownership.
     internal static class SecurityProductCatalog {
         private static readonly object sync = new object();
+        private static readonly object startupGate = new object();
         private static SecurityProductSnapshot snapshot = SecurityProductSnapshot.Unknown(false, "");
         private static string[] roots = new string[0];
         private static int startupClaimed, generation;
@@ -77,6 +78,10 @@ namespace PaviseApp {
         /// Runs the startup probe once; later calls return or rethrow the
         /// termination failure of the first run.
         internal static void StartupScanOnce() {
+            lock (startupGate) StartupScanOnceCore();
+        }
+
+        private static void StartupScanOnceCore() {
             // Only the caller that flips startupClaimed from 0 to 1 runs the probe; every later
             // caller takes this branch.
             if (Interlocked.CompareExchange(ref startupClaimed, 1, 0) != 0) {
