@@ -317,7 +317,7 @@ namespace PaviseApp
             if (ActionFailureStore.IsBlocked(id, target))
             {
                 /*
-                 * 1.23-135: the failure ledger may explain why value-based
+                 * The failure ledger may explain why value-based
                  * tools cannot repair this target, but no ledger state is a
                  * receipt. Receipt-backed tools get object-specific recovery;
                  * their other receipts remain intact.
@@ -415,7 +415,7 @@ namespace PaviseApp
             try
             {
                 /*
-                 * 1.23-135: callers must not mistake an unreadable ledger for
+                 * Callers must not mistake an unreadable ledger for
                  * "nothing pending".
                  */
                 if (!PerformanceTuning.ReadRecoveryReceipts(out receipts))
