@@ -40,10 +40,10 @@ namespace PaviseApp
                         return false;
                     }
 
-                    // True only when turning on with a receipt present. The read-back uses !flag
+                    // True only when turning on with a receipt present. The read-back uses !onByPavise
                     // as its default, so a missing value fails the check.
-                    bool flag = on && Settings.LoadStr(ReceiptKey, "").Length != 0;
-                    return Settings.SaveStrDurable(OnKey, flag ? "1" : "0") && Settings.Load(OnKey, !flag) == flag;
+                    bool onByPavise = on && Settings.LoadStr(ReceiptKey, "").Length != 0;
+                    return Settings.SaveStrDurable(OnKey, onByPavise ? "1" : "0") && Settings.Load(OnKey, !onByPavise) == onByPavise;
                 }
                 catch
                 {
