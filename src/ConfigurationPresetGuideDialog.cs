@@ -75,8 +75,8 @@ namespace PaviseApp
             // Line endings are normalised to "\n" and trimmed. Null, empty or blank text falls
             // back to the result label. It is converted back to "\r\n" because a multiline TextBox
             // breaks lines only on CRLF.
-            string icon = (text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Trim();
-            issue = (icon.Length == 0 ? Lang.T("configpreset.result") : icon).Replace("\n", "\r\n");
+            string normalized = (text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Trim();
+            issue = (normalized.Length == 0 ? Lang.T("configpreset.result") : normalized).Replace("\n", "\r\n");
             UpdateStatus(); Refit(Screen.FromControl(this).WorkingArea, Visible);
             GuideCard focus = pending == ConfigurationPresetKind.Extreme ? extreme : author;
             Control focused = ActiveControl;
