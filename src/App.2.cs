@@ -137,7 +137,7 @@ namespace PaviseApp
         {
             if (e.Button != MouseButtons.Left) return;
             Native.ReleaseCapture();
-            Native.SendMessage(Handle, 0xA1, new IntPtr(2), IntPtr.Zero);
+            Native.SendMessage(Handle, Native.WM_NCLBUTTONDOWN, new IntPtr(Native.HTCAPTION), IntPtr.Zero);
         }
 
         /// <summary>

@@ -260,7 +260,7 @@ namespace PaviseApp
         private static int TextWidth(string text, Font font) { return TextRenderer.MeasureText(text, font, Size.Empty, Line).Width; }
         private static int LineHeight(Font font) { return TextRenderer.MeasureText("Ag", font, Size.Empty, Line).Height; }
         private void DragMove(object sender, MouseEventArgs e)
-        { if (e.Button != MouseButtons.Left) return; Native.ReleaseCapture(); Native.SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); }
+        { if (e.Button != MouseButtons.Left) return; Native.ReleaseCapture(); Native.SendMessage(Handle, Native.WM_NCLBUTTONDOWN, (IntPtr)Native.HTCAPTION, IntPtr.Zero); }
         /// <summary>
         /// ended is set before the base call, so handlers raised from FormClosed, and any later
         /// apply result, already see the form as finished.
