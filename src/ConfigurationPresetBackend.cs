@@ -418,8 +418,7 @@ namespace PaviseApp
                 }
                 else if (!applicable)
                 {
-                    bool noAction = SetEnvironment(key, false, cancelled, out entryDetail, false, true);
-                    ok &= noAction;
+                    ok &= SetEnvironment(key, false, cancelled, out entryDetail, false, true);
                     entryDetail = PerformancePolicy.Text("不适用，已跳过", "Not applicable; skipped");
                 }
                 else ok &= SetEnvironment(key, on, cancelled, out entryDetail, false, true);
