@@ -393,8 +393,8 @@ namespace PaviseApp {
    string exact=Prefix+intentKey.Substring(AttemptPrefix.Length);
    // While admitted, the intent belongs to the running apply and is not a leftover.
    if(admissions.ContainsKey(exact))return;
-   ActionFailureRecord parsedIntent=Parse(exact,text);
-   if(parsedIntent==null){
+   ActionFailureRecord intent=Parse(exact,text);
+   if(intent==null){
     if(!String.IsNullOrEmpty(action)&&!String.IsNullOrEmpty(target)){
      ActionFailureRecord invalid=NewRecord(action,target,
       "Execution intent invalid; apply remains isolated",null);
@@ -402,7 +402,6 @@ namespace PaviseApp {
     }
     throw new InvalidOperationException("Invalid unfinished execution intent: "+intentKey);
    }
-   ActionFailureRecord intent=parsedIntent;
    recoveredIntents.Add(exact);
    ActionFailureRecord current=Read(exact,intent.Action,intent.Target)
     ??Read(RecordKey(intent.Action,"*"),intent.Action,"*");
