@@ -308,12 +308,12 @@ namespace PaviseApp
         {
             // Clears bits 3 and 6 and sets bits 0 and 1. For example, "absent" gives "d:3" and
             // "d:-1" gives "d:-73".
-            return Encode(unchecked((uint)(Decode(original) & 0xFFFFFFB7U | 3U)));
+            return Encode(Decode(original) & 0xFFFFFFB7U | 3U);
         }
         internal static string WantedMask(string original)
         {
             // Sets bits 0 and 1 and keeps the rest, so "d:8" gives "d:11".
-            return Encode(unchecked((uint)(Decode(original) | 3U)));
+            return Encode(Decode(original) | 3U);
         }
 
         internal static bool Supports(int build, string vendor)
