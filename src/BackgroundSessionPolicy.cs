@@ -258,11 +258,11 @@ internal sealed class BackgroundSweep {
 	}
 
 	static int NativeRead(int pid, long birth) {
-		return WithProcess(pid, birth, 0x1000, delegate(IntPtr h) { int c = (int)Native.GetPriorityClass(h); return c == 0 ? -1 : c; });
+		return WithProcess(pid, birth, Native.QueryLimitedInformation, delegate(IntPtr h) { int c = (int)Native.GetPriorityClass(h); return c == 0 ? -1 : c; });
 	}
 
 	static bool NativeWrite(int pid, long birth, int value) {
-		return WithProcess(pid, birth, 0x1200, delegate(IntPtr h) { return SetPriorityClass(h, (uint)value) ? 1 : -1; }) > 0;
+		return WithProcess(pid, birth, Native.QueryLimitedInformation | Native.SetInformation, delegate(IntPtr h) { return SetPriorityClass(h, (uint)value) ? 1 : -1; }) > 0;
 	}
 
 	static int WithProcess(int pid, long birth, uint access, Func<IntPtr, int> work) {
