@@ -287,7 +287,7 @@ namespace PaviseApp {
                     // The level comes from BackgroundGovernancePolicy (1 = aggressive, anything
                     // else = normal). If GmSuppress is not "1", governance is reported off but the
                     // saved level is still shown as a kept preference.
-                    if(key=="BackgroundGovernanceMode") { string level=BackgroundGovernancePolicy.Load()==1?"激进":"正常"; return PolicyResolver.RawGlobalValue("GmSuppress")=="1"?level+"；实际接管未核验":"关闭（保留"+level+"偏好）"; }
+                    if(key=="BackgroundGovernanceMode") { string level=BackgroundGovernancePolicy.Load()==BackgroundGovernancePolicy.Aggressive?"激进":"正常"; return PolicyResolver.RawGlobalValue("GmSuppress")=="1"?level+"；实际接管未核验":"关闭（保留"+level+"偏好）"; }
                     if(key=="PowerPlanOn") return PowerConfiguration();
                     // The master switch being off means per-game switches have no effect, whatever
                     // they are set to.
