@@ -442,7 +442,7 @@ namespace PaviseApp
             {
                 // Only "0" and "1" are accepted for this key.
                 if (value != "0" && value != "1") return false;
-                bool accepted = gameMode.TrySetBackgroundGovernanceMode(value == "1" ? 1 : 0);
+                bool accepted = gameMode.TrySetBackgroundGovernanceMode(value == "1" ? BackgroundGovernancePolicy.Aggressive : BackgroundGovernancePolicy.Normal);
                 detail = accepted ? PerformancePolicy.Text("后台治理档位已保存", "Background governance level saved") : PerformancePolicy.Text("后台治理档位未保存", "Background governance level was not saved");
                 return accepted;
             }
