@@ -477,8 +477,8 @@ namespace PaviseApp
                     start.RedirectStandardInput = true; start.RedirectStandardOutput = true;
                     start.StandardOutputEncoding = new UTF8Encoding(false);
                     link.child = Process.Start(start);
-                    long birth, second; ulong third;
-                    if (!Native.QueryProcessSample(link.child.Handle, out birth, out second, out third) || birth <= 0)
+                    long birth, cpu; ulong cycles;
+                    if (!Native.QueryProcessSample(link.child.Handle, out birth, out cpu, out cycles) || birth <= 0)
                         throw new InvalidOperationException("guardian identity unavailable");
                     link.actor = new HardThreadGuardianActor(link.executable, link.child.Id, birth);
                     File.WriteAllText(link.registration, link.child.Id.ToString(CultureInfo.InvariantCulture) + "|" +
