@@ -203,13 +203,12 @@ namespace PaviseApp {
 						HardThreadFailureKind.ObservationUnavailable,
 						"original process observation unavailable", false);
 				}
-				HardThreadPlan result = HardThreadPlan.Create(
+				return HardThreadPlan.Create(
 					gate.Target, machine, choices,
 					gate.AllowWorkers ? HardThreadWorkerMode.AvoidWorkers :
 					HardThreadWorkerMode.KeepWorkers, requireWorkerCoverage,
 					preserveOriginalMasks, workerPlacements, sharedCandidate,
 					selectedWorkersOnly, floatingCandidates);
-				return result;
 			} catch (Exception exception) {
 				HardThreadOperationException typed =
 					exception as HardThreadOperationException;
