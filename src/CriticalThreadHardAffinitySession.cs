@@ -2583,7 +2583,7 @@ namespace PaviseApp {
 						return !closed && ownerThread ==
 							Thread.CurrentThread.ManagedThreadId &&
 							originalProcess != IntPtr.Zero &&
-							(IntPtr)owner.process == originalProcess &&
+							owner.process == originalProcess &&
 							ReferenceEquals(Volatile.Read(ref owner.placementBatch),
 							this);
 					}
@@ -2832,7 +2832,7 @@ namespace PaviseApp {
 							IntPtr.Add(current, 32), typeof(GroupAffinity));
 						if (group.Group != 0 || group.Mask == UIntPtr.Zero)
 							throw new InvalidDataException("unsupported physical group");
-						cores.Add(((UIntPtr)group.Mask).ToUInt64());
+						cores.Add(group.Mask.ToUInt64());
 						offset += record;
 					}
 					if (offset != size || cores.Count == 0) throw new InvalidDataException(
