@@ -2772,12 +2772,12 @@ namespace PaviseApp {
 						result.Detail = "multiple processor groups unsupported";
 						return result;
 					}
-					UIntPtr process, system;
-					if (!GetProcessAffinityMask(this.process, out process, out system) ||
-						process == UIntPtr.Zero) {
+					UIntPtr processMask, systemMask;
+					if (!GetProcessAffinityMask(this.process, out processMask, out systemMask) ||
+						processMask == UIntPtr.Zero) {
 						result.Read = HardThreadRead.Unknown; return result;
 					}
-					result.ProcessMask = process.ToUInt64(); result.Group = 0;
+					result.ProcessMask = processMask.ToUInt64(); result.Group = 0;
 					bool defaultIds, defaultMasks;
 					if (!CpuSetIdsEmpty(this.process, false, out defaultIds) ||
 						!CpuSetMasksEmpty(this.process, false, out defaultMasks)) {
