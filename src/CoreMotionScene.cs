@@ -115,7 +115,7 @@ DrawAccretion(t,turn,flagship,true);g.Restore(state);
 // The jets are drawn outside the 1.32 scale, so their start uses inner*1.32 to clear the scaled
 // hole. Even lanes run toward +y and odd lanes toward -y, and lane/2 is an integer division that
 // pairs the lanes sideways.
-for(int lane=0;lane<(flagship?8:4);lane++){PointF[] jet=new PointF[35];double zz=lane%2==0?1:-1,side=lane/2-1.5,start=inner*1.32f+10;for(int s=0;s<jet.Length;s++){jet[s]=P(side*(2+s*.11)+Math.Sin(s*.21-t*2.6+side)*(1+s*.035),zz*(start+s*(184-start)/(jet.Length-1)));}Line(A(accent,flagship?38:54),.8f,jet);}
+for(int lane=0;lane<(flagship?8:4);lane++){PointF[] jet=new PointF[35];double direction=lane%2==0?1:-1,side=lane/2-1.5,start=inner*1.32f+10;for(int s=0;s<jet.Length;s++){jet[s]=P(side*(2+s*.11)+Math.Sin(s*.21-t*2.6+side)*(1+s*.035),direction*(start+s*(184-start)/(jet.Length-1)));}Line(A(accent,flagship?38:54),.8f,jet);}
 if(flagship)for(int i=0;i<70;i++){double u=Fract(i*.618033+t*(.07+(i%4)*.012)),r=51+(1-u)*(1-u)*135,a=i*2.399963+t*.22+u*3.6;PointF p=DiskPoint(a,r,.64,turn),q=DiskPoint(a-.028-u*.09,r+1,.64,turn);Line(A(i%5==0?high:accent,Math.Sin(u*Math.PI)*210),.8f+(float)u*.8f,q,p);if(i%7==0){Halo(p.X,p.Y,6,accent,Math.Sin(u*Math.PI)*.75);Dot(p.X,p.Y,1.2,A(high,Math.Sin(u*Math.PI)*230));}}
 if(flagship)for(int i=0;i<2;i++){double u=Fract(t*.075+i*.5);Arc(128+u*59,.2+t*.03,5.15221195188726,A(accent,(1-u)*20),.7f);}else for(int i=0;i<3;i++){double a=t*.55+i*Tau/3;PointF p=P(Math.Cos(a)*95,Math.Sin(a)*151);Halo(p.X,p.Y,10,high,.9);Dot(p.X,p.Y,1.4,high);}}
 /// <summary>
@@ -171,7 +171,7 @@ Orb(0,0,core,accent,1);Ribbon(new[]{P(-65-b*25,0),P(0,-1),P(65+b*25,0)},A(high,2
 void OrbitalStructure(double t){Halo(0,0,185,accent,.22);
 // Pass 0 draws the far half of each ring and any station behind the orb. Pass 1 draws the orb,
 // then the near halves and the stations in front of it.
-for(int pass=0;pass<2;pass++){if(pass==1)Orb(0,0,40+Math.Sin(t*.9)*2,accent,1);for(int ring=0;ring<3;ring++){double tilt=ring*1.03+.18*Math.Sin(t*.22+ring),rr=121+ring*13;PointF[] ring2=new PointF[61];for(int s=0;s<ring2.Length;s++)ring2[s]=DiskPoint((pass==0?Math.PI:0)+s*Math.PI/60,rr,.33+ring*.08,tilt);Ribbon(ring2,A(ring==1?high:second,pass==0?70:160),ring==1?1.6f:1.1f);double a=t*(.37-ring*.07)+ring*2.1;if((Math.Sin(a)>0)==(pass==1)){PointF station=DiskPoint(a,rr,.33+ring*.08,tilt);Orb(station.X,station.Y,7+ring*2,second,.65);}}}
+for(int pass=0;pass<2;pass++){if(pass==1)Orb(0,0,40+Math.Sin(t*.9)*2,accent,1);for(int ring=0;ring<3;ring++){double tilt=ring*1.03+.18*Math.Sin(t*.22+ring),rr=121+ring*13;PointF[] halfRing=new PointF[61];for(int s=0;s<halfRing.Length;s++)halfRing[s]=DiskPoint((pass==0?Math.PI:0)+s*Math.PI/60,rr,.33+ring*.08,tilt);Ribbon(halfRing,A(ring==1?high:second,pass==0?70:160),ring==1?1.6f:1.1f);double a=t*(.37-ring*.07)+ring*2.1;if((Math.Sin(a)>0)==(pass==1)){PointF station=DiskPoint(a,rr,.33+ring*.08,tilt);Orb(station.X,station.Y,7+ring*2,second,.65);}}}
 for(int i=0;i<54;i++){double a=i*Tau/54-t*.06;Line(A(accent,i%3==0?105:35),.8f,Polar(177,a),Polar(i%3==0?182:179,a));}}
 /// <summary>
 /// rootHalf follows the slanted inner edge from (18,27) to (65,81), which widens 47 for every 54 of
