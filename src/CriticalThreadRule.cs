@@ -374,10 +374,10 @@ sealed partial class CriticalThreadRule {
             // The topology field must list 2 to 65 core masks, each of them non-zero.
             if (processors.Length < 2 || processors.Length > 65) return null;
             foreach (string field in processors) if (Hex(field) == 0) return null;
-            CriticalThreadRule rule2 = fields[0] == "3" ? Manual(fields[1], Hex(fields[2])) :
+            CriticalThreadRule compatible = fields[0] == "3" ? Manual(fields[1], Hex(fields[2])) :
                 new CriticalThreadRule(fields[1], fields[3] == "1",
                     fields[2].Split(',').Select(Hex).ToArray());
-            return rule2.Encode() == text ? rule2 : null;
+            return compatible.Encode() == text ? compatible : null;
         }
         catch (ArgumentException) { return null; }
         catch (FormatException) { return null; }
