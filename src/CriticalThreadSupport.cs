@@ -340,17 +340,17 @@ internal sealed class DashboardTile : FxControl {
             using (var p = new Pen(Col.Lerp(Theme.Stroke, Theme.StrokeHi, hover.Value * 0.72f)))
                 g.DrawPath(p, path);
         }
-        int pad = Theme.S(16), top2 = Theme.S(24), size = Theme.S(50);
+        int pad = Theme.S(16), iconTop = Theme.S(24), size = Theme.S(50);
         // Halo alpha grows with hover, from 10 at a hover value of 0 to 24 at 1.
         using (var halo = new SolidBrush(Col.Alpha(Theme.Accent, (int)(10 + hover.Value * 14))))
-            g.FillEllipse(halo, pad - Theme.S(5), top2 - Theme.S(5), size + Theme.S(10), size + Theme.S(10));
-        using (var iconPath = Theme.TechPath(new Rectangle(pad, top2, size, size), Theme.S(6)))
+            g.FillEllipse(halo, pad - Theme.S(5), iconTop - Theme.S(5), size + Theme.S(10), size + Theme.S(10));
+        using (var iconPath = Theme.TechPath(new Rectangle(pad, iconTop, size, size), Theme.S(6)))
         using (var fill = new SolidBrush(Backdrop.CardFill(this, Col.Lerp(Theme.Inset, Theme.Sel, 0.22f + hover.Value * 0.22f)))) {
             g.FillPath(fill, iconPath);
             using (var border = new Pen(Col.Alpha(Theme.Accent, (int)(72 + hover.Value * 92))))
                 g.DrawPath(border, iconPath);
         }
-        Glyphs.Draw(g, Glyph, new Rectangle(pad + Theme.S(14), top2 + Theme.S(14), Theme.S(22), Theme.S(22)), Theme.Accent);
+        Glyphs.Draw(g, Glyph, new Rectangle(pad + Theme.S(14), iconTop + Theme.S(14), Theme.S(22), Theme.S(22)), Theme.Accent);
         int text = Theme.S(82);
         using (var pen = new Pen(Col.Alpha(Theme.StrokeHi, 92))) g.DrawLine(pen, text, Theme.S(20), text, Height - Theme.S(20));
         using (var corner = new Pen(Theme.Accent, Math.Max(1f, Theme.S(1))))
