@@ -296,11 +296,11 @@ namespace PaviseApp {
                 if(!FrameMemoryProtection.ReleaseReservedPriority()) return false;
                 if(!changed) return true;
                 string encoded=remaining.Count==0?"":Encode(remaining);
-                string current2;
+                string latest;
                 // The journal is rewritten only if it still equals the text read at the start, and
                 // the new value is read back.
-                return Settings.TryLoadStr(JournalKey,out current2) && current2==text
-                &&Settings.SaveStrDurable(JournalKey,encoded) && Settings.TryLoadStr(JournalKey,out current2) && current2==encoded;
+                return Settings.TryLoadStr(JournalKey,out latest) && latest==text
+                &&Settings.SaveStrDurable(JournalKey,encoded) && Settings.TryLoadStr(JournalKey,out latest) && latest==encoded;
             }
         }
         static void YieldBoostToGame(FrameCaptureSession session){ lock(captureSessionGate){ session.Stopped=true; session.NoChangeNeeded=true; session.Failures=0; SaveCaptureSessions(); } }
@@ -349,8 +349,8 @@ namespace PaviseApp {
             // is left to the worker's finally. For example, timeout 3000 with 1200 ms spent on the
             // trace leaves 1800 ms for Join.
             if(current!=null && current.IsAlive && (current==Thread.CurrentThread || !current.Join(left))) return false;
-            bool memory=Restore();
-            bool ownership=memory & FrameCoordinationTrace.Heal();
+            bool restored=Restore();
+            bool ownership=restored & FrameCoordinationTrace.Heal();
             return ownership ? trace : false;
         }
         internal static bool HealFromCrash(){ return FrameCoordinationTrace.Heal() & Restore(); }
