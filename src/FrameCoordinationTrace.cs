@@ -636,7 +636,7 @@ namespace PaviseApp
                 {
                     try
                     {
-                        IntPtr handle = Native.OpenThread(0x0800, false, PumpTid);
+                        IntPtr handle = Native.OpenThread(Native.THREAD_QUERY_LIMITED_INFORMATION, false, PumpTid);
                         if (handle != IntPtr.Zero)
                         {
                             try
@@ -766,8 +766,7 @@ namespace PaviseApp
 
         private static int StopWaitMs()
         {
-            int waitMs = 3000;
-            return waitMs;
+            return 3000;
         }
         /// <summary>
         /// Once settled, repeat calls only report the outcome. It returns true only when the budget
@@ -780,12 +779,12 @@ namespace PaviseApp
                 return Error == 0 && Lost == 0;
             }
             bool stopped = false;
-            bool received = FrameRecoveryBudget.Run(channel.Key, delegate
+            bool settled = FrameRecoveryBudget.Run(channel.Key, delegate
             {
                 stopped = StopCore(waitMs);
                 return receiptSettled;
             }, null);
-            return received && stopped;
+            return settled && stopped;
         }
 
         private bool StopCore(int waitMs)
