@@ -93,7 +93,7 @@ namespace PaviseApp
             IntPtr h = Native.OpenThread(QueryAccess, false, tid);
             // An invalid-parameter failure means no such thread id, so it is reported as gone.
             // Other failures are reported as unreadable.
-            if (h == IntPtr.Zero) return Marshal.GetLastWin32Error() == 87 ? 1 : -1;
+            if (h == IntPtr.Zero) return Marshal.GetLastWin32Error() == Native.ErrorInvalidParameter ? 1 : -1;
             try
             {
                 int tidState = ThreadIdentity(h, tid, creation); if (tidState != 0) return tidState;

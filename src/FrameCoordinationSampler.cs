@@ -507,9 +507,9 @@ namespace PaviseApp
             if (thread == IntPtr.Zero)
             {
                 int error = Marshal.GetLastWin32Error();
-                // 87 is ERROR_INVALID_PARAMETER, which OpenThread gives for a thread id that no
-                // longer exists. Such threads are skipped without a failure record.
-                if (error != 87) sample.RecordThreadIdentityFailure(tid, error, "打开线程");
+                // ERROR_INVALID_PARAMETER is what OpenThread gives for a thread id that no longer
+                // exists. Such threads are skipped without a failure record.
+                if (error != Native.ErrorInvalidParameter) sample.RecordThreadIdentityFailure(tid, error, "打开线程");
                 return;
             }
             try
