@@ -64,7 +64,7 @@ namespace PaviseApp
         /// for the original target.
         /// </summary>
         internal static bool Matches(IntPtr process,long birth)
-        { long a,b; ulong c; return Alive(process) && Native.QueryProcessSample(process,out a,out b,out c) && a==birth; }
+        { long creation,cpu; ulong cycles; return Alive(process) && Native.QueryProcessSample(process,out creation,out cpu,out cycles) && creation==birth; }
         /// <summary>
         /// The caller owns the returned handle. Zero means the process could not be opened or is a
         /// different process.
@@ -149,8 +149,8 @@ namespace PaviseApp
                 uint wait=Native.WaitForSingleObject(process,0);
                 if(wait==Native.WaitObject0)return Native.IdentityGone;
                 if(wait!=Native.WaitTimeout)return Native.IdentityUnknown;
-                long created,exited; ulong user;
-                if(!Native.QueryProcessSample(process,out created,out exited,out user))
+                long created,cpu; ulong cycles;
+                if(!Native.QueryProcessSample(process,out created,out cpu,out cycles))
                     return Native.IdentityUnknown;
                 return created==birth?Native.IdentityMatch:Native.IdentityGone;
             }finally{Native.CloseHandle(process);}
@@ -166,11 +166,11 @@ namespace PaviseApp
             IntPtr job=CreateJobObject(IntPtr.Zero,name);
             // Read at once: CreateJobObject also sets ERROR_ALREADY_EXISTS when it succeeds by
             // opening an existing job.
-            int created=Marshal.GetLastWin32Error();
-            if(job==IntPtr.Zero){reason="create-job:"+created;return IntPtr.Zero;}
+            int error=Marshal.GetLastWin32Error();
+            if(job==IntPtr.Zero){reason="create-job:"+error;return IntPtr.Zero;}
             // An existing job with this name is refused, so limits owned by someone else are never
             // adopted.
-            if(created==Native.ErrorAlreadyExists)
+            if(error==Native.ErrorAlreadyExists)
             { Native.CloseHandle(job); reason="job-name-collision"; return IntPtr.Zero; }
             var limits=new ExtendedLimits();
             limits.Basic.Flags=SilentBreakaway;
