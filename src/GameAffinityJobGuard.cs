@@ -187,7 +187,7 @@ namespace PaviseApp {
         private static void WaitForRecovery(IntPtr target, int delay) {
             if (!GameAffinityJobNative.Alive(target)) { Thread.Sleep(delay); return; }
             switch (Native.WaitForSingleObject(target, (uint)delay)) {
-            case 0:
+            case Native.WAIT_OBJECT_0:
             case Native.WAIT_TIMEOUT: break;
             default: Thread.Sleep(delay); break;
             }
@@ -212,16 +212,16 @@ namespace PaviseApp {
                     if (line == "CLEAR") { failed = !Settle(target, job, rec, out line); Reply(failed ? "ERR " + line : "OK"); continue; }
                     string[] p = line.Split(' ');
                     bool overrideThreads = p.Length == 4 && p[3] == "override";
-                    ulong d, o;
+                    ulong desired, original;
                     // Any malformed command, or an APPLY after a failed recovery, ends the loop,
                     // and the finally block restores the affinity.
-                    if ((p.Length != 3 && !overrideThreads) || p[0] != "APPLY" || failed || !ulong.TryParse(p[1], out d) || d == 0 || !ulong.TryParse(p[2], out o) || o == 0) {
+                    if ((p.Length != 3 && !overrideThreads) || p[0] != "APPLY" || failed || !ulong.TryParse(p[1], out desired) || desired == 0 || !ulong.TryParse(p[2], out original) || original == 0) {
                         Reply("ERR invalid-command-or-recovery-pending"); break;
                     }
                     GameAffinityJobRecord latest;
                     // APPLY is accepted only while the stored receipt is armed and its masks equal
                     // the command's.
-                    if (!Find(rec.Name, rec.OwnerPid, rec.OwnerBirth, rec.Pid, rec.Birth, out latest) || latest.Phase != "armed" || latest.Desired != d || latest.Original != o) { Reply("ERR receipt-not-armed"); break; }
+                    if (!Find(rec.Name, rec.OwnerPid, rec.OwnerBirth, rec.Pid, rec.Birth, out latest) || latest.Phase != "armed" || latest.Desired != desired || latest.Original != original) { Reply("ERR receipt-not-armed"); break; }
                     rec = latest;
                     string applyFailure = null;
                     bool applied = GameAffinityJobOperation.Run(rec, () => {
@@ -248,8 +248,8 @@ namespace PaviseApp {
                         return Settle(target, job, rec, out why) ? RecoveryOutcome.Settled :
                             (why == "thread-recovery-pending" || why == "recovery-operation-pending" ? RecoveryOutcome.OrderingWait : RecoveryOutcome.Failed);
                     }, delegate(int waitDelay) { WaitForRecovery(target, waitDelay); },
-                    delegate { return Native.WaitForSingleObject(target, 0) == 0; },
-                    delegate { return Native.WaitForSingleObject(target, Native.INFINITE) == 0; }, 500)) {
+                    delegate { return Native.WaitForSingleObject(target, 0) == Native.WAIT_OBJECT_0; },
+                    delegate { return Native.WaitForSingleObject(target, Native.INFINITE) == Native.WAIT_OBJECT_0; }, 500)) {
                     Logger.Warn("游戏亲和性守护恢复预算已耗尽，保留所有权，不再主动尝试");
                     Thread.Sleep(Timeout.Infinite); // Keep the job/token alive until the OS reaps this guardian.
                 }
@@ -282,9 +282,9 @@ namespace PaviseApp {
             // ".1234.5678", 42 characters in all.
             if (name == null || !name.StartsWith("Local\\Pavise.GameAffinity.V1.", StringComparison.Ordinal)) return false;
             string suffix = name.Substring("Local\\Pavise.GameAffinity.V1.".Length);
-            string disjoint = "." + pid.ToString(CultureInfo.InvariantCulture) + "." + birth.ToString(CultureInfo.InvariantCulture);
+            string identity = "." + pid.ToString(CultureInfo.InvariantCulture) + "." + birth.ToString(CultureInfo.InvariantCulture);
             Guid g;
-            return suffix.Length == 32 + disjoint.Length && suffix.EndsWith(disjoint, StringComparison.Ordinal) &&
+            return suffix.Length == 32 + identity.Length && suffix.EndsWith(identity, StringComparison.Ordinal) &&
                 Guid.TryParseExact(suffix.Substring(0, 32), "N", out g) && g != Guid.Empty;
         }
         internal static GameAffinityJobRecord Parse(string line) {
