@@ -265,10 +265,10 @@ namespace PaviseApp
                 start.StandardOutputEncoding = new UTF8Encoding(false);
                 entry.Guard = Process.Start(start);
                 entry.Protocol = new GameAffinityJobProtocol(entry.Guard);
-                long birth; long now; ulong cpu;
+                long birth; long cpu; ulong cycles;
                 // The guardian is registered by pid and creation time before waiting for READY, so
                 // IsGuardian already recognises it during the handshake.
-                if (!Native.QueryProcessSample(entry.Guard.Handle, out birth, out now, out cpu) || birth <= 0) { reason = "guardian-identity"; return false; }
+                if (!Native.QueryProcessSample(entry.Guard.Handle, out birth, out cpu, out cycles) || birth <= 0) { reason = "guardian-identity"; return false; }
                 entry.GuardPid = entry.Guard.Id; entry.GuardBirth = birth;
                 lock (guardianGate) guardians[entry.GuardPid] = birth;
                 if (ReadReply(entry) == "READY") return true;
@@ -368,10 +368,10 @@ namespace PaviseApp
                 nint job = GameAffinityJobNative.Create(jobName, out reason);
                 if (job == IntPtr.Zero) { Native.CloseHandle(process); return false; }
                 int ownerPid; using (Process self = Process.GetCurrentProcess()) ownerPid = self.Id;
-                long ownerBirth; long ownerNow; ulong unused;
+                long ownerBirth; long ownerCpu; ulong ownerCycles;
                 // -1 is the current-process pseudo-handle, so this stamps this process's own
                 // creation time as the receipt owner.
-                if (!Native.QueryProcessSample(new IntPtr(-1), out ownerBirth, out ownerNow, out unused)) {
+                if (!Native.QueryProcessSample(new IntPtr(-1), out ownerBirth, out ownerCpu, out ownerCycles)) {
                     Native.CloseHandle(process); Native.CloseHandle(job); reason = "owner-identity"; return false;
                 }
                 entry = new Entry { Pid = pid, Birth = birth, Original = originalMask, Desired = desiredMask, Name = jobName, Process = process, Job = job };
