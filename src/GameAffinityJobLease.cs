@@ -471,7 +471,7 @@ namespace PaviseApp
             // Budgets: 3 failed attempts, or 120 ordering observations, per phase. The counters
             // restart once when the target's exit is first seen.
             long now = AutoCores.NowTicks;
-            bool targetGone = Native.WaitForSingleObject(entry.Process, 0) == 0;
+            bool targetGone = Native.WaitForSingleObject(entry.Process, 0) == Native.WaitObject0;
             // The first observed target exit restarts the recovery budget.
             if (targetGone && !entry.RecoveryExitPhase) {
                 entry.RecoveryExitPhase = true;
@@ -487,7 +487,7 @@ namespace PaviseApp
                 // exit phase has begun, null is passed.
                 RecoveryAttemptTrace.Exhausted(
                     entry.RecoveryExitPhase ? null
-                    : new Func<bool>(() => Native.WaitForSingleObject(entry.Process, 0) == 0));
+                    : new Func<bool>(() => Native.WaitForSingleObject(entry.Process, 0) == Native.WaitObject0));
                 reason = "recovery-budget-exhausted; receipt-and-handles-retained";
                 return false;
             }
@@ -517,7 +517,7 @@ namespace PaviseApp
                 if (entry.RecoveryOrderingObservations >= 120) {
                     RecoveryAttemptTrace.Exhausted(
                         entry.RecoveryExitPhase ? null
-                        : new Func<bool>(() => Native.WaitForSingleObject(entry.Process, 0) == 0));
+                        : new Func<bool>(() => Native.WaitForSingleObject(entry.Process, 0) == Native.WaitObject0));
                 } else {
                     RecoveryAttemptTrace.DeferredFor(TimeSpan.FromSeconds(1));
                 }
@@ -541,10 +541,10 @@ namespace PaviseApp
                 // These snapshots are what the backoff check compares against to detect a state
                 // change.
                 entry.RecoveryGuardAlive = GuardAlive(entry);
-                entry.RecoveryTargetGone = Native.WaitForSingleObject(entry.Process, 0) == 0;
+                entry.RecoveryTargetGone = Native.WaitForSingleObject(entry.Process, 0) == Native.WaitObject0;
                 if (entry.RecoveryAttempts >= 3) RecoveryAttemptTrace.Exhausted(
                     entry.RecoveryExitPhase ? null
-                    : new Func<bool>(() => Native.WaitForSingleObject(entry.Process, 0) == 0));
+                    : new Func<bool>(() => Native.WaitForSingleObject(entry.Process, 0) == Native.WaitObject0));
                 else RecoveryAttemptTrace.DeferredFor(TimeSpan.FromTicks(entry.NextRecovery - AutoCores.NowTicks));
                 Logger.Warn("游戏亲和性恢复：目标=" + entry.Pid + "/" + entry.Birth + " 尝试=" + entry.RecoveryAttempts + "/3 原因=" + reason + (entry.RecoveryAttempts == 3 ? "；已停止主动重试，保留回执和句柄" : "；恢复尚未完成"));
             }
@@ -556,7 +556,7 @@ namespace PaviseApp
             if (!entry.Active && !entry.Pending && entry.Record.Phase == "neutral") return true;
             // While the target is alive, a missing thread-recovery marker is also
             // non-neutral; the lease remains pending until that marker state exists.
-            if (Native.WaitForSingleObject(entry.Process, 0) != 0) {
+            if (Native.WaitForSingleObject(entry.Process, 0) != Native.WaitObject0) {
                 bool restorePending;
                 if (!entry.Record.TryThreadRecoveryPending(out restorePending)) {
                     entry.Pending = true;
@@ -589,7 +589,7 @@ namespace PaviseApp
                 if (!GameAffinityJobReceiptStore.Find(entry.Name, out live)) {
                     failure = "receipt-unreadable"; return false;
                 }
-                bool targetGone = Native.WaitForSingleObject(entry.Process, 0) == 0;
+                bool targetGone = Native.WaitForSingleObject(entry.Process, 0) == Native.WaitObject0;
                 if (live == null) {
                     // A missing receipt never counts as recovered on its own.
                     if (!targetGone)
@@ -660,7 +660,7 @@ namespace PaviseApp
                     if (!ReleaseLocked(entry, out itemReason)) { ok = false; reason = itemReason; continue; }
                     // Guardian cleanup waits only after its target is gone, so
                     // ordinary neutral polling never blocks on Win32 wait APIs.
-                    if (Native.WaitForSingleObject(entry.Process, 0) == 0) exited.Add(entry);
+                    if (Native.WaitForSingleObject(entry.Process, 0) == Native.WaitObject0) exited.Add(entry);
                 }
                 foreach (Entry entry in exited) {
                     RequestGuardExit(entry);
