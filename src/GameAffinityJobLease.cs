@@ -482,7 +482,7 @@ namespace PaviseApp
             // The budget is reached once. Even if the lease remains pending, do
             // not format/log every tick thereafter.
             if (entry.RecoveryAttempts >= 3 ||
-                    entry.RecoveryOrderingObservations >= 120) {
+                    entry.RecoveryOrderingObservations >= GameAffinityJobRecord.RecoveryOrderingObservationLimit) {
                 // The probe reports the target's exit while no exit has been seen yet. Once the
                 // exit phase has begun, null is passed.
                 RecoveryAttemptTrace.Exhausted(
@@ -514,7 +514,7 @@ namespace PaviseApp
                      reason == "guardian-forward-revocation-pending") {
                 entry.Pending = true;
                 entry.RecoveryOrderingObservations++;
-                if (entry.RecoveryOrderingObservations >= 120) {
+                if (entry.RecoveryOrderingObservations >= GameAffinityJobRecord.RecoveryOrderingObservationLimit) {
                     RecoveryAttemptTrace.Exhausted(
                         entry.RecoveryExitPhase ? null
                         : new Func<bool>(() => Native.WaitForSingleObject(entry.Process, 0) == Native.WaitObject0));
@@ -522,10 +522,10 @@ namespace PaviseApp
                     RecoveryAttemptTrace.DeferredFor(TimeSpan.FromSeconds(1));
                 }
                 if (entry.RecoveryOrderingObservations == 1 ||
-                        entry.RecoveryOrderingObservations == 120) {
+                        entry.RecoveryOrderingObservations == GameAffinityJobRecord.RecoveryOrderingObservationLimit) {
                     Logger.Warn("游戏亲和性恢复顺序：目标=" + entry.Pid + "/" + entry.Birth +
-                        " 观测=" + entry.RecoveryOrderingObservations + "/" + 120 +
-                        " 原因=" + reason + (entry.RecoveryOrderingObservations == 120
+                        " 观测=" + entry.RecoveryOrderingObservations + "/" + GameAffinityJobRecord.RecoveryOrderingObservationLimit +
+                        " 原因=" + reason + (entry.RecoveryOrderingObservations == GameAffinityJobRecord.RecoveryOrderingObservationLimit
                         ? "；已停止主动尝试，保留回执和句柄" : ""));
                 }
             } else {
@@ -773,8 +773,8 @@ namespace PaviseApp
                             budget.OrderingObservations = 0;
                             budget.Next = 0;
                         }
-                        if (budget.Failures >= 3 || budget.OrderingObservations >= 120 || now < budget.Next) {
-                            if (budget.Failures >= 3 || budget.OrderingObservations >= 120) {
+                        if (budget.Failures >= 3 || budget.OrderingObservations >= GameAffinityJobRecord.RecoveryOrderingObservationLimit || now < budget.Next) {
+                            if (budget.Failures >= 3 || budget.OrderingObservations >= GameAffinityJobRecord.RecoveryOrderingObservationLimit) {
                                 ReportOrphanExhausted(record, budget);
                             } else {
                                 RecoveryAttemptTrace.DeferredFor(TimeSpan.FromTicks(budget.Next - now));
@@ -793,17 +793,17 @@ namespace PaviseApp
                             if (ownerProbe == 0) {
                                 budget.OrderingObservations++;
                                 budget.Next = AutoCores.NowTicks + TimeSpan.FromSeconds(30).Ticks;
-                                if (budget.OrderingObservations >= 120) {
+                                if (budget.OrderingObservations >= GameAffinityJobRecord.RecoveryOrderingObservationLimit) {
                                     ReportOrphanExhausted(record, budget);
                                 } else {
                                     RecoveryAttemptTrace.DeferredFor(TimeSpan.FromTicks(budget.Next - AutoCores.NowTicks));
                                 }
                                 if (budget.OrderingObservations == 1 ||
-                                        budget.OrderingObservations == 120) {
+                                        budget.OrderingObservations == GameAffinityJobRecord.RecoveryOrderingObservationLimit) {
                                     Logger.Warn("游戏亲和性遗留所有者顺序：回执=" + record.Name +
-                                        " 观测=" + budget.OrderingObservations + "/" + 120 +
+                                        " 观测=" + budget.OrderingObservations + "/" + GameAffinityJobRecord.RecoveryOrderingObservationLimit +
                                         " 原因=" + reason +
-                                        (budget.OrderingObservations == 120
+                                        (budget.OrderingObservations == GameAffinityJobRecord.RecoveryOrderingObservationLimit
                                             ? "；已停止主动尝试，保留回执和句柄" : ""));
                                 }
                             } else {
@@ -841,17 +841,17 @@ namespace PaviseApp
                                 ok = false;
                                 reason = recordReason;
                                 budget.OrderingObservations++;
-                                if (budget.OrderingObservations >= 120) {
+                                if (budget.OrderingObservations >= GameAffinityJobRecord.RecoveryOrderingObservationLimit) {
                                     ReportOrphanExhausted(record, budget);
                                 } else {
                                     RecoveryAttemptTrace.DeferredFor(TimeSpan.FromSeconds(1));
                                 }
                                 if (budget.OrderingObservations == 1 ||
-                                        budget.OrderingObservations == 120) {
+                                        budget.OrderingObservations == GameAffinityJobRecord.RecoveryOrderingObservationLimit) {
                                     Logger.Warn("游戏亲和性遗留顺序检查：回执=" + record.Name +
-                                        " 观测=" + budget.OrderingObservations + "/" + 120 +
+                                        " 观测=" + budget.OrderingObservations + "/" + GameAffinityJobRecord.RecoveryOrderingObservationLimit +
                                         " 原因=" + reason +
-                                        (budget.OrderingObservations == 120
+                                        (budget.OrderingObservations == GameAffinityJobRecord.RecoveryOrderingObservationLimit
                                             ? "；已停止主动尝试，保留回执和句柄" : ""));
                                 }
                                 continue;
