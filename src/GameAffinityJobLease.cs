@@ -737,12 +737,12 @@ namespace PaviseApp
             using (Process current = Process.GetCurrentProcess()) currentPid = current.Id;
             bool ok = true;
             foreach (GameAffinityJobRecord record in records) {
-                // Probe yields 1 when that exact pid and birth has exited, and 0 when it is alive.
-                // Any other value is treated as unreadable.
+                // Probe yields IdentityGone when that exact pid and birth has exited, and
+                // IdentityMatch when it is alive. Any other value is treated as unreadable.
                 int targetProbe = GameAffinityJobNative.Probe(record.Pid, record.Birth);
                 int ownerProbe = GameAffinityJobNative.Probe(record.OwnerPid, record.OwnerBirth);
-                bool neutralTarget = record.Phase == "neutral" && targetProbe == 1;
-                bool ownerGone = ownerProbe == 1;
+                bool neutralTarget = record.Phase == "neutral" && targetProbe == Native.IdentityGone;
+                bool ownerGone = ownerProbe == Native.IdentityGone;
                 // The check below skips a receipt while its owner is pending and the receipt is
                 // either neutral or held by this live process. A non-neutral receipt whose owner
                 // is another live process still enters, so its wait is counted.
@@ -751,21 +751,21 @@ namespace PaviseApp
                 // otherwise a restart could reapply stale affinity to
                 // that game's same-PID successor.
                 if (!ownerPending ||
-                        (record.Phase != "neutral" && (record.OwnerPid != currentPid || ownerProbe != 0))) {
+                        (record.Phase != "neutral" && (record.OwnerPid != currentPid || ownerProbe != Native.IdentityMatch))) {
                         // Budgets are keyed by job name, so each receipt is throttled
                         // independently.
                         string budgetKey = record.Name;
                         OrphanRecoveryBudget budget;
                         if (!orphanRecovery.TryGetValue(budgetKey, out budget))
-                            orphanRecovery[budgetKey] = budget = new OrphanRecoveryBudget { OwnerExitObserved = ownerProbe == 1 };
+                            orphanRecovery[budgetKey] = budget = new OrphanRecoveryBudget { OwnerExitObserved = ownerProbe == Native.IdentityGone };
                         // The owner's exit is observed once and restarts this receipt's budget.
-                        if (ownerProbe == 1 && !budget.OwnerExitObserved) {
+                        if (ownerProbe == Native.IdentityGone && !budget.OwnerExitObserved) {
                             budget.OwnerExitObserved = true;
                             budget.Failures = 0;
                             budget.OrderingObservations = 0;
                             budget.Next = 0;
                         }
-                        if (targetProbe == 1 && !budget.ExitPhase) {
+                        if (targetProbe == Native.IdentityGone && !budget.ExitPhase) {
                             // Each newly exited target incarnation gets its own
                             // full budget.
                             budget.ExitPhase = true;
@@ -785,12 +785,12 @@ namespace PaviseApp
                         }
                         if (ownerPending) {
                             ok = false;
-                            reason = ownerProbe == 0
+                            reason = ownerProbe == Native.IdentityMatch
                                 ? "previous-owner-live"
                                 : "previous-owner-unreadable";
                             // A live foreign owner is rechecked every 30 s as an ordering
                             // observation. It is not a failure.
-                            if (ownerProbe == 0) {
+                            if (ownerProbe == Native.IdentityMatch) {
                                 budget.OrderingObservations++;
                                 budget.Next = AutoCores.NowTicks + TimeSpan.FromSeconds(30).Ticks;
                                 if (budget.OrderingObservations >= GameAffinityJobRecord.RecoveryOrderingObservationLimit) {
@@ -877,15 +877,15 @@ namespace PaviseApp
             RecoveryAttemptTrace.Exhausted(
                 budget.ExitPhase && budget.OwnerExitObserved ? null :
                 new Func<bool>(() => (!budget.ExitPhase &&
-                        GameAffinityJobNative.Probe(record.Pid, record.Birth) == 1) ||
+                        GameAffinityJobNative.Probe(record.Pid, record.Birth) == Native.IdentityGone) ||
                     (!budget.OwnerExitObserved &&
                         GameAffinityJobNative.Probe(
-                        record.OwnerPid, record.OwnerBirth) == 1)));
+                        record.OwnerPid, record.OwnerBirth) == Native.IdentityGone)));
         }
-        private static bool RecoverRecord(GameAffinityJobRecord record, int target,
+        private static bool RecoverRecord(GameAffinityJobRecord record, int targetProbe,
                 OrphanRecoveryBudget budget, out string reason) {
             reason = null;
-            if (record.Phase == "neutral" && target == 1) {
+            if (record.Phase == "neutral" && targetProbe == Native.IdentityGone) {
                 // A stale neutral receipt for an exited target is simply removed.
                 if (GameAffinityJobReceiptStore.Remove(record.Name)) {
                     CloseRecoveredOrphan(budget);
@@ -895,7 +895,7 @@ namespace PaviseApp
             }
             // For a target still alive, a pending or unconfirmed thread restore leaves the receipt
             // in place.
-            if (target != 1) {
+            if (targetProbe != Native.IdentityGone) {
                 bool restorePending;
                 if (!record.TryThreadRecoveryPending(out restorePending)) {
                     reason = "thread-recovery-unconfirmed"; return false;
@@ -914,7 +914,7 @@ namespace PaviseApp
             if (job == IntPtr.Zero) {
                 // A job that no longer exists cannot hold the receipted masks.
                 // An armed receipt for a live target is retained.
-                if (openError == 2 && (record.Phase != "armed" || target == 1)) {
+                if (openError == 2 && (record.Phase != "armed" || targetProbe == Native.IdentityGone)) {
                     if (GameAffinityJobReceiptStore.Remove(record.Name)) {
                         CloseRecoveredOrphan(budget);
                         return true;
@@ -927,7 +927,7 @@ namespace PaviseApp
             nint process = budget.Process;
             bool recovered = false;
             try {
-                if (target != 1) {
+                if (targetProbe != Native.IdentityGone) {
                     // For a gone target no process handle is opened, and IntPtr.Zero is passed to
                     // the restore instead.
                     if (process == IntPtr.Zero) process = budget.Process = GameAffinityJobNative.OpenRestore(record.Pid, record.Birth);
@@ -941,13 +941,13 @@ namespace PaviseApp
                         plannedFailure = "receipt-unreadable"; return false;
                     }
                     if (live == null) {
-                        if (target != 1) return GameAffinityJobNative.VerifyNeutral(job, out plannedFailure);
+                        if (targetProbe != Native.IdentityGone) return GameAffinityJobNative.VerifyNeutral(job, out plannedFailure);
                         return GameAffinityJobNative.ClearForGoneTarget(job, out plannedFailure);
                     }
                     if (!record.SameScope(live)) {
                         plannedFailure = "receipt-scope-changed"; return false;
                     }
-                    if (target != 1) {
+                    if (targetProbe != Native.IdentityGone) {
                         bool restorePending;
                         if (!live.TryThreadRecoveryPending(out restorePending)) {
                             plannedFailure = "thread-recovery-unconfirmed"; return false;
@@ -957,7 +957,7 @@ namespace PaviseApp
                         }
                     }
                     bool restored = GameAffinityJobNative.RestoreRecord(
-                        live, job, target == 1 ? IntPtr.Zero : process,
+                        live, job, targetProbe == Native.IdentityGone ? IntPtr.Zero : process,
                         out plannedFailure);
                     if (!restored) return false;
                     live.Phase = "neutral";
@@ -966,7 +966,7 @@ namespace PaviseApp
                     }
                     // For an exited target the receipt is removed inside the same operation once
                     // it is neutral.
-                    if (target == 1 && !GameAffinityJobReceiptStore.Remove(live.Name)) {
+                    if (targetProbe == Native.IdentityGone && !GameAffinityJobReceiptStore.Remove(live.Name)) {
                         plannedFailure = "receipt-remove";
                         return false;
                     }
