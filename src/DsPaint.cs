@@ -237,12 +237,12 @@ internal static class DsPaint
         // The sweep block is a third of the track, but never less than S(16).
         int zone = Math.Max(Theme.S(16), span / 3);
         if (phase < 0f) phase = 0f; else if (phase > 1f) phase = 1f;
-        // center is the block's left edge. With span 300 and zone 100, phase 0 puts it at x0 - 100
+        // left is the block's left edge. With span 300 and zone 100, phase 0 puts it at x0 - 100
         // and phase 1 at x1, so the block is fully clipped at both ends and slides in from the
         // left and out at the right.
-        int center = x0 - zone + (int)Math.Round(phase * (span + zone));
-        int from = Math.Max(x0, center);
-        int to   = Math.Min(x1, center + zone);
+        int left = x0 - zone + (int)Math.Round(phase * (span + zone));
+        int from = Math.Max(x0, left);
+        int to   = Math.Min(x1, left + zone);
         if (to <= from) return;
         using var pen = new Pen(Col.Alpha(accent, DsAlpha.BusySweep), w);
         g.DrawLine(pen, from, y, to, y);
