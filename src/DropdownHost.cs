@@ -128,10 +128,8 @@ internal sealed class DropdownHost : IDisposable
         // strip.
         if (!ReferenceEquals(next, menu)) return;
         closeOnClick = false;
-        Size preferredSize = next.Size;
         // Measure/place in screen space, then convert to owner coordinates.
-        Rectangle requestedPlacement = Placement(preferredSize);
-        Rectangle placement = LastPlacement = requestedPlacement;
+        Rectangle placement = LastPlacement = Placement(next.Size);
         // The strip is shrunk to the clamped placement so an oversized menu fits the work area.
         if (next.Size != placement.Size) next.Size = placement.Size;
         // Show takes owner-client coordinates, so the screen placement is converted. A failing
