@@ -202,12 +202,12 @@ namespace PaviseApp
         { if(preferred!=0UL && pool.Count(x=>(x&preferred)==x)>=count)return preferred;
           // A single domain gives no choice, so no domain filter is applied.
           if(domains==null || domains.Length<2)return 0UL;
-          ulong selected=0UL;int sharedFavored=-1,available=-1;
+          ulong selected=0UL;int selectedFavored=-1,selectedSize=-1;
           foreach(ulong domain in domains) { if(domain==0UL)continue; ulong[] inside=pool.Where(x=>(x&domain)==x).ToArray();
             if(inside.Length < count) continue;
             int favoredCount=inside.Count(x=>(x&favored)!=0UL);
-            if(favoredCount>sharedFavored || (favoredCount==sharedFavored && inside.Length>available))
-            { selected=domain;sharedFavored=favoredCount;available=inside.Length; }
+            if(favoredCount>selectedFavored || (favoredCount==selectedFavored && inside.Length>selectedSize))
+            { selected=domain;selectedFavored=favoredCount;selectedSize=inside.Length; }
           }
           return selected; }
     }
