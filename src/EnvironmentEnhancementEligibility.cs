@@ -20,10 +20,10 @@ namespace PaviseApp {
             if (total == 0UL || available > total || (installed != 0UL && installed < total)) { return false; }
             // With installed unknown, total must reach 31 GiB, as usable memory reads below
             // installed.
-            bool installedMemory = installed != 0UL ? installed >= 32UL * GiB : total >= 31UL * GiB;
+            bool enoughInstalled = installed != 0UL ? installed >= 32UL * GiB : total >= 31UL * GiB;
             // For example, a total of 64 GiB needs 16 GiB available, and a total of 32 GiB needs 8
             // GiB.
-            return installedMemory && available >= 8UL * GiB && available >= total / 4UL;
+            return enoughInstalled && available >= 8UL * GiB && available >= total / 4UL;
         }
         internal static MemorySnapshot Sample() {
             // Length must hold the struct size before the call.
