@@ -160,18 +160,18 @@ namespace PaviseApp
                     image = null;
                 }
                 return true;
-            } catch (Exception error2) {
+            } catch (Exception ex) {
                 // The file is already saved. A memory or GDI+ failure while caching still counts
                 // as success, and other errors propagate.
                 if (committed) {
-                    if (error2 is OutOfMemoryException || error2 is System.Runtime.InteropServices.ExternalException)
+                    if (ex is OutOfMemoryException || ex is System.Runtime.InteropServices.ExternalException)
                         return true;
                     throw;
                 }
-                if (!IsFileOrImageError(error2)) throw;
+                if (!IsFileOrImageError(ex)) throw;
                 // InvalidDataException messages from ReadCover are user-facing and passed through.
                 // Other file or image errors get a generic message.
-                error = error2 is InvalidDataException ? error2.Message : "无法保存封面，请选择有效的 PNG、JPG 或 BMP 图片。";
+                error = ex is InvalidDataException ? ex.Message : "无法保存封面，请选择有效的 PNG、JPG 或 BMP 图片。";
                 return false;
             } finally {
                 if (image != null) image.Dispose();
@@ -191,8 +191,8 @@ namespace PaviseApp
                     if (Directory.Exists(Path.GetDirectoryName(path))) File.Delete(path);
                     Invalidate(path);
                     return true;
-                } catch (Exception error2) {
-                    if (!IsFileOrImageError(error2)) throw;
+                } catch (Exception ex) {
+                    if (!IsFileOrImageError(ex)) throw;
                     error = "无法恢复默认封面，请稍后重试。";
                     return false;
                 }
