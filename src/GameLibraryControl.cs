@@ -106,8 +106,8 @@ namespace PaviseApp
             // paint.
             if (Width < 3 || Height < 3)
                 return;
-            Graphics gSystems = e.Graphics;
-            gSystems.SmoothingMode = SmoothingMode.AntiAlias;
+            Graphics g = e.Graphics;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
             Rectangle r = new Rectangle(0, 0, Width - 1, Height - 1);
             Color accent = Attention ? Theme.Warning : Theme.Accent;
             Color textColor = Attention ? Theme.Warning : expanded ? Theme.Fg : Theme.Dim;
@@ -117,16 +117,16 @@ namespace PaviseApp
             using (GraphicsPath path = Theme.TechPath(r, Theme.S(6)))
             {
                 using (LinearGradientBrush b = new LinearGradientBrush(r, baseFill, Theme.Card, LinearGradientMode.Horizontal))
-                    gSystems.FillPath(b, path);
+                    g.FillPath(b, path);
                 using (Pen p = new Pen(expanded || Attention ? Col.Alpha(accent, 125) : Theme.Stroke))
-                    gSystems.DrawPath(p, path);
+                    g.DrawPath(p, path);
             }
             using (SolidBrush b = new SolidBrush(Col.Alpha(accent, expanded || Attention ? 255 : 135)))
-                gSystems.FillPolygon(b, new Point[] { new Point(0, Theme.S(8)), new Point(Theme.S(3), Theme.S(5)), new Point(Theme.S(3), Height - Theme.S(8)), new Point(0, Height - Theme.S(5)) });
-            Glyphs.Draw(gSystems, Attention ? "lol" : "settings", new Rectangle(Theme.S(13), (Height - Theme.S(15)) / 2, Theme.S(15), Theme.S(15)), Attention ? accent : expanded ? Theme.Accent : Theme.Dim);
+                g.FillPolygon(b, new Point[] { new Point(0, Theme.S(8)), new Point(Theme.S(3), Theme.S(5)), new Point(Theme.S(3), Height - Theme.S(8)), new Point(0, Height - Theme.S(5)) });
+            Glyphs.Draw(g, Attention ? "lol" : "settings", new Rectangle(Theme.S(13), (Height - Theme.S(15)) / 2, Theme.S(15), Theme.S(15)), Attention ? accent : expanded ? Theme.Accent : Theme.Dim);
             // Text sits between the glyph on the left and the chevron on the right; Math.Max keeps
             // the width at least 1 on narrow buttons.
-            TextRenderer.DrawText(gSystems, Text, Font, new Rectangle(Theme.S(38), 0, Math.Max(1, Width - Theme.S(74)), Height), textColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, Text, Font, new Rectangle(Theme.S(38), 0, Math.Max(1, Width - Theme.S(74)), Height), textColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             // direction 1 draws a downward chevron while collapsed and -1 an upward one while
             // expanded.
             int cx = Width - Theme.S(19), cy = Height / 2, direction = expanded ? -1 : 1;
@@ -134,10 +134,10 @@ namespace PaviseApp
             {
                 // Modal mode draws a right-pointing chevron instead.
                 if (modalPresentation)
-                    gSystems.DrawLines(p, new Point[] { new Point(cx - Theme.S(2), cy - Theme.S(4)), new Point(cx + Theme.S(2), cy), new Point(cx - Theme.S(2), cy + Theme.S(4)) });
+                    g.DrawLines(p, new Point[] { new Point(cx - Theme.S(2), cy - Theme.S(4)), new Point(cx + Theme.S(2), cy), new Point(cx - Theme.S(2), cy + Theme.S(4)) });
                 else
-                    gSystems.DrawLines(p, new Point[] { new Point(cx - Theme.S(4), cy - direction * Theme.S(2)), new Point(cx, cy + direction * Theme.S(2)), new Point(cx + Theme.S(4), cy - direction * Theme.S(2)) });
-                if (WantsFocusCue) ControlPaint.DrawFocusRectangle(gSystems, Rectangle.Inflate(r, -Theme.S(4), -Theme.S(4)), Theme.Accent, baseFill);
+                    g.DrawLines(p, new Point[] { new Point(cx - Theme.S(4), cy - direction * Theme.S(2)), new Point(cx, cy + direction * Theme.S(2)), new Point(cx + Theme.S(4), cy - direction * Theme.S(2)) });
+                if (WantsFocusCue) ControlPaint.DrawFocusRectangle(g, Rectangle.Inflate(r, -Theme.S(4), -Theme.S(4)), Theme.Accent, baseFill);
             }
         }
     }
