@@ -57,37 +57,37 @@ namespace PaviseApp
             AccessibleRole = AccessibleRole.ListItem;
             moreButton = new GameCardMenuButton { Name = "gameMore", TabStop = true, Bg = Theme.Inset };
             // Selecting on MouseDown makes the tile selected before the menu opens on Click.
-            moreButton.MouseDown += (sender, event_args) =>
+            moreButton.MouseDown += (sender, e) =>
             {
                 if (SelectionRequested != null) SelectionRequested(this, EventArgs.Empty);
             };
-            moreButton.Enter += (sender, event_args) =>
+            moreButton.Enter += (sender, e) =>
             {
                 if (SelectionRequested != null) SelectionRequested(this, EventArgs.Empty);
             };
-            moreButton.KeyDown += (sender, event_args) =>
+            moreButton.KeyDown += (sender, e) =>
             {
                 // Delegate navigation keys from the inner buttons to the tile.
-                if (!DsKeys.IsActivation(event_args.KeyCode)) OnKeyDown(event_args);
+                if (!DsKeys.IsActivation(e.KeyCode)) OnKeyDown(e);
             };
-            moreButton.Click += (sender, event_args) =>
+            moreButton.Click += (sender, e) =>
             {
                 if (MoreRequested != null) MoreRequested(this, EventArgs.Empty);
             };
             configurationButton = new GameLibraryConfigurationButton { Name = "gameConfiguration", TabIndex = 1, Visible = false };
-            configurationButton.Click += (sender, event_args) =>
+            configurationButton.Click += (sender, e) =>
             {
                 if (ConfigurationRequested != null) ConfigurationRequested(this, EventArgs.Empty);
                 // Opening advanced tuning forces a fresh check, skipping the throttle.
                 QueueAddonNoticeInspection(true);
             };
-            configurationButton.Enter += (sender, event_args) =>
+            configurationButton.Enter += (sender, e) =>
             {
                 if (SelectionRequested != null) SelectionRequested(this, EventArgs.Empty);
             };
-            configurationButton.KeyDown += (sender, event_args) =>
+            configurationButton.KeyDown += (sender, e) =>
             {
-                if (!DsKeys.IsActivation(event_args.KeyCode)) OnKeyDown(event_args);
+                if (!DsKeys.IsActivation(e.KeyCode)) OnKeyDown(e);
             };
             Controls.Add(moreButton);
             Controls.Add(configurationButton);
@@ -618,7 +618,7 @@ namespace PaviseApp
         {
             // 30000 ms matches the 30-second throttle set after each kept result.
             addonNoticeTimer = new Timer { Interval = 30000 };
-            addonNoticeTimer.Tick += (sender, event_args) => { QueueAddonNoticeInspection(false); };
+            addonNoticeTimer.Tick += (sender, e) => { QueueAddonNoticeInspection(false); };
         }
 
         /// <summary>
