@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using ST = PaviseApp.PerformanceTuning;
 
 namespace PaviseApp
 {
@@ -704,7 +703,7 @@ namespace PaviseApp
             if (!force && DateTime.UtcNow < nextAddonNoticeUtc) return;
             // Session and key are captured here so a failure is charged to the session and profile
             // the job started under, even if either changes before the worker finishes.
-            long session = ST.RecoveryCycleSerial;
+            long session = PerformanceTuning.RecoveryCycleSerial;
             // The failure budget is static, so every tile showing the same key shares it; once it
             // refuses, no worker is queued.
             if (!addonNoticeFailures.Allowed(0, session, addonNoticeKey, "notice")) return;
