@@ -371,16 +371,16 @@ namespace PaviseApp {
                 return false;
             }
             PolicyItem item = PolicyCatalog.ItemOf(key);
-            bool text = key == "LabCpuIdleStrategyV1" || item != null && item.Kind == PolicyValueKind.Choice;
+            bool textSetting = key == "LabCpuIdleStrategyV1" || item != null && item.Kind == PolicyValueKind.Choice;
             bool valid = key == "LabCpuIdleStrategyV1" ? Array.IndexOf(LabStrategies, value) >= 0 : item != null ? item.Accepts(value) : value == "0" || value == "1";
             if (!valid) {
                 detail = PerformancePolicy.Text("配置值无效，未修改", "Invalid value; unchanged");
                 return false;
             }
             // An unset value counts as changed.
-            bool changed = text ? Settings.LoadStr(key, "") != value : Settings.Load(key, value != "1") != (value == "1");
+            bool changed = textSetting ? Settings.LoadStr(key, "") != value : Settings.Load(key, value != "1") != (value == "1");
             // Both durable saves read the value back.
-            bool saved = text ? Settings.SaveStrDurable(key, value) : Settings.SaveDurable(key, value == "1");
+            bool saved = textSetting ? Settings.SaveStrDurable(key, value) : Settings.SaveDurable(key, value == "1");
             if (!saved) {
                 detail = PerformancePolicy.Text("配置保存失败", "Preference could not be saved");
                 return false;
