@@ -684,7 +684,7 @@ namespace PaviseApp
                     throw new InvalidDataException("Native original resource fields differ");
                 new GameNvRecoveryIdentity(record["plan_text"], original.PlanHash,
                     path, original.ImageHash);
-                foreach (uint id in new uint[] {0x1057EB71u,0x20C1221Eu})
+                foreach (uint id in new uint[] {GameNvPrelaunchPlan.PStateId,GameNvPrelaunchPlan.OpenGlId})
                 {
                     string hex = id.ToString("X8");
                     // Fields are keyed by the 8-digit uppercase hex ID, for example
