@@ -12,7 +12,7 @@ namespace PaviseApp
 {
     internal sealed class GameNvProfileLease : IDisposable
     {
-        private static readonly uint[] ids = { 0x1057EB71, 0x20C1221E };
+        private static readonly uint[] ids = { GameNvPrelaunchPlan.PStateId, GameNvPrelaunchPlan.OpenGlId };
         private readonly IGameNvProfileWriter backend;
         private readonly IGameNvRuntimeAdmission admission;
         private readonly GameNvNativeAuthority nativeAuthority;
@@ -152,7 +152,7 @@ namespace PaviseApp
                             GameNvProfilePolicy.Evaluate(id, profileValue, original);
                     else
                         decision = new GameNvProfileDecision(plan.Members[
-                            id == 0x1057EB71 ? GameNvMember.PState : GameNvMember.OpenGl],
+                            id == GameNvPrelaunchPlan.PStateId ? GameNvMember.PState : GameNvMember.OpenGl],
                             GameNvProfilePolicy.Source(original));
                     decisions.Add(id, decision);
                     if (decision.State == GameNvPending.Ready)

@@ -33,7 +33,7 @@ namespace PaviseApp {
             if (source == GameNvValueSource.ProfileUser) return new GameNvProfileDecision(GameNvPending.UserPreference, source);
             // Only for this setting id, any other predefined profile value is a profile rule that
             // is kept; the inspection roll-up reports it as ProfileRule.
-            if (id == 0x20C1221E && source == GameNvValueSource.ProfilePredefined)
+            if (id == GameNvPrelaunchPlan.OpenGlId && source == GameNvValueSource.ProfilePredefined)
                 return new GameNvProfileDecision(GameNvPending.ProfileRule, source);
             return new GameNvProfileDecision(GameNvPending.Ready, source);
         }
