@@ -70,8 +70,8 @@ internal sealed class GameNvNativeAuthority : IDisposable {
     // True only after the authority has been disposed and its owner pin released.
     internal bool ResourcesClosed { get { return disposed && ownerPin == null; } }
 
-    GameNvNativeAuthority(GameNvCanonicalStore root, GameNvRecoveryIdentity cleanup) {
-        store = root; recoveryOnly = cleanup;
+    GameNvNativeAuthority(GameNvCanonicalStore canonicalStore, GameNvRecoveryIdentity original) {
+        store = canonicalStore; recoveryOnly = original;
         using (Process process = Process.GetCurrentProcess()) session = process.SessionId;
         ownerPin = store.PinNativeOwner();
     }
