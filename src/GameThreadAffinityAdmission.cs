@@ -204,9 +204,9 @@ namespace PaviseApp {
       thread.Birth = birth;
       // With a zero timeout, WAIT_OBJECT_0 (0) means the thread has exited and WAIT_TIMEOUT
       // (0x102) means it is still running. Any other result leaves liveness unknown.
-      uint stateFence = Native.WaitForSingleObject(thread.Handle, 0);
-      if (stateFence == 0) return ThreadRead.Gone;       // signaled: exited
-      if (stateFence != 0x102) {
+      uint wait = Native.WaitForSingleObject(thread.Handle, 0);
+      if (wait == 0) return ThreadRead.Gone;       // signaled: exited
+      if (wait != 0x102) {
         reason = "game-thread-affinity-thread-unconfirmed:" + thread.Tid;
         return ThreadRead.Unconfirmed;
       }
@@ -261,9 +261,9 @@ namespace PaviseApp {
       }
       // This second poll comes after the mask and cpu-set reads, so Known means the thread was
       // still running when they finished.
-      stateFence = Native.WaitForSingleObject(thread.Handle, 0);
-      if (stateFence == 0) return ThreadRead.Gone;       // signaled: exited
-      if (stateFence != 0x102) {
+      wait = Native.WaitForSingleObject(thread.Handle, 0);
+      if (wait == 0) return ThreadRead.Gone;       // signaled: exited
+      if (wait != 0x102) {
         reason = "game-thread-affinity-thread-unconfirmed:" + thread.Tid;
         return ThreadRead.Unconfirmed;
       }
