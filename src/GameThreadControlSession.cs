@@ -696,7 +696,7 @@ namespace PaviseApp
 
         internal bool Tick()
         {
-            bool reportHandleFault;
+            bool verified;
             try
             {
                 bool result = TickCore();
@@ -706,7 +706,7 @@ namespace PaviseApp
                     Monitor.Enter(sync, ref lockTaken);
                     // handleFault is read under the lock. A pass that verified everything still
                     // reports false if a handle failed to close.
-                    reportHandleFault = result && !handleFault;
+                    verified = result && !handleFault;
                 }
                 finally
                 {
@@ -728,7 +728,7 @@ namespace PaviseApp
                     }
                 }
             }
-            return reportHandleFault;
+            return verified;
         }
 
         private bool TickCore()
