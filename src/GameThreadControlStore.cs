@@ -24,7 +24,7 @@ namespace PaviseApp
         private readonly string nonce;
         private readonly string scopeHash;
         private readonly Action requireSource;
-        private FileStream writer;
+        private FileStream lockFile;
 
         internal GameThreadControlStore(string root, HardThreadTarget target, string nonce, string scopeHash, Action requireSource)
         {
@@ -48,7 +48,7 @@ namespace PaviseApp
             // FileShare.None on the lock file is what keeps stores apart. A second store or a
             // CleanupSettled for the same session fails with IOException while this handle is
             // open, and Dispose releases it.
-            writer = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            lockFile = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         }
 
         private static bool Digest(string value)
@@ -82,7 +82,7 @@ namespace PaviseApp
 
         public GameThreadControlJournal Load()
         {
-            if (writer == null) throw new ObjectDisposedException("统一线程账本");
+            if (lockFile == null) throw new ObjectDisposedException("统一线程账本");
             requireSource();
             NoReparse(path);
             // With no file yet, this returns a fresh journal bound to this store's target, nonce
@@ -672,7 +672,7 @@ namespace PaviseApp
 
         public void Dispose()
         {
-            if (writer != null) { writer.Dispose(); writer = null; }
+            if (lockFile != null) { lockFile.Dispose(); lockFile = null; }
         }
     }
 }
