@@ -87,8 +87,8 @@ namespace PaviseApp
                         }
                         break;
                     case "white":
-                        RectangleF whitePath = new RectangleF(ox + 3.5f * u, oy + 3.5f * u, 17f * u, 17f * u);
-                        using (GraphicsPath path = Theme.Rounded(Rectangle.Round(whitePath), (int)(4f * u)))
+                        RectangleF whiteRect = new RectangleF(ox + 3.5f * u, oy + 3.5f * u, 17f * u, 17f * u);
+                        using (GraphicsPath path = Theme.Rounded(Rectangle.Round(whiteRect), (int)(4f * u)))
                         g.DrawPath(p, path);
                         g.DrawLines(p, new PointF[] { P(ox, oy, u, 8.5f, 12), P(ox, oy, u, 11, 15), P(ox, oy, u, 16, 8.5f) });
                         break;
