@@ -16,7 +16,7 @@ namespace PaviseApp {
         /// </summary>
         private const int MaximumLedgerBytes = 1048576;
         private readonly string root;
-        private FileStream writer;
+        private FileStream sessionWriter;
         private FileStream rootWriter;
         private bool disposed;
         private Guid session;
@@ -117,14 +117,14 @@ namespace PaviseApp {
                 throw new InvalidOperationException(
                     "store belongs to another original session");
             }
-            if (writer == null) {
+            if (sessionWriter == null) {
                 string lockPath = Path.Combine(root, "hard-thread-" +
                     target.SessionId.ToString("N") + ".lock");
                 if (File.Exists(lockPath) &&
                     (File.GetAttributes(lockPath) & FileAttributes.ReparsePoint) != 0) {
                     throw new IOException("reparse lock refused");
                 }
-                writer = new FileStream(lockPath, FileMode.OpenOrCreate,
+                sessionWriter = new FileStream(lockPath, FileMode.OpenOrCreate,
                     FileAccess.ReadWrite, FileShare.None);
                 session = target.SessionId;
             }
@@ -1052,8 +1052,8 @@ namespace PaviseApp {
             encodedReceipts.Clear();
             ResetReceiptEncoder();
             List<Exception> failures = new List<Exception>();
-            if (writer != null) {
-                try { writer.Dispose(); writer = null; } catch (Exception error) { failures.Add(error); }
+            if (sessionWriter != null) {
+                try { sessionWriter.Dispose(); sessionWriter = null; } catch (Exception error) { failures.Add(error); }
             }
             if (rootWriter != null) {
                 try { rootWriter.Dispose(); rootWriter = null; } catch (Exception error) { failures.Add(error); }
