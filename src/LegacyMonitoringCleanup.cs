@@ -25,7 +25,7 @@ namespace PaviseApp
             // Only the first call ever queues work; later calls return even after that run has
             // finished.
             if (Interlocked.Exchange(ref queued, 1) != 0) return;
-            ThreadPool.QueueUserWorkItem(param0 =>
+            ThreadPool.QueueUserWorkItem(state =>
             {
                 try
                 {
