@@ -221,10 +221,10 @@ namespace PaviseApp
         internal bool WaitForRestore(int timeoutMs)
         {
             Queue(new LaboratorySelection());
-            var gate2 = System.Diagnostics.Stopwatch.StartNew();
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             // Timeout is measured from entry. Monitor.Wait releases the lock and is woken by the
             // loop's PulseAll.
-            lock (gate) while (!restored) { int remaining = Math.Max(0, timeoutMs - (int)gate2.ElapsedMilliseconds); if (remaining == 0) { ReportRecoveryWait(); return false; } Monitor.Wait(gate, remaining); }
+            lock (gate) while (!restored) { int remaining = Math.Max(0, timeoutMs - (int)stopwatch.ElapsedMilliseconds); if (remaining == 0) { ReportRecoveryWait(); return false; } Monitor.Wait(gate, remaining); }
             return true;
         }
 
