@@ -630,24 +630,24 @@ namespace PaviseApp
             GpuIrqState st = new GpuIrqState();
             if (string.IsNullOrEmpty(raw)) return st;
             string[] p = raw.Split('|');
-            int p1;
+            int phase;
             ulong target, region, seen;
             double baseline;
-            long checksv;
+            long checkedTicks;
             // Exactly eleven fields and a phase of 0–6 are required. Anything else yields a fresh
             // default state, which reads as not tracking anything.
             if (p.Length != 11 || p[0] != "1"
-                || !int.TryParse(p[1], NumberStyles.None, CultureInfo.InvariantCulture, out p1) || p1 < 0 || p1 > 6
+                || !int.TryParse(p[1], NumberStyles.None, CultureInfo.InvariantCulture, out phase) || phase < 0 || phase > 6
                 || !ulong.TryParse(p[6], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out target)
                 || !ulong.TryParse(p[7], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out region)
                 || !ulong.TryParse(p[8], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out seen)
                 || !double.TryParse(p[9], NumberStyles.Float, CultureInfo.InvariantCulture, out baseline)
-                || !long.TryParse(p[10], NumberStyles.None, CultureInfo.InvariantCulture, out checksv)) return st;
+                || !long.TryParse(p[10], NumberStyles.None, CultureInfo.InvariantCulture, out checkedTicks)) return st;
             try
             { st.DeviceId = Uri.UnescapeDataString(p[2]); st.DeviceName = Uri.UnescapeDataString(p[3]);
               st.DriverVersion = Uri.UnescapeDataString(p[4]); st.Reason = Uri.UnescapeDataString(p[5]); }
             catch { return new GpuIrqState(); }
-            st.Phase = (GpuIrqPhase)p1; st.Target = target; st.Region = region; st.Seen = seen; st.BaselineP99 = baseline; st.CheckedTicks = checksv;
+            st.Phase = (GpuIrqPhase)phase; st.Target = target; st.Region = region; st.Seen = seen; st.BaselineP99 = baseline; st.CheckedTicks = checkedTicks;
             return st;
         }
     }
