@@ -407,7 +407,7 @@ namespace PaviseApp
                     {
                         st.Phase = GpuIrqPhase.Applied; st.Reason = "";
                         r.Outcome = GpuIrqOutcome.Verified;
-                        Logger.Log(string.Format(Lang.T("log.irqcheck.verified", 0), st.DeviceName, MaskText(st.Target)));
+                        Logger.Log(string.Format(Lang.T("log.irqcheck.verified", LangId.Zh), st.DeviceName, MaskText(st.Target)));
                     }
                     else
                     {
@@ -418,7 +418,7 @@ namespace PaviseApp
                         AddFuse(st.DeviceId, st.DriverVersion);
                         st.Phase = GpuIrqPhase.RolledBack; st.Reason = why;
                         r.Outcome = GpuIrqOutcome.RolledBack; r.Detail = Lang.T(why) + (restored ? "" : " · " + Lang.T("irqcheck.restorefailed"));
-                        Logger.Warn(string.Format(Lang.T("log.irqcheck.rolledback", 0), st.DeviceName, Lang.T(why, 0)));
+                        Logger.Warn(string.Format(Lang.T("log.irqcheck.rolledback", LangId.Zh), st.DeviceName, Lang.T(why, LangId.Zh)));
                     }
                     Save(st);
                     return r;
@@ -454,7 +454,7 @@ namespace PaviseApp
                                 // the next pass compares against it, so it must be stored together
                                 // with Pending.
                                 st.Phase = GpuIrqPhase.Pending; st.DeviceId = gpu.DeviceId; st.DriverVersion = gpu.DriverVersion; st.Target = r.Target; st.BaselineP99 = gpu.P99Us; st.Reason = "";
-                                Logger.Log(string.Format(Lang.T("log.irqcheck.scheduled", 0), gpu.Name, MaskText(gpu.Seen), MaskText(r.Target)));
+                                Logger.Log(string.Format(Lang.T("log.irqcheck.scheduled", LangId.Zh), gpu.Name, MaskText(gpu.Seen), MaskText(r.Target)));
                             }
                         }
                         break;
