@@ -131,18 +131,18 @@ namespace PaviseApp {
       try {
         var p = raw.Split(';');
         if (p.Length != 6 || p[0] != "1" || (p[1] != "nv" && p[1] != "amd")) return false;
-        long a, b, c;
-        if (!long.TryParse(p[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out a) ||
-            !long.TryParse(p[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out b) ||
-            !long.TryParse(p[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out c)) return false;
+        long original, applied, context;
+        if (!long.TryParse(p[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out original) ||
+            !long.TryParse(p[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out applied) ||
+            !long.TryParse(p[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out context)) return false;
         // The decoder is strict, so invalid UTF-8 throws and is reported as an undecodable receipt
         // by the catch.
         string id = new UTF8Encoding(false, true).GetString(Convert.FromBase64String(p[2]));
         // Original may be -1 for NVIDIA clocks, but it must never exceed Applied, and Applied must
         // be positive.
-        if (id.Length == 0 || id.Length > 1024 || b <= 0 || a > b)
+        if (id.Length == 0 || id.Length > 1024 || applied <= 0 || original > applied)
           return false;
-        r = new Receipt { Device = new Sample { Vendor = p[1], Id = id, Context = c }, Original = a, Applied = b };
+        r = new Receipt { Device = new Sample { Vendor = p[1], Id = id, Context = context }, Original = original, Applied = applied };
         return true;
       } catch { return false; }
     }
