@@ -478,10 +478,10 @@ namespace PaviseApp {
           uint architecture; if (key == PowerKey) return PowerMode(gpu, out architecture) == 0 && architecture == 1;
           if (Architecture(gpu, out architecture) != 0 || architecture < 5 || architecture == uint.MaxValue) return false;
           uint memory; if (Clock(gpu, 2u, out memory) != 0) return false;
-          uint count = 0; int list = SupportedClocks(gpu, memory, ref count, null);
+          uint count = 0; int result = SupportedClocks(gpu, memory, ref count, null);
           // The size query with a null buffer may return 0 or 7 while still filling count. The
           // count is capped before allocating.
-          if (list != 0 && list != 7 || count == 0 || count > 4096) return false;
+          if (result != 0 && result != 7 || count == 0 || count > 4096) return false;
           uint[] clocks = new uint[count];
           if (SupportedClocks(gpu, memory, ref count, clocks) != 0) return false;
           // The target maximum must appear among the supported graphics clocks at the current
