@@ -214,7 +214,7 @@ namespace PaviseApp
             }
             // Sorted by worst single DPC, descending, and cut to the five worst.
             outs.Sort(delegate(SlowDriver a, SlowDriver b) { return b.MaxUs.CompareTo(a.MaxUs); });
-            if (outs.Count > 5) outs.RemoveRange(5, outs.Count - 5);
+            if (outs.Count > SlowLimit) outs.RemoveRange(SlowLimit, outs.Count - SlowLimit);
             return outs;
         }
 
@@ -306,7 +306,7 @@ namespace PaviseApp
                 if (st.Phase == GpuIrqPhase.Pending) { r.Outcome = AwaitingReboot(st) ? GpuIrqOutcome.AwaitingReboot : GpuIrqOutcome.NeedsVerification; return r; }
                 string trouble;
                 InterruptAttributionResult res = Capture(cancelled, progress, out trouble,
-                    Math.Max(1000, Math.Min(120 * 1000, windowMs)));
+                    Math.Max(1000, Math.Min(CheckSeconds * 1000, windowMs)));
                 if (cancelled != null && cancelled()) { r.Outcome = GpuIrqOutcome.Cancelled; return r; }
                 if (res == null || !res.Ok || res.Lossy || res.Incomplete) { r.Outcome = (cancelled != null && cancelled()) ? GpuIrqOutcome.Cancelled : GpuIrqOutcome.Failed; r.Detail = res == null ? trouble : Lang.T("irqcheck.lossy"); return r; }
                 List<IrqDevice> devices = Devices();
@@ -503,7 +503,7 @@ namespace PaviseApp
             Settings.SaveStr(StateKey, state.Encode());
         }
 
-        static InterruptAttributionResult Capture(Func<bool> cancelled, Action<float> progress, out string error, int windowMs = 120000)
+        static InterruptAttributionResult Capture(Func<bool> cancelled, Action<float> progress, out string error, int windowMs = CheckSeconds * 1000)
         { error = ""; InterruptAttribution a = new InterruptAttribution();
             try { if (!a.Start()) { error = InterruptAttribution.StartFailureText(a); return null; }
                 Stopwatch s = Stopwatch.StartNew();
