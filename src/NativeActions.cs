@@ -208,10 +208,10 @@ WriteCfg(assembly, target, 2, 3);
  /// </summary>
  internal static string LegacyDefenderRestoreScript(string value)
  {
-  string[] p = (value ?? "").Split(','); bool d, r;
-  if (p.Length != 2 || !bool.TryParse(p[0], out d) || !bool.TryParse(p[1], out r)) return null;
-  if (d && r) return "";
-  return "Set-MpPreference" + (d ? "" : " -DisableRealtimeMonitoring $false") + (r ? "" : " -DisableBehaviorMonitoring $false") + " -ErrorAction Stop";
+  string[] p = (value ?? "").Split(','); bool realtimeDisabled, behaviorDisabled;
+  if (p.Length != 2 || !bool.TryParse(p[0], out realtimeDisabled) || !bool.TryParse(p[1], out behaviorDisabled)) return null;
+  if (realtimeDisabled && behaviorDisabled) return "";
+  return "Set-MpPreference" + (realtimeDisabled ? "" : " -DisableRealtimeMonitoring $false") + (behaviorDisabled ? "" : " -DisableBehaviorMonitoring $false") + " -ErrorAction Stop";
  }
         /// <summary>
         /// Makes a PowerShell single-quoted literal. Inner quotes are doubled and null becomes ''.
