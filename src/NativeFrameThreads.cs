@@ -106,13 +106,13 @@ namespace PaviseApp
             if (process == IntPtr.Zero) return false;
             try
             {
-                long created, exited;
-                ulong kernel;
+                long created, cpu;
+                ulong cycles;
                 UIntPtr min, max;
                 uint flags;
                 // Creation time is checked again on this handle because the pid could be reused
                 // after ProcessState closed its own.
-                return Native.QueryProcessSample(process, out created, out exited, out kernel)
+                return Native.QueryProcessSample(process, out created, out cpu, out cycles)
                     && created == birth
                     && GetProcessWorkingSetSizeEx(process, out min, out max, out flags)
                     && (flags & QUOTA_LIMITS_HARDWS_MAX_ENABLE) != 0;
