@@ -352,10 +352,10 @@ namespace PaviseApp
             if (process == IntPtr.Zero) return null;
             try {
                 long processBirth, processCpu;
-                ulong owner;
+                ulong cycles;
                 // Refused when the process behind this id was created at a different time than
                 // birth.
-                if (!Native.QueryProcessSample(process, out processBirth, out processCpu, out owner) ||
+                if (!Native.QueryProcessSample(process, out processBirth, out processCpu, out cycles) ||
                     processBirth != birth)
                     return null;
                 // These three lists stay index-aligned, one entry per role in input order.
