@@ -386,7 +386,7 @@ namespace PaviseApp
                 }
                 // Require one coherent process generation across birth, CPU,
                 // and ownership reads, and across every role conversion above.
-                if (Native.QueryProcessIdentityState(process, birth) != 0) return null;
+                if (Native.QueryProcessIdentityState(process, birth) != Native.IdentityMatch) return null;
                 return new ThreadTimes { Creation = birth, ProcessCpu = processCpu,
                     Ticks = AutoCores.NowTicks, Ids = ids.ToArray(), Created = created.ToArray(),
                     Cpu = cpu.ToArray() };
