@@ -383,16 +383,16 @@ namespace PaviseApp {
                     primaryDomain = domain;
                 }
             }
-            ulong[] reserved = input.Physical.Where(delegate (ulong x) {
+            ulong[] remaining = input.Physical.Where(delegate (ulong x) {
                 return (x & input.Allowed) != 0UL && (x & (input.Reserved | primaryCore)) == 0UL;
             }).ToArray();
             // Four cores must remain outside the primary and reserved cores. Two become the pool
             // and at least two stay for ordinary work.
-            if (reserved.Length < 4) {
+            if (remaining.Length < 4) {
                 reason = "主核及辅助双核之外不足两个普通物理核";
                 return false;
             }
-            ulong[] performance = reserved.Where(delegate (ulong x) {
+            ulong[] performance = remaining.Where(delegate (ulong x) {
                 return input.Performance == 0UL || (x & input.Performance) == x;
             }).ToArray();
             if (performance.Length < PreferredCoreCount) {
