@@ -369,16 +369,16 @@ namespace PaviseApp {
             if (primaryCore == 0UL) {
                 return false;
             }
-            ulong duplicates = 0UL, primaryDomain = 0UL;
+            ulong covered = 0UL, primaryDomain = 0UL;
             foreach (ulong domain in input.Domains ?? new ulong[0]) {
                 // Each domain must be non-empty and inside the known cores. It must not overlap an
                 // earlier domain or split a physical core.
-                if (domain == 0UL || (domain & duplicates) != 0UL || (domain & ~all) != 0UL ||
+                if (domain == 0UL || (domain & covered) != 0UL || (domain & ~all) != 0UL ||
                     input.Physical.Any(delegate (ulong x) { return (x & domain) != 0UL && (x & domain) != x; })) {
                     reason = "缓存域拓扑冲突";
                     return false;
                 }
-                duplicates |= domain;
+                covered |= domain;
                 if ((primaryCore & domain) == primaryCore) {
                     primaryDomain = domain;
                 }
