@@ -241,9 +241,9 @@ namespace PaviseApp
                 int end = start;
                 int bytes = 0;
                 while (end < message.Length) {
-                    char current = message[end];
-                    bool pair = char.IsHighSurrogate(current) && end + 1 < message.Length && char.IsLowSurrogate(message[end + 1]);
-                    int cost = pair ? 4 : (current < 128 ? 1 : (current < 2048 ? 2 : 3));
+                    char ch = message[end];
+                    bool pair = char.IsHighSurrogate(ch) && end + 1 < message.Length && char.IsLowSurrogate(message[end + 1]);
+                    int cost = pair ? 4 : (ch < 128 ? 1 : (ch < 2048 ? 2 : 3));
                     // Each page stays 80 bytes under the limit to leave room for the page prefix.
                     // A surrogate pair counts as one 4-byte unit, so a pair is never split across
                     // pages. For example, 3000 three-byte characters make 9000 bytes; at 3920
