@@ -10,7 +10,7 @@ namespace PaviseApp
     /// already-admitted property work becomes due on each process-level pass.</summary>
     internal sealed class ThreadRuntimeCorrectionPolicy
     {
-        internal const long NormalInterval = 20000000L; // 2 seconds; FILETIME/XTime Ticks
+        internal const long NormalInterval = 20000000L; // 2 seconds; FILETIME/DateTime Ticks
         internal const long MaximumDelay = 300000000L;  // 30 seconds
         private const int MaximumProperties = 512;
         private readonly object gate = new object();
