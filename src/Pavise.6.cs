@@ -50,13 +50,13 @@ namespace PaviseApp
         private static readonly string[] Products = new string[] { "KOOK（开黑啦）", "YY 语音", "TeamSpeak", "Mumble", "Discord" };
 
         internal static bool IsVoiceChatProcess(string name, string imagePath) {
-            string lower = WhitelistRule.NormalizeName(name);
-            if (!ProcessNames.Contains(lower)) { return false; }
+            string normalized = WhitelistRule.NormalizeName(name);
+            if (!ProcessNames.Contains(normalized)) { return false; }
             string path = WhitelistRule.NormalizeImagePath(imagePath);
             if (path.Length < 4 || !char.IsLetter(path[0]) || path[1] != ':' || path[2] != '\\') { return false; }
             try {
                 return string.Equals(Path.GetExtension(path), ".exe", StringComparison.OrdinalIgnoreCase)
-                    && string.Equals(lower, Path.GetFileNameWithoutExtension(path), StringComparison.OrdinalIgnoreCase);
+                    && string.Equals(normalized, Path.GetFileNameWithoutExtension(path), StringComparison.OrdinalIgnoreCase);
             } catch {
                 return false;
             }
