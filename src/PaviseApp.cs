@@ -130,8 +130,8 @@ namespace PaviseApp {
         }
       }
       using (ManagementObject store = new ManagementObject(scope, new ManagementPath("BcdStore.FilePath=\"\""), null)) {
-        using (ManagementBaseObject input = Call(store, "OpenObject", delegate(ManagementBaseObject value) { value["Id"] = (object)CurrentAlias; })) {
-          ManagementBaseObject o = input["Object"] as ManagementBaseObject;
+        using (ManagementBaseObject output = Call(store, "OpenObject", delegate(ManagementBaseObject value) { value["Id"] = (object)CurrentAlias; })) {
+          ManagementBaseObject o = output["Object"] as ManagementBaseObject;
           if (o == null) throw new InvalidOperationException("BCD current loader was not returned");
           using (o) {
             string idText = Convert.ToString(o["Id"], System.Globalization.CultureInfo.InvariantCulture);
@@ -153,22 +153,22 @@ namespace PaviseApp {
       try {
         ManagementScope scope = Scope(); string id;
         using (ManagementObject current = OpenCurrent(scope, out id))
-        using (ManagementBaseObject input2 = Call(current, "EnumerateElements", null)) {
-          ManagementBaseObject[] elements = input2["Elements"] as ManagementBaseObject[];
+        using (ManagementBaseObject output = Call(current, "EnumerateElements", null)) {
+          ManagementBaseObject[] elements = output["Elements"] as ManagementBaseObject[];
           if (elements == null) throw new InvalidOperationException("BCD explicit element enumeration was not returned");
           ClockRepairSnapshot snapshot = new ClockRepairSnapshot { EntryId = id, BootIdentity = BootSessionIdentity.Read() };
-          foreach (ManagementBaseObject input in elements) {
-            using (input) {
-              uint type = Convert.ToUInt32(input["Type"], System.Globalization.CultureInfo.InvariantCulture);
+          foreach (ManagementBaseObject element in elements) {
+            using (element) {
+              uint type = Convert.ToUInt32(element["Type"], System.Globalization.CultureInfo.InvariantCulture);
               // Only the three clock types are kept. A missing key means the element is not set on
               // this entry.
               if (!Allowed(type)) continue;
               ulong actual;
               if (type == TscSyncPolicy) {
-                object integer = input["Integer"]; if (integer == null) throw new InvalidOperationException("BCD integer has no value");
+                object integer = element["Integer"]; if (integer == null) throw new InvalidOperationException("BCD integer has no value");
                 actual = Convert.ToUInt64(integer, System.Globalization.CultureInfo.InvariantCulture);
               } else {
-                object enabled = input["Boolean"]; if (!(enabled is bool)) throw new InvalidOperationException("BCD Boolean has an unexpected type");
+                object enabled = element["Boolean"]; if (!(enabled is bool)) throw new InvalidOperationException("BCD Boolean has an unexpected type");
                 actual = (bool)enabled ? 1UL : 0UL;
               }
               // A duplicate or out-of-range element fails the whole read instead of keeping either
