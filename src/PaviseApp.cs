@@ -241,17 +241,17 @@ namespace PaviseApp {
       }
       if (IsDefault) {
         int d = Theme.S(7);
-        Rectangle rr = new Rectangle(r.X + (r.Width - d) / 2, r.Y + (r.Height - d) / 2, d, d);
+        Rectangle ring = new Rectangle(r.X + (r.Width - d) / 2, r.Y + (r.Height - d) / 2, d, d);
         // Weighted luminance decides the ring colour. White scores 255 and gets a dark ring, and
         // anything at 150 or below gets white.
         double lum = 0.299 * Swatch.R + 0.587 * Swatch.G + 0.114 * Swatch.B;
-        using (Pen cp = new Pen(lum > 150 ? Color.FromArgb(40, 40, 40) : Color.White, Math.Max(1f, (float)Theme.S(1)))) g.DrawEllipse(cp, rr);
+        using (Pen cp = new Pen(lum > 150 ? Color.FromArgb(40, 40, 40) : Color.White, Math.Max(1f, (float)Theme.S(1)))) g.DrawEllipse(cp, ring);
       }
       if (Selected) {
         // The outline uses the full bounds and a cut 2 larger, so it sits outside the fill, which
         // is inset by 2. The -1 keeps the pen inside the control.
-        Rectangle So = new Rectangle(0, 0, Width - 1, Height - 1);
-        using (System.Drawing.Drawing2D.GraphicsPath gp = Theme.TechPath(So, cut + Theme.S(2))) {
+        Rectangle outline = new Rectangle(0, 0, Width - 1, Height - 1);
+        using (System.Drawing.Drawing2D.GraphicsPath gp = Theme.TechPath(outline, cut + Theme.S(2))) {
           using (Pen pen = new Pen(Theme.Accent, Math.Max(1.5f, (float)Theme.S(2)))) g.DrawPath(pen, gp);
         }
       }
