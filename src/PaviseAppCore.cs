@@ -59,6 +59,6 @@ internal sealed class PerformanceAction
     internal bool Environment;
     internal string Title { get { return PerformancePolicy.Text(Zh, En); } }
     internal string Detail { get { return PerformancePolicy.Text(DetailZh, DetailEn); } }
-    internal PerformanceAction(string key, string zh, string en, string dz, string de, bool environment) { Key = key; Zh = zh; En = en; DetailZh = dz; DetailEn = de; Environment = environment; }
+    internal PerformanceAction(string key, string zh, string en, string detailZh, string detailEn, bool environment) { Key = key; Zh = zh; En = en; DetailZh = detailZh; DetailEn = detailEn; Environment = environment; }
 }
 }
