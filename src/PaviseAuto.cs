@@ -80,10 +80,10 @@ namespace PaviseApp
                     }
                     // Terminal shape of a receipt once restored: Expected equals Original,
                     // committed and restored. Its digest is sealed as TerminalHash.
-                    var source = new PerformanceActionStore.Receipt { Id = row.Id, Target = row.Target,
+                    var terminal = new PerformanceActionStore.Receipt { Id = row.Id, Target = row.Target,
                         Original = row.Original, Expected = row.Original, Committed = true, VisualRestored = true };
                     var item = new SpiLegacyMigrationMember(row.Target, ReceiptHash(row),
-                        SpiOwnerRecord.Digest(Encoding.UTF8.GetBytes(PerformanceActionStore.Pack(source))));
+                        SpiOwnerRecord.Digest(Encoding.UTF8.GetBytes(PerformanceActionStore.Pack(terminal))));
                     // Two receipts mapping to one slot would make the manifest ambiguous, so they
                     // are refused.
                     if (members.ContainsKey(item.Slot)) throw new InvalidDataException("Duplicate legacy SPI receipt");
@@ -147,11 +147,11 @@ namespace PaviseApp
                 // compared with the source digest.
                 if (row.VisualRestored && current != expected.TerminalHash) throw new InvalidDataException("Legacy SPI receipt changed or was reassigned");
                 if (!row.VisualRestored && current != expected.SourceHash) throw new InvalidDataException("Legacy SPI receipt changed or was reassigned");
-                var source = new PerformanceActionStore.Receipt { Id = row.Id, Target = row.Target,
+                var terminal = new PerformanceActionStore.Receipt { Id = row.Id, Target = row.Target,
                     Original = row.Original, Expected = row.Original, Committed = true, VisualRestored = true };
                 // Recomputing the terminal row from this row's own Original ties the sealed
                 // terminal digest to that original value.
-                if (SpiOwnerRecord.Digest(Encoding.UTF8.GetBytes(PerformanceActionStore.Pack(source))) != expected.TerminalHash)
+                if (SpiOwnerRecord.Digest(Encoding.UTF8.GetBytes(PerformanceActionStore.Pack(terminal))) != expected.TerminalHash)
                     throw new InvalidDataException("Legacy terminal digest cannot bind these originals");
                 // Every restored row must be bit-for-bit the terminal row already sealed.
                 bool proven = false;
