@@ -507,11 +507,11 @@ namespace PaviseApp
         {
             bool ok = true;
             string[] actions = new string[] { "AutoDefenderSessionV1", "AutoDefenderResourcesV1", "AutoBackgroundFpsV1" };
-            int ignored;
+            int restored;
             foreach (string id in actions)
             {
-                ok &= RestoreSelected(id, null, force, out ignored);
-                if (ignored > 0) Record(id, "restored");
+                ok &= RestoreSelected(id, null, force, out restored);
+                if (restored > 0) Record(id, "restored");
                 DropAction(id);
             }
             return ok;
