@@ -893,8 +893,8 @@ namespace PaviseApp
             resources.Invalidate();
             // Draft runs here only for its failure text. Any failure is shown, and Save stays
             // disabled until the choice is valid.
-            string ignored; Draft(out ignored);
-            error.Text = ignored == null ? "" : Lang.T(ignored); apply.Enabled = ignored == null;
+            string failure; Draft(out failure);
+            error.Text = failure == null ? "" : Lang.T(failure); apply.Enabled = failure == null;
             placementHint.Text = FormalMode ? CompactStrategyHint(SelectedStrategy) : T("请选择调度策略。", "Choose a scheduling strategy.");
             details.SetChoice(SelectedStrategy);
             observationHint.Text = observation == null || !FormalMode ? "" : observation.Hint(SelectedStrategy);
@@ -938,13 +938,13 @@ namespace PaviseApp
                 int width = Math.Min(Theme.S(860), Math.Max(1, work.Width - margin * 2));
                 int usable = Math.Max(1, width - inset * 2);
                 int maxHeight = Math.Max(1, work.Height - margin * 2);
-                int close0 = Theme.S(32);
+                int closeWidth = Theme.S(32);
                 // Size.Empty measures the title as one unbounded line.
                 Size titleSize = TextRenderer.MeasureText(title.Text, title.Font, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
                 // Cap the title width so the close button and gap still fit on the same row.
-                int titleWidth = Math.Min(titleSize.Width + Theme.S(4), Math.Max(1, usable - close0 - gap));
+                int titleWidth = Math.Min(titleSize.Width + Theme.S(4), Math.Max(1, usable - closeWidth - gap));
                 title.SetBounds(inset, Theme.S(20), titleWidth, Math.Max(Theme.S(32), TextHeight(title.Text, title.Font, titleWidth)));
-                close.SetBounds(width - inset - close0, Theme.S(20), close0, Theme.S(32));
+                close.SetBounds(width - inset - closeWidth, Theme.S(20), closeWidth, Theme.S(32));
                 int gameLeft = title.Right + Theme.S(18), gameAvailable = close.Left - gap - gameLeft;
                 // The game name sits beside the title only when at least S(64) remains before the
                 // close button. Otherwise it wraps onto its own line below the title.
