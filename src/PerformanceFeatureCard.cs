@@ -503,8 +503,8 @@ class PerformanceFeatureCard : SettingCard {
             (Hosted != null && !(Hosted is TierPicker) &&
              width - padding - contentStart - hostWidth - Theme.S(16) >= Theme.S(220));
         int right = Math.Max(contentStart + 1, width - padding - (sideHost ? hostWidth + Theme.S(16) : 0));
-        int available2 = Math.Max(1, right - contentStart);
-        int titleWidth = Math.Max(1, available2 - infoSize - Theme.S(4));
+        int textWidth = Math.Max(1, right - contentStart);
+        int titleWidth = Math.Max(1, textWidth - infoSize - Theme.S(4));
         string title = ShownTitle;
         string detail = ShownSummary;
         string status = ShownStatus;
