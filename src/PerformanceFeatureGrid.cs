@@ -244,8 +244,8 @@ sealed class PerformanceFeatureGrid : DBPanel {
       }
       // A privacy-options panel measures its own height for the given width.
       var privacy = control as PrivacyOptionsPanel;
-      int h2 = heading != null ? heading.MeasureHeight(width) : privacy != null ? privacy.PerformanceHeightFor(width) : control.Height;
-      plan.Add(new Placement(control, pad, y, width, h2)); y += h2 + (heading == null ? gap : Theme.S(4)); i++;
+      int itemHeight = heading != null ? heading.MeasureHeight(width) : privacy != null ? privacy.PerformanceHeightFor(width) : control.Height;
+      plan.Add(new Placement(control, pad, y, width, itemHeight)); y += itemHeight + (heading == null ? gap : Theme.S(4)); i++;
     }
     // Removes the spacing added after the last item, so the content ends exactly one pad below it.
     // With no items the height is pad * 2.
