@@ -250,20 +250,20 @@ sealed class PerformanceSectionHeading : Label {
             return Math.Max(TitleBounds.Bottom, countBounds.Bottom) + Theme.S(8);
         }
         int scopeWidth = TextRenderer.MeasureText(ScopeText, Theme.UI(8f), Size.Empty, TextFormatFlags.NoPadding).Width + Theme.S(20);
-        int countWidth2 = TextRenderer.MeasureText(CountText, Theme.UI(8.5f), Size.Empty, TextFormatFlags.NoPadding).Width + Theme.S(4);
+        int scopedCountWidth = TextRenderer.MeasureText(CountText, Theme.UI(8.5f), Size.Empty, TextFormatFlags.NoPadding).Width + Theme.S(4);
         // In one row, the count follows the title and the scope pill sits at the right edge. In
         // two rows, the scope goes under the title at the left and the count fills the rest of
         // that row.
-        oneRow = usable >= scopeWidth + countWidth2 + gap * 2 + Theme.S(180);
-        int titleWidth2 = Math.Max(1, oneRow ? usable - scopeWidth - countWidth2 - gap * 2 : usable);
-        int titleHeight2 = Math.Max(min, TextRenderer.MeasureText(Text, Theme.UI(10f, true), new Size(titleWidth2, int.MaxValue),
+        oneRow = usable >= scopeWidth + scopedCountWidth + gap * 2 + Theme.S(180);
+        int scopedTitleWidth = Math.Max(1, oneRow ? usable - scopeWidth - scopedCountWidth - gap * 2 : usable);
+        int scopedTitleHeight = Math.Max(min, TextRenderer.MeasureText(Text, Theme.UI(10f, true), new Size(scopedTitleWidth, int.MaxValue),
             TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Height);
-        TitleBounds = new Rectangle(inset, outer, titleWidth2, titleHeight2);
+        TitleBounds = new Rectangle(inset, outer, scopedTitleWidth, scopedTitleHeight);
         secondRow = oneRow ? outer : TitleBounds.Bottom + Theme.S(6);
         int scopeLeft = inset + (oneRow ? usable - scopeWidth : 0);
         ScopeBounds = new Rectangle(scopeLeft, secondRow, Math.Min(usable, scopeWidth), min);
-        countBounds = new Rectangle(oneRow ? inset + titleWidth2 + gap : ScopeBounds.Right + gap, secondRow,
-            Math.Max(0, oneRow ? countWidth2 : inset + usable - ScopeBounds.Right - gap), min);
+        countBounds = new Rectangle(oneRow ? inset + scopedTitleWidth + gap : ScopeBounds.Right + gap, secondRow,
+            Math.Max(0, oneRow ? scopedCountWidth : inset + usable - ScopeBounds.Right - gap), min);
         // The count shares the scope's row and height, so the scope bottom is enough.
         return Math.Max(TitleBounds.Bottom, ScopeBounds.Bottom) + Theme.S(8);
     }
