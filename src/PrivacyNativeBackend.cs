@@ -174,11 +174,11 @@ namespace PaviseApp
             // other action, reach WriteRestoringOrActive only through Restore.
             if(PrivacyActionCatalog.IsRetired(action) || (action!="EnvPrivacyNtfsMemoryV1" && action!="EnvPrivacyBackgroundGlobalV1")) return false;
             if(action=="EnvPrivacyNtfsMemoryV1" && !EnvironmentEnhancementEligibility.Allowed) throw new NotSupportedException(EnvironmentEnhancementEligibility.Description);
-            string checked_=ValidateTarget(action,target); bool allowed=false;
+            string validated=ValidateTarget(action,target); bool allowed=false;
             // Both the target and the value must be exactly what SettingsFor yields for the
             // current platform. A target from the wider ValidateTarget union, or any other value,
             // is refused with false.
-            foreach(RegSetting setting in SettingsFor(action,Platform())) if(setting.Target==checked_ && value=="d:"+setting.Value.ToString(CultureInfo.InvariantCulture)) allowed=true;
+            foreach(RegSetting setting in SettingsFor(action,Platform())) if(setting.Target==validated && value=="d:"+setting.Value.ToString(CultureInfo.InvariantCulture)) allowed=true;
             if(!allowed) return false; return WriteRestoringOrActive(action,target,value);
         }
 
