@@ -525,11 +525,11 @@ namespace PaviseApp {
         private static bool RestoreAction(string action, string selectedTarget) {
             bool all = true;
             try {
-                List<PerformanceActionStore.Receipt> actions = PerformanceActionStore.All();
-                actions.Reverse();
+                List<PerformanceActionStore.Receipt> receipts = PerformanceActionStore.All();
+                receipts.Reverse();
                 // Newest first. A failure does not stop the remaining receipts, but any failure
                 // makes the result false.
-                foreach (PerformanceActionStore.Receipt receipt in actions)
+                foreach (PerformanceActionStore.Receipt receipt in receipts)
                     if (receipt.Id == action) all &= RestoreReceipt(receipt);
                 return all;
             } catch (Exception ex) { Logger.Warn("隐私项恢复 | " + ex.Message); return false; }
@@ -563,9 +563,9 @@ namespace PaviseApp {
                         // An early return leaves ok true but completed false, so the pass is
                         // retried after 60 s and not marked clean.
                         if (IsClosing || !RecoveryAdmitted(mayContinue)) return;
-                        List<PerformanceActionStore.Receipt> actions = PerformanceActionStore.All();
-                        actions.Reverse();
-                        foreach (PerformanceActionStore.Receipt receipt in actions)
+                        List<PerformanceActionStore.Receipt> receipts = PerformanceActionStore.All();
+                        receipts.Reverse();
+                        foreach (PerformanceActionStore.Receipt receipt in receipts)
                             if (PrivacyActionCatalog.IsRetired(receipt.Id)) {
                                 if (IsClosing || !RecoveryAdmitted(mayContinue)) return;
                                 bool restored = RestoreReceipt(receipt);
@@ -608,9 +608,9 @@ namespace PaviseApp {
             try {
                 lock (SystemConfigurationGate.Sync) {
                     bool all = true;
-                    List<PerformanceActionStore.Receipt> actions = PerformanceActionStore.All();
-                    actions.Reverse();
-                    foreach (PerformanceActionStore.Receipt receipt in actions)
+                    List<PerformanceActionStore.Receipt> receipts = PerformanceActionStore.All();
+                    receipts.Reverse();
+                    foreach (PerformanceActionStore.Receipt receipt in receipts)
                         if (IsAction(receipt.Id)) all &= RestoreReceipt(receipt);
                     if (!all) failure = "Privacy originals remain pending recovery";
                     return all;
