@@ -421,8 +421,7 @@ namespace PaviseApp {
                 if (!persisted) foreach (string target in started) {
                     bool recordsPending = true;
                     try {
-                        List<PerformanceActionStore.Receipt> all = PerformanceActionStore.All();
-                        recordsPending = all.Exists(delegate(PerformanceActionStore.Receipt r) { return r.Id == action && r.Target == target; });
+                        recordsPending = PerformanceActionStore.All().Exists(delegate(PerformanceActionStore.Receipt r) { return r.Id == action && r.Target == target; });
                     } catch { }
                     if (!recordsPending) ActionFailureStore.CancelApply(action, target);
                 }
