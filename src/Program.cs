@@ -91,8 +91,7 @@ namespace PaviseApp
         internal GameThreadControlField Clone()
         {
             // A shallow copy is enough because every field is a value type or an immutable string.
-            GameThreadControlField c = (GameThreadControlField)MemberwiseClone();
-            return c;
+            return (GameThreadControlField)MemberwiseClone();
         }
     }
     sealed class GameThreadControlRow
