@@ -119,7 +119,7 @@ namespace PaviseApp {
             var result = new List<Receipt>(); var names = new List<string>(); var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string name in Read(ListKey).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) if (seen.Add(name)) names.Add(name);
             string[] stored; if (!Settings.TryLoadStoredNames("PerformanceReceipt_", out stored)) throw new InvalidOperationException("Unreadable performance receipt names");
-            foreach (string stored_name in stored) if (seen.Add(stored_name)) names.Add(stored_name);
+            foreach (string storedName in stored) if (seen.Add(storedName)) names.Add(storedName);
             foreach (string key in names) {
                 bool valid = key.StartsWith("PerformanceReceipt_", StringComparison.OrdinalIgnoreCase) && key.Length == "PerformanceReceipt_".Length + 64;
                 for (int i = "PerformanceReceipt_".Length; valid && i < key.Length; i++) valid = (key[i] >= '0' && key[i] <= '9') || (key[i] >= 'a' && key[i] <= 'f') || (key[i] >= 'A' && key[i] <= 'F');
