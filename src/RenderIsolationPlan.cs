@@ -34,7 +34,7 @@ namespace PaviseApp {
             // Ranks performance cores, then favoured ones, then cores without CPU 0 (false sorts
             // first), then where the presenter runs. The lowest mask breaks ties, so the pick is
             // repeatable.
-            ulong core0 = owned
+            ulong chosenCore = owned
                 .OrderByDescending(core => performanceMask != 0UL && (core & performanceMask) != 0UL)
                 .ThenByDescending(core => favoredMask != 0UL && (core & favoredMask) != 0UL)
                 .ThenBy(core => (core & 1UL) != 0UL)
@@ -42,7 +42,7 @@ namespace PaviseApp {
                 .ThenBy(core => core)
                 .First();
             // Never empty, because every owned core overlaps allowed.
-            ulong preferredCpus = core0 & allowed;
+            ulong preferredCpus = chosenCore & allowed;
             List<ulong> cpus = new List<ulong>();
             for (int bit = 0; bit < 64; bit++) {
                 if ((preferredCpus & (1UL << bit)) != 0) cpus.Add(1UL << bit);
