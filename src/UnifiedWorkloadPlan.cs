@@ -119,7 +119,7 @@ namespace PaviseApp {
             if (!set.LedgerCapacityComplete || set.WindowMs <= 0 ||
                 double.IsNaN(set.WindowMs) || double.IsInfinity(set.WindowMs))
                 return false;
-            double needed = 0, eCapacity = 0, foundTotal = 0;
+            double needed = 0, eDemand = 0, foundTotal = 0;
             foreach (var metric in set.Ledger) {
                 Dictionary<int, double> cpus;
                 if (metric.StateConflicts != 0 || !TryCpuRunning(metric, out cpus)) return false;
@@ -133,7 +133,7 @@ namespace PaviseApp {
                 foundTotal += metric.RunningMs;
                 // Time of the thread being reserved is left out of the demand, because that thread
                 // leaves the shared pool for its own core.
-                bool counted = metric.Tid == primary.Thread.Tid && metric.Creation == primary.Thread.Creation ||
+                bool reservedThread = metric.Tid == primary.Thread.Tid && metric.Creation == primary.Thread.Creation ||
                     secondary != null && metric.Tid == secondary.Thread.Tid &&
                     metric.Creation == secondary.Thread.Creation;
                 foreach (var entry in cpus) {
@@ -142,11 +142,11 @@ namespace PaviseApp {
                     // 1UL << 64 would alias CPU 0.
                     if (entry.Key < 0 || entry.Key >= 64 || (knownMask & (1UL << entry.Key)) == 0)
                         return false;
-                    if (!counted) {
+                    if (!reservedThread) {
                         // With no performance mask all cores count as one pool. E-core time is
                         // tracked apart and never converted to P-core throughput.
                         if (performanceMask == 0 || (performanceMask & (1UL << entry.Key)) != 0)
-                            needed += entry.Value; else eCapacity += entry.Value;
+                            needed += entry.Value; else eDemand += entry.Value;
                     }
                 }
             }
@@ -159,7 +159,7 @@ namespace PaviseApp {
                 remainingMask & performanceMask);
             int eLogical = performanceMask == 0 ? 0 : LogicalCount(remainingMask & ~performanceMask);
             double neededPerLogical = needed / set.WindowMs;
-            double eNeeded = eCapacity / set.WindowMs;
+            double eNeeded = eDemand / set.WindowMs;
             reason = "同类逻辑CPU时间需求/可用=" +
                 neededPerLogical.ToString("F2", CultureInfo.InvariantCulture) + "/" + pLogical +
                 (performanceMask == 0 ? "（同构）" :
