@@ -271,11 +271,11 @@ internal class Toggle : FxControl
             // With Theme.S(n) = n and a 44x22 track, the thumb diameter is 22 - 6 = 16. It travels
             // 44 - 6 - 16 = 22 pixels, so at t = 0.5 it sits 11 pixels right of its start. Unlike
             // the default look, the compact thumb slides with the blend.
-            int influence = Theme.S(3), diameter = trackH - influence * 2;
+            int inset = Theme.S(3), diameter = trackH - inset * 2;
             if (diameter > 0)
             {
-                int travel = Math.Max(0, trackW - influence * 2 - diameter);
-                var thumb = new Rectangle(track.Left + influence + (int)Math.Round(travel * t), track.Top + influence, diameter, diameter);
+                int travel = Math.Max(0, trackW - inset * 2 - diameter);
+                var thumb = new Rectangle(track.Left + inset + (int)Math.Round(travel * t), track.Top + inset, diameter, diameter);
                 using (var thumbPath = Theme.TechPath(thumb, Theme.S(3)))
                 using (var b = new SolidBrush(!Enabled ? Theme.Faint : isOn ? DsPalette.KnobOn : DsPalette.KnobOff)) g.FillPath(b, thumbPath);
             }
