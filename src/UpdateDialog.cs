@@ -439,7 +439,7 @@ namespace PaviseApp {
         protected override void OnPaint(PaintEventArgs e) {
             base.OnPaint(e);
             using (Pen pen=new Pen(Theme.Stroke)) e.Graphics.DrawRectangle(pen,0,0,ClientSize.Width-1,ClientSize.Height-1);
-            using (SolidBrush green=new SolidBrush(Theme.Accent)) e.Graphics.FillRectangle(green,1,0,Theme.S(130),Theme.S(2));
+            using (SolidBrush accent=new SolidBrush(Theme.Accent)) e.Graphics.FillRectangle(accent,1,0,Theme.S(130),Theme.S(2));
             using (Pen pen=new Pen(Theme.Stroke)) e.Graphics.DrawLine(pen,1,Theme.S(48),ClientSize.Width-1,Theme.S(48));
         }
         private void Drag(object sender, MouseEventArgs e) { if (e.Button==MouseButtons.Left) { Native.ReleaseCapture(); Native.SendMessage(Handle,0xA1,(IntPtr)2,IntPtr.Zero); } }
