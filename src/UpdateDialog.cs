@@ -16,7 +16,7 @@ namespace PaviseApp {
         private static string T(string zh, string en, string ja) {
             // Japanese is used only where a third string is given. Every other text falls back to
             // the two-language choice.
-            return Lang.Cur == 2 ? ja : T(zh, en);
+            return Lang.Cur == LangId.Ja ? ja : T(zh, en);
         }
         internal static UpdateDialog ShowFor(IWin32Window owner, UpdateResult latest, Action<UpdateDialog, string, SelfUpdatePackage> install) {
             if (IsOpen) {
@@ -417,8 +417,8 @@ namespace PaviseApp {
                 notice.SetBounds(Theme.S(12),Theme.S(11),w-Theme.S(24),h-Theme.S(22));
                 Y=lockPanel.Bottom+Theme.S(16);
             }
-            // Language 0 gets narrower action buttons.
-            int actionMax=Theme.S(Lang.Cur==0?126:164),actionH=Theme.S(36),footerH=Measure(footer.Text,footer.Font,w);
+            // Chinese gets narrower action buttons.
+            int actionMax=Theme.S(Lang.Cur==LangId.Zh?126:164),actionH=Theme.S(36),footerH=Measure(footer.Text,footer.Font,w);
             // The footer sits near the bottom but never above the content that comes before it.
             footer.SetBounds(pad,Math.Max(Y,ClientSize.Height-Theme.S(76)-footerH),w,footerH);
             int actionTop=footer.Bottom+Theme.S(14);
@@ -442,7 +442,7 @@ namespace PaviseApp {
             using (SolidBrush accent=new SolidBrush(Theme.Accent)) e.Graphics.FillRectangle(accent,1,0,Theme.S(130),Theme.S(2));
             using (Pen pen=new Pen(Theme.Stroke)) e.Graphics.DrawLine(pen,1,Theme.S(48),ClientSize.Width-1,Theme.S(48));
         }
-        private void Drag(object sender, MouseEventArgs e) { if (e.Button==MouseButtons.Left) { Native.ReleaseCapture(); Native.SendMessage(Handle,0xA1,(IntPtr)2,IntPtr.Zero); } }
+        private void Drag(object sender, MouseEventArgs e) { if (e.Button==MouseButtons.Left) { Native.ReleaseCapture(); Native.SendMessage(Handle,Native.WM_NCLBUTTONDOWN,(IntPtr)Native.HTCAPTION,IntPtr.Zero); } }
         protected override void OnFormClosing(FormClosingEventArgs e) {
             // While busy the dialog refuses to close, except for the installer handoff or a
             // Windows shutdown. On shutdown the running work is cancelled instead.
