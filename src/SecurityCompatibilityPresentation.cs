@@ -15,7 +15,7 @@ namespace PaviseApp {
         /// Lang.Cur 1 selects English, 2 Japanese, and any other value Chinese.
         /// </summary>
         internal static string T(string zh, string en, string ja) {
-            return Lang.Cur == 1 ? en : (Lang.Cur == 2 ? ja : zh);
+            return Lang.Cur == 1 ? en : (Lang.Cur == LangId.Ja ? ja : zh);
         }
 
         /// <summary>
