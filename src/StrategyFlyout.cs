@@ -366,7 +366,7 @@ namespace PaviseApp {
             // Only mouse presses count: left, right and middle button down in the client area, and
             // left button down in the non-client area.
             if (!Visible || (message.Msg != 0x201 && message.Msg != 0x204 &&
-                message.Msg != 0x207 && message.Msg != 0xA1))
+                message.Msg != 0x207 && message.Msg != Native.WM_NCLBUTTONDOWN))
                 return false;
             // A window that is not a Windows Forms control yields null and is treated as an
             // outside click.
