@@ -279,7 +279,7 @@ namespace PaviseApp {
                 if (Canceled(canceled)) return Unknown(name, "服务归属读取已取消");
                 // PROCESS_QUERY_LIMITED_INFORMATION is enough for times and exit code. The handle
                 // stays open until the second status read, so the PID cannot be reused meanwhile.
-                process = OpenProcess(0x1000, false, (int)initial.ProcessId);
+                process = OpenProcess(Native.PROCESS_QUERY_LIMITED_INFORMATION, false, (int)initial.ProcessId);
                 if (process == IntPtr.Zero)
                     return Unknown(name, "服务宿主身份读取失败，win32=" + Marshal.GetLastWin32Error());
                 long creation, exit, kernel, user;
