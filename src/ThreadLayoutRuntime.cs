@@ -48,7 +48,7 @@ namespace PaviseApp
         {
             mask = 0;
             // Only a zero state from ProcessState lets the read go on.
-            if (identity == null || NativeFrameThreads.ProcessState(pid, birth) != 0) return false;
+            if (identity == null || NativeFrameThreads.ProcessState(pid, birth) != Native.IdentityMatch) return false;
             var thread = Native.OpenThread(Native.THREAD_QUERY_LIMITED_INFORMATION, false, identity.Tid);
             if (thread == IntPtr.Zero) return false;
             try
@@ -120,7 +120,7 @@ namespace PaviseApp
             {
                 // Checked before any value is read, so a recycled pid is never reported as the
                 // original process.
-                if (Native.QueryProcessIdentityState(process, birth) != 0) return "进程身份已变化或无法核验";
+                if (Native.QueryProcessIdentityState(process, birth) != Native.IdentityMatch) return "进程身份已变化或无法核验";
                 var priority = Native.GetPriorityClass(process);
                 var io = Native.QueryIoPriority(process);
                 var page = Native.QueryPagePriority(process);
