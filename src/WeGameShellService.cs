@@ -741,7 +741,7 @@ namespace PaviseApp
                     && SamePath(Native.ImagePath(handle), expected.Path)
                     && Native.QueryProcessSample(handle, out creation, out sampleTime, out cpu)
                     && creation == expected.Creation && TerminateProcess(handle, 0)
-                    && Native.WaitForSingleObject(handle, 750) == 0;
+                    && Native.WaitForSingleObject(handle, 750) == Native.WAIT_OBJECT_0;
             }
             finally { Native.CloseHandle(handle); }
         }
