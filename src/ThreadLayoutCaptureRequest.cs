@@ -314,11 +314,11 @@ namespace PaviseApp
                     sample.PresentStreamsKnown +
                 "；成功提交流数量=" + sample.PresentStreamCount +
                 "；呈现候选=" + sample.PresentTid + "；相关事件=" +
-                sample.Events + "（参考=" + 750000 +
+                sample.Events + "（参考=" + FrameCoordinationSampler.MaxRelevantEvents +
                 "）；系统事件=" + sample.SystemEvents + "（参考=" +
-                1000000 +
+                FrameCoordinationSampler.MaxSystemEvents +
                 "）；采样CPU毫秒=" + CpuText(sample.CpuMs) +
-                "（参考=" + CpuText(500) +
+                "（参考=" + CpuText(FrameCoordinationSampler.MaxCaptureCpuMs) +
                 "）；事件消费CPU毫秒=" + CpuText(sample.ConsumerCpuMs) +
                 "；采集调用CPU毫秒=" + CpuText(sample.CallerCpuMs) +
                 "；后处理让出次数=" + sample.ProcessingYields +
@@ -335,9 +335,9 @@ namespace PaviseApp
                     "；溢出线程桶=" + sample.Relation.OverflowedThreads +
                     "；工作图截断=" + sample.Relation.WorkloadTruncated +
                     "；状态转换=" + sample.Relation.RecordedTransitions +
-                    "（参考=" + 262144 +
+                    "（参考=" + ThreadRelationCollector.MaximumTransitions +
                     "）；状态块=" + sample.Relation.AllocatedBlocks +
-                    "（参考=" + 1024 + "）";
+                    "（参考=" + ThreadRelationCollector.MaximumBlocks + "）";
             if (WorkloadObservation && sample != null && sample.Relation != null &&
                 !sample.Relation.WorkloadValid)
                 detail += "；工作图原因=" +
