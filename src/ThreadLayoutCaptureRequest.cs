@@ -259,7 +259,7 @@ namespace PaviseApp
                     // The render role needs a valid attempt with a presenter and exactly one known
                     // present stream. The workload role accepts InsufficientEvidence but needs
                     // zero lost events and a valid workload graph.
-                    bool role = sample != null && sample.Pid == Pid &&
+                    usableBaseline = sample != null && sample.Pid == Pid &&
                         sample.Birth == Birth && (!WorkloadObservation ?
                             lastBaselineAttempt.Valid &&
                             lastBaselineAttempt.Presenter != null &&
@@ -270,7 +270,7 @@ namespace PaviseApp
                                  FrameCaptureIssue.InsufficientEvidence) &&
                             sample.LostEvents == 0 && sample.Relation != null &&
                             sample.Relation.WorkloadValid);
-                    usableBaseline = role; if (usableBaseline)
+                    if (usableBaseline)
                     {
                         unifiedBaseline = lastBaselineAttempt;
                         baselineState = BaselineState.Frozen;
