@@ -310,17 +310,16 @@ namespace PaviseApp
                 }
             }
             RaiseChanged();
-            // Detach receives the observed generation as its epoch, so it stops as soon as the
-            // session is reset.
+            // Detach receives the observed generation, so it stops as soon as the session is reset.
             if(cleanupStarted) Detach(observedGeneration, currentProfile, pid, creation);
         }
 
-        private void Detach(int epoch, GameProfile currentProfile, int pid, long creation)
+        private void Detach(int observedGeneration, GameProfile currentProfile, int pid, long creation)
         {
             string root;
             lock(gate)
             {
-                if(!CurrentLocked(epoch, currentProfile, pid, creation)) return;
+                if(!CurrentLocked(observedGeneration, currentProfile, pid, creation)) return;
                 root = weGameRoot;
             }
             bool scanComplete;
@@ -338,7 +337,7 @@ namespace PaviseApp
                 {
                     // The renderer is reverified before each termination. If the game has exited
                     // or changed, the remaining shell processes are left alone.
-                    if(!CurrentLocked(epoch, currentProfile, pid, creation) || !cleaning
+                    if(!CurrentLocked(observedGeneration, currentProfile, pid, creation) || !cleaning
                         || !TryRendererIdentity(currentProfile, pid, creation, rendererPath, out GameProcessSnapshot currentRendererIdentity))
                     { aborted = true; break; }
                     // Each candidate is rescanned right before termination. A candidate that has
@@ -346,7 +345,7 @@ namespace PaviseApp
                     // skipped over.
                     List<GameProcessSnapshot> current = CaptureCandidates(root, out bool reconfirmComplete);
                     if(!reconfirmComplete || !ContainsIdentity(current, candidate)) { skipped++; break; }
-                    if(!CurrentLocked(epoch, currentProfile, pid, creation) || !cleaning
+                    if(!CurrentLocked(observedGeneration, currentProfile, pid, creation) || !cleaning
                         || !TryRendererIdentity(currentProfile, pid, creation, rendererPath, out currentRendererIdentity))
                     { aborted = true; break; }
                     // The first failed termination ends the loop. Partial progress is reported as
@@ -360,9 +359,9 @@ namespace PaviseApp
                 // With the generation unchanged, the receipt would otherwise stay unfinished, so
                 // it is closed as cancelled. A newer generation has already reset it through
                 // ResetSessionLocked.
-                if(!CurrentLocked(epoch, currentProfile, pid, creation))
+                if(!CurrentLocked(observedGeneration, currentProfile, pid, creation))
                 {
-                    if(generation == epoch) CancelAttemptLocked();
+                    if(generation == observedGeneration) CancelAttemptLocked();
                     return;
                 }
                 cleaning = false;
@@ -411,10 +410,10 @@ namespace PaviseApp
             return !string.IsNullOrEmpty(fallback) && LolRuntimeProcesses.IsUnder(path, fallback);
         }
 
-        private bool CurrentLocked(int epoch, GameProfile value, int pid, long creation)
+        private bool CurrentLocked(int observedGeneration, GameProfile value, int pid, long creation)
         {
             // Any mismatch here means the session this work belongs to is no longer current.
-            return running && !disposed && generation == epoch && profile != null
+            return running && !disposed && generation == observedGeneration && profile != null
                 && SameProfile(profile, value) && WeGameGameExtension.AppliesToProfile(profile)
                 && rendererPid == pid && rendererCreation == creation;
         }
@@ -469,19 +468,19 @@ namespace PaviseApp
             // The executable path is preferred, with the root as fallback. It is normalized,
             // trailing separators trimmed and uppercased so that case and slash variants share one
             // key.
-            string right = string.IsNullOrEmpty(value.ExecutablePath) ? value.Root : value.ExecutablePath;
+            string path = string.IsNullOrEmpty(value.ExecutablePath) ? value.Root : value.ExecutablePath;
             try
             {
-                right = Path.GetFullPath(right ?? "")
+                path = Path.GetFullPath(path ?? "")
                     .TrimEnd(new []{'\\','/'}).ToUpperInvariant();
             }
-            catch { right = "<invalid>"; }
+            catch { path = "<invalid>"; }
             // The Id is length-prefixed so an Id containing '|' cannot collide with another key.
             // Id "lol", pid 1234, creation 5 and C:\Games\League.exe give
             // "3:lol|1234|5|C:\GAMES\LEAGUE.EXE".
             return (value.Id ?? "").Length.ToString(CultureInfo.InvariantCulture)
                 + ":" + value.Id + "|" + pid.ToString(CultureInfo.InvariantCulture)
-                + "|" + creation.ToString(CultureInfo.InvariantCulture) + "|" + right;
+                + "|" + creation.ToString(CultureInfo.InvariantCulture) + "|" + path;
         }
 
         private void RestoreReceiptLocked(AttemptReceipt receipt)
