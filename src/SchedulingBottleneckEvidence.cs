@@ -139,10 +139,9 @@ namespace PaviseApp {
 
         // The closing remark depends on the strategy the hint accompanies.
         internal string Hint(SchedulingStrategy strategy) {
-            System.DateTime observed = ObservedLocal;
             // Only hour and minute are shown, with invariant formatting so the text does not
             // follow the user's locale.
-            var observedText = observed.ToString("HH:mm", CultureInfo.InvariantCulture);
+            var observedText = ObservedLocal.ToString("HH:mm", CultureInfo.InvariantCulture);
             if (NotCollected)
                 return PerformancePolicy.Text(
                     "最近一次对局（" + observedText + "）仅识别呈现角色；调度关系、CPU 排队和换核分布未采集，不能据此判断有无 CPU 瓶颈。",
@@ -151,9 +150,9 @@ namespace PaviseApp {
                 return PerformancePolicy.Text(
                     "最近一次对局（" + observedText + "）的首次采样没有可用的渲染线程读数。",
                     "The first sample of the most recent session (" + observedText + ") has no usable render thread readings.");
-            string intentText, meaning, intentEn, meaningEn;
+            string intentZh, intentEn;
             if (strategy == SchedulingStrategy.GamePriority) {
-                intentText = (Queued
+                intentZh = (Queued
                     ? "渲染线程排队达到持续门槛，这类等待出现过；"
                     : "渲染线程排队没有达到持续门槛；")
                   + "游戏其他线程是否等待 CPU 不在这次读数里。";
@@ -163,7 +162,7 @@ namespace PaviseApp {
                   + " Whether other game threads waited for CPU is not part of this reading.";
             } else if (strategy == SchedulingStrategy.RenderBoost
                 || strategy == SchedulingStrategy.RenderCoreTimeCritical) {
-                intentText = Queued
+                intentZh = Queued
                     ? "排队达到持续门槛，这类等待出现过。"
                     : "排队没有达到持续门槛，提高优先级可能看不出差别。";
                 intentEn = Queued
@@ -173,23 +172,23 @@ namespace PaviseApp {
                 // Strictly below the threshold, so exactly 2.0 changes a second counts as
                 // migrating.
                 bool few = MigrationsPerSecond < FewMigrationsPerSecond;
-                intentText = few
+                intentZh = few
                     ? "换核本来就很少，固定核心能减少的迁移有限。"
                     : "换核次数供对照，是否影响帧时间需实测。";
                 intentEn = few
                     ? "Migration was already rare, so a fixed core has little left to remove."
                     : "Use the migration rate for comparison; its effect on frame time needs testing.";
             } else {
-                intentText = "这种方案另按全线程工作图判断，以上只是渲染线程的读数。";
+                intentZh = "这种方案另按全线程工作图判断，以上只是渲染线程的读数。";
                 intentEn = "This strategy is judged from the full thread graph; the figures above cover the render thread only.";
             }
             // This P95 uses two decimals, while Describe uses three.
-            string suffix = "最近一次对局首次采样（" + observedText + "）："
+            string summaryZh = "最近一次对局首次采样（" + observedText + "）："
                 + "渲染线程排队 " + Percent(ReadyShare) + "，P95 " + Number(ReadyP95Ms, "F2") + " 毫秒；"
                 + "占用单核 " + Percent(RunningShare) + "；"
                 + "换核 " + Number(MigrationsPerSecond, "F1") + " 次/秒。"
-                + intentText + "仅供对照，不代表整局。";
-            return PerformancePolicy.Text(suffix,
+                + intentZh + "仅供对照，不代表整局。";
+            return PerformancePolicy.Text(summaryZh,
                 "First sample of the most recent session (" + observedText + "): render thread queued "
                 + Percent(ReadyShare) + ", P95 " + Number(ReadyP95Ms, "F2") + " ms; used "
                 + Percent(RunningShare) + " of one core; " + Number(MigrationsPerSecond, "F1")
