@@ -40,7 +40,7 @@ namespace PaviseApp {
             var seenLedger=new HashSet<int>();
             var ledgerBirths=new Dictionary<int,long>();
             bool capacityComplete=relation.WorkloadLedgerCapacityComplete;
-            int capacityMissingThreads=0,capacityExitedThreads=0,capacityNewStarted=0;
+            int capacityExitedThreads=0,capacityNewStarted=0;
             double capacityMissingMs=0;
             foreach(var metrics in relation.WorkloadLedger){
                 // Ledger rows are deduplicated by tid alone, which keeps ledgerBirths.Add from
