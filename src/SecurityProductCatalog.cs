@@ -159,9 +159,8 @@ namespace PaviseApp {
         /// A shallow join binds to the product directory; a deeper path under a
         /// standard base keeps its parent directory.
         internal static string ProtectedRoot(string path) {
-            string tentative = ProductRoot(path, StandardBases(),
+            return ProductRoot(path, StandardBases(),
                 Environment.GetFolderPath(Environment.SpecialFolder.Windows));
-            return tentative;
         }
 
         private static string[] StandardBases() {
