@@ -232,8 +232,7 @@ namespace PaviseApp
                 cancel.ThrowIfCancellationRequested();
                 int remaining = timeoutMilliseconds - (int)Math.Min(clock.ElapsedMilliseconds, (long)timeoutMilliseconds);
                 if (remaining <= 0) throw new TimeoutException("更新连接超时。");
-                Uri request = current;
-                HttpWebRequest http = (HttpWebRequest)WebRequest.Create(request);
+                HttpWebRequest http = (HttpWebRequest)WebRequest.Create(current);
                 http.Method = "GET"; http.UserAgent = "Pavise-SelfUpdate/1"; http.Accept = "application/octet-stream, application/json";
                 http.AllowAutoRedirect = false; http.AutomaticDecompression = DecompressionMethods.None;
                 // Each call is capped at 15 s and at the remaining budget. The Timer below aborts
