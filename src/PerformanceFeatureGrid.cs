@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Collections;
 using System.Collections.Generic;
 using System.Management;
-using ProcessExitHandler = System.EventHandler;
 using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using System.Security.Principal;
