@@ -527,7 +527,7 @@ internal sealed class PerformanceDrawer : DBPanel, IMessageFilter {
   /// the drawer; pop-ups, tips and dialogs belong to other windows and leave it open.
   /// </summary>
   public bool PreFilterMessage(ref Message message) {
-    if (!Visible || (message.Msg != 0x201 && message.Msg != 0x204 && message.Msg != 0x207 && message.Msg != 0xA1)) return false;
+    if (!Visible || (message.Msg != 0x201 && message.Msg != 0x204 && message.Msg != 0x207 && message.Msg != Native.WM_NCLBUTTONDOWN)) return false;
     Control hit = Control.FromHandle(message.HWnd);
     if (hit == null || hit.FindForm() != FindForm() || ReferenceEquals(hit, this) || Contains(hit)
         || ReferenceEquals(hit, Trigger) || Trigger != null && Trigger.Contains(hit)) return false;
