@@ -606,7 +606,7 @@ private static PerformanceActionStore.Receipt ReconcileMitigations(PerformanceAc
             return root.TrimEnd('\\');
         }
         /// <summary>The two action ids, else an NvDrsTweaks setting kind.</summary>
-        private static uint NvId(string id) { return id == "AutoOpenGlThreadsV1" ? 0x20C1221Eu : id == "AutoBackgroundFpsV1" ? 0x10835016u : NvDrsTweaks.SettingIdOf(id); }
+        private static uint NvId(string id) { return id == "AutoOpenGlThreadsV1" ? GameNvPrelaunchPlan.OpenGlId : id == "AutoBackgroundFpsV1" ? 0x10835016u : NvDrsTweaks.SettingIdOf(id); }
         /// <summary>A null target is the current global profile.</summary>
         internal static string ReadNv(string id, string target)
         {

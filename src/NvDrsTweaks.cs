@@ -29,7 +29,7 @@ namespace PaviseApp
         {
             switch (kind)
             {
-                case "pstate": return 0x1057EB71;
+                case "pstate": return GameNvPrelaunchPlan.PStateId;
                 case "shadercache": return 0x00AC8497;
                 case "prerender": return 0x007BA09E;
                 case "vrrmode": return 0x1194F158;
