@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace PaviseApp {
     /// <summary>The Windows calls of the English-input switch: user32 (foreground window, keyboard layouts, WM_INPUTLANGCHANGEREQUEST), imm32 and kernel32.</summary>
     internal sealed class GameInputLanguageApi : IGameInputLanguageApi {
-        private const uint QueryLimitedInformation = 0x1000, Synchronize = 0x100000, WaitTimeout = 258, AbortIfHung = 0x0002;
+        private const uint AbortIfHung = 0x0002;
         private const int InputLanguageChangeRequest = 0x0050;
 
         [DllImport("user32.dll")] private static extern IntPtr GetForegroundWindow();
@@ -28,7 +28,7 @@ namespace PaviseApp {
         /// <summary>Null when the process cannot be opened or its creation time read; knownGone when no process has the id.</summary>
         public IGameInputProcessLease OpenProcess(int pid, out bool knownGone) {
             knownGone = false;
-            IntPtr handle = Native.OpenProcess(QueryLimitedInformation | Synchronize, false, pid);
+            IntPtr handle = Native.OpenProcess(Native.QueryLimitedInformation | Native.Synchronize, false, pid);
             if (handle == IntPtr.Zero) { knownGone = Native.LastOpenProcessFailureWasNoSuchProcess(); return null; }
             long creation, cpu; ulong cycles;
             if (Native.QueryProcessSample(handle, out creation, out cpu, out cycles)) return new Lease(handle, creation);
@@ -59,7 +59,7 @@ namespace PaviseApp {
             private readonly IntPtr handle;
             internal Lease(IntPtr handle, long creation) { this.handle = handle; Creation = creation; }
             public long Creation { get; private set; }
-            public bool IsAlive { get { return Native.WaitForSingleObject(handle, 0) == WaitTimeout; } }
+            public bool IsAlive { get { return Native.WaitForSingleObject(handle, 0) == Native.WaitTimeout; } }
             public void Dispose() { Native.CloseHandle(handle); }
         }
     }
