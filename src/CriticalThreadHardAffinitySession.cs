@@ -1998,9 +1998,11 @@ namespace PaviseApp {
 					}
 					lastOperationNativeAttempt = true;
 					ushort restoredGroup; ulong restoredMask;
+					// A refused write did not run, so the row returns to Applied for a later pass.
 					if (!native.Set(row.Thread, row.PreviousGroup, row.Previous,
-						out restoredGroup, out restoredMask))
-						continue;
+						out restoredGroup, out restoredMask)) {
+						row.Phase = HardThreadPhase.Applied; Save(); continue;
+					}
 					// The value the restore write replaced is persisted before it is checked. A
 					// racing writer's value then stays on record.
 					row.RestorePreviousKnown = true;
@@ -2260,6 +2262,7 @@ namespace PaviseApp {
 			gameThreadControl.RequestStop();
 			if (!gameThreadControl.StopRecovery()) return false;
 			gameThreadControl.Dispose();
+			gameThreadControl = null;
 			return true;
 		}
 		/// <summary>

@@ -26,6 +26,7 @@ namespace PaviseApp.Tests
         {
             internal readonly Dictionary<string, ulong> Masks = new Dictionary<string, ulong>();
             internal int Writes;
+            internal bool Refuse;
             public HardThreadMachine ReadMachine()
             {
                 return new HardThreadMachine { Read = HardThreadRead.Known, GroupCount = 1, ProcessMask = 0xFF, CpuSetsEmpty = true, PhysicalCores = new ulong[] { 0x3, 0xC, 0x30, 0xC0 } };
@@ -40,6 +41,8 @@ namespace PaviseApp.Tests
             public bool Set(HardThreadIdentity thread, ushort group, ulong mask, out ushort previousGroup, out ulong previousMask)
             {
                 previousGroup = 0;
+                previousMask = 0;
+                if (Refuse) return false;
                 previousMask = Masks[thread.Key];
                 Masks[thread.Key] = mask;
                 Writes++;
@@ -86,6 +89,10 @@ namespace PaviseApp.Tests
                 native.Masks[render.Key] = 0x8;
                 session.MaintainApplied(AutoCores.NowTicks + TimeSpan.FromSeconds(10).Ticks);
                 Assert.Equal(0x4UL, native.Masks[render.Key]);
+                // A refused restore write leaves the row for the next pass to retry.
+                native.Refuse = true;
+                Assert.False(session.Restore());
+                native.Refuse = false;
                 Assert.True(session.Restore());
                 Assert.Equal(0xFFUL, native.Masks[render.Key]);
             }
